@@ -15,7 +15,7 @@ namespace v2rayN.Desktop.Velrelor.Services;
 public static class UpdNet
 {
     public const string HubDl = "https://hub.example:2097/satra/dl/";
-    public const string HubOrigin = "203.0.113.10";
+    public static readonly string HubOrigin = Environment.GetEnvironmentVariable("SATRA_HUB_ORIGIN") ?? "203.0.113.10";
 
     // Bounded connect (7s) so dead paths falling through the ladder don't each wait the OS SYN window.
     static HttpClient Make(IWebProxy proxy, bool origin = false)
