@@ -741,6 +741,7 @@ public static class L
         ["pw_connected"] = ("Connected", "وصل است", "Подключено"),
         ["pw_stopping"] = ("Stopping…", "در حال توقف…", "Остановка…"),
         ["pw_retry"] = ("Try again", "دوباره تلاش کن", "Ещё раз"),
+        ["pw_tip"] = ("Connect or disconnect (Ctrl+Enter)", "اتصال یا قطع (Ctrl+Enter)", "Подключить или отключить (Ctrl+Enter)"),
         ["await_connect"] = ("Selected. Press Connect to start in this mode.", "انتخاب شد. برای شروع در این حالت، اتصال را بزنید.", "Выбрано. Нажмите «Подключить», чтобы начать в этом режиме."),
         ["security_short"] = ("Security", "امنیت", "Безопасность"),
         ["mode_gate_d"] = ("Fortress changes the whole system's routing, so it only runs in Whole device mode.",

@@ -22,6 +22,8 @@ public static class Ui
     public static readonly CornerRadius RCard = new(18);
     public static readonly CornerRadius RCtl = new(12);
     public static readonly CornerRadius RPill = new(999);
+    /// <summary>A hand cursor, made on each read so no cursor is built before the platform is up.</summary>
+    public static Cursor Hand => new(StandardCursorType.Hand);
 
     // Panel info appended to node names (traffic and expiry markers) is stripped from the display name.
     private static readonly Regex PanelInfo = new(
@@ -260,9 +262,9 @@ public static class Ui
     }
 
     /// <summary>A list row: label above an optional caption on the left, an accessory on the right
-    /// (or a ›). With onClick the whole row is one hoverable pressable target.</summary>
-    public static Border ListRow(string title, string? subtitle, Control? accessory,
-        Action? onClick = null, string? glyph = null, Color? glyphColor = null)
+    /// (or a ›). With onTap the whole row is one hoverable pressable target.</summary>
+    public static Border ListRow(string title, string? subtitle, Control? accessory = null,
+        Action? onTap = null, string? glyph = null, Color? accent = null)
     {
         var text = new StackPanel { Spacing = 2, Margin = new Thickness(0, 0, 12, 0) };
         var head = T(title, 14.5, FontWeight.Medium);
@@ -284,8 +286,8 @@ public static class Ui
                 Width = 30,
                 Height = 30,
                 CornerRadius = new CornerRadius(9),
-                Background = P.B(glyphColor ?? P.Accent, 0.16),
-                Child = Icons.Make(glyph, 16, glyphColor ?? P.Accent),
+                Background = P.B(accent ?? P.Accent, 0.16),
+                Child = Icons.Make(glyph, 16, accent ?? P.Accent),
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 2, 0, 0),
             };
@@ -306,15 +308,15 @@ public static class Ui
         {
             Padding = new Thickness(14, 11),
             Background = Brushes.Transparent,
-            Child = Row(left, accessory ?? (onClick is null ? null : T("›", 18, FontWeight.Normal, P.Text3))),
+            Child = Row(left, accessory ?? (onTap is null ? null : T("›", 18, FontWeight.Normal, P.Text3))),
         };
-        if (onClick is not null)
+        if (onTap is not null)
         {
             row.Cursor = new Cursor(StandardCursorType.Hand);
             row.PointerEntered += (_, _) => row.Background = P.B(P.Fill, 0.6);
             row.PointerExited += (_, _) => row.Background = Brushes.Transparent;
             // The action fires on any pointer release over the row, not on a completed click.
-            row.PointerReleased += (_, _) => onClick();
+            row.PointerReleased += (_, _) => onTap();
         }
         return row;
     }

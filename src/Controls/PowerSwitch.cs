@@ -8,7 +8,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using v2rayN.Desktop.Velrelor.Services;
-using static v2rayN.Desktop.Velrelor.Controls.P;
+using static v2rayN.Desktop.Velrelor.P;
 
 namespace v2rayN.Desktop.Velrelor.Controls;
 

@@ -451,7 +451,7 @@ public static class AdvancedSettings
     {
         // Persian reads right to left, so the chevron points left for "fa".
         var line = Ui.T(L.Lang == "fa" ? "‹" : "›", 18, FontWeight.Bold, P.Text3);
-        return Ui.H(8, Ui.Pill(n.ToString(), P.Text3, fill: P.Fill, size: 11), line);
+        return Ui.H(8, Ui.Pill(n.ToString(), P.Text3, bg: P.Fill, size: 11), line);
     }
 
     /// Persist, then let the core pick it up once the user stops typing.

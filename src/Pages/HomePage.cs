@@ -136,7 +136,7 @@ public class HomePage : IPage
         _miniSpeed.IsVisible = false;
         // The hint is dropped at density 3 or tighter only while connected. In every other phase
         // it stays, because it carries the failure message or the next step.
-        _hint.IsVisible = d < 3 || VelrelorCore.I.Phase != ConnPhase.On;
+        _hint.IsVisible = d < 3 || SatraCore.I.Phase != ConnPhase.On;
         _hint.MaxLines = d >= 2 ? 1 : 2;
         _modeHint.IsVisible = d < 2;
         _modeHost.Margin = new Thickness(0, 0, 0, d >= 2 ? 12 : 20);
@@ -199,8 +199,8 @@ public class HomePage : IPage
         Last = this;
         var title = Ui.T(L.S("home"), 22, FontWeight.Bold);
         var head = Ui.Row(title, Ui.H(8,
-            Ui.Btn(L.S("speed_home"), Ui.Kind.Ghost, () => ServersPage.SpeedInline(_speedHost, [VelrelorCore.I.Active], null, true), "↯", 13),
-            Ui.IconBtn("⟳", () => VelrelorCore.I.UpdateSubsAsync(null), L.S("update_all"), null, 16),
+            Ui.Btn(L.S("speed_home"), Ui.Kind.Ghost, () => ServersPage.SpeedInline(_speedHost, [SatraCore.I.Active], null, true), "↯", 13),
+            Ui.IconBtn("⟳", () => SatraCore.I.UpdateSubsAsync(null), L.S("update_all"), null, 16),
             Ui.Btn(L.S("add"), Ui.Kind.Tinted, () => { _ = AddAsync(); }, "+", 14)), 12);
         // Replaces the six-row definition from the field initializer. The rows are: 0 header, 1
         // hero, 2 connection selector, 3 mode strip, 4 bottom grid. Only the bottom grid takes the
@@ -212,9 +212,9 @@ public class HomePage : IPage
 
         _power.Compact = true;
         _power.SetSize(58, 32);
-        _power.Clicked += () => VelrelorCore.I.ToggleAsync();
+        _power.Clicked += () => SatraCore.I.ToggleAsync();
         ToolTip.SetTip(_power, L.S("pw_tip"));
-        _orb.Clicked += () => VelrelorCore.I.ToggleAsync();
+        _orb.Clicked += () => SatraCore.I.ToggleAsync();
 
         _heroState.TextTrimming = _heroSub.TextTrimming = TextTrimming.CharacterEllipsis;
         _hint.TextWrapping = TextWrapping.Wrap;
@@ -284,7 +284,7 @@ public class HomePage : IPage
         meters.Children.Add(up);
         _today.FontSize = 13;
         var todayHead = Ui.Row(Ui.H(8, Ui.Section(L.S("today")), _modeChip), null, 12);
-        var usage = Ui.Btn(L.S("usage") + "  ›", Ui.Kind.Ghost, () => VelrelorShell.I.Go("usage"), null, 12);
+        var usage = Ui.Btn(L.S("usage") + "  ›", Ui.Kind.Ghost, () => SatraShell.I.Go("usage"), null, 12);
         var statCard = Ui.Card(Ui.V(12,
             Ui.Row(Ui.Section(L.S("usage")), usage, 12),
             meters,
@@ -330,19 +330,19 @@ public class HomePage : IPage
                 if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control) && _root.IsEffectivelyVisible)
                 {
                     e.Handled = true;
-                    VelrelorCore.I.ToggleAsync();
+                    SatraCore.I.ToggleAsync();
                 }
             }, RoutingStrategies.Tunnel);
         };
 
         // Core events are marshalled onto the UI thread before they touch controls. Painting is
         // skipped while the page is hidden or minimized.
-        VelrelorCore.I.Speed += (_, _) => Dispatcher.UIThread.Post(() =>
+        SatraCore.I.Speed += (_, _) => Dispatcher.UIThread.Post(() =>
         {
             if (Showing()) UpdateSpeed();
         });
         _root.AttachedToVisualTree += (_, _) => UpdateSpeed();
-        VelrelorCore.I.Ticked += () => Dispatcher.UIThread.Post(() =>
+        SatraCore.I.Ticked += () => Dispatcher.UIThread.Post(() =>
         {
             if (!Showing()) return;
             PaintHeroSub();
@@ -372,13 +372,13 @@ public class HomePage : IPage
     {
         // Hidden, detached, minimized or with no window all count as not showing.
         if (!_root.IsEffectivelyVisible || !_root.IsAttachedToVisualTree()) return false;
-        var w = VelrelorShell.I.Window;
+        var w = SatraShell.I.Window;
         return w is not null && w.IsVisible && w.WindowState != WindowState.Minimized;
     }
 
     private void PaintHeroSub()
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         var profile = ProfileModes.Normalize(VelrelorState.I.Profile);
         var parts = new List<string> { L.S(ConnModes.Label(VelrelorState.I.Mode)) };
         if (profile != "normal") parts.Add(ProfileModes.Emoji(profile) + " " + L.S("mode_" + profile));
@@ -392,7 +392,7 @@ public class HomePage : IPage
 
     private void PaintHeroMeta()
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         var active = core.Active;
         // The meta row is rebuilt from scratch on every call and hidden unless connected with an
         // active server.
@@ -426,7 +426,7 @@ public class HomePage : IPage
             pill.Padding = new Thickness(9, 3);
             pill.Cursor = Ui.Hand;
             ToolTip.SetTip(pill, L.S("sc_ip") + " · " + L.S("copy"));
-            pill.PointerReleased += (_, _) => VelrelorShell.I.Copy(ip);
+            pill.PointerReleased += (_, _) => SatraShell.I.Copy(ip);
             Add(Ui.Pressable(pill));
             if (TorExits.IsKnownExit(ip)) Add(TorBadge());
         }
@@ -446,8 +446,8 @@ public class HomePage : IPage
     private async Task AddAsync()
     {
         // Reads the clipboard first, then hands its text to the core to import.
-        var core = VelrelorCore.I;
-        var text = await VelrelorShell.I.ClipboardText();
+        var core = SatraCore.I;
+        var text = await SatraShell.I.ClipboardText();
         await core.AddFromClipboardAsync(text);
     }
 
@@ -494,7 +494,7 @@ public class HomePage : IPage
 
     private void UpdateSpeed()
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         var on = core.Phase == ConnPhase.On;
         // Live rates read 0 unless connected, while the session and daily totals keep their
         // values.
@@ -511,7 +511,7 @@ public class HomePage : IPage
 
     public void Refresh()
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         _orb.Phase = core.Phase;
         _orb.Kick();
         var mode = VelrelorState.I.Mode;
@@ -626,8 +626,8 @@ public class HomePage : IPage
 
     private void UpdateHomePing()
     {
-        var a = VelrelorCore.I.Active;
-        if (a is not null && VelrelorCore.I.Phase == ConnPhase.On)
+        var a = SatraCore.I.Active;
+        if (a is not null && SatraCore.I.Phase == ConnPhase.On)
             _powerPing.Content = ServersPage.PingPill(ServersPage.Delay(a), PingEngine.I.Get(a.IndexId).Status == PingStatus.Pending);
         // _homePing belongs to the card built for _pingTargetId. If the active server has changed
         // since, that pill is left alone until the card rebuilds.
@@ -675,7 +675,7 @@ public class HomePage : IPage
                     Ui.T("⧉", 12, FontWeight.Normal, P.Text3)),
             };
             ToolTip.SetTip(chip, L.S("copy"));
-            chip.PointerReleased += (_, _) => VelrelorShell.I.Copy(value);
+            chip.PointerReleased += (_, _) => SatraShell.I.Copy(value);
             return Ui.Pressable(chip);
         }
     }
@@ -691,7 +691,7 @@ public class HomePage : IPage
         var seg = new SlideSegmented(modes.Select(x => L.S(ConnModes.Label(x.Id))).ToArray(), current, i =>
         {
             // A switch mid-transition would be lost; snap back to what is real.
-            if (VelrelorCore.I.Phase is ConnPhase.Connecting or ConnPhase.Disconnecting)
+            if (SatraCore.I.Phase is ConnPhase.Connecting or ConnPhase.Disconnecting)
             {
                 // Clearing the signature makes Refresh rebuild the selector from the real mode.
                 // That moves the slider back to where the connection actually is.
@@ -699,7 +699,7 @@ public class HomePage : IPage
                 Refresh();
                 return;
             }
-            VelrelorCore.I.SetModeAsync(modes[i].Id);
+            SatraCore.I.SetModeAsync(modes[i].Id);
         });
         // The width is fixed when the selector is built. A later density change does not resize it
         // until the next rebuild.
@@ -723,8 +723,8 @@ public class HomePage : IPage
             VelrelorState.Save();
             // The regional preset is applied only when switching on. Local limits are re-applied
             // in both directions.
-            if (v) VelrelorCore.I.Main.ApplyRegionalPreset(LocalRules.Preset(st.Routing));
-            VelrelorCore.I.ApplyLocalLimitsAsync();
+            if (v) SatraCore.I.Main.ApplyRegionalPreset(LocalRules.Preset(st.Routing));
+            SatraCore.I.ApplyLocalLimitsAsync();
             // Forces the route section to rebuild so the caption and tooltip match the new switch
             // state.
             _routeSig = "";
@@ -833,7 +833,7 @@ public class HomePage : IPage
     {
         if (_slots.Count == 0) return;
         // A pending ping on any profile freezes the row order for the whole round.
-        var pinging = VelrelorCore.I.Profiles.ProfileItems.Any(p => PingEngine.I.Get(p.IndexId).Status == PingStatus.Pending);
+        var pinging = SatraCore.I.Profiles.ProfileItems.Any(p => PingEngine.I.Get(p.IndexId).Status == PingStatus.Pending);
         var shown = _slots.Where(s => s.Item is not null).Select(s => s.Item!).ToList();
         // While a ping round runs the rows keep their order; only the values move.
         var picks = pinging && shown.Count > 0 ? shown : Picks();
@@ -871,7 +871,7 @@ public class HomePage : IPage
 
     private static List<ProfileItemModel> Picks()
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         var all = core.Profiles.ProfileItems.ToList();
         // At most three quick picks, chosen with the active server's id passed in.
         return ConnModes.QuickPicks(all, p => p.IndexId, ServersPage.Delay, core.Active?.IndexId, 3);
@@ -888,17 +888,17 @@ public class HomePage : IPage
         // The pick rows belonged to the previous card and are dropped with it.
         _slots.Clear();
         _pickSep = null;
-        var change = Ui.Btn(L.S("home_change_server"), Ui.Kind.Tinted, () => VelrelorShell.I.Go("servers"), "⇄", 12.5);
+        var change = Ui.Btn(L.S("home_change_server"), Ui.Kind.Tinted, () => SatraShell.I.Go("servers"), "⇄", 12.5);
         change.HorizontalAlignment = HorizontalAlignment.Left;
         change.Margin = new Thickness(0, 10, 0, 0);
         body.Children.Add(change);
 
         var head = Ui.Row(Ui.Section(L.S("server")), Ui.H(4,
-            Ui.Btn(L.S("ping_all_short"), Ui.Kind.Ghost, () => PingGuard.All([.. VelrelorCore.I.Profiles.ProfileItems]), "◎", 12),
-            Ui.Btn(L.S("all_servers") + "  ›", Ui.Kind.Ghost, () => VelrelorShell.I.Go("servers"), null, 12)), 12);
+            Ui.Btn(L.S("ping_all_short"), Ui.Kind.Ghost, () => PingGuard.All([.. SatraCore.I.Profiles.ProfileItems]), "◎", 12),
+            Ui.Btn(L.S("all_servers") + "  ›", Ui.Kind.Ghost, () => SatraShell.I.Go("servers"), null, 12)), 12);
         return Ui.Enter(Ui.V(6,
             head,
-            Ui.Card(body, padding: new Thickness(16, 12))));
+            Ui.Card(body, pad: new Thickness(16, 12))));
     }
 
     // ── compact without a selected server ──────────────────────
@@ -929,7 +929,7 @@ public class HomePage : IPage
         row.PointerEntered += (_, _) => row.Background = P.B(P.Fill);
         row.PointerExited += (_, _) => row.Background = Brushes.Transparent;
         // Reads s.Item at click time, so a rebound row selects the server it currently shows.
-        row.PointerReleased += (_, _) => { if (s.Item is not null) VelrelorCore.I.UseAsync(s.Item); };
+        row.PointerReleased += (_, _) => { if (s.Item is not null) SatraCore.I.UseAsync(s.Item); };
         ToolTip.SetTip(row, L.S("cm_set_active"));
         s.View = Ui.Pressable(row);
         return s;
@@ -988,7 +988,7 @@ public class HomePage : IPage
         badge.PointerReleased += (_, _) =>
         {
             SecurityPage.FocusTor = true;
-            VelrelorShell.I.Go("security");
+            SatraShell.I.Go("security");
         };
         return Ui.Pressable(badge);
     }
@@ -1006,7 +1006,7 @@ public class HomePage : IPage
             foreach (var c in hp.Children) c.VerticalAlignment = VerticalAlignment.Center;
         host.PointerEntered += (_, _) => host.Background = P.B(P.Raised);
         host.PointerExited += (_, _) => host.Background = P.B(P.Surface);
-        host.PointerReleased += (_, _) => VelrelorShell.I.Go("security");
+        host.PointerReleased += (_, _) => SatraShell.I.Go("security");
         AutomationProperties.SetName(host, L.S("security_short"));
         return Ui.Pressable(host);
     }
@@ -1093,7 +1093,7 @@ public class HomePage : IPage
             tilePanel.PointerReleased += (_, e) =>
             {
                 if (e.Handled) return;
-                if (!ok) { VelrelorCore.I.Notify(L.S("gate_tun")); return; }
+                if (!ok) { SatraCore.I.Notify(L.S("gate_tun")); return; }
                 // Clicking the already active mode does nothing.
                 if (id == ProfileModes.Normalize(VelrelorState.I.Profile)) return;
                 ActivateMode(id);
@@ -1136,7 +1136,7 @@ public class HomePage : IPage
             rows.Children.Add(row);
         }
         // The "applies on next connect" line is empty while connected.
-        var sub = Ui.Caption(VelrelorCore.I.Phase == ConnPhase.On ? "" : L.S("mode_applies_next"), P.Text3);
+        var sub = Ui.Caption(SatraCore.I.Phase == ConnPhase.On ? "" : L.S("mode_applies_next"), P.Text3);
         sub.Margin = new Thickness(0, 10, 0, 0);
         // The card is not hit-testable, so clicks pass through to the page underneath while it is
         // shown.
@@ -1189,7 +1189,7 @@ public class HomePage : IPage
         }, TimeSpan.FromMilliseconds(settles + 1500));
         DispatcherTimer.RunOnce(() => _host?.Children.Remove(card), TimeSpan.FromMilliseconds(settles + 1850));
         // The profile change starts at once; the card is only a visual account of it.
-        VelrelorCore.I.SetProfileAsync(id);
+        SatraCore.I.SetProfileAsync(id);
     }
 
     public static void ModeInfo(string id)
@@ -1284,7 +1284,7 @@ public class HomePage : IPage
         note.TextWrapping = TextWrapping.Wrap;
         sheetBody.Add(note);
 
-        VelrelorShell.I.Sheet(L.F("mode_info", L.S("mode_" + id)), new ScrollViewer { MaxHeight = 520, Content = Ui.V(12, [.. sheetBody]) }, 520);
+        SatraShell.I.Sheet(L.F("mode_info", L.S("mode_" + id)), new ScrollViewer { MaxHeight = 520, Content = Ui.V(12, [.. sheetBody]) }, 520);
     }
 
     /// <summary>The detail that makes a subscription's warning hard to miss:

@@ -205,7 +205,7 @@ public class LogsPage : IPage
         var clip = TopLevel.GetTopLevel(_root)?.Clipboard;
         // Without a clipboard the copy is skipped silently.
         if (clip == null) return; await clip.SetTextAsync(Text());
-        VelrelorShell.I.Toast(L.S("copied"));
+        SatraShell.I.Toast(L.S("copied"));
     }
 
     private async Task ExportAsync()
@@ -220,7 +220,7 @@ public class LogsPage : IPage
             // The writer is disposed before the stream, which flushes the text into the file
             // before it closes.
             using var stream = await f.OpenWriteAsync(); using var w = new StreamWriter(stream); await w.WriteAsync(Text());
-            VelrelorShell.I.Toast(L.S("log_saved"));
+            SatraShell.I.Toast(L.S("log_saved"));
         }
         catch (Exception ex) { ServiceLib.Common.Logging.SaveLog("logs", ex); }
     }

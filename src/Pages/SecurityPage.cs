@@ -148,7 +148,7 @@ public partial class SecurityPage : IPage
 
     void PaintHeader()
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         var node = core.Active;
         if (!_busy)
         {
@@ -171,15 +171,15 @@ public partial class SecurityPage : IPage
 
     async Task RunAsync()
     {
-        if (_busy || VelrelorCore.I.Active == null) return;
+        if (_busy || SatraCore.I.Active == null) return;
         _busy = true;
         _cts = new CancellationTokenSource();
         var runRow = (StackPanel)_run.Content!;
         ((TextBlock)runRow.Children[^1]).Text = L.S("sc_stop");
         _verdict.Text = L.S("sc_running");
-        _ctx.Text = VelrelorCore.I.Phase == ConnPhase.On
-            ? L.F("sc_ctx_on", Ui.CleanName(VelrelorCore.I.Active.Remarks))
-            : L.F("sc_ctx_temp", Ui.CleanName(VelrelorCore.I.Active.Remarks));
+        _ctx.Text = SatraCore.I.Phase == ConnPhase.On
+            ? L.F("sc_ctx_on", Ui.CleanName(SatraCore.I.Active.Remarks))
+            : L.F("sc_ctx_temp", Ui.CleanName(SatraCore.I.Active.Remarks));
         _last = null;
         _unreach = false;
         _ring.Scanning(0);
@@ -187,7 +187,7 @@ public partial class SecurityPage : IPage
         {
             var (score, ctx) = await SecurityCheck.RunAsync(_res,
                 () => Avalonia.Threading.Dispatcher.UIThread.Post(Tick),
-                VelrelorCore.I.Active, _cts.Token);
+                SatraCore.I.Active, _cts.Token);
             _unreach = !Passed("sc_ip") && !Passed("");
             _last = _unreach ? null : score;
         }

@@ -61,7 +61,7 @@ public class ServersPage : IPage
     _root.Children.Add(Ui.Row(Ui.Title(L.S("servers")),
       Ui.H(8,
         Ui.Btn(L.S("ping_all"), Ui.Kind.Ghost, () => PingAllAsync(), "◎", 13),
-        Ui.Btn(L.S("speed_all"), Ui.Kind.Ghost, () => SpeedSheet(VelrelorCore.I.Profiles.ProfileItems.ToList()), "↯", 13),
+        Ui.Btn(L.S("speed_all"), Ui.Kind.Ghost, () => SpeedSheet(SatraCore.I.Profiles.ProfileItems.ToList()), "↯", 13),
         AddButton())));
 
     // smart connect
@@ -101,7 +101,7 @@ public class ServersPage : IPage
     Grid.SetRow(_speedPanel, 2);
     _root.Children.Add(_speedPanel);
     _root.Children.Add(_testBar);
-    VelrelorCore.I.Profiles.ProfileItems.CollectionChanged += (_, _) =>
+    SatraCore.I.Profiles.ProfileItems.CollectionChanged += (_, _) =>
         Dispatcher.UIThread.Post(() => Rebuild(false));
     PingEngine.I.Changed += () => Dispatcher.UIThread.Post(() =>
     {
@@ -149,7 +149,7 @@ public class ServersPage : IPage
   {
     var m = new ContextMenu();
     m.Items.Add(Mi(L.S("cm_connect"), () => _ = UseAndConnect(p)));
-    m.Items.Add(Mi(L.S("cm_set_active"), () => _ = VelrelorCore.I.UseAsync(p)));
+    m.Items.Add(Mi(L.S("cm_set_active"), () => _ = SatraCore.I.UseAsync(p)));
     m.Items.Add(new Separator());
     m.Items.Add(Mi(L.S("cm_edit"), () => ServerEditor.Open(p)));
     m.Items.Add(Mi(L.S("cm_duplicate"), () => _ = Do(async c => await ServiceLib.Handler.ConfigHandler.CopyServer(c, new() { await Prof(p) }))));
@@ -165,7 +165,7 @@ public class ServersPage : IPage
     m.Items.Add(Mi(L.S("speed"), () => SpeedSheet([p])));
     m.Items.Add(new Separator());
     m.Items.Add(Mi(L.S("ed_copy_link"), () => _ = CopyLink(p)));
-    m.Items.Add(Mi(L.S(""), () => ServerEditor.ShowQr(p)));
+    m.Items.Add(Mi(L.S("cm_qr"), () => ServerEditor.ShowQr(p)));
     var mv = new MenuItem { Header = L.S("cm_move") };
     mv.Items.Add(Mi(L.S("cm_top"), () => _ = Move(p, ServiceLib.Enums.EMove.Top)));
     mv.Items.Add(Mi(L.S("cm_up"), () => _ = Move(p, ServiceLib.Enums.EMove.Up)));
@@ -183,20 +183,20 @@ public class ServersPage : IPage
   static async Task Do(Func<ServiceLib.Models.Configs.Config, Task<int>> f)
   {
     await f(ServiceLib.Manager.AppManager.Instance.Config);
-    await VelrelorCore.I.Profiles.RefreshServers();
-    VelrelorCore.I.RaiseChanged();
+    await SatraCore.I.Profiles.RefreshServers();
+    SatraCore.I.RaiseChanged();
   }
 
   static async Task CopyLink(ProfileItemModel p)
   {
     var u = ServiceLib.Handler.Fmt.FmtHandler.GetShareUri(await Prof(p));
-    if (string.IsNullOrEmpty(u)) { VelrelorShell.I.Toast(L.S("ed_no_link")); return; }
-    await VelrelorShell.I.Copy(u);
+    if (string.IsNullOrEmpty(u)) { SatraShell.I.Toast(L.S("ed_no_link")); return; }
+    await SatraShell.I.Copy(u);
   }
 
   static async Task Move(ProfileItemModel p, ServiceLib.Enums.EMove how)
   {
-    var ids = VelrelorCore.I.Profiles.ProfileItems.Select(x => x.IndexId).ToList();
+    var ids = SatraCore.I.Profiles.ProfileItems.Select(x => x.IndexId).ToList();
     var i = ids.IndexOf(p.IndexId);
     if (i < 0) return;
     await Do(c => ServiceLib.Handler.ConfigHandler.MoveServer(c, ids, i, how));
@@ -206,7 +206,7 @@ public class ServersPage : IPage
   {
     var prof = await Prof(p);
     await Do(c => ServiceLib.Handler.ConfigHandler.RemoveServers(c, [prof]));
-    VelrelorShell.I.Toast(L.S("cm_deleted"), L.S("undo"), () =>
+    SatraShell.I.Toast(L.S("cm_deleted"), L.S("undo"), () =>
         _ = Do(async c => { prof.IndexId = ""; return await ServiceLib.Handler.ConfigHandler.AddServer(c, prof); }));
   }
 
@@ -214,7 +214,7 @@ public class ServersPage : IPage
 
   static async Task ImportQrImage()
   {
-    var files = await VelrelorShell.I.Window.StorageProvider.OpenFilePickerAsync(new()
+    var files = await SatraShell.I.Window.StorageProvider.OpenFilePickerAsync(new()
     {
       AllowMultiple = false,
       FileTypeFilter = [new("Images") { Patterns = ["*.png", "*.jpg", "*.jpeg", "*.bmp", "*.webp"] }],
@@ -228,8 +228,8 @@ public class ServersPage : IPage
   public static async Task ScanScreen()
   {
     var r = await Parity.ScanScreenAsync();
-    if (string.IsNullOrEmpty(r)) { VelrelorShell.I.Toast(L.S("qr_none")); return; }
-    await VelrelorCore.I.AddFromClipboardAsync(r);
+    if (string.IsNullOrEmpty(r)) { SatraShell.I.Toast(L.S("qr_none")); return; }
+    await SatraCore.I.AddFromClipboardAsync(r);
   }
 
   // ---- Mux (per-server XMUX toggle) ----------------------------------------
@@ -248,53 +248,53 @@ public class ServersPage : IPage
     var prof = await Prof(p);
     prof.MuxEnabled = on;
     await Do(c => ServiceLib.Handler.ConfigHandler.AddServer(c, prof));
-    VelrelorShell.I.Toast(L.S(on ? "mux_on" : "mux_off"));
-    if (VelrelorCore.I.Active?.IndexId == p.IndexId && VelrelorCore.I.Phase == ConnPhase.On)
-      VelrelorCore.I.ReconnectAsync();
+    SatraShell.I.Toast(L.S(on ? "mux_on" : "mux_off"));
+    if (SatraCore.I.Active?.IndexId == p.IndexId && SatraCore.I.Phase == ConnPhase.On)
+      SatraCore.I.ReconnectAsync();
   }
 
   public static async Task ImportQrFile(string path)
   {
     var data = await Task.Run(() => ServiceLib.Common.QRCodeUtils.ParseBarcode(path));
-    if (string.IsNullOrEmpty(data)) { VelrelorShell.I.Toast(L.S("qr_none")); return; }
-    await VelrelorCore.I.AddFromClipboardAsync(data);
+    if (string.IsNullOrEmpty(data)) { SatraShell.I.Toast(L.S("qr_none")); return; }
+    await SatraCore.I.AddFromClipboardAsync(data);
   }
 
   public static async Task ExportAll()
   {
-    var ids = VelrelorCore.I.Profiles.ProfileItems.Select(x => x.IndexId).ToList();
+    var ids = SatraCore.I.Profiles.ProfileItems.Select(x => x.IndexId).ToList();
     var links = await Task.Run(() => ids
         .Select(id => ServiceLib.Manager.AppManager.Instance.GetProfileItem(id).Result)
         .Where(x => x != null)
         .Select(x => ServiceLib.Handler.Fmt.FmtHandler.GetShareUri(x))
         .Where(l => !string.IsNullOrEmpty(l))
         .ToList());
-    if (links.Count == 0) { VelrelorShell.I.Toast(L.S("ed_no_link")); return; }
-    await VelrelorShell.I.Copy(string.Join("\n", links));
-    VelrelorShell.I.Toast(L.F("exported_n", links.Count));
+    if (links.Count == 0) { SatraShell.I.Toast(L.S("ed_no_link")); return; }
+    await SatraShell.I.Copy(string.Join("\n", links));
+    SatraShell.I.Toast(L.F("exported_n", links.Count));
   }
 
   public static async Task Dedup()
   {
-    var before = VelrelorCore.I.Profiles.ProfileItems.Count;
+    var before = SatraCore.I.Profiles.ProfileItems.Count;
     await Do(async c =>
     {
       var (_, n) = await ServiceLib.Handler.ConfigHandler
-        .DedupServerList(c, VelrelorCore.I.Profiles.ProfileItems.FirstOrDefault()?.Subid ?? "");
+        .DedupServerList(c, SatraCore.I.Profiles.ProfileItems.FirstOrDefault()?.Subid ?? "");
       return n;
     });
-    VelrelorShell.I.Toast(L.F("removed_n", before - VelrelorCore.I.Profiles.ProfileItems.Count));
+    SatraShell.I.Toast(L.F("removed_n", before - SatraCore.I.Profiles.ProfileItems.Count));
   }
 
   public static async Task RemoveDead()
   {
-    var dead = VelrelorCore.I.Profiles.ProfileItems
+    var dead = SatraCore.I.Profiles.ProfileItems
         .Where(p => PingEngine.I.Get(p.IndexId).Status == PingStatus.Timeout).ToList();
-    if (dead.Count == 0) { VelrelorShell.I.Toast(L.S("remove_dead_none")); return; }
+    if (dead.Count == 0) { SatraShell.I.Toast(L.S("remove_dead_none")); return; }
     var profs = new List<ServiceLib.Models.Entities.ProfileItem>();
     foreach (var p in dead) profs.Add(await Prof(p));
     await Do(c => ServiceLib.Handler.ConfigHandler.RemoveServers(c, profs));
-    VelrelorShell.I.Toast(L.F("removed_n", profs.Count), L.S("undo"), () =>
+    SatraShell.I.Toast(L.F("removed_n", profs.Count), L.S("undo"), () =>
         _ = Do(async c =>
         {
           foreach (var pr in profs) { pr.IndexId = ""; await ServiceLib.Handler.ConfigHandler.AddServer(c, pr); }
@@ -304,8 +304,8 @@ public class ServersPage : IPage
 
   private async Task AddAsync()
   {
-    var app = VelrelorCore.I;
-    await app.AddFromClipboardAsync(await VelrelorShell.I.ClipboardText());
+    var app = SatraCore.I;
+    await app.AddFromClipboardAsync(await SatraShell.I.ClipboardText());
   }
 
   // ---- Dev/test hooks: drive the UI without touching it ---------------------
@@ -319,8 +319,8 @@ public class ServersPage : IPage
 
   public void DevSpeed(int n)
   {
-    var list = n >= 0 ? new List<ProfileItemModel> { VelrelorCore.I.Profiles.ProfileItems[n] }
-                      : VelrelorCore.I.Profiles.ProfileItems.Take(3).ToList();
+    var list = n >= 0 ? new List<ProfileItemModel> { SatraCore.I.Profiles.ProfileItems[n] }
+                      : SatraCore.I.Profiles.ProfileItems.Take(3).ToList();
     SpeedSheet(list);
   }
 
@@ -427,7 +427,7 @@ public class ServersPage : IPage
         }
         Dispatcher.UIThread.Post(() =>
         {
-          gauge.Set(Math.Max(0, r.Mbps), 1, pulse: true);
+          gauge.Set(Math.Max(0, r.Mbps), 1, done: true);
           done.Add((p, r.Mbps, r.Error));
           if (r.Mbps <= 0) step.Text = L.S("failed") + (r.Error != null ? ": " + r.Error : "");
           render();
@@ -442,7 +442,7 @@ public class ServersPage : IPage
         {
           now.Text = (done.Count > 1 ? "★ " : "") + VpnName(best.P);
           if (done.Count > 1) { gauge.Reset(); gauge.Via = "★ " + VpnName(best.P); }
-          gauge.Set(best.Mbps, 1, pulse: true);
+          gauge.Set(best.Mbps, 1, done: true);
           step.Text = cts.IsCancellationRequested ? L.S("stopped") : list.Count > 1 ? L.S("speed_done") : L.S("done");
         }
         else if (cts.IsCancellationRequested) step.Text = L.S("stopped");
@@ -454,7 +454,7 @@ public class ServersPage : IPage
     });
   }
 
-  Task PingAllAsync() => PingGuard.All(VelrelorCore.I.Profiles.ProfileItems.ToList());
+  Task PingAllAsync() => PingGuard.All(SatraCore.I.Profiles.ProfileItems.ToList());
 
   void SetTesting(bool on)
   {
@@ -488,7 +488,7 @@ public class ServersPage : IPage
     if (string.IsNullOrEmpty(subId)) return "";
     if (VelrelorState.I.Subs.TryGetValue(subId, out var m)
         && !string.IsNullOrWhiteSpace(m.Title)) return m.Title;
-    var name = VelrelorCore.I.Profiles.SubItems.FirstOrDefault(s => s.Id == subId)?.Remarks;
+    var name = SatraCore.I.Profiles.SubItems.FirstOrDefault(s => s.Id == subId)?.Remarks;
     return name == null ? "" : Ui.CleanName(name);
   }
 
@@ -534,7 +534,7 @@ public class ServersPage : IPage
   void UpdatePingsInPlace()
   {
     FlushPings();
-    foreach (var p in VelrelorCore.I.Profiles.ProfileItems)
+    foreach (var p in SatraCore.I.Profiles.ProfileItems)
     {
       var id = p.IndexId ?? "";
       if (_pingHosts.TryGetValue(id, out var host))
@@ -563,7 +563,7 @@ public class ServersPage : IPage
   private void RebuildChips()
   {
     _chips.Children.Clear();
-    var pv = VelrelorCore.I.Profiles;
+    var pv = SatraCore.I.Profiles;
     foreach (var s in pv.SubItems)
     {
       if (!string.IsNullOrEmpty(s.Id) && !s.Enabled) continue;
@@ -592,7 +592,7 @@ public class ServersPage : IPage
 
   private void Rebuild(bool force)
   {
-    var all = VelrelorCore.I.Profiles.ProfileItems.ToList();
+    var all = SatraCore.I.Profiles.ProfileItems.ToList();
     var q = _search.Text?.Trim() ?? "";
     IEnumerable<ProfileItemModel> filtered = all;
     if (q.Length > 0)
@@ -679,15 +679,15 @@ public class ServersPage : IPage
     {
       if (e.InitialPressMouseButton != MouseButton.Left) return;
       if ((e.Source as Visual)?.FindAncestorOfType<Button>(true) != null) return; // let child buttons run
-      _ = VelrelorCore.I.UseAsync(p);                                               // tap = set active
+      _ = SatraCore.I.UseAsync(p);                                               // tap = set active
     };
     return card;
   }
 
   static async Task UseAndConnect(ProfileItemModel p)
   {
-    await VelrelorCore.I.UseAsync(p);
-    if (VelrelorCore.I.Phase != ConnPhase.On) await VelrelorCore.I.ConnectAsync();
+    await SatraCore.I.UseAsync(p);
+    if (SatraCore.I.Phase != ConnPhase.On) await SatraCore.I.ConnectAsync();
   }
 
   static string Proto(ProfileItemModel p)
@@ -707,5 +707,5 @@ public class ServersPage : IPage
 
   internal static string VpnName(ProfileItemModel? p)
       => p != null ? Ui.CleanName(p.Remarks)
-          : VelrelorCore.I.Phase == ConnPhase.On ? L.S("speed_via_vpn") : L.S("speed_direct");
+          : SatraCore.I.Phase == ConnPhase.On ? L.S("speed_via_vpn") : L.S("speed_direct");
 }

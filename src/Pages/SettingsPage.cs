@@ -108,7 +108,7 @@ public class SettingsPage : IPage
         // DevCat is a one-shot override. It is cleared as soon as it is read, so later builds keep
         // whatever category the user picks.
         if (DevCat != null) { _cat = DevCat; DevCat = null; }
-        var st = SatraState.I;
+        var st = VelrelorState.I;
         // This assumes the config has at least one inbound, because First throws on an empty list.
         var ib = Cfg.Inbound.First();
         // Sharing counts as on only when both flags are set.
@@ -116,7 +116,7 @@ public class SettingsPage : IPage
         // The signature joins every value the page renders from, with bools written as True/False.
         // A non-forced Build does nothing while it is unchanged. The exception counts are included
         // so that saving exceptions redraws the row that shows them.
-        var sig = _cat + SatraState.I.AppUpdateMode + SatraState.I.AutoAssets +
+        var sig = _cat + VelrelorState.I.AppUpdateMode + VelrelorState.I.AutoAssets +
             (SatraCore.I.Phase == ConnPhase.On) + st.Mode + st.Routing + st.SmartRouting +
             st.Advanced + L.Lang + _modeChanged + st.SmartConnect + st.AutoUpdate + lan +
             st.ViaVpn.Count + st.Direct.Count;
@@ -158,7 +158,7 @@ public class SettingsPage : IPage
 
     void BuildConnection()
     {
-        var st = SatraState.I;
+        var st = VelrelorState.I;
         _body.Children.Add(Ui.Section(L.S("routing")));
         var routes = new[] { "iran", "russia", "china" };
         _body.Children.Add(Ui.Card(Ui.V(10,
@@ -167,7 +167,7 @@ public class SettingsPage : IPage
                 System.Math.Max(0, System.Array.IndexOf(routes, st.Routing)), i =>
                 {
                     st.Routing = routes[i];
-                    SatraState.Save();
+                    VelrelorState.Save();
                     LocalRules.ApplyDirectDnsAsync(routes[i]);
                     // The regional preset is reapplied only while smart routing is on.
                     if (st.SmartRouting)
@@ -182,7 +182,7 @@ public class SettingsPage : IPage
                 Ui.Switch(st.SmartRouting, v =>
                 {
                     st.SmartRouting = v;
-                    SatraState.Save();
+                    VelrelorState.Save();
                     if (v)
                     {
                         SatraCore.I.Main.ApplyRegionalPreset(LocalRules.Preset(st.Routing));
@@ -192,10 +192,10 @@ public class SettingsPage : IPage
                     SatraCore.I.ApplyLocalLimitsAsync();
                     Refresh();
                 })),
-            Ui.ListRow(L.S("kill_switch"), L.S("kill_switch_d"), Ui.Switch(st.KillSwitch, v => { st.KillSwitch = v; SatraState.Save(); })))
+            Ui.ListRow(L.S("kill_switch"), L.S("kill_switch_d"), Ui.Switch(st.KillSwitch, v => { st.KillSwitch = v; VelrelorState.Save(); })))
         );
         _body.Children.Add(Ui.Group(
-            Ui.ListRow(L.S("smart"), L.S("smart_desc"), Ui.Switch(st.SmartConnect, v => { st.SmartConnect = v; SatraState.Save(); }), glyph: "⚡", accent: P.Accent)
+            Ui.ListRow(L.S("smart"), L.S("smart_desc"), Ui.Switch(st.SmartConnect, v => { st.SmartConnect = v; VelrelorState.Save(); }), glyph: "⚡", accent: P.Accent)
         ));
     }
 
@@ -218,7 +218,7 @@ public class SettingsPage : IPage
 
     void BuildGeneral()
     {
-        var st = SatraState.I;
+        var st = VelrelorState.I;
         _body.Children.Add(Ui.Section(L.S("cat_general")));
         var langs = new[] { "en", "fa", "ru" };
         // An unknown language code falls back to the first segment.
@@ -251,15 +251,15 @@ public class SettingsPage : IPage
             if (!string.IsNullOrWhiteSpace(devName.Text) && devName.Text != st.DeviceName)
             {
                 st.DeviceName = devName.Text.Trim();
-                SatraState.Save();
+                VelrelorState.Save();
                 Identity.Apply();
             }
         };
         _body.Children.Add(Ui.Group(
             Ui.ListRow(L.S("language"), null, langSeg, glyph: "文"),
             Ui.ListRow(L.S("this_device"), "Satra Hub", devName, glyph: "▢"),
-            Ui.ListRow(L.S("auto_update"), L.S("auto_update_subs_d"), Ui.Switch(st.AutoUpdate, v => { st.AutoUpdate = v; SatraState.Save(); }), glyph: "⟳"),
-            Ui.ListRow(L.S("auto_start"), L.S("auto_start_d"), Ui.Switch(st.AutoStart, v => { st.AutoStart = v; SatraState.Save(); }), glyph: "⌁"),
+            Ui.ListRow(L.S("auto_update"), L.S("auto_update_subs_d"), Ui.Switch(st.AutoUpdate, v => { st.AutoUpdate = v; VelrelorState.Save(); }), glyph: "⟳"),
+            Ui.ListRow(L.S("auto_start"), L.S("auto_start_d"), Ui.Switch(st.AutoStart, v => { st.AutoStart = v; VelrelorState.Save(); }), glyph: "⌁"),
             Ui.ListRow(L.S("autostart"), null, Ui.Switch(Cfg.GuiItem.AutoRun, async v => { Cfg.GuiItem.AutoRun = v; await ServiceLib.Handler.AutoStartupHandler.UpdateTask(Cfg); await ServiceLib.Handler.ConfigHandler.SaveConfig(Cfg); }), glyph: "⏻"),
             Ui.ListRow(L.S("updates"), L.S("updates_d"),
                 Ui.T("›", 18, FontWeight.Bold, P.Text3),
@@ -269,9 +269,9 @@ public class SettingsPage : IPage
 
     void BuildAdvanced()
     {
-        var st = SatraState.I;
+        var st = VelrelorState.I;
         _body.Children.Add(Ui.Group(
-            Ui.ListRow(L.S("show_advanced"), L.S("simple_mode_hint"), Ui.Switch(st.Advanced, v => { st.Advanced = v; SatraState.Save(); Build(true); }), glyph: "⚙")
+            Ui.ListRow(L.S("show_advanced"), L.S("simple_mode_hint"), Ui.Switch(st.Advanced, v => { st.Advanced = v; VelrelorState.Save(); Build(true); }), glyph: "⚙")
         ));
         // With advanced mode off, only a short caption follows the switch.
         if (!st.Advanced)
@@ -455,7 +455,7 @@ public class SettingsPage : IPage
 
         async Task refresh(bool online)
         {
-            var check = SatraAppUpdate.CheckAsync();
+            var check = VelrelorAppUpdate.CheckAsync();
             // The rows are built concurrently while the app check is already running. WhenAll
             // returns them in kinds order, so the list order stays fixed.
             var rows = await Task.WhenAll(Enumerable.Range(0, kinds.Length)
@@ -481,7 +481,7 @@ public class SettingsPage : IPage
                         Ui.T("SatraN", 14, FontWeight.SemiBold),
                         Ui.Caption($"v{SatraUi.Version} · " +
                             (app.HasUpdate ? "→ " + app.Version : app.Version != null ? L.S("up_to_date") : L.S("asset_err_check")) +
-                            (SatraAppUpdate.IsDebInstall ? " · apt" : ""), P.Text3)),
+                            (VelrelorAppUpdate.IsDebInstall ? " · apt" : ""), P.Text3)),
                     app.HasUpdate ? Ui.Btn(L.S("update"), Ui.Kind.Primary, () => { SatraShell.I.Go("home"); return; }, size: 12) : new Control(), 12);
             });
         }
@@ -510,7 +510,7 @@ public class SettingsPage : IPage
                     continue;
                 }
                 SatraCore.I.Notify(L.S("updating") + " " + names[i]);
-                var e = await AssetUpdates.UpdateAsync(kinds[i]);
+                var e = await AssetUpdates.UpdateAsync(kinds[i], null);
                 if (e != null) errs.Add(names[i] + ": " + e);
             }
             busy = false;
@@ -522,9 +522,9 @@ public class SettingsPage : IPage
         return Ui.V(12,
             Ui.Section("SatraN"), Ui.Card(AppUpdateCard(), new Thickness(16, 12)),
             Ui.Group(Ui.ListRow(L.S("upd_mode"), null, Segmented(new[] { L.S("upd_mode_notify"), L.S("upd_mode_auto") },
-                    SatraState.I.AppUpdateMode, i =>
+                    VelrelorState.I.AppUpdateMode, i =>
                     {
-                        SatraState.I.AppUpdateMode = i; SatraState.Save();
+                        VelrelorState.I.AppUpdateMode = i; VelrelorState.Save();
                         // Choosing auto mode starts the download at once if a release has already
                         // been found.
                         if (i == 1 && AutoUpdater.Found != null)
@@ -534,7 +534,7 @@ public class SettingsPage : IPage
                         this.Build(true);
                         return;
                     }), glyph: "↓"),
-                Ui.ListRow(L.S("upd_assets_auto"), L.S("upd_assets_auto_d"), Ui.Switch(SatraState.I.AutoAssets, v => { SatraState.I.AutoAssets = v; SatraState.Save(); }), glyph: "⟳")),
+                Ui.ListRow(L.S("upd_assets_auto"), L.S("upd_assets_auto_d"), Ui.Switch(VelrelorState.I.AutoAssets, v => { VelrelorState.I.AutoAssets = v; VelrelorState.Save(); }), glyph: "⟳")),
             Ui.Row(Ui.Section(L.S("asset_section")),
                 update, 12),
             new Border { Background = P.B(P.Surface), CornerRadius = Ui.RCard, ClipToBounds = true, Child = list },
@@ -547,8 +547,8 @@ public class SettingsPage : IPage
         var state = AutoUpdater.State;
         // LastAppCheck holds Unix seconds. Zero or below means the app was never checked and shows
         // a dash.
-        string last = SatraState.I.LastAppCheck <= 0 ? "—"
-            : System.DateTimeOffset.FromUnixTimeSeconds(SatraState.I.LastAppCheck).LocalDateTime.ToString("yyyy-MM-dd HH:mm");
+        string last = VelrelorState.I.LastAppCheck <= 0 ? "—"
+            : System.DateTimeOffset.FromUnixTimeSeconds(VelrelorState.I.LastAppCheck).LocalDateTime.ToString("yyyy-MM-dd HH:mm");
         string status = state switch
         {
             AutoUpdater.St.Checking => L.S("checking"),
@@ -568,7 +568,7 @@ public class SettingsPage : IPage
         var col = new System.Collections.Generic.List<Control>
         {
             Ui.Row(Ui.V(3,
-                Ui.T($"v{SatraUi.Version}" + (SatraAppUpdate.IsDebInstall ? " · apt" : ""), 15, FontWeight.SemiBold),
+                Ui.T($"v{SatraUi.Version}" + (VelrelorAppUpdate.IsDebInstall ? " · apt" : ""), 15, FontWeight.SemiBold),
                 Ui.Caption(status, state == AutoUpdater.St.Error ? P.Danger : P.Text2),
                 Ui.Caption(L.F("upd_checked", last), P.Text3)), act, 12),
         };
@@ -585,7 +585,7 @@ public class SettingsPage : IPage
 
     void ExceptionsSheet()
     {
-        var st = SatraState.I;
+        var st = VelrelorState.I;
         // Entries are shown one per line, but SplitList also accepts commas and spaces when
         // saving.
         var via = Ui.Input("youtube.com, x.com", ""); via.Text = string.Join("\n", st.ViaVpn);
@@ -599,7 +599,7 @@ public class SettingsPage : IPage
             // refreshes so the counts update.
             st.ViaVpn = SplitList(via.Text);
             st.Direct = SplitList(dir.Text);
-            SatraState.Save();
+            VelrelorState.Save();
             _ = SatraCore.I.ApplyLocalLimitsAsync();
             close();
             Refresh();

@@ -87,7 +87,7 @@ public partial class SubsPage : IPage
         BuildAsync();
 
         var ok = true;
-        try { await VelrelorCore.I.UpdateSubsAsync(s.Id); }
+        try { await SatraCore.I.UpdateSubsAsync(s.Id); }
         catch (Exception e) { ok = false; Logging.SaveLog("velrelor sub update", e); }
         VelrelorState.I.Subs.TryGetValue(s.Id, out var app);
         if (!string.IsNullOrEmpty(app?.Error)) ok = false;
@@ -105,8 +105,8 @@ public partial class SubsPage : IPage
         // Update-all passes quiet so it shows one summary instead of a toast per sub.
         if (quiet) return;
 
-        var n = VelrelorCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
-        VelrelorShell.I.Toast(!string.IsNullOrEmpty(app?.Error) ? "✕ " + app.Error : "✓ " + L.F("sub_updated_n", n));
+        var n = SatraCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
+        SatraShell.I.Toast(!string.IsNullOrEmpty(app?.Error) ? "✕ " + app.Error : "✓ " + L.F("sub_updated_n", n));
     }
 
     private async Task UpdateAllAsync()
@@ -160,7 +160,7 @@ public partial class SubsPage : IPage
         var save = Ui.Btn(L.S("save"), Ui.Kind.Primary, async () =>
         {
             if (string.IsNullOrWhiteSpace(url.Text) || !Uri.TryCreate(url.Text.Trim(), UriKind.Absolute, out _))
-            { VelrelorShell.I.Toast(L.S("sub_err_url")); return; }
+            { SatraShell.I.Toast(L.S("sub_err_url")); return; }
             // An empty name keeps the existing remark instead of clearing it.
             s.Remarks = string.IsNullOrWhiteSpace(name.Text) ? s.Remarks : name.Text.Trim();
             s.Url = url.Text.Trim();
@@ -171,11 +171,11 @@ public partial class SubsPage : IPage
             s.Enabled = en;
             await ConfigHandler.AddSubItem(AppManager.Instance.Config, s);
             close();
-            VelrelorShell.I.Toast(L.S("saved"));
+            SatraShell.I.Toast(L.S("saved"));
             await BuildAsync();
         });
 
-        close = VelrelorShell.I.Sheet(L.S("edit_sub"), Ui.V(14,
+        close = SatraShell.I.Sheet(L.S("edit_sub"), Ui.V(14,
             A(L.S("name"), name),
             A(L.S("sub_url"), url),
             A(L.S("update_every_h"), hrs),
@@ -189,8 +189,8 @@ public partial class SubsPage : IPage
         Action close = () => { };
         // "Xóa" không xóa ngay: giấu khỏi danh sách, có cửa sổ hoàn tác, rồi mới xóa thật.
         // (Thời trước bấm nhầm là mất sạch, phải nhập lại link.)
-        var n = VelrelorCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
-        close = VelrelorShell.I.Sheet(L.S("delete_sub"), Ui.V(16,
+        var n = SatraCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
+        close = SatraShell.I.Sheet(L.S("delete_sub"), Ui.V(16,
             Ui.T(L.F("delete_sub_q", DisplayName(s), n), 14, FontWeight.Normal, P.Text2, TextWrapping.Wrap),
             Ui.H(10, Ui.Btn(L.S("delete"), Ui.Kind.Danger, () => { close(); SoftDelete(s); }),
                      Ui.Btn(L.S("cancel"), Ui.Kind.Ghost, () => close()))), 420);
@@ -201,7 +201,7 @@ public partial class SubsPage : IPage
         _hidden.Add(s.Id);
         BuildAsync();
         bool undone = false;
-        VelrelorShell.I.Toast(L.F("sub_deleted", DisplayName(s)), L.S("undo"), () => { undone = true; _hidden.Remove(s.Id); BuildAsync(); }, 6);
+        SatraShell.I.Toast(L.F("sub_deleted", DisplayName(s)), L.S("undo"), () => { undone = true; _hidden.Remove(s.Id); BuildAsync(); }, 6);
         // The real delete fires at 6.3 s, just after the 6 s undo toast closes. An undo tapped at
         // the very end still wins. Until then the sub exists in config and is only hidden here.
         DispatcherTimer.RunOnce(async () =>
@@ -213,7 +213,7 @@ public partial class SubsPage : IPage
             _hidden.Remove(s.Id);
             // The config entry, the metadata and the hidden mark are all removed before the
             // refresh is published, so server lists and this page see the sub fully gone.
-            VelrelorCore.I.Profiles.RefreshServersRequested.Publish();
+            SatraCore.I.Profiles.RefreshServersRequested.Publish();
             await BuildAsync();
         }, TimeSpan.FromSeconds(6.3));
     }
@@ -252,7 +252,7 @@ public partial class SubsPage : IPage
 
     private async Task AddAsync()
     {
-        var clip = await VelrelorShell.I.ClipboardText();
+        var clip = await SatraShell.I.ClipboardText();
         var box = Ui.Input(L.S("paste_link"), LooksLikeImport(clip) ? clip.Trim() : "");
         box.AcceptsReturn = true;
         box.Height = 96;
@@ -261,14 +261,14 @@ public partial class SubsPage : IPage
         var add = Ui.Btn(L.S("add"), Ui.Kind.Primary, async () =>
         {
             var t = box.Text?.Trim();
-            if (!LooksLikeImport(t)) { VelrelorShell.I.Toast(L.S("sub_err_url")); return; }
+            if (!LooksLikeImport(t)) { SatraShell.I.Toast(L.S("sub_err_url")); return; }
             close();
-            await VelrelorCore.I.AddFromClipboardAsync(t);
+            await SatraCore.I.AddFromClipboardAsync(t);
             BuildAsync();
         }, "+", 14);
         var qr = Ui.Btn("QR", Ui.Kind.Ghost, async () =>
         {
-            var f = (await VelrelorShell.I.Window.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            var f = (await SatraShell.I.Window.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 AllowMultiple = false, FileTypeFilter = [new FilePickerFileType("Image") { Patterns = ["*.png", "*.jpg", "*.jpeg", "*.bmp", "*.webp"] }]
             })).FirstOrDefault();
@@ -276,10 +276,10 @@ public partial class SubsPage : IPage
             var qt = path == null ? null : QRCodeUtils.ParseBarcode(path);
             // A cancelled picker (no path) is silent. Only an image that decodes to nothing shows
             // the failure toast.
-            if (string.IsNullOrEmpty(qt)) { if (path != null) VelrelorShell.I.Toast("QR ✕"); return; }
+            if (string.IsNullOrEmpty(qt)) { if (path != null) SatraShell.I.Toast("QR ✕"); return; }
             box.Text = qt;
         }, "▦", 13);
-        close = VelrelorShell.I.Sheet(L.S("add_sub"), Ui.V(12, box, Ui.H(10, add, qr, Ui.Btn(L.S("cancel"), Ui.Kind.Ghost, () => close())))
+        close = SatraShell.I.Sheet(L.S("add_sub"), Ui.V(12, box, Ui.H(10, add, qr, Ui.Btn(L.S("cancel"), Ui.Kind.Ghost, () => close())))
             , 520);
     }
 
@@ -290,7 +290,7 @@ public partial class SubsPage : IPage
     {
         try
         {
-            var t = (await VelrelorShell.I.ClipboardText())?.Trim();
+            var t = (await SatraShell.I.ClipboardText())?.Trim();
             // Only a single-line absolute http(s) link is offered. `_clipSeen` stops the same text
             // from being offered again on every Refresh.
             if (t == null || t == _clipSeen || !t.StartsWith("http", StringComparison.OrdinalIgnoreCase) || t.Contains('\n') || !Uri.TryCreate(t, UriKind.Absolute, out _)) return;
@@ -304,7 +304,7 @@ public partial class SubsPage : IPage
                 Ui.H(8, Ui.Btn(L.S("add"), Ui.Kind.Primary, async () =>
                 {
                     _clipBar.Content = null;
-                    await VelrelorCore.I.AddFromClipboardAsync(t);
+                    await SatraCore.I.AddFromClipboardAsync(t);
                     BuildAsync();
                 }, "+", 13), Ui.IconBtn("✕", () => _clipBar.Content = null, L.S("close"), P.Text3, 13)), 12), new Thickness(16, 10), P.AccentSoft));
         }
@@ -343,7 +343,7 @@ public partial class SubsPage : IPage
     {
         var st = VelrelorState.I;
         st.Subs.TryGetValue(s.Id, out var m);
-        var n = VelrelorCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
+        var n = SatraCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
         // The signature must cover every value that Card() renders. A value shown on the card but
         // left out here will not refresh until some other field changes or a forced build runs.
         // Ping and per-server usage are left out on purpose because HookPills updates the pills in
@@ -441,7 +441,7 @@ public partial class SubsPage : IPage
 
     private Control ServersOf(SubItem s)
     {
-        var items = VelrelorCore.I.Profiles.ProfileItems.Where(p => p.Subid == s.Id).ToList();
+        var items = SatraCore.I.Profiles.ProfileItems.Where(p => p.Subid == s.Id).ToList();
         var perCfg = UsageHistory.PerConfig(30);
         var panel = new StackPanel { Spacing = 0 };
         foreach (var p in items)
@@ -452,7 +452,7 @@ public partial class SubsPage : IPage
             pill.Content = ServersPage.PingPill(ServersPage.Delay(p), PingEngine.I.Get(id).Status == PingStatus.Pending);
             _pills[id] = (pill, p);
             var usage = Ui.H(8, Ui.Caption(bytes.Up + bytes.Down > 0 ? Ui.Ltr($"↓ {Ui.Bytes(bytes.Down)}  ↑ {Ui.Bytes(bytes.Up)}") : "", P.Text3), pill);
-            var title = Ui.T((p.IndexId == VelrelorCore.I.Active?.IndexId ? "● " : "") + Ui.CleanName(p.Remarks), 13, FontWeight.Medium);
+            var title = Ui.T((p.IndexId == SatraCore.I.Active?.IndexId ? "● " : "") + Ui.CleanName(p.Remarks), 13, FontWeight.Medium);
             title.TextTrimming = TextTrimming.CharacterEllipsis;
             var row = Ui.Row(title, usage, 12);
             panel.Children.Add(new Border { Padding = new Thickness(10, 6), Child = row });
@@ -469,7 +469,7 @@ public partial class SubsPage : IPage
         var last = m != null && m.Fetched > 0
             ? L.F("updated_ago", RelTime(m.Fetched))
             : L.S("never_updated");
-        var n = VelrelorCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
+        var n = SatraCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
 
         var facts = new WrapPanel { Orientation = Orientation.Horizontal };
         void Fact(Control c) { c.Margin = new Thickness(0, 0, 10, 0); c.VerticalAlignment = VerticalAlignment.Center; facts.Children.Add(c); }
@@ -478,7 +478,7 @@ public partial class SubsPage : IPage
         {
             s.Enabled = v;
             await ConfigHandler.AddSubItem(AppManager.Instance.Config, s);
-            VelrelorCore.I.Notify(L.S("reconnect_note"));
+            SatraCore.I.Notify(L.S("reconnect_note"));
             BuildAsync();
         });
 
@@ -613,7 +613,7 @@ public partial class SubsPage : IPage
             {
                 _open.Add(s.Id);
                 // Mở ra là ping ngay các server của sub này.
-                PingGuard.All(VelrelorCore.I.Profiles.ProfileItems.Where(p => p.Subid == s.Id).ToList());
+                PingGuard.All(SatraCore.I.Profiles.ProfileItems.Where(p => p.Subid == s.Id).ToList());
             }
             BuildAsync();
         }
@@ -684,16 +684,16 @@ public partial class SubsPage : IPage
             {
                 // The first PIN error means no PIN or a stale one. Later errors mean the entered
                 // PIN was wrong.
-                if (a > 0) VelrelorCore.I.Notify(L.S("wrong_pin"));
-                var pin = await VelrelorShell.I.Prompt(L.S("pick_pin"), "PIN", secret: true);
+                if (a > 0) SatraCore.I.Notify(L.S("wrong_pin"));
+                var pin = await SatraShell.I.Prompt(L.S("pick_pin"), "PIN", secret: true);
                 if (string.IsNullOrEmpty(pin)) return default;
                 c.Pin = pin;
                 // Without a subId, the sub is found by matching the client token, so the PIN still
                 // lands in the cache.
                 if ((subId ??= VelrelorState.I.Hub.FirstOrDefault(kv => kv.Value.Token == c.Token).Key) is { } k) Pins[k] = pin;
             }
-            catch (HubException e) { VelrelorCore.I.Notify(e.Message); return default; }
-            catch (Exception e) { VelrelorCore.I.Notify(e.Message); return default; }
+            catch (HubException e) { SatraCore.I.Notify(e.Message); return default; }
+            catch (Exception e) { SatraCore.I.Notify(e.Message); return default; }
         }
         return default;
     }
@@ -732,7 +732,7 @@ public partial class SubsPage : IPage
                     }, L.S("delete"), P.Danger, 14))));
             }
 
-        close = VelrelorShell.I.Sheet(L.S("devices"), Ui.V(14, Ui.Group(list.ToArray()),
+        close = SatraShell.I.Sheet(L.S("devices"), Ui.V(14, Ui.Group(list.ToArray()),
             Ui.Btn(L.S("owner_pin"), Ui.Kind.Ghost, () => SetPin(subId), "🔒", 13)), 560);
     }
 
@@ -740,12 +740,12 @@ public partial class SubsPage : IPage
     {
         var c = Client(subId);
         if (c == null) return;
-        var old = await VelrelorShell.I.Prompt(L.S("pick_pin") + " (old / empty)", "PIN", secret: true);
-        var nw = await VelrelorShell.I.Prompt(L.S("set_pin"), "PIN", secret: true);
+        var old = await SatraShell.I.Prompt(L.S("pick_pin") + " (old / empty)", "PIN", secret: true);
+        var nw = await SatraShell.I.Prompt(L.S("set_pin"), "PIN", secret: true);
         // The old PIN may be empty, for example when none is set yet. A new PIN shorter than 4
         // characters aborts silently.
         if (string.IsNullOrEmpty(nw) || nw.Length < 4) return;
-        if (await Try(c, async () => { await c.SetPin(old, nw); return true; })) { c.Pin = nw; VelrelorCore.I.Notify("PIN · OK"); }
+        if (await Try(c, async () => { await c.SetPin(old, nw); return true; })) { c.Pin = nw; SatraCore.I.Notify("PIN · OK"); }
     }
 
     // ─── Hạn mức ─────────────────────────────────────────────
@@ -856,7 +856,7 @@ public partial class SubsPage : IPage
             if (await Try(oc, async () => { await oc.PutLimit(body); return true; })) { close(); await LimitsSheet(subId, deviceId, deviceName); }
         }, "+", 13);
 
-        close = VelrelorShell.I.Sheet(L.S("server_limits") + (deviceName != null ? " · " + deviceName : ""), Ui.V(14, Ui.Group(list.ToArray()),
+        close = SatraShell.I.Sheet(L.S("server_limits") + (deviceName != null ? " · " + deviceName : ""), Ui.V(14, Ui.Group(list.ToArray()),
             Ui.Card(Ui.V(10,
                 Ui.Section(L.S("add_limit")),
                 Ui.H(8, type, per, mb, Mb()),

@@ -132,7 +132,7 @@ public class UsagePage : IPage
         // minus 6.
         var days = Enumerable.Range(0, _days).Select(i => DateTime.Today.AddDays(i - _days + 1)).ToList();
         // Days with no record give null, which every sum below treats as zero.
-        var rows = days.Select(d => SatraState.I.Days.GetValueOrDefault(d.ToString("yyyy-MM-dd"))).ToList();
+        var rows = days.Select(d => VelrelorState.I.Days.GetValueOrDefault(d.ToString("yyyy-MM-dd"))).ToList();
         // A 7-day range is labelled by weekday and a 30-day range by day of month.
         string Label(DateTime d) => _days == 7 ? d.ToString("ddd", L.Culture) : d.Day.ToString();
         var labels = days.Select(Label).ToArray();
@@ -168,7 +168,7 @@ public class UsagePage : IPage
         // so block buttons and labels refresh when limits or language change, even if the byte
         // totals do not.
         var sig = $"{_topKind}{_topDays}{q}" +
-            string.Join(",", SatraState.I.Limits.Where(l => l.Enabled).SelectMany(l => l.Values)) + L.Lang +
+            string.Join(",", VelrelorState.I.Limits.Where(l => l.Enabled).SelectMany(l => l.Values)) + L.Lang +
             string.Join(",", rows.Select(r => r.Item1 + (r.Item2 >> 16)));
         if (!force && sig == _topSig) return;
         _topSig = sig;
@@ -192,7 +192,7 @@ public class UsagePage : IPage
             var key = "host:" + name;
             // A site counts as blocked when any enabled limit lists its name, whatever that
             // limit's type or quota.
-            var blocked = SatraState.I.Limits.Any(l => l.Enabled &&
+            var blocked = VelrelorState.I.Limits.Any(l => l.Enabled &&
                 l.Values.Any(v => v.Equals(name, StringComparison.OrdinalIgnoreCase)));
             var btn = blocked
                 ? Ui.Btn(L.S("unblock_site"), Ui.Kind.Tinted, () => UnblockProcess(key, name), null, 12)
@@ -252,7 +252,7 @@ public class UsagePage : IPage
     /// file name equals the name, ignoring case. For example, the value C:\Apps\x.exe matches the
     /// name x.exe.
     /// </summary>
-    private static bool IsAppBlocked(string key, string name) => SatraState.I.Limits.Any(l => l.Enabled && l.Type == "process" &&
+    private static bool IsAppBlocked(string key, string name) => VelrelorState.I.Limits.Any(l => l.Enabled && l.Type == "process" &&
         l.Values.Any(v => string.Equals(v, key, StringComparison.OrdinalIgnoreCase) ||
                           string.Equals(Path.GetFileName(v), name, StringComparison.OrdinalIgnoreCase)));
 
@@ -310,7 +310,7 @@ public class UsagePage : IPage
         var hosts = UsageHistory.AppHosts(name, _topDays, 200);
         string? path;
         // AppPaths is read while holding a lock on the dictionary itself.
-        lock (SatraState.I.AppPaths) path = SatraState.I.AppPaths.GetValueOrDefault(name);
+        lock (VelrelorState.I.AppPaths) path = VelrelorState.I.AppPaths.GetValueOrDefault(name);
 
         var tiles = new Avalonia.Controls.Primitives.UniformGrid { Rows = 1, ColumnSpacing = 10 };
         tiles.Children.Add(Tile(L.S("download"), Ui.Bytes(app.Down), P.Text));
@@ -376,7 +376,7 @@ public class UsagePage : IPage
             // A config id not in the current profiles is resolved through its remembered
             // "remarks\tsubid" entry. Same remarks in the same subscription are preferred, then
             // same remarks anywhere.
-            if (!SatraState.I.UsageNames.TryGetValue(id, out var v)) return null;
+            if (!VelrelorState.I.UsageNames.TryGetValue(id, out var v)) return null;
             var parts = v.Split('\t');
             var rem = parts[0];
             var sub = parts.Length > 1 ? parts[1] : "";
@@ -473,7 +473,7 @@ public class UsagePage : IPage
         // Rates are bucketed by 4 KiB/s (>> 12) and totals by 64 KiB (>> 16), so small changes
         // between 2 s ticks do not rebuild the rows. The limit count is appended so that adding or
         // removing a limit redraws the block buttons.
-        var sig = string.Join(",", rows.Select(r => r.Key + ((long)r.Rate >> 12) + (r.Bytes >> 16) + r.Host)) + SatraState.I.Limits.Count;
+        var sig = string.Join(",", rows.Select(r => r.Key + ((long)r.Rate >> 12) + (r.Bytes >> 16) + r.Host)) + VelrelorState.I.Limits.Count;
         if (sig == _liveSig) return;
         _liveSig = sig;
         _live.Children.Clear();
@@ -487,7 +487,7 @@ public class UsagePage : IPage
         {
             if (!first) _live.Children.Add(new Border { Height = 1, Background = P.B(P.Separator), Margin = new Thickness(14, 0, 0, 0) });
             first = false;
-            var blocked = SatraState.I.Limits.Any(l => l.Enabled && l.Type == "process" && l.Values.Any(v => string.Equals(v, r.Key, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileName(v), r.Name, StringComparison.OrdinalIgnoreCase)));
+            var blocked = VelrelorState.I.Limits.Any(l => l.Enabled && l.Type == "process" && l.Values.Any(v => string.Equals(v, r.Key, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileName(v), r.Name, StringComparison.OrdinalIgnoreCase)));
             var key = r.Key;
             var name = r.Name;
             var meta = Ui.H(6, Ui.Caption(Ui.Speed((long)r.Rate), P.Text2), Ui.Pill(Ui.Bytes((long)r.Bytes), P.Text2, P.Fill, 11),
@@ -540,7 +540,7 @@ public class UsagePage : IPage
         var type = key.StartsWith("host:", StringComparison.OrdinalIgnoreCase) ? "domain" : "process";
         // An existing limit of the same type and value is reused and turned into a block, so
         // repeated blocks never add duplicates.
-        var existing = SatraState.I.Limits.FirstOrDefault(l => l.Type == type && l.Values.Any(v => string.Equals(v, match, StringComparison.OrdinalIgnoreCase)));
+        var existing = VelrelorState.I.Limits.FirstOrDefault(l => l.Type == type && l.Values.Any(v => string.Equals(v, match, StringComparison.OrdinalIgnoreCase)));
         if (existing != null)
         {
             existing.Enabled = true;
@@ -550,11 +550,11 @@ public class UsagePage : IPage
         }
         else
         {
-            SatraState.I.Limits.Add(new LocalLimit { Name = name, Type = type, Values = [match], QuotaBytes = 0, Exhausted = true, Enabled = true });
+            VelrelorState.I.Limits.Add(new LocalLimit { Name = name, Type = type, Values = [match], QuotaBytes = 0, Exhausted = true, Enabled = true });
         }
         // The state is saved before the limits are applied. The signatures are then cleared so
         // every list redraws at once instead of waiting for its values to change.
-        SatraState.Save();
+        VelrelorState.Save();
         SatraCore.I.ApplyLocalLimitsAsync();
         _limSig = "";   // force the limits list to re-render
         _liveSig = "";  // redraw the live row right away
@@ -568,11 +568,11 @@ public class UsagePage : IPage
         var match = key.StartsWith("host:", StringComparison.OrdinalIgnoreCase) ? key["host:".Length..] : key;
         // This removes every process or domain limit that names the value or the file name,
         // including limits with a quota, not only the blocks made by BlockProcess.
-        SatraState.I.Limits.RemoveAll(l =>
+        VelrelorState.I.Limits.RemoveAll(l =>
             (l.Type == "process" || l.Type == "domain") &&
             l.Values.Any(v => string.Equals(v, match, StringComparison.OrdinalIgnoreCase) ||
                             string.Equals(Path.GetFileName(v), name, StringComparison.OrdinalIgnoreCase)));
-        SatraState.Save();
+        VelrelorState.Save();
         SatraCore.I.ApplyLocalLimitsAsync();
         _limSig = "";   // force the limits list to re-render
         _liveSig = "";  // redraw the live row right away
@@ -588,17 +588,17 @@ public class UsagePage : IPage
         // Used bytes enter the signature shifted by 20 bits, so progress bars redraw once per MiB
         // consumed. Checking for no children as well forces the first build even when the
         // signature is empty.
-        var sig = string.Join(",", SatraState.I.Limits.Select(l => $"{l.Id}{l.UsedBytes >> 20}{l.Exhausted}{l.Enabled}"));
+        var sig = string.Join(",", VelrelorState.I.Limits.Select(l => $"{l.Id}{l.UsedBytes >> 20}{l.Exhausted}{l.Enabled}"));
         if (sig == _limSig && _limits.Children.Count > 0) return;
         _limSig = sig;
         _limits.Children.Clear();
-        if (SatraState.I.Limits.Count == 0)
+        if (VelrelorState.I.Limits.Count == 0)
         {
             _limits.Children.Add(new Border { Padding = new Thickness(16, 14), Child = Ui.Caption(L.S("no_limits")) });
             return;
         }
         bool first = true;
-        foreach (var lim in SatraState.I.Limits)
+        foreach (var lim in VelrelorState.I.Limits)
         {
             if (!first) _limits.Children.Add(new Border { Height = 1, Background = P.B(P.Separator), Margin = new Thickness(14, 0, 0, 0) });
             first = false;
@@ -620,7 +620,7 @@ public class UsagePage : IPage
             var right = Ui.H(4, pill,
                 Ui.IconBtn("+", () => { lim.TopupBytes += 500L << 20; lim.Exhausted = false; SatraCore.I.ApplyLocalLimitsAsync(); _limSig = ""; BuildLimits(); }, L.S("topup") + " 500 MB", P.Success, 15),
                 Ui.Switch(lim.Enabled, v => { lim.Enabled = v; SatraCore.I.ApplyLocalLimitsAsync(); }),
-                Ui.IconBtn("🗑", () => { SatraState.I.Limits.Remove(lim); SatraCore.I.ApplyLocalLimitsAsync(); _limSig = ""; BuildLimits(); }, L.S("delete"), P.Danger, 14));
+                Ui.IconBtn("🗑", () => { VelrelorState.I.Limits.Remove(lim); SatraCore.I.ApplyLocalLimitsAsync(); _limSig = ""; BuildLimits(); }, L.S("delete"), P.Danger, 14));
             var head = Ui.Row(Ui.V(2,
                 Ui.T(lim.Name, 14.5, FontWeight.SemiBold),
                 Ui.Caption($"{(byApp ? L.S("app") : lim.Type == "domain" ? L.S("site") : L.S("all_traffic"))} · {string.Join(", ", lim.Values)} · {SubsPage.PeriodText(lim.Period)}")),
@@ -650,7 +650,7 @@ public class UsagePage : IPage
             // least one, and the first becomes the limit's name.
             var names = (vals.Text ?? "").Split(new[] { ',', ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (t != "all" && names.Count == 0) return;
-            SatraState.I.Limits.Add(new LocalLimit
+            VelrelorState.I.Limits.Add(new LocalLimit
             {
                 Name = t == "all" ? L.S("all_traffic") : names[0],
                 Type = t, Values = names, QuotaBytes = mib << 20,
@@ -689,7 +689,7 @@ public class UsagePage : IPage
     internal static string CfgName(string id)
     {
         // UsageNames values are "remarks\tsubid", and only the remarks are shown.
-        if (!SatraState.I.UsageNames.TryGetValue(id, out var v)) return L.S("deleted_config");
+        if (!VelrelorState.I.UsageNames.TryGetValue(id, out var v)) return L.S("deleted_config");
         return Ui.CleanName(v.Split('\t')[0]) + " · " + L.S("deleted_config");
     }
 }

@@ -26,20 +26,20 @@ public static class AppIdentity
         {
             return;
         }
-        lock (SatraState.I.AppPaths)
+        lock (VelrelorState.I.AppPaths)
         {
             // An unchanged path returns early, so it never triggers the clear.
-            if (SatraState.I.AppPaths.TryGetValue(name, out var c) && c == path)
+            if (VelrelorState.I.AppPaths.TryGetValue(name, out var c) && c == path)
             {
                 return;
             }
             // Past 400 entries the whole map is dropped rather than trimmed, so earlier paths must
             // be remembered again.
-            if (SatraState.I.AppPaths.Count > 400)
+            if (VelrelorState.I.AppPaths.Count > 400)
             {
-                SatraState.I.AppPaths.Clear();
+                VelrelorState.I.AppPaths.Clear();
             }
-            SatraState.I.AppPaths[name] = path;
+            VelrelorState.I.AppPaths[name] = path;
         }
     }
 
@@ -86,9 +86,9 @@ public static class AppIdentity
     private static Info Resolve(string name)
     {
         string? path;
-        lock (SatraState.I.AppPaths)
+        lock (VelrelorState.I.AppPaths)
         {
-            path = SatraState.I.AppPaths.GetValueOrDefault(name);
+            path = VelrelorState.I.AppPaths.GetValueOrDefault(name);
         }
         if (OperatingSystem.IsWindows())
         {

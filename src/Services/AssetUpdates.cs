@@ -59,14 +59,14 @@ public static class AssetUpdates
         catch { return "?"; }
     }
 
-    static string Meta(Kind k) => SatraState.I.Assets.TryGetValue(k.ToString(), out var v) ? v : "";
+    static string Meta(Kind k) => VelrelorState.I.Assets.TryGetValue(k.ToString(), out var v) ? v : "";
 
     public static async Task<Info> InfoAsync(Kind k, bool online, CancellationToken ct = default)
     {
         var cur = k is Kind.Xray or Kind.SingBox ? await CoreVersionAsync(k) : Meta(k) is { Length: > 0 } m ? m : L.S("asset_bundled");
         string? latest = null;
         if (online) try { latest = await LatestAsync(k, ct); } catch (Exception e) { Logging.SaveLog("asset latest " + k, e); }
-        DateTime? at = SatraState.I.Assets.TryGetValue(k + ".at", out var a) && DateTime.TryParse(a, out var d) ? d : null;
+        DateTime? at = VelrelorState.I.Assets.TryGetValue(k + ".at", out var a) && DateTime.TryParse(a, out var d) ? d : null;
         return new Info(k, cur, latest, at, Directory.Exists(Rb(k)) && Directory.EnumerateFileSystemEntries(Rb(k)).Any());
     }
 
@@ -86,7 +86,7 @@ public static class AssetUpdates
 
     public static bool IsNewer(Info i) => i.Latest != null && (i.Kind == Kind.Rules
         ? i.UpdatedAt is not { } t || t < DateTime.Now.AddDays(-3)   // "Current" is a date for rules
-        : i.Current != i.Latest && (i.Kind == Kind.Geo || SatraAppUpdate.IsNewer(i.Latest, i.Current)));
+        : i.Current != i.Latest && (i.Kind == Kind.Geo || VelrelorAppUpdate.IsNewer(i.Latest, i.Current)));
 
     /// <summary>Rule-set files fetched from sing-box-rules / Iran-sing-box-rules.</summary>
     static readonly string[] Srs =
@@ -158,9 +158,9 @@ public static class AssetUpdates
                     if (cerr != null) return cerr;
                     break;
             }
-            SatraState.I.Assets[k.ToString()] = ver!;
-            SatraState.I.Assets[k + ".at"] = DateTime.Now.ToString("o");
-            SatraState.Save();
+            VelrelorState.I.Assets[k.ToString()] = ver!;
+            VelrelorState.I.Assets[k + ".at"] = DateTime.Now.ToString("o");
+            VelrelorState.Save();
             await ReconnectIfOn();
             return null;
         }
@@ -313,10 +313,10 @@ public static class AssetUpdates
                     else File.Copy(f, Path.Combine(target, n), true);
                 }
             Directory.Delete(rb, true);
-            if (prevVer.Length > 0 && k is not Kind.Xray and not Kind.SingBox) SatraState.I.Assets[k.ToString()] = prevVer;
-            else SatraState.I.Assets.Remove(k.ToString());
-            SatraState.I.Assets.Remove(k + ".at");
-            SatraState.Save();
+            if (prevVer.Length > 0 && k is not Kind.Xray and not Kind.SingBox) VelrelorState.I.Assets[k.ToString()] = prevVer;
+            else VelrelorState.I.Assets.Remove(k.ToString());
+            VelrelorState.I.Assets.Remove(k + ".at");
+            VelrelorState.Save();
             await ReconnectIfOn();
             return null;
         }

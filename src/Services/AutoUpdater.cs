@@ -25,7 +25,7 @@ public static class AutoUpdater
 
     private static int _busy;
     public static St State { get; private set; } = St.Idle;
-    public static SatraAppUpdate.CheckResult? Found { get; private set; }
+    public static VelrelorAppUpdate.CheckResult? Found { get; private set; }
     public static string? ReadyPath { get; private set; }
     public static double Progress { get; private set; }
     public static string? Error { get; private set; }
@@ -58,12 +58,12 @@ public static class AutoUpdater
         {
             await CheckAppAsync(manual);
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            if (SatraState.I.AutoAssets && (manual || now - SatraState.I.LastAssetCheck > 12 * 3600))
+            if (VelrelorState.I.AutoAssets && (manual || now - VelrelorState.I.LastAssetCheck > 12 * 3600))
             {
                 // The time is saved before the update, so a failing asset pass is not retried
                 // until the next 12-hour window (43200 s) or a manual run.
-                SatraState.I.LastAssetCheck = now;
-                SatraState.Save();
+                VelrelorState.I.LastAssetCheck = now;
+                VelrelorState.Save();
                 await AssetsAsync();
             }
         }
@@ -84,8 +84,8 @@ public static class AutoUpdater
         if (State is St.Downloading or St.Installing or St.Ready)
             return;
         Set(St.Checking);
-        var r = await SatraAppUpdate.CheckAsync();
-        SatraState.I.LastAppCheck = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var r = await VelrelorAppUpdate.CheckAsync();
+        VelrelorState.I.LastAppCheck = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         if (!r.HasUpdate)
         {
             Found = null;
@@ -97,7 +97,7 @@ public static class AutoUpdater
         }
         Found = r;
         Set(St.Available);
-        if (SatraState.I.AppUpdateMode == 1)
+        if (VelrelorState.I.AppUpdateMode == 1)
             await DownloadAsync();
     }
 
@@ -122,7 +122,7 @@ public static class AutoUpdater
             }
         });
         var (ok, path, err) =
-            await SatraAppUpdate.DownloadAsync(r.AssetUrl, r.AssetName, prog, sha256: r.Sha256);
+            await VelrelorAppUpdate.DownloadAsync(r.AssetUrl, r.AssetName, prog, sha256: r.Sha256);
         if (!ok || path == null)
         {
             Error = err ?? L.S("asset_err_download");
@@ -141,7 +141,7 @@ public static class AutoUpdater
         if (State != St.Ready || ReadyPath == null)
             return;
         Set(St.Installing);
-        var err = await SatraAppUpdate.InstallAsync(ReadyPath);
+        var err = await VelrelorAppUpdate.InstallAsync(ReadyPath);
         if (err != null)
         {
             Error = err;
@@ -168,13 +168,13 @@ public static class AutoUpdater
                 // هسته روشن → لمس فایل در جای فعال رشتهٔ نمونه‌های روشن را ناقص
                 // (undefined behavior) می‌کند؛ می‌ماند تا نمونه‌ها خاموش شوند.
                 if (k is AssetUpdates.Kind.Xray or AssetUpdates.Kind.SingBox
-                    && (SatraCore.I.Phase != SatraCore.CoreState.Off
+                    && (SatraCore.I.Phase != ConnPhase.Off
                         || AssetUpdates.CoreNeedsRoot(k))) // نصب ریشه
                 {
                     PendingCores.Add(k);
                     continue;
                 }
-                var err = await AssetUpdates.UpdateAsync(k);
+                var err = await AssetUpdates.UpdateAsync(k, null);
                 Logging.SaveLog($"satra auto asset {k}: {err ?? "ok " + info.Latest}");
             }
             catch (Exception ex)

@@ -13,5 +13,5 @@ public class CheckResult
     /// Warn earns half, rounded down: Max 5 gives 2; any other state earns 0.
     /// </summary>
     public int Points => State == CheckState.Pass ? Max : State == CheckState.Warn ? Max / 2 : 0;
-    public bool Done => State is CheckState.Pass or CheckState.Warn or CheckState.Fail or CheckState.Error;
+    public bool Done => State is CheckState.Pass or CheckState.Warn or CheckState.Fail or CheckState.Unknown;
 }

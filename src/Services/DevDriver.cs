@@ -121,7 +121,7 @@ public static class DevDriver
             }
             case "speed":
             {
-                var r0 = await SpeedEngine.RunAsync(null, (_, _) => { });
+                var r0 = await SpeedEngine.RunAsync(null, (_, _) => { }, CancellationToken.None);
                 File.AppendAllText(Path.Combine(dir, "speed.txt"),
                     $"{DateTime.Now:HH:mm:ss} via={r0.Via} mbps={r0.Mbps:0.0} bytes={r0.Bytes} err={r0.Error}\n");
                 break;
@@ -129,7 +129,7 @@ public static class DevDriver
             case "speedsrv":
             {
                 var pick = Nth(arg);
-                var r = await SpeedEngine.RunAsync(pick, (_, _) => { });
+                var r = await SpeedEngine.RunAsync(pick, (_, _) => { }, CancellationToken.None);
                 File.AppendAllText(Path.Combine(dir, "speed.txt"),
                     $"{DateTime.Now:HH:mm:ss} srv={Nth(arg).Remarks} via={r.Via} mbps={r.Mbps:0.0} bytes={r.Bytes} err={r.Error}\n");
                 break;
@@ -216,14 +216,14 @@ public static class DevDriver
             {
                 // The name is blank when no profile matches the configured IndexId.
                 File.AppendAllText(Path.Combine(dir, "state.txt"),
-                    $"{DateTime.Now:HH:mm:ss} {SatraCore.I.Phase} {SatraState.I.Mode} " +
+                    $"{DateTime.Now:HH:mm:ss} {SatraCore.I.Phase} {VelrelorState.I.Mode} " +
                     $"{SatraCore.I.Profiles.ProfileItems.FirstOrDefault(p => p.IndexId == ServiceLib.Manager.AppManager.Instance.Config.IndexId)?.Remarks}\n");
                 break;
             }
             case "mode":
             {
-                SatraState.I.Mode = arg;
-                SatraState.Save();
+                VelrelorState.I.Mode = arg;
+                VelrelorState.Save();
                 SatraShell.I.Go("home");
                 break;
             }
@@ -408,8 +408,8 @@ public static class DevDriver
             case "adv":
             {
                 // Flip Advanced mode — the QA hook for the gear switch.
-                SatraState.I.Advanced = arg == "1";
-                SatraState.Save();
+                VelrelorState.I.Advanced = arg == "1";
+                VelrelorState.Save();
                 break;
             }
             case "advgrp":
@@ -421,12 +421,12 @@ public static class DevDriver
             {
                 // Seeds today's per-app usage counters so the usage pages have data to show.
                 var today = DateTime.Today.ToString("yyyy-MM-dd");
-                var u = SatraState.I.Usage;
+                var u = VelrelorState.I.Usage;
                 // The seed entries are added while holding the lock on the usage map.
                 lock (u)
                 {
-                    if (!SatraState.I.Usage.TryGetValue(today, out var d))
-                        SatraState.I.Usage[today] = d = new Dictionary<string, long>();
+                    if (!VelrelorState.I.Usage.TryGetValue(today, out var d))
+                        VelrelorState.I.Usage[today] = d = new Dictionary<string, long>();
                     ServiceLib.Satra.UsageModel.AddApp(d, "chrome", "youtube.com",
                         12 << 20, 840 << 20);
                     ServiceLib.Satra.UsageModel.AddApp(d, "chrome", "google.com",
@@ -504,7 +504,7 @@ public static class DevDriver
                 foreach (var sb in subs)
                 {
                     // With no stored state, err and fetched print blank.
-                    SatraState.I.Subs.TryGetValue(sb.Id, out var it);
+                    VelrelorState.I.Subs.TryGetValue(sb.Id, out var it);
                     var n = SatraCore.I.Profiles.ProfileItems.Count(p => p.Subid == sb.Id);
                     File.AppendAllText(Path.Combine(dir, "subs.txt"),
                         $"{DateTime.Now:HH:mm:ss} {sb.Remarks} {sb.Url} n={n} err={it?.Error} fetched={it?.Fetched}\n");

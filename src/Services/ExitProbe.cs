@@ -78,7 +78,7 @@ public static class ExitProbe
 
     /// <summary>Nodes whose exit identity isn't recorded yet.</summary>
     public static IEnumerable<ProfileItemModel> Missing() =>
-        VelrelorCore.I.Profiles.ProfileItems.Where(p => !VelrelorState.I.Geo.ContainsKey(NetBadges.GeoKey(p)));
+        SatraCore.I.Profiles.ProfileItems.Where(p => !VelrelorState.I.Geo.ContainsKey(NetBadges.GeoKey(p)));
 
     public static async Task ProbeAsync(IEnumerable<ProfileItemModel>? which = null)
     {
@@ -145,7 +145,7 @@ public static class ExitProbe
                         lock (VelrelorState.I.Geo)
                             VelrelorState.I.Geo[keys[it.IndexId]] = new ExitGeo
                             { Cc = cc, Ip = ip, At = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
-                        Avalonia.Threading.Dispatcher.UIThread.Post(() => { VelrelorCore.I.RaiseChanged(); });
+                        Avalonia.Threading.Dispatcher.UIThread.Post(() => { SatraCore.I.RaiseChanged(); });
                     }
                     });
                 }

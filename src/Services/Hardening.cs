@@ -106,7 +106,7 @@ public static class Hardening
                 st.Hardened = Revision;
                 VelrelorState.Save();
                 // The reload is skipped when the core instance does not exist yet.
-                if (VelrelorCore.I != null) await VelrelorCore.I.Main.Reload();
+                if (SatraCore.I != null) await SatraCore.I.Main.Reload();
             }
             catch (Exception ex)
             {

@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ServiceLib.Common;
-using ServiceLib.Fmt;
+using ServiceLib.Handler.Fmt;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Entities;

@@ -139,7 +139,7 @@ public static class LocalRules
         // RuleNum is kept equal to the stored rule count.
         routing.RuleNum = rules.Count;
         await ConfigHandler.SaveRoutingItem(cfg, routing);
-        await VelrelorCore.I.Main.Reload();
+        await SatraCore.I.Main.Reload();
     }
 
     /// <summary>

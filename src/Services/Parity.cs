@@ -98,7 +98,7 @@ public static class Parity
 
             // Connection, app services and the database connection are closed before extraction,
             // so nothing holds the config files open while they are overwritten.
-            await VelrelorCore.I.DisconnectAsync();
+            await SatraCore.I.DisconnectAsync();
             await AppManager.Instance.AppExitAsync(false);
             await SQLiteHelper.Instance.DisposeDbConnectionAsync();
 
@@ -165,7 +165,7 @@ public static class Parity
     // ---- Scan QR from screen only --------------------------------------
     public static async Task<string?> ScanScreenAsync()
     {
-        var window = VelrelorShell.I.Window;
+        var window = SatraShell.I.Window;
         // The process id keeps two running instances off the same temp file.
         var png = Path.Combine(Path.GetTempPath(), $"melnovex-scan-{Environment.ProcessId}.png");
         var prev = window.WindowState;

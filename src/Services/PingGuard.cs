@@ -16,7 +16,7 @@ public static class PingGuard
 
     /// <summary>True while connected in TUN mode.</summary>
     public static bool Matters =>
-        VelrelorCore.I.Phase == ConnPhase.On && VelrelorState.I.Mode == "tun";
+        SatraCore.I.Phase == ConnPhase.On && VelrelorState.I.Mode == "tun";
 
     /// <summary>Wraps user-initiated pings so the rule has one home.</summary>
     public static Task One(ServiceLib.Models.Dto.ProfileItemModel p) => Run(() => PingEngine.I.PingOneAsync(p));
@@ -62,12 +62,12 @@ public static class PingGuard
                 Ui.Card(Ui.V(6,
                     Ui.T(L.S("pg_pause"), 14),
                     Ui.Caption(L.S("pg_pause_d"), P.Text3)),
-                    pad: new Thickness(14, 10), color: P.Raised),
+                    pad: new Thickness(14, 10), bg: P.Raised),
                 remember,
                 Ui.Row(Ui.Btn(L.S("pg_anyway"), Ui.Kind.Ghost, () => Done("anyway")),
                     Ui.H(8, Ui.Btn(L.S("cancel"), Ui.Kind.Ghost, () => Done(null)),
                         Ui.Btn(L.S("pg_pause_btn"), Ui.Kind.Primary, () => Done("pause"))), 12));
-            close = VelrelorShell.I.Sheet(L.S("pg_title"), panel, 480);
+            close = SatraShell.I.Sheet(L.S("pg_title"), panel, 480);
             var choice = await tcs.Task;
             // Set on Cancel too, which then skips the ping.
             _askedThisSession = true;
@@ -87,7 +87,7 @@ public static class PingGuard
     /// </summary>
     private static async Task PausedAsync(Func<Task> ping)
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         core.Notify(L.S("pg_pausing"));
         await core.DisconnectAsync();
         try

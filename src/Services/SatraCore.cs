@@ -54,15 +54,15 @@ public class SatraCore : ReactiveObject
         I = this;
         Main = main;
         Phase = ConnPhase.Off;
-        SatraState.I.Mode = "socks";
+        VelrelorState.I.Mode = "socks";
         if (Phase == ConnPhase.On)
             Since = DateTime.Now;
         AppEvents.DispatcherStatisticsRequested.AsObservable()
             .ObserveOn(RxSchedulers.MainThreadScheduler) // correct marshal inside events
             .Subscribe(OnStats);
         CoreConfigHandler.MuxPref = n =>
-            SatraState.I.Mux.TryGetValue(ServersPage.Key(n), out var b) ? b : null;
-        CoreConfigHandler.ModePref = () => ProfileModes.Normalize(SatraState.I.Profile);
+            VelrelorState.I.Mux.TryGetValue(ServersPage.Key(n), out var b) ? b : null;
+        CoreConfigHandler.ModePref = () => ProfileModes.Normalize(VelrelorState.I.Profile);
         CoreManager.StartGate = () => Phase is ConnPhase.Connecting or ConnPhase.On;
         // Ignored unless a connect is pending or live, so a late failure report cannot flip an
         // idle or newly disconnected state to Failed.
@@ -132,7 +132,7 @@ public class SatraCore : ReactiveObject
     /// <summary>Start connect automatically — whatever exists now, or when one arrives.</summary>
     private async Task AutoStartAsync()
     {
-        if (!SatraState.I.AutoStart || Phase != ConnPhase.Off)
+        if (!VelrelorState.I.AutoStart || Phase != ConnPhase.Off)
             return;
         Logging.SaveLog("satra: auto-start (ports only)");
         await ConnectAsync(pick: false); // on boot just restore the remembered server
@@ -143,13 +143,13 @@ public class SatraCore : ReactiveObject
     public async Task SetModeAsync(string mode)
     {
         if (!ConnModes.IsValid(mode)) return;
-        var prev = SatraState.I.Mode;
+        var prev = VelrelorState.I.Mode;
         if (prev == mode) return;
-        SatraState.I.Mode = mode;
+        VelrelorState.I.Mode = mode;
         // A preset that the new mode cannot use falls back to "secure".
-        if (!ProfileModes.Available(SatraState.I.Profile, mode == "tun"))
-            SatraState.I.Profile = "secure";
-        SatraState.Save();
+        if (!ProfileModes.Available(VelrelorState.I.Profile, mode == "tun"))
+            VelrelorState.I.Profile = "secure";
+        VelrelorState.Save();
         Logging.SaveLog($"Satra mode {prev} -> {mode} (selected, waiting for connect)");
         if (Phase is ConnPhase.On or ConnPhase.Connecting or ConnPhase.Failed)
             await DisconnectAsync(); // user wants suggestions; don't turn anything on by itself
@@ -163,11 +163,11 @@ public class SatraCore : ReactiveObject
     public async Task<bool> SetProfileAsync(string id)
     {
         id = ProfileModes.Normalize(id);
-        if (!ProfileModes.Available(id, SatraState.I.Mode == "tun"))
+        if (!ProfileModes.Available(id, VelrelorState.I.Mode == "tun"))
             return false; // TUN-only preset outside TUN mode
-        if (SatraState.I.Profile == id) return true;
-        SatraState.I.Profile = id;
-        SatraState.Save();
+        if (VelrelorState.I.Profile == id) return true;
+        VelrelorState.I.Profile = id;
+        VelrelorState.Save();
         Logging.SaveLog($"Satra profile -> {id}");
         ProfileChanged?.Invoke(id);
         // Reconnects with pick false so the new preset is applied to the same server.
@@ -192,7 +192,7 @@ public class SatraCore : ReactiveObject
     public bool IsRouted =>
         Cfg.SystemProxyItem.SysProxyType == ESysProxyType.ForcedChange
         || Cfg.TunModeItem.EnableTun
-        || (SatraState.I.Mode == "socks" && _socksOn);
+        || (VelrelorState.I.Mode == "socks" && _socksOn);
 
     /// <summary>UI-only TUN detection; never used in connect convergence.</summary>
     private static bool TunIfaceUp()
@@ -221,7 +221,7 @@ public class SatraCore : ReactiveObject
 
     private void Set(ConnPhase p)
     {
-        if (Phase != p) Logging.SaveLog($"Satra phase {Phase} -> {p} (mode {SatraState.I.Mode})");
+        if (Phase != p) Logging.SaveLog($"Satra phase {Phase} -> {p} (mode {VelrelorState.I.Mode})");
         Phase = p;
         Changed?.Invoke();
     }
@@ -239,7 +239,7 @@ public class SatraCore : ReactiveObject
         if (Phase == ConnPhase.On)
         {
             SessionUp += up; SessionDown += down;
-            var day = SatraState.I.Today();
+            var day = VelrelorState.I.Today();
             day.Up += up; day.Down += down;
             UsageHistory.AddConfig(Cfg.IndexId, up, down);
             AccountLocal(up + down);
@@ -264,9 +264,9 @@ public class SatraCore : ReactiveObject
             Speed?.Invoke(0, 0);
         }
 
-        if (Phase == ConnPhase.On) SatraState.I.Today().Seconds++;
+        if (Phase == ConnPhase.On) VelrelorState.I.Today().Seconds++;
         // Saves state every 30 ticks (about 30 s) while On.
-        if (++_ticks % 30 == 0 && Phase == ConnPhase.On) SatraState.Save();
+        if (++_ticks % 30 == 0 && Phase == ConnPhase.On) VelrelorState.Save();
         if (_ticks % 5 == 0)
         {
             _ = WatchCoreAsync();
@@ -312,7 +312,7 @@ public class SatraCore : ReactiveObject
             }
 
             Toast?.Invoke(L.S("core_failed"));
-            if (SatraState.I.KillSwitch)
+            if (VelrelorState.I.KillSwitch)
             {
                 Set(ConnPhase.Failed);
             }
@@ -369,14 +369,14 @@ public class SatraCore : ReactiveObject
         {
             // The fastest server is picked only when more than one exists. A superseded pick
             // returns right after it.
-            if (pick && SatraState.I.SmartConnect && Profiles.ProfileItems.Count > 1)
+            if (pick && VelrelorState.I.SmartConnect && Profiles.ProfileItems.Count > 1)
             {
                 await SmartPickAsync(quiet: true);
                 if (gen != _connGen)
                     return;
             }
 
-            switch (SatraState.I.Mode)
+            switch (VelrelorState.I.Mode)
             {
                 case "tun":
                 {
@@ -428,7 +428,7 @@ public class SatraCore : ReactiveObject
             }
 
             var engaged = false;
-            var waitMs = SatraState.I.Mode == "tun" ? 80 : 25;
+            var waitMs = VelrelorState.I.Mode == "tun" ? 80 : 25;
             // Each step waits 200 ms, so TUN gets up to 80 × 200 ms = 16 s to engage and the other
             // modes 25 × 200 ms = 5 s. The loop exits early once the mode's engaged test holds.
             for (var i = 0; i < waitMs; i++)
@@ -439,10 +439,10 @@ public class SatraCore : ReactiveObject
 
                 // At most one extra reload per attempt if the core is still down: at step 50
                 // (about 10 s in) for TUN, step 4 (about 1 s in) otherwise.
-                if (i == (SatraState.I.Mode == "tun" ? 50 : 4) && !CoreManager.Instance.CoreRunning)
+                if (i == (VelrelorState.I.Mode == "tun" ? 50 : 4) && !CoreManager.Instance.CoreRunning)
                     await Main.Reload();
 
-                engaged = SatraState.I.Mode switch
+                engaged = VelrelorState.I.Mode switch
                 {
                     "tun" => Cfg.TunModeItem.EnableTun
                              && CoreManager.Instance.CoreRunning
@@ -464,7 +464,7 @@ public class SatraCore : ReactiveObject
 
             AvailabilityCheckResult? result = null;
             bool ok;
-            if (SatraState.I.Mode == "tun")
+            if (VelrelorState.I.Mode == "tun")
             {
                 ok = engaged && TunIfaceUp()
                              && CoreManager.Instance.CoreRunning && CoreManager.Instance.TunRunning;
@@ -484,7 +484,7 @@ public class SatraCore : ReactiveObject
                     }
                 }
             }
-            else if (SatraState.I.Mode == "socks")
+            else if (VelrelorState.I.Mode == "socks")
             {
                 ok = engaged;
                 if (ok)
@@ -530,10 +530,10 @@ public class SatraCore : ReactiveObject
                 LastError = why;
                 // TUN or system-proxy failure retries once in socks mode. The recursion stops
                 // there because the mode is now "socks". TUN is never picked automatically.
-                if (SatraState.I.Mode != "socks" && gen == _connGen) // user fallback, never auto-TUN without click
+                if (VelrelorState.I.Mode != "socks" && gen == _connGen) // user fallback, never auto-TUN without click
                 {
-                    var from = SatraState.I.Mode;
-                    SatraState.I.Mode = "socks";
+                    var from = VelrelorState.I.Mode;
+                    VelrelorState.I.Mode = "socks";
                     Toast?.Invoke(L.F("mode_fell_back", L.S(ConnModes.Label(from))));
                     Set(ConnPhase.Off);
                     await ConnectAsync(pick: false);
@@ -630,7 +630,7 @@ public class SatraCore : ReactiveObject
             {
                 // The exit lookup is capped at 25 s and its failure ignored. The location is
                 // stored either way.
-                await TorExits.GetAsync(port).WaitAsync(TimeSpan.FromSeconds(25));
+                await TorExits.GetAsync(port, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(25));
             }
             catch
             {
@@ -638,10 +638,10 @@ public class SatraCore : ReactiveObject
 
             // Geo is locked during the write because this method is also run from Task.Run in
             // UseAsync.
-            lock (SatraState.I.Geo) // remembered so the idle card shows the last location too
-                SatraState.I.Geo[NetBadges.GeoKey(p)] =
+            lock (VelrelorState.I.Geo) // remembered so the idle card shows the last location too
+                VelrelorState.I.Geo[NetBadges.GeoKey(p)] =
                     new() { Cc = g.Value.Item2, Ip = g.Value.Item1, At = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
-            SatraState.Save();
+            VelrelorState.Save();
             Changed?.Invoke();
         }
         catch
@@ -746,7 +746,7 @@ public class SatraCore : ReactiveObject
                 await RefreshActiveExitAsync();
             });
         else if (Phase is ConnPhase.Off or ConnPhase.Failed
-                 && SatraState.I.Mode == "socks" && SatraState.I.AutoStart && _autoStarted
+                 && VelrelorState.I.Mode == "socks" && VelrelorState.I.AutoStart && _autoStarted
                  && !_userOff)
             await ConnectAsync(pick: false);
     }
@@ -816,7 +816,7 @@ public class SatraCore : ReactiveObject
             await SubInfo.RefreshAsync(s);
             // A working fallback door makes the round a success — stale door state must not
             // mark its cached list as error (the headers were real, only the ride broke).
-            if (rescued && SatraState.I.Subs.TryGetValue(s.Id, out var rm) && rm.Error != null)
+            if (rescued && VelrelorState.I.Subs.TryGetValue(s.Id, out var rm) && rm.Error != null)
             {
                 rm.Error = null;
                 rm.Fetched = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -825,7 +825,7 @@ public class SatraCore : ReactiveObject
             await HubSync.EnsureRegisteredAsync(s);
             // An http subscription that fetched without error but imported no profile is marked as
             // a format error.
-            if (SatraState.I.Subs.TryGetValue(s.Id, out var m) && m.Error == null && s.Url.StartsWith("http")
+            if (VelrelorState.I.Subs.TryGetValue(s.Id, out var m) && m.Error == null && s.Url.StartsWith("http")
                 && !Profiles.ProfileItems.Any(p => p.Subid == s.Id))
             {
                 m.Error = L.S("sub_err_format"); // fetched text exists but nothing imported
@@ -833,7 +833,7 @@ public class SatraCore : ReactiveObject
             }
         }
 
-        SatraState.Save(); // persist error/empty state even on failure
+        VelrelorState.Save(); // persist error/empty state even on failure
         Changed?.Invoke();
 
         // Fast flags for freshly added servers.
@@ -854,11 +854,11 @@ public class SatraCore : ReactiveObject
                 // Interval is in minutes. A subscription without its own interval uses 360 (6 h =
                 // 21600 s) when global auto-update is on; otherwise it is skipped.
                 var interval = s.AutoUpdateInterval > 0 ? s.AutoUpdateInterval
-                             : SatraState.I.AutoUpdate ? 360 : 0; // minutes
+                             : VelrelorState.I.AutoUpdate ? 360 : 0; // minutes
                 if (interval <= 0)
                     continue;
                 // A subscription never fetched counts from 0, so it is always due.
-                var last = SatraState.I.Subs.TryGetValue(s.Id, out var m) ? m.Fetched : 0L;
+                var last = VelrelorState.I.Subs.TryGetValue(s.Id, out var m) ? m.Fetched : 0L;
                 if (now - last >= (long)interval * 60)
                     due.Add(s);
             }
@@ -894,7 +894,7 @@ public class SatraCore : ReactiveObject
     private void AccountLocal(long bytes)
     {
         var changed = false;
-        foreach (var l in SatraState.I.Limits.Where(x => x.Enabled))
+        foreach (var l in VelrelorState.I.Limits.Where(x => x.Enabled))
         {
             var key = PeriodKey(l.Period);
             // Entering a new period clears usage and top-up and lifts an exhausted flag. The next
@@ -929,13 +929,13 @@ public class SatraCore : ReactiveObject
     /// <summary>Apply/lift the local "all" cutoff and sync per-domain blocks (asynchronous, for Add).</summary>
     public async Task ApplyLocalLimitsAsync()
     {
-        var all = SatraState.I.Limits.Where(l => l.Enabled).ToList();
+        var all = VelrelorState.I.Limits.Where(l => l.Enabled).ToList();
         // Any exhausted "all" limit ends the session. Since an exhausted flag only clears with a
         // new period, a manual reconnect in the same period gets cut again on the next stats tick.
         if (all.Any(l => l.Type == "all" && l.Exhausted) && Phase == ConnPhase.On)
             await DisconnectAsync(); // cutoff is non-negotiable; lift = manual connect with counter at 0
         await LocalRules.SyncAsync(all.Where(l => l.Type != "all" && (l.Exhausted || l.QuotaBytes == 0)).ToList());
-        SatraState.Save();
+        VelrelorState.Save();
         Changed?.Invoke();
     }
 }

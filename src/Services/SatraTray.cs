@@ -94,7 +94,7 @@ public static class SatraTray
 
             // Everything this menu shows, joined. Language has to be in here: without it the
             // menu is only rebuilt when something ELSE happens to change.
-            var sig = $"{L.Lang}|{SatraState.I.Mode}|{SatraState.I.Profile}|{c.Phase}|{active?.IndexId}|{active?.Remarks}|{string.Join(',', list.Select(p => p.IndexId + p.Remarks))}";
+            var sig = $"{L.Lang}|{VelrelorState.I.Mode}|{VelrelorState.I.Profile}|{c.Phase}|{active?.IndexId}|{active?.Remarks}|{string.Join(',', list.Select(p => p.IndexId + p.Remarks))}";
             // A matching signature skips the whole rebuild; Relocalize clears it to force one.
             if (sig == _sig)
             {
@@ -108,8 +108,8 @@ public static class SatraTray
             if (_quit is not null) _quit.Header = L.S("tray_quit");
             _servers.Header = L.S("servers");
 
-            var tun = SatraState.I.Mode == "tun";
-            var mode = ProfileModes.Normalize(SatraState.I.Profile);
+            var tun = VelrelorState.I.Mode == "tun";
+            var mode = ProfileModes.Normalize(VelrelorState.I.Profile);
 
             if (_modes?.Menu is not null)
             {
@@ -139,7 +139,7 @@ public static class SatraTray
             }
             if (_conn?.Menu is not null)
             {
-                _conn.Header = L.S("route_title") + ": " + L.S(ConnModes.Label(SatraState.I.Mode));
+                _conn.Header = L.S("route_title") + ": " + L.S(ConnModes.Label(VelrelorState.I.Mode));
                 _conn.Menu.Items.Clear();
                 foreach (var m in ConnModes.All)
                 {
@@ -147,7 +147,7 @@ public static class SatraTray
                     {
                         Header = L.S(ConnModes.Label(m)),
                         ToggleType = MenuItemToggleType.Radio,
-                        IsChecked = m == SatraState.I.Mode
+                        IsChecked = m == VelrelorState.I.Mode
                     };
                     var mid = m;
                     item.Click += async (_, _) =>

@@ -405,7 +405,7 @@ public static class SecurityCheck
             var cur = await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.Xray);
             var lat = await LatestTag("XTLS/Xray-core", port, anyKind: true);
             if (cur == "?") { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
-            if (lat is null || !SatraAppUpdate.IsNewer(lat, cur)) { Bad(r, CheckState.Pass, "Xray " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
+            if (lat is null || !VelrelorAppUpdate.IsNewer(lat, cur)) { Bad(r, CheckState.Pass, "Xray " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
             Bad(r, CheckState.Warn, L.F("sc_core_old", cur, lat));
         });
 
@@ -414,13 +414,13 @@ public static class SecurityCheck
             var cur = await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.SingBox);
             var lat = await LatestTag("SagerNet/sing-box", port, false);
             if (cur == "?") { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
-            if (lat is null || !SatraAppUpdate.IsNewer(lat, cur)) { Bad(r, CheckState.Pass, "sing-box " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
+            if (lat is null || !VelrelorAppUpdate.IsNewer(lat, cur)) { Bad(r, CheckState.Pass, "sing-box " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
             Bad(r, CheckState.Warn, L.F("sc_core_old", cur, lat));
         });
 
         await Step("sc_app", async r =>
         {
-            var upd = await SatraAppUpdate.CheckAsync(ct);
+            var upd = await VelrelorAppUpdate.CheckAsync(ct);
             if (upd.LatestTag is null)
             {
                 Bad(r, CheckState.Unknown, "SatraN 1.9.0");
@@ -492,14 +492,14 @@ public static class SecurityCheck
 
         await Step("sc_autoupd", r =>
         {
-            var on = SatraState.I.AutoUpdate && SatraState.I.AppUpdateMode > 0;
+            var on = VelrelorState.I.AutoUpdate && VelrelorState.I.AppUpdateMode > 0;
             Bad(r, on ? CheckState.Pass : CheckState.Warn, L.S(on ? "sc_autoupd_on" : "sc_autoupd_off"));
             return Task.CompletedTask;
         });
 
         await Step("sc_kill", r =>
         {
-            var on = SatraState.I.KillSwitch;
+            var on = VelrelorState.I.KillSwitch;
             Bad(r, on ? CheckState.Pass : CheckState.Unknown, L.S(on ? "sc_kill_on" : "sc_kill_off"));
             return Task.CompletedTask;
         });

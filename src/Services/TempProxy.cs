@@ -34,7 +34,7 @@ public sealed class TempProxy : IAsyncDisposable
     // nothing is running, any server that answers is as good as one that does not.
     public static async Task<TempProxy?> AcquireAsync(ProfileItemModel? want = null, bool tryOthers = false, CancellationToken ct = default)
     {
-        var core = VelrelorCore.I;
+        var core = SatraCore.I;
         // The running connection is reused only when no particular server is wanted or it is the
         // wanted one.
         if (core.Phase == ConnPhase.On && (want is null || want.IndexId == core.Active?.IndexId))

@@ -119,7 +119,7 @@ public static class SubFallback
     {
         // The running connection costs nothing to try, so it goes before any server that needs a
         // core of its own.
-        if (VelrelorCore.I.Phase == ConnPhase.On)
+        if (SatraCore.I.Phase == ConnPhase.On)
         {
             int port = AppManager.Instance.GetLocalPort(ServiceLib.Enums.EInboundProtocol.socks);
             var body = await attempt(new WebProxy($"socks5://127.0.0.1:{port}"));
@@ -146,8 +146,8 @@ public static class SubFallback
     internal static IEnumerable<ProfileItemModel> Candidates()
     {
         // Custom configs are left out.
-        var subs = VelrelorCore.I.Profiles.ProfileItems.Where(p => p.ConfigType != ServiceLib.Enums.EConfigType.Custom).ToList();
-        ProfileItemModel? act = VelrelorCore.I.Active;
+        var subs = SatraCore.I.Profiles.ProfileItems.Where(p => p.ConfigType != ServiceLib.Enums.EConfigType.Custom).ToList();
+        ProfileItemModel? act = SatraCore.I.Active;
 
         // An Ms of 0 or less counts as not measured.
         var measured = subs.Where(p => PingEngine.I.Ms(p.IndexId) > 0).OrderBy(p => PingEngine.I.Ms(p.IndexId)).ToList();

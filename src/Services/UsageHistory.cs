@@ -11,7 +11,7 @@ namespace v2rayN.Desktop.Velrelor.Services;
 /// <summary>
 /// Per-app usage aggregation. Polls Clash /connections while connected, turns each
 /// connection's per-flow upload/download counters into per-poll deltas, and credits them to the
-/// process that opened the flow. Days are local-date buckets inside SatraState.Usage; pruned at 92 days.
+/// process that opened the flow. Days are local-date buckets inside VelrelorState.Usage; pruned at 92 days.
 /// </summary>
 public static class UsageHistory
 {
@@ -76,9 +76,9 @@ public static class UsageHistory
             }
 
             var day = DateTime.Today.ToString("yyyy-MM-dd");
-            if (!SatraState.I.Usage.TryGetValue(day, out var b))
+            if (!VelrelorState.I.Usage.TryGetValue(day, out var b))
             {
-                SatraState.I.Usage[day] = b = new Dictionary<string, long>();
+                VelrelorState.I.Usage[day] = b = new Dictionary<string, long>();
             }
 
             var seen = new HashSet<string>();
@@ -107,7 +107,7 @@ public static class UsageHistory
                 var name = AppName(c.metadata);
                 var site = Site(c.metadata);
                 AppIdentity.Remember(name, c.metadata.processPath);
-                lock (SatraState.I.Usage)
+                lock (VelrelorState.I.Usage)
                 {
                     UsageModel.AddApp(b, name, site, du, dw);
                 }
@@ -141,14 +141,14 @@ public static class UsageHistory
         // Ordinal compare works because "yyyy-MM-dd" sorts like the dates. Only days before the
         // cut day are removed; the cut day stays.
         var cut = DateTime.Today.AddDays(-92).ToString("yyyy-MM-dd");
-        foreach (var k in SatraState.I.Usage.Keys.Where(k => string.CompareOrdinal(k, cut) < 0).ToList())
+        foreach (var k in VelrelorState.I.Usage.Keys.Where(k => string.CompareOrdinal(k, cut) < 0).ToList())
         {
-            SatraState.I.Usage.Remove(k);
+            VelrelorState.I.Usage.Remove(k);
         }
 
-        lock (SatraState.I.Usage)
+        lock (VelrelorState.I.Usage)
         {
-            foreach (var b in SatraState.I.Usage.Values)
+            foreach (var b in VelrelorState.I.Usage.Values)
             {
                 UsageModel.Prune(b, 500);
             }
@@ -161,11 +161,11 @@ public static class UsageHistory
     private static List<Dictionary<string, long>> Span(int days)
     {
         var list = new List<Dictionary<string, long>>();
-        lock (SatraState.I.Usage)
+        lock (VelrelorState.I.Usage)
         {
             for (var i = 0; i < days; i++)
             {
-                if (SatraState.I.Usage.TryGetValue(DateTime.Today.AddDays(-i).ToString("yyyy-MM-dd"), out var b))
+                if (VelrelorState.I.Usage.TryGetValue(DateTime.Today.AddDays(-i).ToString("yyyy-MM-dd"), out var b))
                 {
                     // Copies are made under the lock, so callers aggregate without holding it.
                     // Zero or negative days give an empty list.
@@ -218,11 +218,11 @@ public static class UsageHistory
         }
 
         var day = DateTime.Today.ToString("yyyy-MM-dd");
-        lock (SatraState.I.Usage)
+        lock (VelrelorState.I.Usage)
         {
-            if (!SatraState.I.Usage.TryGetValue(day, out var b))
+            if (!VelrelorState.I.Usage.TryGetValue(day, out var b))
             {
-                SatraState.I.Usage[day] = b = new Dictionary<string, long>();
+                VelrelorState.I.Usage[day] = b = new Dictionary<string, long>();
             }
 
             if (up > 0)
@@ -240,9 +240,9 @@ public static class UsageHistory
             {
                 // Only the active profile gets a label, and the first label stored for an id is
                 // kept. Remarks and Subid are joined by a tab.
-                if (!SatraState.I.UsageNames.ContainsKey(id) && SatraCore.I.Active is { } p && p.IndexId == id)
+                if (!VelrelorState.I.UsageNames.ContainsKey(id) && SatraCore.I.Active is { } p && p.IndexId == id)
                 {
-                    SatraState.I.UsageNames[id] = $"{p.Remarks}\t{p.Subid}";
+                    VelrelorState.I.UsageNames[id] = $"{p.Remarks}\t{p.Subid}";
                 }
             }
             catch
@@ -255,11 +255,11 @@ public static class UsageHistory
     public static Dictionary<string, (long Up, long Down)> PerConfig(int days)
     {
         var tally = new Dictionary<string, (long Up, long Down)>();
-        lock (SatraState.I.Usage)
+        lock (VelrelorState.I.Usage)
         {
             for (var i = 0; i < days; i++)
             {
-                if (!SatraState.I.Usage.TryGetValue(DateTime.Today.AddDays(-i).ToString("yyyy-MM-dd"), out var b))
+                if (!VelrelorState.I.Usage.TryGetValue(DateTime.Today.AddDays(-i).ToString("yyyy-MM-dd"), out var b))
                 {
                     continue;
                 }
