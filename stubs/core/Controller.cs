@@ -1,6 +1,7 @@
 // Stand-in for the xray and sing-box proxy engines: the Clash-style controller (GET /connections with the
 // traffic totals) and the owning-process lookup for each connection (Linux /proc; best effort).
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
@@ -8,56 +9,59 @@ namespace Core;
 
 static class Controller
 {
+    /// <summary>A bare HTTP/1.1 responder on exactly the configured address (any Host header).</summary>
     public static void Start(string listen)
     {
-        var i = listen.LastIndexOf(':');
-        var host = listen[..i] is "" or "0.0.0.0" or "[::]" ? "*" : listen[..i];
-        var hl = new HttpListener();
-        hl.Prefixes.Add($"http://{host}:{listen[(i + 1)..]}/");
-        hl.Start();
+        var ep = IPEndPoint.Parse(listen.StartsWith(':') ? "0.0.0.0" + listen : listen);
+        var ls = new Socket(ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+        ls.Bind(ep);
+        ls.Listen(64);
         _ = Task.Run(async () =>
         {
             while (true)
             {
-                var ctx = await hl.GetContextAsync();
-                try { Answer(ctx); }
-                catch (Exception e) { Program.Log(0, "controller: " + e.Message); }
-                finally { ctx.Response.Close(); }
+                var s = await ls.AcceptAsync();
+                _ = Task.Run(() => Answer(s));
             }
         });
     }
 
-    static void Answer(HttpListenerContext ctx)
+    static async Task Answer(Socket s)
     {
-        if (ctx.Request.HttpMethod != "GET" || ctx.Request.Url?.AbsolutePath.TrimEnd('/') != "/connections")
+        using var ns = new NetworkStream(s, true);
+        try
         {
-            ctx.Response.StatusCode = 404;
-            return;
+            var line = (await Proxy.ReadHead(ns, [])).Head.Split("\r\n")[0].Split(' ');
+            var ok = line.Length > 2 && line[0] == "GET" && line[1].Split('?')[0].TrimEnd('/') == "/connections";
+            var body = ok ? Connections() : "{\"message\":\"not found\"}"u8.ToArray();
+            await ns.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {(ok ? "200 OK" : "404 Not Found")}\r\nContent-Type: application/json\r\n"
+                + $"Content-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+            await ns.WriteAsync(body);
         }
-        var body = JsonSerializer.SerializeToUtf8Bytes(new
-        {
-            downloadTotal = Interlocked.Read(ref Proxy.DownTotal),
-            uploadTotal = Interlocked.Read(ref Proxy.UpTotal),
-            connections = Proxy.Conns.Values.OrderBy(c => c.Start).Select(c => new
-            {
-                id = c.Id,
-                metadata = new
-                {
-                    network = "tcp", type = c.Type, sourceIP = c.Src.Address.ToString(), sourcePort = c.Src.Port.ToString(),
-                    destinationIP = c.DestIp, destinationPort = c.Port.ToString(), host = c.Host, sniffHost = "",
-                    process = c.Proc, processPath = c.ProcPath,
-                },
-                upload = Interlocked.Read(ref c.Up),
-                download = Interlocked.Read(ref c.Down),
-                start = c.Start.ToString("o"),
-                chains = new[] { c.Chain },
-                rule = c.Rule,
-                rulePayload = c.Payload,
-            }),
-        });
-        ctx.Response.ContentType = "application/json";
-        ctx.Response.OutputStream.Write(body);
+        catch (Exception e) { Program.Log(0, "controller: " + e.Message); }
     }
+
+    static byte[] Connections() => JsonSerializer.SerializeToUtf8Bytes(new
+    {
+        downloadTotal = Interlocked.Read(ref Proxy.DownTotal),
+        uploadTotal = Interlocked.Read(ref Proxy.UpTotal),
+        connections = Proxy.Conns.Values.OrderBy(c => c.Start).Select(c => new
+        {
+            id = c.Id,
+            metadata = new
+            {
+                network = "tcp", type = c.Type, sourceIP = c.Src.Address.ToString(), sourcePort = c.Src.Port.ToString(),
+                destinationIP = c.DestIp, destinationPort = c.Port.ToString(), host = c.Host, sniffHost = "",
+                process = c.Proc, processPath = c.ProcPath,
+            },
+            upload = Interlocked.Read(ref c.Up),
+            download = Interlocked.Read(ref c.Down),
+            start = c.Start.ToString("o"),
+            chains = new[] { c.Chain },
+            rule = c.Rule,
+            rulePayload = c.Payload,
+        }),
+    });
 }
 
 static class Owners

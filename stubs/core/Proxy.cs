@@ -48,6 +48,7 @@ static class Proxy
                     continue;
                 }
                 var ls = new Socket(ib.Ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                if (ib.Ep.Address.Equals(IPAddress.IPv6Any)) ls.DualMode = true;
                 try
                 {
                     ls.Bind(ib.Ep);
@@ -337,7 +338,7 @@ static class Proxy
     }
 
     /// <summary>An HTTP head up to the blank line, and whatever came after it.</summary>
-    static async Task<(string Head, byte[] After)> ReadHead(Stream s, byte[] first)
+    public static async Task<(string Head, byte[] After)> ReadHead(Stream s, byte[] first)
     {
         var buf = new List<byte>(first);
         var chunk = new byte[4096];
