@@ -1,0 +1,36 @@
+// Stand-in for the engine library: ServiceLib.Models.Dto Clash-style controller DTOs (GET /connections), with the
+// controller's lower-case JSON names.
+namespace ServiceLib.Models.Dto;
+
+public class ClashConnections
+{
+    public ulong downloadTotal { get; set; }
+    public ulong uploadTotal { get; set; }
+    public List<ConnectionItem>? connections { get; set; }
+}
+
+public class ConnectionItem
+{
+    public string? id { get; set; }
+    public MetadataItem? metadata { get; set; }
+    public ulong upload { get; set; }
+    public ulong download { get; set; }
+    public DateTime start { get; set; }
+    public List<string>? chains { get; set; }
+    public string? rule { get; set; }
+    public string? rulePayload { get; set; }
+}
+
+public class MetadataItem
+{
+    public string? network { get; set; }
+    public string? type { get; set; }
+    public string? sourceIP { get; set; }
+    public string? sourcePort { get; set; }
+    public string? destinationIP { get; set; }
+    public string? destinationPort { get; set; }
+    public string? host { get; set; }
+    public string? sniffHost { get; set; }
+    public string? process { get; set; }
+    public string? processPath { get; set; }
+}
