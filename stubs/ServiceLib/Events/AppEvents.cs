@@ -13,6 +13,9 @@ public sealed class EventChannel<T>
     public IObservable<T> AsObservable() => _subject.AsObservable();
 
     public void Publish(T value) => _subject.OnNext(value);
+
+    /// <summary>Publishes the default value: the signal of a value-less channel (RxVoid).</summary>
+    public void Publish() => Publish(default!);
 }
 
 public static class AppEvents

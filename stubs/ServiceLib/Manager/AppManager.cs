@@ -71,6 +71,7 @@ public sealed class AppManager
         try
         {
             Logging.SaveLog("AppExitAsync begin");
+            if (Config.SystemProxyItem.SysProxyType == ESysProxyType.ForcedChange) SystemProxy.Apply(Config, false);
             await ConfigHandler.SaveConfig(Config);
             Logging.SaveLog("AppExitAsync end");
         }
