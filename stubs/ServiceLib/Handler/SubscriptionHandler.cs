@@ -2,6 +2,7 @@
 // fetches a subscription's content, with a settable fallback the app installs, and reads the links in it.
 using System.Net;
 using System.Text.RegularExpressions;
+using ServiceLib.Common;
 using ServiceLib.Handler.Fmt;
 using ServiceLib.Models.Entities;
 using ServiceLib.Velrelor;

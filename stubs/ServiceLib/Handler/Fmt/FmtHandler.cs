@@ -106,7 +106,7 @@ public static class FmtHandler
     private static ProfileItem? Vmess(string body)
     {
         var j = JsonNode.Parse(Unbase64(body.Split('#')[0]))!.AsObject();
-        string? S(string k) => j[k]?.ToString();
+        string S(string k) => j[k]?.ToString() ?? "";
         return new ProfileItem
         {
             ConfigType = EConfigType.VMess, Remarks = S("ps"), Address = S("add"),
