@@ -131,6 +131,11 @@ public static class ConfigHandler
         var ids = profiles.Select(p => p.IndexId).ToList();
         var ret = await Try(c => ids.Sum(id => SQLiteHelper.Exec(c, "DELETE FROM ProfileItem WHERE IndexId = @p0", id)));
         await ProfileExManager.Instance.Remove(ids);
+        if (ids.Contains(config.IndexId))
+        {
+            config.IndexId = "";
+            await SaveConfig(config);
+        }
         return ret;
     }
 
