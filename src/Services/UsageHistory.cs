@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ServiceLib.Models;
+using Dto = ServiceLib.Models.Dto;
 using ServiceLib.Satra;
 
 namespace v2rayN.Desktop.Velrelor.Services;

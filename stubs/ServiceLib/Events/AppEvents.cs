@@ -1,21 +1,31 @@
 // Stand-in for the engine library: ServiceLib.Events, the app-wide event channels (AppEvents) and EventChannel<T>.
-using System.Reactive.Linq;
-using System.Reactive.Subjects;
 using ServiceLib.Models.Dto;
 
 namespace ServiceLib.Events;
 
 /// <summary>A broadcast channel: Publish hands a value to every current subscriber of AsObservable().</summary>
-public sealed class EventChannel<T>
+public sealed class EventChannel<T> : IObservable<T>
 {
-    private readonly Subject<T> _subject = new();
+    private IObserver<T>[] _observers = [];
+    private readonly object _gate = new();
 
-    public IObservable<T> AsObservable() => _subject.AsObservable();
+    public IObservable<T> AsObservable() => this;
 
-    public void Publish(T value) => _subject.OnNext(value);
+    public void Publish(T value)
+    {
+        foreach (var o in Volatile.Read(ref _observers)) o.OnNext(value);
+    }
 
-    /// <summary>Publishes the default value: the signal of a value-less channel (RxVoid).</summary>
-    public void Publish() => Publish(default!);
+    public IDisposable Subscribe(IObserver<T> observer)
+    {
+        lock (_gate) _observers = [.. _observers, observer];
+        return new Unsubscriber(() => { lock (_gate) _observers = _observers.Where(o => o != observer).ToArray(); });
+    }
+
+    private sealed class Unsubscriber(Action dispose) : IDisposable
+    {
+        public void Dispose() => dispose();
+    }
 }
 
 public static class AppEvents
