@@ -16,6 +16,9 @@ public sealed class EventChannel<T> : IObservable<T>
         foreach (var o in Volatile.Read(ref _observers)) o.OnNext(value);
     }
 
+    /// <summary>Publishes the default value: the signal of a value-less channel (RxVoid).</summary>
+    public void Publish() => Publish(default!);
+
     public IDisposable Subscribe(IObserver<T> observer)
     {
         lock (_gate) _observers = [.. _observers, observer];
