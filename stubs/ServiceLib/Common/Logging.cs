@@ -1,5 +1,6 @@
-// Stand-in for the engine library: ServiceLib.Common.Logging. Writes app and engine lines to guiLogs/ and hands
-// each formatted line to Sink (the start points it at the in-app log buffer). Never throws.
+// Stand-in for the engine library: ServiceLib.Common.Logging. Writes app and engine lines to guiLogs/ (unless
+// Config.GuiItem.EnableLog is off) and hands each formatted line to Sink (the start points it at the in-app log
+// buffer). Never throws.
 namespace ServiceLib.Common;
 
 public static class Logging
@@ -18,8 +19,10 @@ public static class Logging
     {
         try
         {
-            lock (Gate)
-                File.AppendAllText(Utils.GetLogPath($"{DateTime.Now:yyyy-MM-dd}.txt"), line + Environment.NewLine);
+            // GuiItem.EnableLog turns the log file off; the in-app buffer still gets every line.
+            if (Manager.AppManager.Instance.LoadedConfig?.GuiItem.EnableLog != false)
+                lock (Gate)
+                    File.AppendAllText(Utils.GetLogPath($"{DateTime.Now:yyyy-MM-dd}.txt"), line + Environment.NewLine);
         }
         catch { }
         try { Sink?.Invoke(line); } catch { }

@@ -40,7 +40,12 @@ public static class ConfigHandler
         {
             var path = Utils.GetConfigPath(ConfigFile);
             var tmp = path + ".tmp";
-            await File.WriteAllTextAsync(tmp, JsonUtils.Serialize(config, true, false)).ConfigureAwait(false);
+            string json;
+            // Another thread may be changing a list in the config right now; that throws, so try again.
+            for (var i = 0; ; i++)
+                try { json = JsonUtils.Serialize(config, true, false); break; }
+                catch (InvalidOperationException) when (i < 3) { await Task.Delay(20).ConfigureAwait(false); }
+            await File.WriteAllTextAsync(tmp, json).ConfigureAwait(false);
             File.Move(tmp, path, true);
             return 0;
         }

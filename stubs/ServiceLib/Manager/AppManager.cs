@@ -20,6 +20,9 @@ public sealed class AppManager
     /// <summary>The configuration; loaded from guiConfigs/guiNConfig.json on first access (or by InitConfig).</summary>
     public Config Config => _config ?? InitConfig();
 
+    /// <summary>The configuration if it is loaded already (Logging reads it without causing a load).</summary>
+    internal Config? LoadedConfig => _config;
+
     /// <summary>(Re)loads the configuration from disk; a missing or unreadable file gives the defaults.</summary>
     public Config InitConfig()
     {
