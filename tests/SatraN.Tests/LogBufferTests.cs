@@ -1,3 +1,4 @@
+using ServiceLib.Common;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
 
@@ -32,9 +33,12 @@ public class LogBufferTests
     public void LevelIsReadFromTheLineAndTheLogsPageFilterKeepsThatLevelAndAbove()
     {
         var tag = Guid.NewGuid().ToString("N");
-        foreach (var t in new[] { "2026/12/14 03:20:00 [Warning] warn", "2026/12/14 03:20:00 [Debug] debug",
-                     "2026/12/14 03:20:00.123 [Error] boom: System.Exception error", "2026/12/14 03:20:00.123 plain info" })
-            LogBuffer.Add($"{t} {tag}");
+        // As the start joins them: the app's log lines and the engine output it forwards.
+        Logging.Sink = LogBuffer.Add;
+        Logging.SaveLog($"2026/12/14 03:20:00 [Warning] warn {tag}");
+        Logging.SaveLog($"2026/12/14 03:20:00 [Debug] debug {tag}");
+        Logging.SaveLog("boom", new Exception($"error {tag}"));
+        Logging.SaveLog($"plain info {tag}");
         var mine = LogBuffer.Drain().Where(l => l.Text.EndsWith(tag)).ToList();
         Assert.Equal([LogBuffer.Lvl.Warn, LogBuffer.Lvl.Debug, LogBuffer.Lvl.Error, LogBuffer.Lvl.Info],
             mine.Select(l => l.Level));
