@@ -28,7 +28,8 @@ public enum EInboundProtocol
 /// <summary>What connecting does to the system proxy: clear it, or point it at the local port.</summary>
 public enum ESysProxyType { ForcedClear = 0, ForcedChange = 1 }
 
-public enum ESpeedActionType { Realping, Speedtest, Mixedtest }
+/// <summary>Which test a batch runs: delay through the server, or download speed.</summary>
+public enum ESpeedActionType { Realping, Speedtest }
 
 /// <summary>Built-in routing/DNS preset per region.</summary>
 public enum EPresetType { Default = 0, Russia = 1, Iran = 2 }
