@@ -75,6 +75,7 @@ public sealed class AppManager
         {
             Logging.SaveLog("AppExitAsync begin");
             if (Config.SystemProxyItem.SysProxyType == ESysProxyType.ForcedChange) SystemProxy.Apply(Config, false);
+            await CoreManager.Instance.CoreStop();
             await ConfigHandler.SaveConfig(Config);
             Logging.SaveLog("AppExitAsync end");
         }
