@@ -1,4 +1,5 @@
 using ServiceLib.Satra;
+using v2rayN.Desktop.Velrelor;
 using Xunit;
 
 namespace SatraN.Tests;
@@ -17,6 +18,7 @@ public class ModesTests
         Assert.Equal(["socks", "proxy", "tun"], ConnModes.All);
         Assert.False(ConnModes.IsValid(""));
         Assert.Equal(["mode_proxy_only", "mode_proxy", "mode_vpn"], ConnModes.All.Select(ConnModes.Label));
+        Assert.All(ConnModes.All, m => Assert.True(L.Has(ConnModes.Label(m))));
     }
 
     [Fact]
@@ -43,8 +45,10 @@ public class ModesTests
         foreach (var m in ProfileModes.All)
         {
             Assert.True(ProfileModes.Details(m, true).Count >= ProfileModes.Details(m, false).Count);
-            Assert.All(ProfileModes.Details(m, true), d => Assert.True(d.Key.StartsWith("md_") && d.Why.StartsWith("why_") && d.Value.Length > 0));
-            Assert.All(ProfileModes.Changes(m, true), c => Assert.StartsWith("ch_", c.Key));
+            // The info sheet and the checklist show these keys' texts.
+            Assert.All(ProfileModes.Details(m, true), d => Assert.True(L.Has(d.Key) && L.Has(d.Why) && d.Value.Length > 0, d.Key));
+            Assert.All(ProfileModes.Changes(m, true), c => Assert.True(L.Has(c.Key), c.Key));
+            Assert.True(L.Has("mode_" + m) && L.Has("pro_" + m + "_1") && L.Has("con_" + m + "_1"), m);
         }
     }
 
