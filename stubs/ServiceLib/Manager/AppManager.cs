@@ -35,9 +35,6 @@ public sealed class AppManager
     public Task<List<SubItem>> SubItems() => SQLiteHelper.Instance.RunAsync(c =>
         SQLiteHelper.Query(c, "SELECT Data FROM SubItem ORDER BY Sort, rowid", r => JsonUtils.Deserialize<SubItem>(r.GetString(0))!));
 
-    public async Task<SubItem?> GetSubItem(string? id)
-        => (await SubItems()).FirstOrDefault(s => s.Id == id);
-
     /// <summary>Servers of one subscription in list order; "" = all servers.</summary>
     public Task<List<ProfileItem>> ProfileItems(string subid) => Profiles<ProfileItem>(subid);
 

@@ -31,7 +31,6 @@ public class Config
 public class InItem
 {
     public int LocalPort { get; set; } = 10808;
-    public string Protocol { get; set; } = "socks";
     public bool UdpEnabled { get; set; } = true;
     public bool SniffingEnabled { get; set; } = true;
     public bool RouteOnly { get; set; }
@@ -188,6 +187,5 @@ public class KeyEventItem
     public EGlobalHotkey EGlobalHotkey { get; set; }
     public bool Alt { get; set; }
     public bool Control { get; set; }
-    public bool Shift { get; set; }
     public int? KeyCode { get; set; }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine library: ServiceLib.Models.Dto Clash-style controller DTOs (GET /connections), with the
-// controller's lower-case JSON names.
+// controller's lower-case JSON names; only the fields the app reads (the rest of each reply is ignored).
 namespace ServiceLib.Models.Dto;
 
 public class ClashConnections
@@ -15,20 +15,10 @@ public class ConnectionItem
     public MetadataItem? metadata { get; set; }
     public ulong upload { get; set; }
     public ulong download { get; set; }
-    public DateTime start { get; set; }
-    public List<string>? chains { get; set; }
-    public string? rule { get; set; }
-    public string? rulePayload { get; set; }
 }
 
 public class MetadataItem
 {
-    public string? network { get; set; }
-    public string? type { get; set; }
-    public string? sourceIP { get; set; }
-    public string? sourcePort { get; set; }
-    public string? destinationIP { get; set; }
-    public string? destinationPort { get; set; }
     public string? host { get; set; }
     public string? sniffHost { get; set; }
     public string? process { get; set; }

@@ -8,10 +8,5 @@ public class CoreInfo
     public ECoreType CoreType { get; set; }
     /// <summary>Executable base names to look for, in order (e.g. "xray"; ".exe" is added on Windows).</summary>
     public List<string> CoreExes { get; set; } = [];
-    /// <summary>Arguments to run a config; "{0}" is the config file.</summary>
-    public string Arguments { get; set; } = "";
     /// <summary>Folder under bin/ (e.g. "xray", "sing_box").</summary>
-    public string Folder { get; set; } = "";
-    /// <summary>Argument that prints the version.</summary>
-    public string VersionArg { get; set; } = "version";
-}
+    public string Folder { get; set; } = "";}

@@ -21,11 +21,9 @@ public class ServerTestItem
     public bool AllowTest { get; set; }
 }
 
-/// <summary>One statistics tick: traffic through the proxy and direct in KB during the tick.</summary>
+/// <summary>One statistics tick: traffic through the proxy in KB during the tick.</summary>
 public class ServerSpeedItem
 {
     public long ProxyUp { get; set; }
     public long ProxyDown { get; set; }
-    public long DirectUp { get; set; }
-    public long DirectDown { get; set; }
 }
