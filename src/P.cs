@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using ReactiveUI;
-using System.Reactive;
 
 namespace v2rayN.Desktop.Velrelor;
 

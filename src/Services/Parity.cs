@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.IO.Compression;
 using Avalonia.Controls;
 using Avalonia.Media;
 using ServiceLib.Common;
