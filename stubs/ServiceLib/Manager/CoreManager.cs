@@ -25,6 +25,7 @@ public class CoreManager
     private readonly StatisticsManager _stats = new();
     private ProcessService? _main;
     private bool _viaHelper;
+    private int _gen; // bumped by every stop, so a late TUN watch of an earlier start stays quiet
 
     /// <summary>The main engine is alive (the helper's engine counts while its session lasts).</summary>
     public bool CoreRunning => _main?.IsRunning == true || _viaHelper;
@@ -57,10 +58,11 @@ public class CoreManager
             Logging.SaveLog($"engine start: {Path.GetFileName(exe)} for {node.Remarks} ({node.ConfigType}){(tun ? ", TUN" : "")}");
             if (tun && !Utils.IsAdministrator())
             {
-                if (await HelperStartAsync(exe, file))
+                if (await TunHelper.StartAsync(exe, file))
                 {
-                    _viaHelper = TunRunning = true;
+                    _viaHelper = true;
                     StartStats();
+                    _ = WatchTunAsync(null, _gen);
                 }
                 else
                     TunFailed?.Invoke("the TUN helper did not start the engine");
@@ -73,7 +75,7 @@ public class CoreManager
                 return;
             }
             StartStats();
-            if (tun) _ = WatchTunAsync(p);
+            if (tun) _ = WatchTunAsync(p, _gen);
         }
         finally
         {
@@ -81,15 +83,22 @@ public class CoreManager
         }
     }
 
-    /// <summary>TUN is up once the engine outlives its first seconds; an early exit is a TUN failure.</summary>
-    private async Task WatchTunAsync(ProcessService p)
+    /// <summary>TUN is up once the engine's controller answers; an engine that exits or stays silent for 5 s is a
+    /// TUN failure.</summary>
+    private async Task WatchTunAsync(ProcessService? p, int gen)
     {
-        var exited = await p.ExitsWithinAsync(2500);
-        if (_main != p) return;
-        if (!exited)
-            TunRunning = true;
-        else
-            TunFailed?.Invoke(p.LastLine.Length > 0 ? p.LastLine : "the engine exited");
+        for (var i = 0; i < 25 && p?.IsRunning != false; i++)
+        {
+            await Task.Delay(200);
+            if (gen != _gen) return;
+            if (await ClashApiManager.Instance.GetConnections() != null && gen == _gen)
+            {
+                TunRunning = true;
+                return;
+            }
+        }
+        if (gen == _gen)
+            TunFailed?.Invoke(p?.LastLine is { Length: > 0 } l ? l : "the engine did not come up");
     }
 
     private void StartStats()
@@ -107,6 +116,7 @@ public class CoreManager
 
     private async Task StopLocked()
     {
+        _gen++;
         _stats.Stop();
         TunRunning = false;
         if (_main is { } p)
@@ -118,14 +128,9 @@ public class CoreManager
         if (_viaHelper)
         {
             _viaHelper = false;
-            await HelperStopAsync();
+            await TunHelper.StopAsync();
         }
     }
-
-    // Interim until the TUN helper's GUI side (ServiceLib.Velrelor.TunHelper) is in the tree: no helper answers.
-    private static Task<bool> HelperStartAsync(string exe, string file) => Task.FromResult(false);
-
-    private static Task HelperStopAsync() => Task.CompletedTask;
 
     public Task<ProcessService?> LoadCoreConfigSpeedtest(ServerTestItem item) => LoadCoreConfigSpeedtest([item]);
 
