@@ -128,7 +128,10 @@ public static class ServerEditor
     static void Edit(ProfileItem? src)
     {
         var item = src ?? new ProfileItem { ConfigType = EConfigType.VLESS, Security = "none" };
-        var busy = true; // set while the editor itself fills the boxes, so their events are ignored
+        // busy is set while the editor itself fills the boxes; mine is the link it last wrote. A box raises
+        // TextChanged later (posted), so both guards also compare the boxes with the server.
+        var busy = true;
+        string? mine = null;
         var kinds = Kinds.Contains(item.ConfigType) ? Kinds : [.. Kinds, item.ConfigType];
         var proto = Pick(kinds.Select(k => k.ToString()).ToArray());
         var ctl = Specs.ToDictionary(s => s.Key, s => Make(s.Key));
@@ -170,14 +173,14 @@ public static class ServerEditor
         void Link()
         {
             busy = true;
-            raw.Text = FmtHandler.GetShareUri(item) ?? "";
+            raw.Text = mine = FmtHandler.GetShareUri(item) ?? "";
             noLink.IsVisible = !Kinds.Contains(item.ConfigType);
             raw.IsVisible = !noLink.IsVisible;
             busy = false;
         }
         void Changed()
         {
-            if (busy) return;
+            if (busy || Specs.Where(s => s.Shown(item.ConfigType)).All(s => Get(ctl[s.Key]) == s.Read(item))) return;
             Collect();
             Link();
         }
@@ -189,7 +192,7 @@ public static class ServerEditor
         }
         proto.SelectionChanged += (_, _) =>
         {
-            if (busy || proto.SelectedItem is not string k) return;
+            if (busy || proto.SelectedItem is not string k || k == item.ConfigType.ToString()) return;
             Collect();
             item.ConfigType = Enum.Parse<EConfigType>(k);
             // The other protocol's method or encryption means nothing here: the new one's first option replaces it.
@@ -200,7 +203,7 @@ public static class ServerEditor
         };
         raw.TextChanged += (_, _) =>
         {
-            if (busy || FmtHandler.ResolveConfig(raw.Text, out _) is not { } r) return;
+            if (busy || raw.Text == mine || FmtHandler.ResolveConfig(raw.Text, out _) is not { } r) return;
             // The link describes the server; what it is in this app (id, subscription, engine, mux) stays.
             (r.IndexId, r.Subid, r.CoreType, r.MuxEnabled) = (item.IndexId, item.Subid, item.CoreType, item.MuxEnabled);
             item = r;
