@@ -38,7 +38,8 @@ public class EngineTests : IAsyncLifetime
         var file = Path.Combine(Path.GetTempPath(), $"satra-test-server-{_serverPort}.json");
         await File.WriteAllTextAsync(file, $$$"""
             {"inbounds":[{"tag":"in","listen":"127.0.0.1","port":{{{_serverPort}}},"protocol":"socks","settings":{"auth":"noauth"}}],
-             "outbounds":[{"tag":"direct","protocol":"freedom"}]}
+             "outbounds":[{"tag":"block","protocol":"blackhole"},{"tag":"direct","protocol":"freedom"}],
+             "routing":{"rules":[{"type":"field","ip":["127.0.0.0/8"],"outboundTag":"direct"}]}}
             """);
         _server = Process.Start(new ProcessStartInfo(Utils.GetBinPath("xray", "xray"), ["run", "-c", file])
             { RedirectStandardOutput = true, RedirectStandardError = true })!;

@@ -1,6 +1,7 @@
 // Stand-in for the engine library's status bar view model (ServiceLib.ViewModels): system proxy on/off, TUN mode
 // on/off and the availability check of the running engine through the local SOCKS port.
 using System.Net;
+using System.Net.Sockets;
 using ReactiveUI;
 using ServiceLib.Common;
 using ServiceLib.Enums;
@@ -45,7 +46,7 @@ public class StatusBarViewModel : ReactiveObject
         if (!on)
             return true;
         // The engine reports TUN up or dies; the wait is bounded.
-        for (var i = 0; i < 50 && !CoreManager.Instance.TunRunning && CoreManager.Instance.CoreRunning; i++)
+        for (var i = 0; i < 60 && !CoreManager.Instance.TunRunning && CoreManager.Instance.CoreRunning; i++)
             await Task.Delay(100);
         if (CoreManager.Instance.TunRunning)
             return true;
@@ -56,14 +57,27 @@ public class StatusBarViewModel : ReactiveObject
         return false;
     }
 
-    /// <summary>Pings SpeedPingTestUrl through the local SOCKS port; Time is the delay in ms, 0 or less when the
-    /// server does not answer.</summary>
+    /// <summary>Pings SpeedPingTestUrl through the local SOCKS port, once it listens (an engine just started may
+    /// need a moment); Time is the delay in ms, 0 or less when the server does not answer.</summary>
     public async Task<AvailabilityCheckResult?> TestServerAvailability()
     {
         var port = AppManager.Instance.GetLocalPort(EInboundProtocol.socks);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         try
         {
+            for (var i = 0; i < 30; i++)
+            {
+                using var probe = new TcpClient();
+                try
+                {
+                    await probe.ConnectAsync(Global.Loopback, port, cts.Token);
+                    break;
+                }
+                catch (SocketException)
+                {
+                    await Task.Delay(100, cts.Token);
+                }
+            }
             return new() { Time = await ConnectionHandler.GetRealPingTime(new WebProxy($"socks5://{Global.Loopback}:{port}"), cts.Token) };
         }
         catch (Exception ex)
