@@ -9,6 +9,7 @@ using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Dto;
 using ServiceLib.Models.Entities;
+using ServiceLib.ViewModels;
 using v2rayN.Desktop.Velrelor;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
@@ -23,6 +24,16 @@ public class ConnectModeTests
     static readonly Lazy<Task<(ProfileItem Socks, ProfileItem Http)>> Servers = new(SetUpAsync);
     static string _pingUrl = "";
     static SatraCore Core => SatraCore.I;
+
+    /// <summary>SatraCore over a MainWindowViewModel and the shell in a shown window, as the start makes them.</summary>
+    static void Shell()
+    {
+        if (SatraShell.I != null) return;
+        _ = new SatraCore(new MainWindowViewModel());
+        var w = new Avalonia.Controls.Window { Width = 1100, Height = 760 };
+        w.Content = new SatraShell(w);
+        w.Show();
+    }
 
     static int FreePort()
     {
@@ -64,7 +75,7 @@ public class ConnectModeTests
         _pingUrl = $"http://127.0.0.1:{((IPEndPoint)ping.LocalEndpoint).Port}/";
         cfg.TunModeItem.EnableTun = false;
         VelrelorState.I.AutoStart = VelrelorState.I.SmartConnect = false;
-        TestApp.Shell();
+        Shell();
         await ConfigHandler.RemoveServers(cfg, (await AppManager.Instance.ProfileItems("")).Where(p => p.Remarks.StartsWith("mode-")).ToList());
         var a = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "mode-socks", Address = "127.0.0.1", Port = socks };
         var b = new ProfileItem { ConfigType = EConfigType.HTTP, Remarks = "mode-http", Address = "127.0.0.1", Port = http };
