@@ -1,9 +1,29 @@
 using Avalonia;
+using ReactiveUI.Avalonia;
+using v2rayN.Desktop.Velrelor.Services;
 
 namespace v2rayN.Desktop.Velrelor;
 
 public static class Program
 {
     [STAThread]
-    public static int Main(string[] args) => 0;
+    public static int Main(string[] args)
+    {
+        // The TUN helper runs as a service or root process, with no UI.
+        if (args.Any(a => a is "--helper" or "--helper-install" or "--helper-uninstall"))
+            return HelperHost.Run(args);
+
+        Logging.Sink = LogBuffer.Add;
+        _ = AppManager.Instance.Config; // loads guiNConfig.json; L.Lang reads it
+        VelrelorState.Load();
+        Identity.Apply();
+        Hardening.ApplyAsync().GetAwaiter().GetResult();
+
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        VelrelorState.Save();
+        return 0;
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UsePlatformDetect().UseReactiveUI(_ => { });
 }
