@@ -25,7 +25,6 @@ public class StartTests
             Assert.Same(window, TopLevel.GetTopLevel(SatraShell.I.Page(page)!.View));
         }
         Assert.NotEmpty(TrayIcon.GetIcons(Application.Current!)![0].Menu!.Items);
-        window.Close();
     }
 
     [Fact]
