@@ -37,7 +37,12 @@ public partial class MainWindowViewModel
                 {
                     if (subs.Any(s => string.Equals(s.Url?.Trim(), line, StringComparison.OrdinalIgnoreCase)))
                         continue;
-                    var sub = new SubItem { Remarks = new Uri(line).Host, Url = line, Enabled = true, Sort = ++sort };
+                    var u = new Uri(line);
+                    var sub = new SubItem
+                    {
+                        Remarks = u.Fragment.Length > 1 ? Uri.UnescapeDataString(u.Fragment[1..]) : u.Host,
+                        Url = line, Enabled = true, Sort = ++sort,
+                    };
                     await ConfigHandler.AddSubItem(config, sub);
                     subs.Add(sub);
                 }
