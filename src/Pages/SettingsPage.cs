@@ -165,15 +165,17 @@ public class SettingsPage : IPage
         _body.Children.Add(Ui.Card(Ui.V(10,
             Ui.Caption(L.S("routing_region_d"), P.Text3),
             Segmented(new[] { L.S("routing_iran"), L.S("routing_russia"), L.S("routing_china") },
-                System.Math.Max(0, System.Array.IndexOf(routes, st.Routing)), i =>
+                System.Math.Max(0, System.Array.IndexOf(routes, st.Routing)), async i =>
                 {
                     st.Routing = routes[i];
                     VelrelorState.Save();
                     LocalRules.ApplyDirectDnsAsync(routes[i]);
-                    // The regional preset is reapplied only while smart routing is on.
+                    // The regional preset is reapplied only while smart routing is on, and the local
+                    // rules with it, so the old region's direct rules go.
                     if (st.SmartRouting)
                     {
-                        SatraCore.I.Main.ApplyRegionalPreset(LocalRules.Preset(routes[i]));
+                        await SatraCore.I.Main.ApplyRegionalPreset(LocalRules.Preset(routes[i]));
+                        await SatraCore.I.ApplyLocalLimitsAsync();
                     }
                     SatraCore.I.Notify(L.S("routing") + " · OK");
                     Refresh();
