@@ -104,8 +104,10 @@ public static class ServerEditor
         }
     }
 
-    public static void Open(ProfileItemModel? p = null) => Run(async () =>
-        Edit(p == null ? null : await Task.Run(() => AppManager.Instance.GetProfileItem(p.IndexId))));
+    // The stored server is read at once (the database work runs off this thread), so the QA channel's
+    // edset lines that follow `editor N` find the editor open.
+    public static void Open(ProfileItemModel? p = null)
+        => Edit(p == null ? null : AppManager.Instance.GetProfileItem(p.IndexId).GetAwaiter().GetResult());
 
     public static void ShowQr(ProfileItemModel p) => Run(async () =>
     {
@@ -201,14 +203,16 @@ public static class ServerEditor
             Fill();
             Link();
         };
-        raw.TextChanged += (_, _) =>
+        void FromLink()
         {
             if (busy || raw.Text == mine || FmtHandler.ResolveConfig(raw.Text, out _) is not { } r) return;
             // The link describes the server; what it is in this app (id, subscription, engine, mux) stays.
             (r.IndexId, r.Subid, r.CoreType, r.MuxEnabled) = (item.IndexId, item.Subid, item.CoreType, item.MuxEnabled);
             item = r;
+            mine = raw.Text;
             Fill();
-        };
+        }
+        raw.TextChanged += (_, _) => FromLink();
 
         Action close = () => { };
         async Task Save()
@@ -225,7 +229,7 @@ public static class ServerEditor
         Action<string, string> set = (k, v) =>
         {
             if (k == "protocol") Set(proto, Enum.Parse<EConfigType>(v, true).ToString());
-            else if (k == "raw") raw.Text = v;
+            else if (k == "raw") { raw.Text = v; FromLink(); }
             else if (ctl.TryGetValue(k, out var c)) Set(c, v);
         };
         Action save = () => Run(Save);
