@@ -58,7 +58,8 @@ public static class ServerEditor
         new("transport", "ed_transport", p => p.GetNetwork(), (p, v) => p.Network = v, Streamed, true),
         new("security", "ed_security", p => p.StreamSecurity.Length == 0 ? "none" : p.StreamSecurity,
             (p, v) => p.StreamSecurity = v == "none" ? "" : v, Streamed, true),
-        new("header", "ed_header", p => p.HeaderType, (p, v) => p.HeaderType = v, Streamed, true),
+        // tcp's "none" header means nothing to grpc and xhttp, whose field holds a mode.
+        new("header", "ed_header", p => p.HeaderType, (p, v) => p.HeaderType = v == "none" && p.Network is "grpc" or "xhttp" ? "" : v, Streamed, true),
     ];
 
     static bool Streamed(EConfigType t) => Is(t, EConfigType.VMess, EConfigType.VLESS, EConfigType.Trojan);
