@@ -25,5 +25,5 @@ public static class Program
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UsePlatformDetect().UseReactiveUI(_ => { });
+        AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont().UseReactiveUI(_ => { });
 }
