@@ -60,6 +60,10 @@ public class ProcessService
             p.OutputDataReceived += onLine;
             p.ErrorDataReceived += onLine;
             if (!p.Start()) return null;
+            // An engine never outlives the program that started it.
+            EventHandler kill = (_, _) => { try { p.Kill(); } catch { } };
+            AppDomain.CurrentDomain.ProcessExit += kill;
+            p.Exited += (_, _) => AppDomain.CurrentDomain.ProcessExit -= kill;
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             return svc;
