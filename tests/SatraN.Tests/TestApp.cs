@@ -1,16 +1,21 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
+using v2rayN.Desktop.Velrelor;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(SatraN.Tests.TestApp))]
+// The app keeps global state (config, database, the core object): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SatraN.Tests;
 
-/// The headless application UI tests run in (until the app's own App class can be used here).
-public class TestApp : Application
+/// <summary>The app's own Application (theme and styles) on the headless platform.</summary>
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    /// <summary>No test dials the Hub origin address the code names: it points at this machine.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PointHubAtThisMachine() => Environment.SetEnvironmentVariable("SATRA_HUB_ORIGIN", "127.0.0.1");
 
-    public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
