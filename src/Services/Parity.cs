@@ -127,6 +127,7 @@ public static class Parity
                 }
             }
 
+            VelrelorState.Load(); // later state saves (the exit's) must write the restored state, not the old one
             Relaunch();
             return null;
         }

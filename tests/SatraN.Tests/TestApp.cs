@@ -14,8 +14,14 @@ public static class TestApp
 {
     /// <summary>No test dials the Hub origin address the code names: it points at this machine.</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void PointHubAtThisMachine() => Environment.SetEnvironmentVariable("SATRA_HUB_ORIGIN", "127.0.0.1");
+    internal static void PointHubAtThisMachine()
+    {
+        Environment.SetEnvironmentVariable("SATRA_HUB_ORIGIN", "127.0.0.1");
+        // The per-user state key and the autostart entry go to a temp folder, not the real user's ~/.config.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("satra-xdg").FullName);
+    }
 
+    /// <summary>Skia drawing: bitmaps hold real pixels (the LAN share test reads back its QR code).</summary>
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
