@@ -22,8 +22,10 @@ public class LanguageTests
 
         async Task Run(string cmd)
         {
-            await File.WriteAllTextAsync(Path.Combine(dir, "cmd"), cmd + "\n");
-            for (var i = 0; i < 100 && !(File.Exists(log) && (await File.ReadAllTextAsync(log)).Contains(cmd)); i++)
+            // Written aside and moved in, so the channel never reads a half-written file.
+            await File.WriteAllTextAsync(Path.Combine(dir, "next"), cmd + "\n");
+            File.Move(Path.Combine(dir, "next"), Path.Combine(dir, "cmd"));
+            for (var i = 0; i < 300 && !(File.Exists(log) && (await File.ReadAllTextAsync(log)).Contains(cmd)); i++)
                 await Task.Delay(100);
             Assert.Contains("ok " + cmd, await File.ReadAllTextAsync(log));
         }
