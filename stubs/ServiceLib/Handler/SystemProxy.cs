@@ -14,8 +14,8 @@ public static class SystemProxy
     public static void Apply(Config config, bool on)
     {
         config.SystemProxyItem.SysProxyType = on ? ESysProxyType.ForcedChange : ESysProxyType.ForcedClear;
-        var socks = AppManager.Instance.GetLocalPort(EInboundProtocol.socks);
-        var http = AppManager.Instance.GetLocalPort(EInboundProtocol.socks2);
+        // The main local inbound is mixed: it takes HTTP and SOCKS on one port.
+        var port = AppManager.Instance.GetLocalPort(EInboundProtocol.socks);
         var skip = config.SystemProxyItem.SystemProxyExceptions.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         try
         {
@@ -25,7 +25,7 @@ public static class SystemProxy
                 key.SetValue("ProxyEnable", on ? 1 : 0);
                 if (on)
                 {
-                    key.SetValue("ProxyServer", $"{Global.Loopback}:{http}");
+                    key.SetValue("ProxyServer", $"{Global.Loopback}:{port}");
                     key.SetValue("ProxyOverride", string.Join(';', skip.Append("<local>")));
                 }
             }
@@ -33,7 +33,7 @@ public static class SystemProxy
             {
                 if (on)
                 {
-                    foreach (var (schema, port) in new[] { ("http", http), ("https", http), ("socks", socks) })
+                    foreach (var schema in new[] { "http", "https", "socks" })
                     {
                         Run(gs, "set", $"org.gnome.system.proxy.{schema}", "host", Global.Loopback);
                         Run(gs, "set", $"org.gnome.system.proxy.{schema}", "port", port.ToString());
