@@ -2,7 +2,12 @@
 // answers the Hub token API that HubClient calls (devices, limits, owner PIN), keeping its state in memory.
 // Start: dotnet run --project stubs/hub -- --urls http://127.0.0.1:8787 [--sub-file PATH] [--sub-token demo]
 //        [--upload N] [--download N] [--total N] [--expire UNIXSECONDS] [--title T] [--announce A]
-//        [--support-url U] [--renew-url U] [--web-page-url U]
+//        [--support-url U] [--renew-url U] [--web-page-url U] [--dl-dir DIR]
+// The Hub's app update feed and downloads (/velrelor/dl/) and its GitHub release mirror (/satra/dl/mirror/) come from
+// --dl-dir: DIR/<version>/<file> are releases, DIR/mirror/<owner>/<repo>/releases/... mirrored files. The app reaches
+// them at https://hub.example:2097 dialled at SATRA_HUB_ORIGIN, so serve them with --urls https://127.0.0.1:2097
+// --Kestrel:Certificates:Default:Path=CERT.pem --Kestrel:Certificates:Default:KeyPath=KEY.pem (a hub.example
+// certificate from a CA the app trusts, e.g. through SSL_CERT_FILE).
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -160,6 +165,27 @@ app.MapPost("/pin", (HttpRequest r, JsonObject body) => Auth(r, false, _ =>
     pin = nw;
     return Results.Json(new { ok = true });
 }));
+
+// latest.json names the highest version under --dl-dir and each of its files with its sha256.
+var dlDir = Path.GetFullPath(cfg["dl-dir"] ?? Path.Combine(AppContext.BaseDirectory, "dl"));
+app.MapGet("/velrelor/dl/latest.json", () =>
+{
+    var latest = (Directory.Exists(dlDir) ? Directory.GetDirectories(dlDir) : []).Select(Path.GetFileName)
+        .Where(v => Version.TryParse(v, out _)).MaxBy(v => Version.Parse(v!));
+    if (latest == null) return Err(404, "no_release", "No release");
+    var files = new JsonObject();
+    foreach (var f in Directory.GetFiles(Path.Combine(dlDir, latest)))
+        files[Path.GetFileName(f)] = new JsonObject
+        {
+            ["url"] = latest + "/" + Path.GetFileName(f),
+            ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(f))).ToLowerInvariant(),
+        };
+    return Results.Json(new JsonObject { ["version"] = latest, ["files"] = files });
+});
+IResult DlFile(string path) => File.Exists(Path.Combine(dlDir, path))
+    ? Results.File(Path.Combine(dlDir, path), "application/octet-stream") : Err(404, "not_found", "No such file");
+app.MapGet("/velrelor/dl/{**path}", (string path) => DlFile(path));
+app.MapGet("/satra/dl/mirror/{**path}", (string path) => DlFile(Path.Combine("mirror", path)));
 
 app.Run();
 

@@ -12,9 +12,14 @@ namespace SatraN.Tests;
 /// <summary>The app's own Application (theme and styles) on the headless platform.</summary>
 public static class TestApp
 {
-    /// <summary>No test dials the Hub origin address the code names: it points at this machine.</summary>
+    /// <summary>No test dials the Hub origin address the code names: it points at this machine. Nor does the update
+    /// ladder's direct route look up outside hosts (SATRA_TEST_BLOCK_DIRECT).</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void PointHubAtThisMachine() => Environment.SetEnvironmentVariable("SATRA_HUB_ORIGIN", "127.0.0.1");
+    internal static void PointHubAtThisMachine()
+    {
+        Environment.SetEnvironmentVariable("SATRA_HUB_ORIGIN", "127.0.0.1");
+        Environment.SetEnvironmentVariable("SATRA_TEST_BLOCK_DIRECT", "1");
+    }
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
