@@ -79,25 +79,36 @@ public partial class MainWindowViewModel
                 Logging.SaveLog($"subscription {sub.Remarks}: no servers received");
                 continue;
             }
-            // a server that is still listed keeps its IndexId, so the active one stays active
-            var old = (await AppManager.Instance.ProfileItems(sub.Id) ?? []).ToList();
-            foreach (var item in items)
+            // a server that is still listed keeps its IndexId, so the active one stays active;
+            // overlapping updates replace one after the other
+            await _subWrite.WaitAsync();
+            try
             {
-                var same = old.FirstOrDefault(o => Key(o) == Key(item));
-                if (same != null)
-                    old.Remove(same);
-                item.IndexId = same?.IndexId ?? "";
-                item.Subid = sub.Id;
-                await ConfigHandler.AddServer(config, item);
+                var old = (await AppManager.Instance.ProfileItems(sub.Id) ?? []).ToList();
+                foreach (var item in items)
+                {
+                    var same = old.FirstOrDefault(o => Key(o) == Key(item));
+                    if (same != null)
+                        old.Remove(same);
+                    item.IndexId = same?.IndexId ?? "";
+                    item.Subid = sub.Id;
+                    await ConfigHandler.AddServer(config, item);
+                }
+                if (old.Count > 0)
+                    await ConfigHandler.RemoveServers(config, old);
             }
-            if (old.Count > 0)
-                await ConfigHandler.RemoveServers(config, old);
+            finally
+            {
+                _subWrite.Release();
+            }
             Logging.SaveLog($"subscription {sub.Remarks}: {items.Count} servers");
         }
         await ProfilesViewModel.RefreshServers();
     }
 
-    private static string Key(ProfileItem p) => $"{p.ConfigType}|{p.Address}|{p.Port}|{p.Id}|{p.Remarks}";
+    private static readonly SemaphoreSlim _subWrite = new(1, 1);
+
+    private static string Key(ProfileItem p) => $"{p.ConfigType}|{p.Address}|{p.Port}|{p.Id}|{p.Password}|{p.Remarks}";
 
     // An http(s) line is a subscription unless it reads as an HTTP proxy's share link: no path, a #name.
     private static bool IsSubscriptionUrl(string line)
