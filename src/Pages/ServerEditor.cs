@@ -58,7 +58,8 @@ public static class ServerEditor
         new("transport", "ed_transport", p => p.GetNetwork(), (p, v) => p.Network = v, Streamed, true),
         new("security", "ed_security", p => p.StreamSecurity.Length == 0 ? "none" : p.StreamSecurity,
             (p, v) => p.StreamSecurity = v == "none" ? "" : v, Streamed, true),
-        new("header", "ed_header", p => p.HeaderType, (p, v) => p.HeaderType = v, Streamed, true),
+        // tcp's "none" header means nothing to grpc and xhttp, whose field holds a mode.
+        new("header", "ed_header", p => p.HeaderType, (p, v) => p.HeaderType = v == "none" && p.Network is "grpc" or "xhttp" ? "" : v, Streamed, true),
     ];
 
     static bool Streamed(EConfigType t) => Is(t, EConfigType.VMess, EConfigType.VLESS, EConfigType.Trojan);
@@ -104,8 +105,10 @@ public static class ServerEditor
         }
     }
 
-    public static void Open(ProfileItemModel? p = null) => Run(async () =>
-        Edit(p == null ? null : await Task.Run(() => AppManager.Instance.GetProfileItem(p.IndexId))));
+    // The stored server is read at once (the database work runs off this thread), so the QA channel's
+    // edset lines that follow `editor N` find the editor open.
+    public static void Open(ProfileItemModel? p = null)
+        => Edit(p == null ? null : AppManager.Instance.GetProfileItem(p.IndexId).GetAwaiter().GetResult());
 
     public static void ShowQr(ProfileItemModel p) => Run(async () =>
     {
@@ -201,14 +204,16 @@ public static class ServerEditor
             Fill();
             Link();
         };
-        raw.TextChanged += (_, _) =>
+        void FromLink()
         {
             if (busy || raw.Text == mine || FmtHandler.ResolveConfig(raw.Text, out _) is not { } r) return;
             // The link describes the server; what it is in this app (id, subscription, engine, mux) stays.
             (r.IndexId, r.Subid, r.CoreType, r.MuxEnabled) = (item.IndexId, item.Subid, item.CoreType, item.MuxEnabled);
             item = r;
+            mine = raw.Text;
             Fill();
-        };
+        }
+        raw.TextChanged += (_, _) => FromLink();
 
         Action close = () => { };
         async Task Save()
@@ -225,7 +230,7 @@ public static class ServerEditor
         Action<string, string> set = (k, v) =>
         {
             if (k == "protocol") Set(proto, Enum.Parse<EConfigType>(v, true).ToString());
-            else if (k == "raw") raw.Text = v;
+            else if (k == "raw") { raw.Text = v; FromLink(); }
             else if (ctl.TryGetValue(k, out var c)) Set(c, v);
         };
         Action save = () => Run(Save);
