@@ -26,8 +26,9 @@ public class PingGuardTests
         throw new TimeoutException("the ping guard's sheet did not show");
     }
 
-    static Task<Button> Btn(string key) =>
-        InSheet<Button>(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == L.S(key)));
+    /// <summary>A button of the guard's own sheet (other sheets and pages have Cancel buttons too).</summary>
+    static Task<Button> Btn(string key) => InSheet<Button>(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == L.S(key))
+        && b.GetVisualAncestors().OfType<Panel>().Any(p => p.Children.OfType<CheckBox>().Any(c => c.Content is TextBlock t && t.Text == L.S("pg_remember"))));
 
     [AvaloniaFact]
     public async Task ConnectedInTunModeAPingAsksFirstAndCanRememberTestAnyway()
