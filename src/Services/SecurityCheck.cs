@@ -231,7 +231,7 @@ public static class SecurityCheck
             var leak = direct is { } d && stun == d.Ip;
             var pro = exit is null || exit.Value.Ip != stun;
             Bad(r, leak && pro ? (tun ? CheckState.Fail : CheckState.Warn) : CheckState.Pass,
-                L.S(leak && pro ? (tun ? "sc_rtc_leak" : "sc_rtc_ports") : ""));
+                L.S(leak && pro ? (tun ? "sc_rtc_leak" : "sc_rtc_ports") : "sc_rtc_ok"));
         });
 
         await Step("sc_ipv6", async r =>
@@ -355,7 +355,7 @@ public static class SecurityCheck
             }
             else
             {
-                Bad(r, CheckState.Warn, L.S(""));
+                Bad(r, CheckState.Warn, L.S("sc_no_tls"));
             }
             return Task.CompletedTask;
         });

@@ -74,6 +74,7 @@ public sealed class TempProxy : IAsyncDisposable
 
     private static async Task<TempProxy?> StartAsync(ProfileItemModel p, CancellationToken ct)
     {
+        TempProxy? t = null;
         try
         {
             var item = await AppManager.Instance.GetProfileItem(p.IndexId);
@@ -97,7 +98,7 @@ public sealed class TempProxy : IAsyncDisposable
             {
                 return null;
             }
-            var t = new TempProxy(it.Port, p, proc);
+            t = new TempProxy(it.Port, p, proc);
             // Up to twelve probes, 350 ms apart, while the core starts.
             for (int i = 0; i < 12; i++)
             {
@@ -113,6 +114,8 @@ public sealed class TempProxy : IAsyncDisposable
         }
         catch (OperationCanceledException)
         {
+            // A stop while the core starts must not leave that core running.
+            if (t is not null) await t.DisposeAsync();
             throw;
         }
         catch (Exception ex)

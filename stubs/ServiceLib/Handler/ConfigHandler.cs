@@ -29,6 +29,7 @@ public static class ConfigHandler
         if (cfg.Inbound is not { Count: > 0 }) cfg.Inbound = [new()];
         cfg.UiItem ??= new();
         cfg.UiItem.CurrentLanguage ??= "en";
+        cfg.SimpleDNSItem ??= InitBuiltinSimpleDNS();
         return cfg;
     }
 

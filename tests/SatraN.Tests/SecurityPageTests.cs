@@ -1,0 +1,50 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using ServiceLib.Common;
+using ServiceLib.Enums;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
+using ServiceLib.Models.Entities;
+using v2rayN.Desktop.Velrelor;
+using v2rayN.Desktop.Velrelor.Pages;
+using v2rayN.Desktop.Velrelor.Services;
+using Xunit;
+using static SatraN.Tests.LogsPageTests;
+
+namespace SatraN.Tests;
+
+/// <summary>The audit's network checks reach outside addresses, so only its stop is run here: stopped
+/// while the temporary engine for the server starts, before any check dials out.</summary>
+[Collection(nameof(EngineTests))]
+public class SecurityPageTests
+{
+    static string[] TestConfigs() => Directory.GetFiles(Utils.GetBinConfigPath(""), "configTest*.json");
+
+    [AvaloniaFact]
+    public async Task StoppingARunEndsItWithoutAScoreAndLeavesNoTemporaryEngine()
+    {
+        var shell = Shell();
+        if (SatraCore.I.Phase != ConnPhase.Off) await SatraCore.I.DisconnectAsync();
+        var server = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "audit-" + Guid.NewGuid().ToString("N")[..6], Address = "127.0.0.1", Port = 9 };
+        Assert.Equal(0, await ConfigHandler.AddServer(AppManager.Instance.Config, server));
+        Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(AppManager.Instance.Config, server.IndexId));
+        await SatraCore.I.Profiles.RefreshServers();
+        var before = TestConfigs();
+
+        shell.Go("security");
+        var page = (SecurityPage)shell.Page("security")!;
+        var verdict = page.View.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == L.S("sc_intro"));
+        Click(page.View, L.S("sc_run"), settle: false);
+        Assert.Equal(L.S("sc_running"), verdict.Text);
+        Click(page.View, L.S("sc_stop"), settle: false);
+        await Until(() => verdict.Text == L.S("sc_intro"));
+        Assert.Null(page.LastScore);
+        Assert.DoesNotContain(page.Results, r => r.Done);
+        Assert.Contains(page.View.GetLogicalDescendants().OfType<Button>(),
+            b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == L.S("sc_run")));
+        // The temporary engine started for the audit is stopped with it (stopping deletes its config).
+        await Until(() => TestConfigs().Except(before).Count() == 0);
+    }
+}

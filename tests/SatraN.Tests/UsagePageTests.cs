@@ -1,0 +1,74 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using ServiceLib.Satra;
+using v2rayN.Desktop.Velrelor;
+using v2rayN.Desktop.Velrelor.Pages;
+using v2rayN.Desktop.Velrelor.Services;
+using Xunit;
+using static SatraN.Tests.LogsPageTests;
+
+namespace SatraN.Tests;
+
+public class UsagePageTests
+{
+    static List<string> Texts(Control c) => c.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
+
+    /// A pointer press and release on the control's centre, as a user taps it.
+    static void Tap(Control c)
+    {
+        var w = SatraShell.I!.Window;
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void ShowsConfigTotalsTopAppsAndSitesTheThirtyDayRangeAndAnAppsDetail()
+    {
+        var shell = Shell();
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var old = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd");
+        // As the statistics feed and the connection poll record them.
+        VelrelorState.I.UsageNames["cfg" + tag] = $"Cfg{tag}\t";
+        UsageHistory.AddConfig("cfg" + tag, 2 << 20, 9 << 20);
+        var today = VelrelorState.I.Usage[DateTime.Today.ToString("yyyy-MM-dd")];
+        lock (VelrelorState.I.Usage) UsageModel.AddApp(today, "app" + tag, $"site{tag}.com", 1 << 20, 40 << 20);
+        VelrelorState.I.Days[old] = new DayUsage { Down = 50L << 40 };
+        try
+        {
+            shell.Go("usage");
+            var page = (UsagePage)shell.Page("usage")!;
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains(Texts(page.View), t => t.StartsWith($"Cfg{tag}"));
+            page.DevKind(1);
+            Assert.Contains(UsageModel.Pretty("app" + tag), Texts(page.View));
+            page.DevKind(2);
+            Assert.Contains($"site{tag}.com", Texts(page.View));
+
+            // The day ten days back counts in the 30-day range only.
+            var sum = page.View.GetLogicalDescendants().OfType<Grid>().First(g => g.ColumnDefinitions.Count == 4);
+            var down = ((StackPanel)sum.Children[0]).Children.OfType<TextBlock>().Last();
+            Assert.DoesNotContain("TB", down.Text);
+            Tap(page.View.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == L.S("last30")));
+            Assert.Contains("50", down.Text);
+            Assert.Contains("TB", down.Text);
+
+            page.DevOpenApp("app" + tag);
+            Dispatcher.UIThread.RunJobs();
+            var sheet = Texts(shell);
+            Assert.Contains($"site{tag}.com", sheet);
+            Assert.Contains(Ui.Bytes(41 << 20), sheet);
+        }
+        finally
+        {
+            VelrelorState.I.Days.Remove(old);
+            shell.Go("home");
+        }
+    }
+}
