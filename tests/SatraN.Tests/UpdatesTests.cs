@@ -267,4 +267,45 @@ public class UpdatesTests
                 if (b is null) File.Delete(f); else File.WriteAllBytes(f, b);
         }
     }
+
+    [AvaloniaFact]
+    public async Task AnEngineThatRunsIsInstalledOverTheLiveOneAndRolledBack()
+    {
+        if (SatraCore.I is null) _ = new SatraCore(new MainWindowViewModel());
+        var au = typeof(AssetUpdates);
+        Task<T> Call<T>(string m, params object[] a) => (Task<T>)au.GetMethod(m, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, a)!;
+        var live = ServiceLib.Common.Utils.GetBinPath("xray", "xray");
+        var saved = await File.ReadAllBytesAsync(live);
+        var dir = Directory.CreateTempSubdirectory("satran-core-").FullName;
+        string Script(string name, string body)
+        {
+            var f = Path.Combine(dir, name);
+            File.WriteAllText(f, "#!/bin/sh\n" + body + "\n");
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(f, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return f;
+        }
+        try
+        {
+            Assert.Equal("1.8.24", await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.Xray));
+            // A download that does not run (`version` fails or prints nothing) is never installed.
+            Assert.False(await Call<bool>("RunsAsync", Script("broken", "exit 1")));
+            Assert.False(await Call<bool>("RunsAsync", Script("silent", "exit 0")));
+            var next = Script("xray", "echo 'Xray 1.8.30 (next)'");
+            Assert.True(await Call<bool>("RunsAsync", next));
+
+            Assert.Null(await Call<string?>("InstallCoreAsync", AssetUpdates.Kind.Xray, next));
+            Assert.Equal("1.8.30", await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.Xray));
+            Assert.True((await AssetUpdates.InfoAsync(AssetUpdates.Kind.Xray, false)).CanRollback);
+
+            Assert.Null(await AssetUpdates.RollbackAsync(AssetUpdates.Kind.Xray));
+            Assert.Equal("1.8.24", await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.Xray));
+            Assert.Equal(saved, await File.ReadAllBytesAsync(live));
+        }
+        finally
+        {
+            var now = await File.ReadAllBytesAsync(live);
+            if (!now.SequenceEqual(saved)) await File.WriteAllBytesAsync(live, saved);
+            Directory.Delete(dir, true);
+        }
+    }
 }
