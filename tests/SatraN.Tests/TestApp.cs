@@ -19,8 +19,11 @@ public static class TestApp
     {
         Environment.SetEnvironmentVariable("SATRA_HUB_ORIGIN", "127.0.0.1");
         Environment.SetEnvironmentVariable("SATRA_TEST_BLOCK_DIRECT", "1");
+        // The per-user state key and the autostart entry go to a temp folder, not the real user's ~/.config.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("satra-xdg").FullName);
     }
 
+    /// <summary>Skia drawing: bitmaps hold real pixels (the LAN share test reads back its QR code).</summary>
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
