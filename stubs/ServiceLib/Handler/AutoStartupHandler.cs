@@ -30,7 +30,9 @@ public static class AutoStartupHandler
                 if (on)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-                    File.WriteAllText(file, $"[Desktop Entry]\nType=Application\nName={Name}\nExec=\"{exe}\"\nTerminal=false\nX-GNOME-Autostart-enabled=true\n");
+                    // Started as "dotnet SatraN.dll", the entry names the host and the app's assembly.
+                    var args = Path.GetFileNameWithoutExtension(exe) == "dotnet" ? $" \"{Environment.GetCommandLineArgs()[0]}\"" : "";
+                    File.WriteAllText(file, $"[Desktop Entry]\nType=Application\nName={Name}\nExec=\"{exe}\"{args}\nTerminal=false\nX-GNOME-Autostart-enabled=true\n");
                 }
                 else if (File.Exists(file)) File.Delete(file);
             }
