@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -9,6 +12,7 @@ using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Dto;
+using ServiceLib.Models.Entities;
 using ServiceLib.Velrelor;
 using v2rayN.Desktop.Velrelor;
 using v2rayN.Desktop.Velrelor.Pages;
@@ -181,9 +185,10 @@ public class SettingsTests
         (ib.User, ib.Pass) = (null, null);
         try
         {
+            var old = shell.GetLogicalDescendants().OfType<Image>().ToHashSet();
             Flip("sharing", "lan_share", true);
             Image? qr = null;
-            await Until(() => Task.FromResult((qr = shell.GetLogicalDescendants().OfType<Image>().FirstOrDefault(i => i.Width == 180)) != null));
+            await Until(() => Task.FromResult((qr = shell.GetLogicalDescendants().OfType<Image>().FirstOrDefault(i => i.Width == 180 && !old.Contains(i))) != null));
             Assert.True(ib.AllowLANConn && ib.NewPort4LAN);
             Assert.Equal("satra", ib.User);
             Assert.False(string.IsNullOrEmpty(ib.Pass));
@@ -207,6 +212,86 @@ public class SettingsTests
             Cat("sharing");
             if (ib.AllowLANConn) Flip("sharing", "lan_share", false);
             await Until(() => Task.FromResult(!ib.AllowLANConn));
+        }
+    }
+
+    static int FreePort()
+    {
+        using var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        return ((IPEndPoint)l.LocalEndpoint).Port;
+    }
+
+    [AvaloniaFact]
+    public async Task WhileConnectedTheSharedPortLetsInOnlyTheSharedCredentials()
+    {
+        // A site and a server on this machine (a second stand-in engine: SOCKS in, straight out).
+        var site = new TcpListener(IPAddress.Loopback, 0);
+        site.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var c = await site.AcceptTcpClientAsync();
+                await c.GetStream().ReadAsync(new byte[4096]);
+                await c.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 4\r\nConnection: close\r\n\r\nlan!"u8.ToArray());
+            }
+        });
+        var serverPort = FreePort();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("satra-lan").FullName, "server.json");
+        File.WriteAllText(file, $$$"""
+            {"inbounds":[{"tag":"s","listen":"127.0.0.1","port":{{{serverPort}}},"protocol":"socks","settings":{"auth":"noauth"}}],
+             "outbounds":[{"tag":"direct","protocol":"freedom"}]}
+            """);
+        using var server = Process.Start(new ProcessStartInfo(Utils.GetBinPath("xray", "xray"), ["run", "-c", file]) { RedirectStandardOutput = true })!;
+        var cfg = AppManager.Instance.Config;
+        var ib = cfg.Inbound[0];
+        var (port, index, autoStart, smart) = (ib.LocalPort, cfg.IndexId, VelrelorState.I.AutoStart, VelrelorState.I.SmartConnect);
+        var shared = new ProfileItem { ConfigType = ServiceLib.Enums.EConfigType.SOCKS, Remarks = "lan-share-server", Address = "127.0.0.1", Port = serverPort };
+        try
+        {
+            Shell();
+            ib.LocalPort = FreePort();
+            while (ib.LocalPort > 65000) ib.LocalPort = FreePort();
+            VelrelorState.I.AutoStart = VelrelorState.I.SmartConnect = false;
+            Assert.Equal(0, await ConfigHandler.AddServer(cfg, shared));
+            Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(cfg, shared.IndexId));
+            await SatraCore.I.Profiles.RefreshServers();
+            if (!ib.AllowLANConn) Flip("sharing", "lan_share", true);
+            await Until(() => Task.FromResult(ib.AllowLANConn));
+            await SatraCore.I.ConnectAsync(false);
+            Assert.Equal(ConnPhase.On, SatraCore.I.Phase);
+            var lan = AppManager.Instance.GetLocalPort(ServiceLib.Enums.EInboundProtocol.socks3);
+            await Until(async () =>
+            {
+                using var c = new TcpClient();
+                try { await c.ConnectAsync(IPAddress.Loopback, lan); return true; }
+                catch (SocketException) { return false; }
+            });
+
+            async Task<string?> Get(string? user, string? pass)
+            {
+                var proxy = new WebProxy($"socks5://127.0.0.1:{lan}")
+                    { Credentials = user == null ? null : new NetworkCredential(user, pass) };
+                using var http = new HttpClient(new HttpClientHandler { Proxy = proxy }) { Timeout = TimeSpan.FromSeconds(20) };
+                try { return await http.GetStringAsync($"http://127.0.0.1:{((IPEndPoint)site.LocalEndpoint).Port}/"); }
+                catch (HttpRequestException) { return null; }
+            }
+            Assert.Equal("lan!", await Get(ib.User, ib.Pass));
+            Assert.Null(await Get(ib.User, "wrong"));
+            Assert.Null(await Get(null, null));
+        }
+        finally
+        {
+            await SatraCore.I.DisconnectAsync();
+            Cat("sharing");
+            if (ib.AllowLANConn) Flip("sharing", "lan_share", false);
+            await Until(() => Task.FromResult(!ib.AllowLANConn));
+            (ib.LocalPort, cfg.IndexId, VelrelorState.I.AutoStart, VelrelorState.I.SmartConnect) = (port, index, autoStart, smart);
+            await ConfigHandler.RemoveServers(cfg, [shared]);
+            await ConfigHandler.SaveConfig(cfg);
+            server.Kill();
+            site.Stop();
         }
     }
 }
