@@ -64,6 +64,7 @@ public class BackupTests
             Assert.Contains("guiConfigs/velrelor.json", names);
             Assert.DoesNotContain("guiConfigs/x.lock", names);
         }
+        File.Delete(Utils.GetConfigPath("x.lock"));
 
         VelrelorState.I.DeviceName = "changed after the backup";
         VelrelorState.Save();
@@ -92,6 +93,7 @@ public class BackupTests
         Assert.True(await Restore(Zip(("guiConfigs/../slip.json", "{}"), ("guiConfigs/guiNConfig.json", keep), ("guiConfigs/extra.json", "{}"))));
         Assert.False(File.Exists(outside));
         Assert.True(File.Exists(Utils.GetConfigPath("extra.json")));
+        File.Delete(Utils.GetConfigPath("extra.json"));
     }
 
     [AvaloniaFact]
