@@ -20,18 +20,21 @@ namespace SatraN.Tests;
 [Collection(nameof(EngineTests))]
 public class SecurityPageTests
 {
-    static string[] TestConfigs() => Directory.GetFiles(Utils.GetBinConfigPath(""), "configTest*.json");
+    /// Temporary engine configs naming the server's port (other tests' engines may come and go meanwhile).
+    static bool AnyTestConfigFor(int port) => Directory.GetFiles(Utils.GetBinConfigPath(""), "configTest*.json").Any(f =>
+    {
+        try { return File.ReadAllText(f).Replace(" ", "").Contains($"\"port\":{port}}}"); } catch (IOException) { return false; }
+    });
 
     [AvaloniaFact]
     public async Task StoppingARunEndsItWithoutAScoreAndLeavesNoTemporaryEngine()
     {
         var shell = Shell();
         if (SatraCore.I.Phase != ConnPhase.Off) await SatraCore.I.DisconnectAsync();
-        var server = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "audit-" + Guid.NewGuid().ToString("N")[..6], Address = "127.0.0.1", Port = 9 };
+        var server = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "audit-" + Guid.NewGuid().ToString("N")[..6], Address = "127.0.0.1", Port = Random.Shared.Next(40000, 60000) };
         Assert.Equal(0, await ConfigHandler.AddServer(AppManager.Instance.Config, server));
         Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(AppManager.Instance.Config, server.IndexId));
         await SatraCore.I.Profiles.RefreshServers();
-        var before = TestConfigs();
 
         shell.Go("security");
         var page = (SecurityPage)shell.Page("security")!;
@@ -45,6 +48,6 @@ public class SecurityPageTests
         Assert.Contains(page.View.GetLogicalDescendants().OfType<Button>(),
             b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == L.S("sc_run")));
         // The temporary engine started for the audit is stopped with it (stopping deletes its config).
-        await Until(() => TestConfigs().Except(before).Count() == 0);
+        await Until(() => !AnyTestConfigFor(server.Port));
     }
 }
