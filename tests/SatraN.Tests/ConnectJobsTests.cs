@@ -1,0 +1,232 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using ServiceLib.Common;
+using ServiceLib.Enums;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
+using ServiceLib.Models.Configs;
+using ServiceLib.Models.Entities;
+using v2rayN.Desktop.Velrelor;
+using v2rayN.Desktop.Velrelor.Controls;
+using v2rayN.Desktop.Velrelor.Pages;
+using v2rayN.Desktop.Velrelor.Services;
+using Xunit;
+
+namespace SatraN.Tests;
+
+/// <summary>Connect / disconnect, presets, smart connect, auto-connect and the watchdog in Ports-only mode, through
+/// the app's start (App.Boot). A second stand-in engine plays the server (it reaches only 127.0.0.0/8) and a loopback
+/// listener answers the ping and serves a download.</summary>
+[Collection(nameof(EngineTests))]
+public class ConnectJobsTests
+{
+    static readonly Lazy<Task<(int Server, string Site)>> Loop = new(StartAsync);
+    static Config Cfg => AppManager.Instance.Config;
+
+    static int FreePort()
+    {
+        using var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        return ((IPEndPoint)l.LocalEndpoint).Port;
+    }
+
+    static async Task<(int, string)> StartAsync()
+    {
+        var site = new TcpListener(IPAddress.Loopback, 0);
+        site.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var c = await site.AcceptTcpClientAsync();
+                var s = c.GetStream();
+                var buf = new byte[4096];
+                var head = System.Text.Encoding.ASCII.GetString(buf, 0, await s.ReadAsync(buf));
+                var body = new byte[head.Contains("/big") ? 200_000 : 0];
+                await s.WriteAsync(System.Text.Encoding.ASCII.GetBytes(
+                    $"HTTP/1.1 {(body.Length > 0 ? "200 OK" : "204 No Content")}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                await s.WriteAsync(body);
+            }
+        });
+        var port = FreePort();
+        var file = Path.Combine(Path.GetTempPath(), $"satra-jobs-server-{Environment.ProcessId}.json");
+        await File.WriteAllTextAsync(file, $$$"""
+            {"inbounds":[{"tag":"in","listen":"127.0.0.1","port":{{{port}}},"protocol":"socks","settings":{"auth":"noauth"}}],
+             "outbounds":[{"tag":"block","protocol":"blackhole"},{"tag":"direct","protocol":"freedom"}],
+             "routing":{"rules":[{"type":"field","ip":["127.0.0.0/8"],"outboundTag":"direct"}]}}
+            """);
+        var server = Process.Start(new ProcessStartInfo(Utils.GetBinPath("xray", "xray"), ["run", "-c", file]) { RedirectStandardOutput = true })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+        for (var i = 0; i < 100; i++)
+        {
+            try
+            {
+                using var tcp = new TcpClient();
+                await tcp.ConnectAsync(IPAddress.Loopback, port);
+                break;
+            }
+            catch (SocketException) { await Task.Delay(100); }
+        }
+        return (port, $"http://127.0.0.1:{((IPEndPoint)site.LocalEndpoint).Port}/");
+    }
+
+    /// <summary>The app started as App.Boot starts it, Off in Ports-only mode with a fresh server (in its own
+    /// subscription, so smart connect pings only the servers the test made) active.</summary>
+    static async Task<(Window Window, SatraCore Core, ProfileItem Live, SubItem Sub)> BootAsync(bool autoStart = false, int deadPort = 0)
+    {
+        var (port, site) = await Loop.Value;
+        Cfg.SpeedTestItem.SpeedPingTestUrl = Cfg.SpeedTestItem.IPAPIUrl = site + "ping";
+        Cfg.TunModeItem.EnableTun = false;
+        Cfg.Inbound[0].LocalPort = FreePort();
+        if (SatraCore.I is { Phase: not ConnPhase.Off } old) await old.DisconnectAsync();
+        VelrelorState.I.Profile = "normal";
+        var sub = new SubItem { Id = Utils.GetGuid(false), Remarks = "jobs", Url = "" };
+        Assert.Equal(0, await ConfigHandler.AddSubItem(Cfg, sub));
+        var live = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "jobs-live", Address = "127.0.0.1", Port = port, Subid = sub.Id };
+        Assert.Equal(0, await ConfigHandler.AddServer(Cfg, live));
+        var active = live;
+        if (deadPort > 0)
+        {
+            active = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "jobs-dead", Address = "127.0.0.1", Port = deadPort, Subid = sub.Id };
+            Assert.Equal(0, await ConfigHandler.AddServer(Cfg, active));
+        }
+        Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(Cfg, active.IndexId));
+        VelrelorState.I.AutoStart = autoStart;
+        VelrelorState.I.SmartConnect = deadPort > 0;
+        var window = ((App)Application.Current!).Boot(() => { });
+        window.Show();
+        var core = SatraCore.I;
+        core.Profiles.SelectedSub = sub;
+        await core.Profiles.RefreshServers();
+        return (window, core, live, sub);
+    }
+
+    static async Task Until(Func<bool> done, int seconds = 30)
+    {
+        for (var i = 0; i < seconds * 10 && !done(); i++) await Task.Delay(100);
+        Assert.True(done());
+    }
+
+    static async Task EndAsync(SatraCore core, SubItem sub)
+    {
+        if (core.Phase != ConnPhase.Off) await core.DisconnectAsync();
+        VelrelorState.I.AutoStart = VelrelorState.I.SmartConnect = false;
+        VelrelorState.I.Profile = "normal";
+        Assert.False(CoreManager.Instance.CoreRunning);
+        core.Profiles.SelectedSub = null;
+        await ConfigHandler.DeleteSubItem(Cfg, sub.Id);
+    }
+
+    /// <summary>The main engine's config as written, or null while it is being rewritten.</summary>
+    static JsonNode? Conf()
+    {
+        try { return JsonNode.Parse(File.ReadAllText(Utils.GetBinConfigPath("config.json"))); }
+        catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { return null; }
+    }
+
+    /// <summary>The main engine's process (the one running binConfigs/config.json).</summary>
+    static Process? Engine() => Process.GetProcessesByName("xray").FirstOrDefault(p =>
+    {
+        try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Utils.GetBinConfigPath("config.json")); }
+        catch { return false; }
+    });
+
+    [AvaloniaFact]
+    public async Task PowerSwitchCtrlEnterAndTrayConnectAndDisconnectWithTimerAndLiveRates()
+    {
+        var (window, core, _, sub) = await BootAsync();
+        var power = SatraShell.I!.Page("home")!.View.GetVisualDescendants().OfType<PowerSwitch>().First();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var at = power.TranslatePoint(new Point(power.Bounds.Width / 2, power.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        await Until(() => core.Phase == ConnPhase.On);
+        Assert.NotNull(core.Since);
+        Assert.True(CoreManager.Instance.CoreRunning);
+
+        // Traffic through the local port (open once the engine has bound it) reaches the rates through the engine's
+        // statistics feed.
+        using (var http = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy($"socks5://127.0.0.1:{Cfg.Inbound[0].LocalPort}") }))
+            for (var i = 0; ; i++)
+                try
+                {
+                    Assert.Equal(200_000, (await http.GetByteArrayAsync((await Loop.Value).Site + "big")).Length);
+                    break;
+                }
+                catch (HttpRequestException) when (i < 50) { await Task.Delay(100); }
+        await Until(() => core.SessionDown >= 190 * 1024);
+        Assert.Contains(core.History, v => v > 0);
+
+        window.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
+        await Until(() => core.Phase == ConnPhase.Off);
+        Assert.Null(core.Since);
+        Assert.False(CoreManager.Instance.CoreRunning);
+
+        // The tray's Connect item as App builds it and SatraTray relabels it.
+        var toggle = TrayIcon.GetIcons(Application.Current!)![0].Menu!.Items.OfType<NativeMenuItem>().First(i => i.Header == L.S("tray_connect"));
+        var click = typeof(NativeMenuItem).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name.EndsWith("RaiseClicked"));
+        click.Invoke(toggle, null);
+        await Until(() => core.Phase == ConnPhase.On && toggle.Header == L.S("tray_disconnect"));
+        click.Invoke(toggle, null);
+        await Until(() => core.Phase == ConnPhase.Off && toggle.Header == L.S("tray_connect"));
+        await EndAsync(core, sub);
+    }
+
+    [AvaloniaFact]
+    public async Task PresetPickedOnHomeIsAppliedToTheRunningEngine()
+    {
+        var (_, core, _, sub) = await BootAsync();
+        await core.ConnectAsync(false);
+        Assert.Equal(ConnPhase.On, core.Phase);
+        var home = (HomePage)SatraShell.I!.Page("home")!;
+        static bool Rule(JsonNode? c, string json) => c?["routing"]?["rules"]?.AsArray().Any(r => JsonNode.DeepEquals(r, JsonNode.Parse(json))) == true;
+
+        home.ActivateMode("game");
+        await Until(() => core.Phase == ConnPhase.On && Conf() is { } c && c["outbounds"]![0]!["mux"]!["enabled"]!.GetValue<bool>() == false
+            && (string?)c["routing"]!["domainStrategy"] == "AsIs" && Rule(c, """{"type":"field","port":"443","network":"udp","outboundTag":"proxy"}"""));
+
+        home.ActivateMode("eco");
+        await Until(() => core.Phase == ConnPhase.On && Conf() is { } c && (int?)c["outbounds"]![0]!["mux"]!["concurrency"] == 8
+            && Rule(c, """{"type":"field","domain":["geosite:category-ads-all"],"outboundTag":"block"}""")
+            && Rule(c, """{"type":"field","port":"443","network":"udp","outboundTag":"block"}"""));
+        Assert.True(CoreManager.Instance.CoreRunning);
+
+        // Fortress needs the whole-device mode: refused here, the running preset stays.
+        Assert.False(await core.SetProfileAsync("fortress"));
+        Assert.Equal("eco", VelrelorState.I.Profile);
+        await EndAsync(core, sub);
+    }
+
+    [AvaloniaFact]
+    public async Task SmartConnectLeavesADeadServerAndTheWatchdogRestartsAKilledEngine()
+    {
+        var (_, core, live, sub) = await BootAsync(deadPort: FreePort());
+        await core.ToggleAsync();
+        await Until(() => core.Phase == ConnPhase.On);
+        Assert.Equal(live.IndexId, Cfg.IndexId);
+
+        var engine = Engine()!;
+        engine.Kill();
+        await Until(() => Engine() is { } e && e.Id != engine.Id && CoreManager.Instance.CoreRunning);
+        Assert.Equal(ConnPhase.On, core.Phase);
+        await EndAsync(core, sub);
+    }
+
+    [AvaloniaFact]
+    public async Task AutoConnectAtStartUsesTheRememberedServer()
+    {
+        var (_, core, live, sub) = await BootAsync(autoStart: true);
+        await Until(() => core.Phase == ConnPhase.On);
+        Assert.Equal(live.IndexId, Cfg.IndexId);
+        await EndAsync(core, sub);
+    }
+}
