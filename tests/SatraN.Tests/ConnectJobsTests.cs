@@ -43,18 +43,23 @@ public class ConnectJobsTests
     {
         var site = new TcpListener(IPAddress.Loopback, 0);
         site.Start();
+        // Each connection on its own: one that a stopped engine left open without a request holds up no other.
         _ = Task.Run(async () =>
         {
             while (true)
             {
-                using var c = await site.AcceptTcpClientAsync();
-                var s = c.GetStream();
-                var buf = new byte[4096];
-                var head = System.Text.Encoding.ASCII.GetString(buf, 0, await s.ReadAsync(buf));
-                var body = new byte[head.Contains("/big") ? 200_000 : 0];
-                await s.WriteAsync(System.Text.Encoding.ASCII.GetBytes(
-                    $"HTTP/1.1 {(body.Length > 0 ? "200 OK" : "204 No Content")}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
-                await s.WriteAsync(body);
+                var c = await site.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var conn = c;
+                    var s = conn.GetStream();
+                    var buf = new byte[4096];
+                    var head = System.Text.Encoding.ASCII.GetString(buf, 0, await s.ReadAsync(buf));
+                    var body = new byte[head.Contains("/big") ? 200_000 : 0];
+                    await s.WriteAsync(System.Text.Encoding.ASCII.GetBytes(
+                        $"HTTP/1.1 {(body.Length > 0 ? "200 OK" : "204 No Content")}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                    await s.WriteAsync(body);
+                });
             }
         });
         var port = FreePort();
