@@ -23,14 +23,19 @@ public class SecurityPageTests
     /// Temporary engine configs naming the server's port (other tests' engines may come and go meanwhile).
     static bool AnyTestConfigFor(int port) => Directory.GetFiles(Utils.GetBinConfigPath(""), "configTest*.json").Any(f =>
     {
-        try { return File.ReadAllText(f).Replace(" ", "").Contains($"\"port\":{port}}}"); } catch (IOException) { return false; }
+        try { return string.Concat(File.ReadAllText(f).Where(c => !char.IsWhiteSpace(c))).Contains($"\"port\":{port}}}"); } catch (IOException) { return false; }
     });
 
     [AvaloniaFact]
     public async Task StoppingARunEndsItWithoutAScoreAndLeavesNoTemporaryEngine()
     {
         var shell = Shell();
+        // Off, and kept off: a running connection would be audited as it is, and the checks would go out at once.
+        var autoStart = VelrelorState.I.AutoStart;
+        VelrelorState.I.AutoStart = false;
         if (SatraCore.I.Phase != ConnPhase.Off) await SatraCore.I.DisconnectAsync();
+        // The audit's proxy is a temporary engine; without one the checks would go out directly.
+        Assert.True(File.Exists(Utils.GetBinPath("xray", "xray")));
         var server = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "audit-" + Guid.NewGuid().ToString("N")[..6], Address = "127.0.0.1", Port = Random.Shared.Next(40000, 60000) };
         Assert.Equal(0, await ConfigHandler.AddServer(AppManager.Instance.Config, server));
         Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(AppManager.Instance.Config, server.IndexId));
@@ -38,6 +43,7 @@ public class SecurityPageTests
 
         shell.Go("security");
         var page = (SecurityPage)shell.Page("security")!;
+        Assert.Equal(ConnPhase.Off, SatraCore.I.Phase);
         var verdict = page.View.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == L.S("sc_intro"));
         Click(page.View, L.S("sc_run"), settle: false);
         Assert.Equal(L.S("sc_running"), verdict.Text);
@@ -49,5 +55,6 @@ public class SecurityPageTests
             b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == L.S("sc_run")));
         // The temporary engine started for the audit is stopped with it (stopping deletes its config).
         await Until(() => !AnyTestConfigFor(server.Port));
+        VelrelorState.I.AutoStart = autoStart;
     }
 }
