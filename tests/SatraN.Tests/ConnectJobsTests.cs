@@ -227,6 +227,35 @@ public class ConnectJobsTests
     }
 
     [AvaloniaFact]
+    public async Task AnEngineThatCannotComeBackLeavesTheSessionFailedUnderTheKillSwitch()
+    {
+        var (_, core, _, sub) = await BootAsync();
+        await core.ConnectAsync(false);
+        Assert.Equal(ConnPhase.On, core.Phase);
+        VelrelorState.I.KillSwitch = true;
+        var toasts = new List<string>();
+        core.Toast += toasts.Add;
+        try
+        {
+            var engine = Engine()!;
+            engine.Kill();
+            await engine.WaitForExitAsync();
+            // The local port taken: every restart exits at once, and after the restart budget the kill switch holds.
+            using var taken = new TcpListener(IPAddress.Loopback, Cfg.Inbound[0].LocalPort);
+            taken.Start();
+            await Until(() => core.Phase == ConnPhase.Failed, 60);
+            Assert.Contains(L.S("core_failed"), toasts);
+            Assert.False(CoreManager.Instance.CoreRunning);
+        }
+        finally
+        {
+            core.Toast -= toasts.Add;
+            VelrelorState.I.KillSwitch = false;
+        }
+        await EndAsync(core, sub);
+    }
+
+    [AvaloniaFact]
     public async Task AutoConnectAtStartUsesTheRememberedServer()
     {
         var (_, core, live, sub) = await BootAsync(autoStart: true);
