@@ -50,10 +50,15 @@ public class ConnectModeTests
         {
             while (true)
             {
-                using var c = await ping.AcceptTcpClientAsync();
-                var s = c.GetStream();
-                await s.ReadAsync(new byte[4096]);
-                await s.WriteAsync("HTTP/1.1 204 No Content\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+                // Each connection on its own, so one left open without a request never stalls the rest.
+                var c = await ping.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var conn = c;
+                    var s = conn.GetStream();
+                    await s.ReadAsync(new byte[4096]);
+                    await s.WriteAsync("HTTP/1.1 204 No Content\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+                });
             }
         });
         var (socks, http) = (FreePort(), FreePort());
