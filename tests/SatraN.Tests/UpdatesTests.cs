@@ -105,11 +105,13 @@ public class UpdatesTests
         }
     }
 
-    /// No server in the list while a test runs, so UpdNet's temporary-engine route has nothing to start; the list is
-    /// read back from the database afterwards.
+    /// No connection and no server in the list while a test runs, so UpdNet's tunnel and temporary-engine routes have
+    /// nothing to go through (a loopback server's freedom outbound would leave the machine); the list is read back from
+    /// the database afterwards.
     static async Task Isolated(Func<Task> body)
     {
         if (SatraCore.I is null) _ = new SatraCore(new MainWindowViewModel());
+        if (SatraCore.I!.Phase != ConnPhase.Off) await SatraCore.I.DisconnectAsync();
         var st = VelrelorState.I;
         var (mode, assets, last) = (st.AppUpdateMode, st.AutoAssets, st.LastAssetCheck);
         SatraCore.I!.Profiles.ProfileItems.Clear();
