@@ -70,7 +70,7 @@ public class UpdatesTests
             var leaf = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(Tls, "hub.pem"))).Thumbprint;
             using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c?.Thumbprint == leaf })
                 { Timeout = TimeSpan.FromSeconds(5) };
-            for (var i = 0; i < 240; i++)
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed < TimeSpan.FromSeconds(90);)
             {
                 if (_p is null || _p.HasExited)
                 {
