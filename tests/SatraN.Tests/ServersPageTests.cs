@@ -56,7 +56,10 @@ public class ServersPageTests
     }
 
     internal static T Find<T>(Control root, Func<T, bool> ok) where T : Control
-        => root.GetVisualDescendants().OfType<T>().First(x => x.IsEffectivelyVisible && ok(x));
+    {
+        Layout();
+        return root.GetVisualDescendants().OfType<T>().First(x => x.IsEffectivelyVisible && ok(x));
+    }
 
     internal static bool Says(Control c, string text) => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text);
 

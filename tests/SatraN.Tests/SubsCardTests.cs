@@ -1,0 +1,105 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
+using ServiceLib.Models.Entities;
+using v2rayN.Desktop.Velrelor;
+using v2rayN.Desktop.Velrelor.Pages;
+using v2rayN.Desktop.Velrelor.Services;
+using Xunit;
+using static SatraN.Tests.ServersPageTests;
+
+namespace SatraN.Tests;
+
+/// <summary>A subscription card on the Subscriptions page, driven through its switch, buttons and sheets.</summary>
+[Collection(nameof(StorageTests))]
+public class SubsCardTests
+{
+    /// <summary>The card (its slot in the list) whose title is name, on the shown Subscriptions page.</summary>
+    static Control Card(string name)
+    {
+        Layout();
+        var page = (SubsPage)Shell().Page("subs")!;
+        return Find<TextBlock>(page.View, t => t.Text == name).FindAncestorOfType<ContentControl>()!;
+    }
+
+    static Button Tip(Control card, string tip) => Find<Button>(card, b => ToolTip.GetTip(b) as string == tip);
+
+    static async Task<SubItem?> Stored(string id) => (await AppManager.Instance.SubItems()).FirstOrDefault(s => s.Id == id);
+
+    static async Task<List<string>> Order() => (await AppManager.Instance.SubItems()).OrderBy(s => s.Sort).Select(s => s.Id).ToList();
+
+    static async Task Open()
+    {
+        Shell();
+        SatraCore.I.Profiles.SelectedSub = SatraCore.I.Profiles.SubItems.First(x => x.Id == "");
+        await SatraCore.I.Profiles.RefreshServers();
+        Shell().Go("subs");
+    }
+
+    [AvaloniaFact]
+    public async Task CardSwitchEditReorderAndExpand()
+    {
+        var tag = "card" + Guid.NewGuid().ToString("N")[..6];
+        var a = await SubWithServers(tag + "a", 1);
+        var b = await SubWithServers(tag + "b", 2);
+        await Open();
+        await Until(() => Card(tag + "b") != null);
+
+        Find<ToggleSwitch>(Card(tag + "a"), _ => true).IsChecked = false;
+        await Until(() => Stored(a.Id).Result?.Enabled == false);
+
+        Click(Tip(Card(tag + "a"), L.S("edit")));
+        Layout();
+        Find<TextBox>(Shell(), t => t.Watermark == L.S("name")).Text = tag + "c";
+        Find<TextBox>(Shell(), t => t.Watermark == "0").Text = "1.5";
+        Click(Find<Button>(Shell(), x => Says(x, L.S("save"))));
+        await Until(() => Stored(a.Id).Result?.Remarks == tag + "c");
+        Assert.Equal((90, false), (Stored(a.Id).Result!.AutoUpdateInterval, Stored(a.Id).Result!.Enabled));
+        await Until(() => Card(tag + "c") != null);
+
+        var before = await Order();
+        Assert.Equal(before.IndexOf(a.Id) + 1, before.IndexOf(b.Id));
+        Click(Tip(Card(tag + "b"), L.S("move_up")));
+        await Until(() => Order().Result.IndexOf(b.Id) + 1 == Order().Result.IndexOf(a.Id));
+
+        // The servers button lists the subscription's servers inside the card.
+        Assert.False(Says(Card(tag + "b"), tag + "b-0"));
+        Click(Find<Button>(Card(tag + "b"), x => Says(x, L.S("servers"))));
+        await Until(() => Says(Card(tag + "b"), tag + "b-0"));
+
+        foreach (var s in new[] { a, b }) await ConfigHandler.DeleteSubItem(AppManager.Instance.Config, s.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteIsHiddenUntilUndoneOrRemovedWithItsServersAfterTheUndoTime()
+    {
+        var tag = "gone" + Guid.NewGuid().ToString("N")[..6];
+        var sub = await SubWithServers(tag, 1, 2);
+        await Open();
+        await Until(() => Card(tag) != null);
+
+        void Delete()
+        {
+            Click(Tip(Card(tag), L.S("delete")));
+            Layout();
+            Click(Find<Button>(Shell(), x => Says(x, L.S("delete"))));
+        }
+
+        Delete();
+        await Until(() => !Says(Shell(), tag));
+        Click(Find<Button>(Shell(), x => Says(x, L.S("undo"))));
+        await Until(() => Says(Shell(), tag));
+        await Task.Delay(7000);
+        Assert.NotNull(await Stored(sub.Id));
+        Assert.Equal(2, (await AppManager.Instance.ProfileItems(sub.Id)).Count);
+
+        Delete();
+        await Until(() => !Says(Shell(), tag));
+        await Task.Delay(7000);
+        Assert.Null(await Stored(sub.Id));
+        Assert.Empty(await AppManager.Instance.ProfileItems(sub.Id));
+        Assert.False(Says(Shell(), tag));
+    }
+}
