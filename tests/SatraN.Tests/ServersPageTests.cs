@@ -33,10 +33,12 @@ public class ServersPageTests
         return SatraShell.I!;
     }
 
-    internal static async Task Until(Func<bool> ok)
+    internal static Task Until(Func<bool> ok) => Until(() => Task.FromResult(ok()));
+
+    internal static async Task Until(Func<Task<bool>> ok)
     {
-        for (var i = 0; i < 200 && !ok(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
-        Assert.True(ok());
+        for (var i = 0; i < 200 && !await ok(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        Assert.True(await ok());
     }
 
     internal static void Layout() { Dispatcher.UIThread.RunJobs(); Shell().Window.UpdateLayout(); }
@@ -59,6 +61,13 @@ public class ServersPageTests
     {
         Layout();
         return root.GetVisualDescendants().OfType<T>().First(x => x.IsEffectivelyVisible && ok(x));
+    }
+
+    /// <summary>The match in the newest sheet (sheets and toasts are added last to the shell's overlay).</summary>
+    internal static T Newest<T>(Func<T, bool> ok) where T : Control
+    {
+        Layout();
+        return Shell().GetVisualDescendants().OfType<T>().Last(x => x.IsEffectivelyVisible && ok(x));
     }
 
     internal static bool Says(Control c, string text) => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text);
@@ -178,10 +187,10 @@ public class ServersPageTests
         await Until(() => AppManager.Instance.Config.IndexId == one.IndexId);
 
         Click(Item(Row(page, $"{tag}-1"), L.S("mux")));
-        await Until(() => AppManager.Instance.GetProfileItem(one.IndexId).Result?.MuxEnabled == true);
+        await Until(async () => (await AppManager.Instance.GetProfileItem(one.IndexId))?.MuxEnabled == true);
 
         Click(Item(Row(page, $"{tag}-1"), L.S("ed_copy_link")));
-        await Until(() => Shell().ClipboardText().Result == $"socks://127.0.0.1:2#{tag}-1");
+        await Until(async () => await Shell().ClipboardText() == $"socks://127.0.0.1:2#{tag}-1");
         await Done(page, sub);
     }
 
@@ -194,7 +203,7 @@ public class ServersPageTests
 
         Click(Item(Row(page, $"{tag}-3"), L.S("cm_delete")));
         await Until(() => !Rows(page).Contains($"{tag}-3"));
-        Click(Find<Button>(Shell(), b => Says(b, L.S("undo"))));
+        Click(Newest<Button>(b => Says(b, L.S("undo"))));
         await Until(() => Rows(page).Contains($"{tag}-3"));
         Assert.Single(await Stored($"{tag}-3"));
 
@@ -207,7 +216,7 @@ public class ServersPageTests
         await Until(() => Rows(page).SequenceEqual([$"{tag}-2", $"{tag}-3"]));
 
         Click(Menu(L.S("export_all")));
-        await Until(() => Shell().ClipboardText().Result == $"socks://127.0.0.1:1#{tag}-2\nsocks://127.0.0.1:2#{tag}-3");
+        await Until(async () => await Shell().ClipboardText() == $"socks://127.0.0.1:1#{tag}-2\nsocks://127.0.0.1:2#{tag}-3");
 
         // Only servers whose ping timed out go; undo brings them back.
         var dead = SatraCore.I.Profiles.ProfileItems.Single(p => p.Remarks == $"{tag}-3");
@@ -215,7 +224,7 @@ public class ServersPageTests
         Assert.Equal(PingStatus.Timeout, PingEngine.I.Get(dead.IndexId).Status);
         Click(Menu(L.S("remove_dead")));
         await Until(() => Rows(page).SequenceEqual([$"{tag}-2"]));
-        Click(Find<Button>(Shell(), b => Says(b, L.S("undo"))));
+        Click(Newest<Button>(b => Says(b, L.S("undo"))));
         await Until(() => Rows(page).Count == 2);
         await Done(page, sub);
     }

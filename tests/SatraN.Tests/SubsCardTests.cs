@@ -48,21 +48,22 @@ public class SubsCardTests
         await Until(() => Card(tag + "b") != null);
 
         Find<ToggleSwitch>(Card(tag + "a"), _ => true).IsChecked = false;
-        await Until(() => Stored(a.Id).Result?.Enabled == false);
+        await Until(async () => (await Stored(a.Id))?.Enabled == false);
 
         Click(Tip(Card(tag + "a"), L.S("edit")));
         Layout();
-        Find<TextBox>(Shell(), t => t.Watermark == L.S("name")).Text = tag + "c";
-        Find<TextBox>(Shell(), t => t.Watermark == "0").Text = "1.5";
-        Click(Find<Button>(Shell(), x => Says(x, L.S("save"))));
-        await Until(() => Stored(a.Id).Result?.Remarks == tag + "c");
-        Assert.Equal((90, false), (Stored(a.Id).Result!.AutoUpdateInterval, Stored(a.Id).Result!.Enabled));
+        Newest<TextBox>(t => t.Watermark == L.S("name")).Text = tag + "c";
+        Newest<TextBox>(t => t.Watermark == "0").Text = "1.5";
+        Click(Newest<Button>(x => Says(x, L.S("save"))));
+        await Until(async () => (await Stored(a.Id))?.Remarks == tag + "c");
+        var edited = (await Stored(a.Id))!;
+        Assert.Equal((90, false), (edited.AutoUpdateInterval, edited.Enabled));
         await Until(() => Card(tag + "c") != null);
 
         var before = await Order();
         Assert.Equal(before.IndexOf(a.Id) + 1, before.IndexOf(b.Id));
         Click(Tip(Card(tag + "b"), L.S("move_up")));
-        await Until(() => Order().Result.IndexOf(b.Id) + 1 == Order().Result.IndexOf(a.Id));
+        await Until(async () => (await Order()) is var o && o.IndexOf(b.Id) + 1 == o.IndexOf(a.Id));
 
         // The servers button lists the subscription's servers inside the card.
         Assert.False(Says(Card(tag + "b"), tag + "b-0"));
@@ -84,12 +85,12 @@ public class SubsCardTests
         {
             Click(Tip(Card(tag), L.S("delete")));
             Layout();
-            Click(Find<Button>(Shell(), x => Says(x, L.S("delete"))));
+            Click(Newest<Button>(x => Says(x, L.S("delete"))));
         }
 
         Delete();
         await Until(() => !Says(Shell(), tag));
-        Click(Find<Button>(Shell(), x => Says(x, L.S("undo"))));
+        Click(Newest<Button>(x => Says(x, L.S("undo"))));
         await Until(() => Says(Shell(), tag));
         await Task.Delay(7000);
         Assert.NotNull(await Stored(sub.Id));
