@@ -76,6 +76,8 @@ public class CoreManager
             }
             StartStats();
             if (tun) _ = WatchTunAsync(p, _gen);
+            // Callers take a running engine as ready: wait (bounded) until its local port listens.
+            else if (node.ConfigType != EConfigType.Custom) await ListensAsync(p, AppManager.Instance.GetLocalPort(EInboundProtocol.socks));
         }
         finally
         {
@@ -153,22 +155,29 @@ public class CoreManager
             return null;
         }
         // Ready once the last inbound listens; an engine that exits first could not take the config.
-        var port = items.Last(i => i.AllowTest).Port;
+        if (await ListensAsync(p, items.Last(i => i.AllowTest).Port))
+            return p;
+        Logging.SaveLog($"[Error] test engine did not come up: {p.LastLine}");
+        await p.StopAsync();
+        return null;
+    }
+
+    /// <summary>Waits up to 5 s until the engine accepts on port; false when it exits or never does.</summary>
+    private static async Task<bool> ListensAsync(ProcessService p, int port)
+    {
         for (var i = 0; i < 50 && p.IsRunning; i++)
         {
             try
             {
                 using var tcp = new TcpClient();
                 await tcp.ConnectAsync(Global.Loopback, port);
-                return p;
+                return true;
             }
             catch (SocketException)
             {
                 await Task.Delay(100);
             }
         }
-        Logging.SaveLog($"[Error] test engine did not come up: {p.LastLine}");
-        await p.StopAsync();
-        return null;
+        return false;
     }
 }
