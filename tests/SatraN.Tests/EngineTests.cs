@@ -136,8 +136,8 @@ public class EngineTests : IAsyncLifetime
         (st.AutoStart, st.SmartConnect, st.Mode) = (false, false, "socks");
         AppManager.Instance.Config.Inbound[0].LocalPort = FreePort();
         // Another test's core object may have connected (auto-start) and, made in another headless session, has no
-        // running timers (no watchdog): its session ends and this test makes its own.
-        if (SatraCore.I is { } prev) await prev.DisconnectAsync();
+        // running timers (no watchdog): its engine is stopped and this test makes its own.
+        await CoreManager.Instance.CoreStop();
         var core = new SatraCore(new MainWindowViewModel());
         var tag = Guid.NewGuid().ToString("N");
         await core.Main.AddServerViaClipboardAsync($"socks://127.0.0.1:{_serverPort}#{tag}");

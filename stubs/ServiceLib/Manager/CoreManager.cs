@@ -21,6 +21,7 @@ public class CoreManager
     /// <summary>Raised with the reason when TUN cannot come up.</summary>
     public static Action<string>? TunFailed { get; set; }
 
+    // Awaits here do not come back to the caller's context: the lock must not wait on a busy (or gone) UI thread.
     private readonly SemaphoreSlim _lock = new(1, 1);
     private readonly StatisticsManager _stats = new();
     private ProcessService? _main;
@@ -35,10 +36,10 @@ public class CoreManager
     /// <summary>Starts or restarts the main engine for node; null only stops it.</summary>
     public async Task LoadCore(ProfileItem? node)
     {
-        await _lock.WaitAsync();
+        await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
-            await StopLocked();
+            await StopLocked().ConfigureAwait(false);
             if (node == null) return;
             if (StartGate?.Invoke() == false)
             {
@@ -47,7 +48,7 @@ public class CoreManager
             }
             var tun = AppManager.Instance.Config.TunModeItem.EnableTun;
             var file = Utils.GetBinConfigPath("config.json");
-            var (core, msg) = await CoreConfigHandler.GenerateClientConfig(node, file);
+            var (core, msg) = await CoreConfigHandler.GenerateClientConfig(node, file).ConfigureAwait(false);
             var exe = core is { } c ? CoreInfoManager.Instance.GetCoreExecFile(CoreInfoManager.Instance.GetCoreInfo(c), out msg) : "";
             if (exe.Length == 0)
             {
@@ -58,7 +59,7 @@ public class CoreManager
             Logging.SaveLog($"engine start: {Path.GetFileName(exe)} for {node.Remarks} ({node.ConfigType}){(tun ? ", TUN" : "")}");
             if (tun && !Utils.IsAdministrator())
             {
-                if (await TunHelper.StartAsync(exe, file))
+                if (await TunHelper.StartAsync(exe, file).ConfigureAwait(false))
                 {
                     _viaHelper = true;
                     StartStats();
@@ -77,7 +78,7 @@ public class CoreManager
             StartStats();
             if (tun) _ = WatchTunAsync(p, _gen);
             // Callers take a running engine as ready: wait (bounded) until its local port listens.
-            else if (node.ConfigType != EConfigType.Custom) await ListensAsync(p, AppManager.Instance.GetLocalPort(EInboundProtocol.socks));
+            else if (node.ConfigType != EConfigType.Custom) await ListensAsync(p, AppManager.Instance.GetLocalPort(EInboundProtocol.socks)).ConfigureAwait(false);
         }
         finally
         {
@@ -91,9 +92,9 @@ public class CoreManager
     {
         for (var i = 0; i < 25 && p?.IsRunning != false; i++)
         {
-            await Task.Delay(200);
+            await Task.Delay(200).ConfigureAwait(false);
             if (gen != _gen) return;
-            if (await ClashApiManager.Instance.GetConnections() != null && gen == _gen)
+            if (await ClashApiManager.Instance.GetConnections().ConfigureAwait(false) != null && gen == _gen)
             {
                 TunRunning = true;
                 return;
@@ -111,8 +112,8 @@ public class CoreManager
 
     public async Task CoreStop()
     {
-        await _lock.WaitAsync();
-        try { await StopLocked(); }
+        await _lock.WaitAsync().ConfigureAwait(false);
+        try { await StopLocked().ConfigureAwait(false); }
         finally { _lock.Release(); }
     }
 
@@ -124,13 +125,13 @@ public class CoreManager
         if (_main is { } p)
         {
             _main = null;
-            await p.StopAsync();
+            await p.StopAsync().ConfigureAwait(false);
             Logging.SaveLog("engine stopped");
         }
         if (_viaHelper)
         {
             _viaHelper = false;
-            await TunHelper.StopAsync();
+            await TunHelper.StopAsync().ConfigureAwait(false);
         }
     }
 
@@ -155,10 +156,10 @@ public class CoreManager
             return null;
         }
         // Ready once the last inbound listens; an engine that exits first could not take the config.
-        if (await ListensAsync(p, items.Last(i => i.AllowTest).Port))
+        if (await ListensAsync(p, items.Last(i => i.AllowTest).Port).ConfigureAwait(false))
             return p;
         Logging.SaveLog($"[Error] test engine did not come up: {p.LastLine}");
-        await p.StopAsync();
+        await p.StopAsync().ConfigureAwait(false);
         return null;
     }
 
@@ -170,12 +171,12 @@ public class CoreManager
             try
             {
                 using var tcp = new TcpClient();
-                await tcp.ConnectAsync(Global.Loopback, port);
+                await tcp.ConnectAsync(Global.Loopback, port).ConfigureAwait(false);
                 return true;
             }
             catch (SocketException)
             {
-                await Task.Delay(100);
+                await Task.Delay(100).ConfigureAwait(false);
             }
         }
         return false;

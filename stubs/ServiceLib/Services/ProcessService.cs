@@ -11,6 +11,16 @@ public class ProcessService
     private readonly Process _proc;
     private readonly string? _dropFile;
     private volatile string _lastLine = "";
+    // Engines still running when the app exits are ended with it.
+    private static readonly HashSet<ProcessService> Live = [];
+
+    static ProcessService() => AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+    {
+        lock (Live)
+            foreach (var s in Live)
+                try { s._proc.Kill(true); } catch { }
+    };
+
     private static readonly Regex EngineTime = new(@"^\d{4}/\d\d/\d\d \d\d:\d\d:\d\d(\.\d+)? ");
 
     private ProcessService(Process proc, string? dropFile)
@@ -66,6 +76,7 @@ public class ProcessService
             p.Exited += (_, _) => AppDomain.CurrentDomain.ProcessExit -= kill;
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
+            lock (Live) Live.Add(svc);
             return svc;
         }
         catch (Exception ex)
@@ -75,17 +86,6 @@ public class ProcessService
         }
     }
 
-    /// <summary>Waits up to `ms` for the engine to exit; true when it did (it failed to come up).</summary>
-    internal async Task<bool> ExitsWithinAsync(int ms)
-    {
-        try
-        {
-            await _proc.WaitForExitAsync().WaitAsync(TimeSpan.FromMilliseconds(ms));
-            return true;
-        }
-        catch (TimeoutException) { return false; }
-    }
-
     public async Task StopAsync()
     {
         try
@@ -93,12 +93,13 @@ public class ProcessService
             if (IsRunning)
             {
                 _proc.Kill(true);
-                await _proc.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+                await _proc.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
             }
         }
         catch (Exception ex) { Logging.SaveLog("engine stop", ex); }
         finally
         {
+            lock (Live) Live.Remove(this);
             _proc.Dispose();
             if (_dropFile != null)
                 try { File.Delete(_dropFile); } catch { }
