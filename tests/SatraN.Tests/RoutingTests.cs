@@ -117,6 +117,11 @@ internal static class Rig
     public static async Task<ProfileItemModel> ServerAsync()
     {
         var s = await Server.Value;
+        if (await AppManager.Instance.GetProfileItem(s.IndexId) == null) // another test's cleanup removed it
+        {
+            s.IndexId = "";
+            Assert.Equal(0, await ConfigHandler.AddServer(AppManager.Instance.Config, s));
+        }
         await SatraCore.I.Profiles.RefreshServers();
         return SatraCore.I.Profiles.ProfileItems.Single(p => p.IndexId == s.IndexId);
     }
