@@ -22,6 +22,7 @@ public class ServerEditorTests
     static SatraShell Shell()
     {
         if (SatraShell.I is { } s) return s;
+        VelrelorState.I.AutoStart = false; // the editor's tests connect nothing
         _ = new SatraCore(new MainWindowViewModel());
         var w = new Window { Width = 1100, Height = 760 };
         w.Content = new SatraShell(w);
