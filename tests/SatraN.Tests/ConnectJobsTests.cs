@@ -20,6 +20,7 @@ using v2rayN.Desktop.Velrelor.Controls;
 using v2rayN.Desktop.Velrelor.Pages;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
+using static SatraN.Tests.TestApp;
 
 namespace SatraN.Tests;
 
@@ -31,13 +32,6 @@ public class ConnectJobsTests
 {
     static readonly Lazy<Task<(int Server, string Site)>> Loop = new(StartAsync);
     static Config Cfg => AppManager.Instance.Config;
-
-    static int FreePort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
-    }
 
     static async Task<(int, string)> StartAsync()
     {

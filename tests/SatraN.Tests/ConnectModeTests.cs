@@ -13,6 +13,7 @@ using ServiceLib.ViewModels;
 using v2rayN.Desktop.Velrelor;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
+using static SatraN.Tests.TestApp;
 
 namespace SatraN.Tests;
 
@@ -33,13 +34,6 @@ public class ConnectModeTests
         var w = new Avalonia.Controls.Window { Width = 1100, Height = 760 };
         w.Content = new SatraShell(w);
         w.Show();
-    }
-
-    static int FreePort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 
     static async Task<(ProfileItem, ProfileItem)> SetUpAsync()

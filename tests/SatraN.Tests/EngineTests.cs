@@ -11,6 +11,7 @@ using ServiceLib.Models.Dto;
 using ServiceLib.ViewModels;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
+using static SatraN.Tests.TestApp;
 
 namespace SatraN.Tests;
 
@@ -27,15 +28,6 @@ public class EngineTests : IAsyncLifetime
     readonly TaskCompletionSource _release = new(TaskCreationOptions.RunContinuationsAsynchronously);
     string _siteUrl = "";
     Process? _server;
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     public async ValueTask InitializeAsync()
     {

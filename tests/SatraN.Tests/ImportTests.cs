@@ -12,6 +12,7 @@ using v2rayN.Desktop.Velrelor;
 using v2rayN.Desktop.Velrelor.Pages;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
+using static SatraN.Tests.TestApp;
 
 namespace SatraN.Tests;
 
@@ -208,12 +209,4 @@ public class ImportTests
         }
     }
 
-    private static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 }

@@ -18,6 +18,7 @@ using v2rayN.Desktop.Velrelor;
 using v2rayN.Desktop.Velrelor.Pages;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
+using static SatraN.Tests.TestApp;
 
 namespace SatraN.Tests;
 
@@ -213,13 +214,6 @@ public class SettingsTests
             if (ib.AllowLANConn) Flip("sharing", "lan_share", false);
             await Until(() => Task.FromResult(!ib.AllowLANConn));
         }
-    }
-
-    static int FreePort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 
     [AvaloniaFact]

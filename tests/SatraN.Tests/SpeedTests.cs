@@ -16,6 +16,7 @@ using v2rayN.Desktop.Velrelor.Controls;
 using v2rayN.Desktop.Velrelor.Pages;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
+using static SatraN.Tests.TestApp;
 
 namespace SatraN.Tests;
 
@@ -28,13 +29,6 @@ public class SpeedTests : IAsyncLifetime
     Process? _server;
     int _serverPort;
     string? _firstUrl;
-
-    static int FreePort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
-    }
 
     public async ValueTask InitializeAsync()
     {

@@ -24,6 +24,14 @@ public static class TestApp
     }
 
     /// <summary>Skia drawing: bitmaps hold real pixels (the LAN share test reads back its QR code).</summary>
+    /// <summary>A port that was free on 127.0.0.1 a moment ago.</summary>
+    public static int FreePort()
+    {
+        using var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        return ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+    }
+
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
