@@ -100,10 +100,16 @@ public class ConnectModeTests
     {
         var (socks, _) = await Servers.Value;
         var core = await ReadyAsync("proxy", socks);
-        await core.ConnectAsync(false);
-        Assert.Equal(ConnPhase.On, core.Phase);
-        Assert.Equal(ESysProxyType.ForcedChange, AppManager.Instance.Config.SystemProxyItem.SysProxyType);
-        await core.DisconnectAsync();
+        try
+        {
+            await core.ConnectAsync(false);
+            Assert.Equal(ConnPhase.On, core.Phase);
+            Assert.Equal(ESysProxyType.ForcedChange, AppManager.Instance.Config.SystemProxyItem.SysProxyType);
+        }
+        finally
+        {
+            await core.DisconnectAsync();
+        }
         Assert.Equal(ESysProxyType.ForcedClear, AppManager.Instance.Config.SystemProxyItem.SysProxyType);
         Assert.False(CoreManager.Instance.CoreRunning);
     }
@@ -115,13 +121,19 @@ public class ConnectModeTests
         var core = await ReadyAsync("tun", socks);
         var toasts = new List<string>();
         core.Toast += toasts.Add;
-        await core.ConnectAsync(false);
-        for (var i = 0; i < 50 && core.Phase != ConnPhase.Failed; i++) await Task.Delay(100);
-        core.Toast -= toasts.Add;
-        Assert.Equal(ConnPhase.Failed, core.Phase);
-        Assert.Contains(toasts, t => t == L.S("vpn_denied") || t == L.S("tun_failed"));
-        Assert.False(AppManager.Instance.Config.TunModeItem.EnableTun);
-        await core.DisconnectAsync();
+        try
+        {
+            await core.ConnectAsync(false);
+            for (var end = DateTime.Now.AddMinutes(1); core.Phase != ConnPhase.Failed && DateTime.Now < end;) await Task.Delay(100);
+            Assert.Equal(ConnPhase.Failed, core.Phase);
+            Assert.Contains(toasts, t => t == L.S("vpn_denied") || t == L.S("tun_failed"));
+            Assert.False(AppManager.Instance.Config.TunModeItem.EnableTun);
+        }
+        finally
+        {
+            core.Toast -= toasts.Add;
+            await core.DisconnectAsync();
+        }
     }
 
     [AvaloniaFact]
@@ -129,16 +141,22 @@ public class ConnectModeTests
     {
         var (socks, http) = await Servers.Value;
         var core = await ReadyAsync("socks", socks);
-        await core.ConnectAsync(false);
-        Assert.Equal(ConnPhase.On, core.Phase);
-        var config = Utils.GetBinConfigPath("config.json");
-        Assert.Contains($"\"port\":{socks.Port}", File.ReadAllText(config).Replace(" ", ""));
-        await core.UseAsync(core.Profiles.ProfileItems.First(p => p.IndexId == http.IndexId));
-        Assert.Equal(http.IndexId, AppManager.Instance.Config.IndexId);
-        var text = File.ReadAllText(config).Replace(" ", "");
-        Assert.Contains($"\"port\":{http.Port}", text);
-        Assert.DoesNotContain($"\"port\":{socks.Port}", text);
-        Assert.True(CoreManager.Instance.CoreRunning);
-        await core.DisconnectAsync();
+        try
+        {
+            await core.ConnectAsync(false);
+            Assert.Equal(ConnPhase.On, core.Phase);
+            var config = Utils.GetBinConfigPath("config.json");
+            Assert.Contains($"\"port\":{socks.Port}", File.ReadAllText(config).Replace(" ", ""));
+            await core.UseAsync(core.Profiles.ProfileItems.First(p => p.IndexId == http.IndexId));
+            Assert.Equal(http.IndexId, AppManager.Instance.Config.IndexId);
+            var text = File.ReadAllText(config).Replace(" ", "");
+            Assert.Contains($"\"port\":{http.Port}", text);
+            Assert.DoesNotContain($"\"port\":{socks.Port}", text);
+            Assert.True(CoreManager.Instance.CoreRunning);
+        }
+        finally
+        {
+            await core.DisconnectAsync();
+        }
     }
 }

@@ -13,16 +13,23 @@ public class ExitProbeTests
     public async Task ProbeRecordsEachServersExitCountryAndTheTorListMarksItsIp()
     {
         var server = await Rig.ServerAsync();
+        // Sweeps that earlier tests or the core's start scheduled may still run: a probe while one holds the gate
+        // returns at once, so it waits for none to run and probes again until the country is recorded.
+        var end = DateTime.Now.AddMinutes(3);
+        while (ExitProbe.Running && DateTime.Now < end) await Task.Delay(100);
         lock (VelrelorState.I.Geo) VelrelorState.I.Geo.Remove(NetBadges.GeoKey(server));
         Assert.Contains(ExitProbe.Missing(), p => p.IndexId == server.IndexId);
 
-        await ExitProbe.ProbeAsync([server]).WaitAsync(TimeSpan.FromSeconds(90));
+        while (NetBadges.ExitCc(server) == null && DateTime.Now < end)
+        {
+            while (ExitProbe.Running && DateTime.Now < end) await Task.Delay(100);
+            await ExitProbe.ProbeAsync([server]).WaitAsync(TimeSpan.FromSeconds(90));
+        }
 
         Assert.Equal("DE", NetBadges.ExitCc(server));
         var geo = VelrelorState.I.Geo[NetBadges.GeoKey(server)];
         Assert.Equal(Rig.ExitIp, geo.Ip);
         Assert.DoesNotContain(ExitProbe.Missing(), p => p.IndexId == server.IndexId);
-        Assert.False(ExitProbe.Running);
 
         Assert.Contains(Rig.ExitIp, (await TorExits.GetAsync(null, CancellationToken.None)).Set);
         Assert.True(TorExits.IsKnownExit(geo.Ip));

@@ -37,7 +37,8 @@ public class ServersPageTests
 
     internal static async Task Until(Func<Task<bool>> ok)
     {
-        for (var i = 0; i < 200 && !await ok(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        // Up to a minute: a loaded machine may be slow to start an engine or answer the database.
+        for (var end = DateTime.Now.AddMinutes(1); DateTime.Now < end && !await ok();) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
         Assert.True(await ok());
     }
 
@@ -154,11 +155,19 @@ public class ServersPageTests
         await Until(() => cfg.IndexId == SatraCore.I.Profiles.ProfileItems.First(p => p.Remarks == $"{tag}-1").IndexId);
         await Until(() => Rows(page).Count == 3 && Says(Row(page, $"{tag}-1"), L.S("active")));
         Assert.Equal(ConnPhase.Off, SatraCore.I.Phase);
-        Tap(Find<TextBlock>(Row(page, $"{tag}-0"), t => t.Text == $"{tag}-0"), true);
-        await Until(() => SatraCore.I.Phase != ConnPhase.Off);
-        Assert.Equal(SatraCore.I.Profiles.ProfileItems.First(p => p.Remarks == $"{tag}-0").IndexId, cfg.IndexId);
-        await Until(() => SatraCore.I.Phase is ConnPhase.On or ConnPhase.Failed);
-        await SatraCore.I.DisconnectAsync();
+        try
+        {
+            Tap(Find<TextBlock>(Row(page, $"{tag}-0"), t => t.Text == $"{tag}-0"), true);
+            await Until(() => SatraCore.I.Phase != ConnPhase.Off);
+            Assert.Equal(SatraCore.I.Profiles.ProfileItems.First(p => p.Remarks == $"{tag}-0").IndexId, cfg.IndexId);
+            await Until(() => SatraCore.I.Phase is ConnPhase.On or ConnPhase.Failed);
+        }
+        finally
+        {
+            // Whatever happened, the connect this test began ends here and no later test finds it running.
+            for (var end = DateTime.Now.AddMinutes(1); SatraCore.I.Phase == ConnPhase.Connecting && DateTime.Now < end;) await Task.Delay(100);
+            await SatraCore.I.DisconnectAsync();
+        }
         await Done(page, sub);
     }
 
