@@ -37,7 +37,8 @@ public class App : Application
                     window.Hide();
                 }
             };
-            desktop.MainWindow = window;
+            // Start hidden in tray: only the tray shows; its Show item opens the window.
+            if (!AppManager.Instance.Config.UiItem.AutoHideStartup) desktop.MainWindow = window;
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // The engine library asks to close (after a restore, say); closing the window for real exits.
             AppEvents.ShutdownRequested.AsObservable().Subscribe(_ => Avalonia.Threading.Dispatcher.UIThread.Post(Quit));
@@ -58,6 +59,10 @@ public class App : Application
         var window = new Window { Title = "SatraN", Width = 1180, Height = 760, MinWidth = 900, MinHeight = 600 };
         var vm = new MainWindowViewModel();
         _ = new SatraCore(vm); // installs the engine start gate before anything reloads
+        // Routing follows the saved state from the start, as the region picker and smart-routing switch apply it;
+        // the engine stays off until the user connects.
+        _ = LocalRules.ApplyDirectDnsAsync(VelrelorState.I.Routing);
+        _ = SatraCore.I.ApplyLocalLimitsAsync();
         window.Content = new SatraShell(window);
         AddTray(window, quit);
         SatraTray.Attach();

@@ -19,7 +19,13 @@ public static class Program
         Identity.Apply();
         Hardening.ApplyAsync().GetAwaiter().GetResult();
 
-        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        var app = BuildAvaloniaApp();
+        // Hardware acceleration off: Avalonia renders in software.
+        if (!AppManager.Instance.Config.GuiItem.EnableHWA)
+            app = app.With(new X11PlatformOptions { RenderingMode = [X11RenderingMode.Software] })
+                .With(new Win32PlatformOptions { RenderingMode = [Win32RenderingMode.Software] })
+                .With(new AvaloniaNativePlatformOptions { RenderingMode = [AvaloniaNativeRenderingMode.Software] });
+        app.StartWithClassicDesktopLifetime(args);
         VelrelorState.Save();
         return 0;
     }

@@ -688,7 +688,7 @@ public class ServersPage : IPage
   static async Task UseAndConnect(ProfileItemModel p)
   {
     await SatraCore.I.UseAsync(p);
-    if (SatraCore.I.Phase != ConnPhase.On) await SatraCore.I.ConnectAsync();
+    if (SatraCore.I.Phase != ConnPhase.On) await SatraCore.I.ConnectAsync(pick: false);
   }
 
   static string Proto(ProfileItemModel p)

@@ -586,9 +586,9 @@ public class UsagePage : IPage
     private void BuildLimits()
     {
         // Used bytes enter the signature shifted by 20 bits, so progress bars redraw once per MiB
-        // consumed. Checking for no children as well forces the first build even when the
-        // signature is empty.
-        var sig = string.Join(",", VelrelorState.I.Limits.Select(l => $"{l.Id}{l.UsedBytes >> 20}{l.Exhausted}{l.Enabled}"));
+        // consumed. It starts with the count, so even an empty list's signature differs from the ""
+        // that forces a redraw.
+        var sig = VelrelorState.I.Limits.Count + ":" + string.Join(",", VelrelorState.I.Limits.Select(l => $"{l.Id}{l.UsedBytes >> 20}{l.Exhausted}{l.Enabled}"));
         if (sig == _limSig && _limits.Children.Count > 0) return;
         _limSig = sig;
         _limits.Children.Clear();

@@ -921,6 +921,8 @@ public class SatraCore : ReactiveObject
                 changed = true;
                 Toast?.Invoke(L.F("limit_reached", l.Name));
             }
+            // A used-up "all" limit also ends a session connected again in the same period.
+            changed |= l.Type == "all" && l.Exhausted;
         }
 
         if (changed) _ = ApplyLocalLimitsAsync();

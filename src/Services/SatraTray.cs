@@ -195,7 +195,7 @@ public static class SatraTray
                         // Picking a server yourself is the user's consent, so connect now.
                         if (c.Phase == ConnPhase.Off)
                         {
-                            await c.ConnectAsync();
+                            await c.ConnectAsync(pick: false);
                         }
                     }
                     catch (Exception ex) { Logging.SaveLog("tray", ex); }

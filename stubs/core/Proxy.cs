@@ -218,9 +218,13 @@ static class Proxy
             await cs.WriteAsync("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
             return null;
         }
+        var sent = Encoding.UTF8.GetBytes(send);
         if (send == "") await cs.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
-        else await upS.WriteAsync(Encoding.UTF8.GetBytes(send));
+        else await upS.WriteAsync(sent);
         if (rest.Length > 0) await upS.WriteAsync(rest);
+        // What is sent on here is upload, as the bytes pumped after it are.
+        Interlocked.Add(ref c.Up, sent.Length + rest.Length);
+        Interlocked.Add(ref UpTotal, sent.Length + rest.Length);
         if (early.Length > 0) await cs.WriteAsync(early);
         return upS;
     }

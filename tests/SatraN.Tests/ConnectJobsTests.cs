@@ -221,6 +221,27 @@ public class ConnectJobsTests
     }
 
     [AvaloniaFact]
+    public async Task AServerPickedInTheTrayIsTheOneConnectedEvenWithSmartConnectOn()
+    {
+        var (_, core, live, sub) = await BootAsync(deadPort: FreePort());
+        try
+        {
+            var dead = core.Profiles.ProfileItems.Single(p => p.Remarks == "jobs-dead");
+            var servers = TrayIcon.GetIcons(Application.Current!)![0].Menu!.Items.OfType<NativeMenuItem>().First(i => i.Header == L.S("servers"));
+            NativeMenuItem? item = null;
+            await Until(() => (item = servers.Menu!.Items.OfType<NativeMenuItem>().FirstOrDefault(i => i.Header == dead.Remarks)) != null);
+            typeof(NativeMenuItem).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name.EndsWith("RaiseClicked")).Invoke(item, null);
+            await Until(() => core.Phase == ConnPhase.On);
+            Assert.Equal(dead.IndexId, Cfg.IndexId);
+            Assert.NotEqual(live.IndexId, Cfg.IndexId);
+        }
+        finally
+        {
+            await EndAsync(core, sub);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task AnEngineThatCannotComeBackLeavesTheSessionFailedUnderTheKillSwitch()
     {
         var (_, core, _, sub) = await BootAsync();

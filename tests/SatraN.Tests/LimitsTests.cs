@@ -50,9 +50,9 @@ public class LimitsTests
             Assert.Equal(ConnPhase.Off, core.Phase);
             Assert.True(lim.Exhausted);
             Assert.True(lim.UsedBytes >= 1 << 20);
-            // Connecting again in the same period is cut again on the next traffic.
+            // Connecting again in the same period is cut again on the next stats tick.
             await core.ConnectAsync(false);
-            await core.ApplyLocalLimitsAsync();
+            for (var end = DateTime.Now.AddSeconds(30); core.Phase != ConnPhase.Off && DateTime.Now < end;) await Task.Delay(100);
             Assert.Equal(ConnPhase.Off, core.Phase);
         }
         finally

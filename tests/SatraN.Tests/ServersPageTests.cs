@@ -210,8 +210,11 @@ public class ServersPageTests
         var sub = await SubWithServers(tag, 1, 1, 1, 2);
         var page = await Page(tag);
 
+        // Deleting the active server leaves another one active.
+        await SatraCore.I.UseAsync(SatraCore.I.Profiles.ProfileItems.Single(p => p.Remarks == $"{tag}-3"));
         Click(Item(Row(page, $"{tag}-3"), L.S("cm_delete")));
         await Until(() => !Rows(page).Contains($"{tag}-3"));
+        await Until(() => SatraCore.I.Active != null);
         Click(Newest<Button>(b => Says(b, L.S("undo"))));
         await Until(() => Rows(page).Contains($"{tag}-3"));
         Assert.Single(await Stored($"{tag}-3"));

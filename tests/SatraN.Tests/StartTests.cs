@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
 using v2rayN.Desktop.Velrelor;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
@@ -25,6 +27,32 @@ public class StartTests
             Assert.Same(window, TopLevel.GetTopLevel(SatraShell.I.Page(page)!.View));
         }
         Assert.NotEmpty(TrayIcon.GetIcons(Application.Current!)![0].Menu!.Items);
+    }
+
+    [AvaloniaFact]
+    public async Task StartBringsRoutingInLineWithTheSavedStateAndStartsNoEngine()
+    {
+        if (SatraCore.I is { Phase: not ConnPhase.Off } old) await old.DisconnectAsync();
+        var cfg = AppManager.Instance.Config;
+        var routing = (await ConfigHandler.GetDefaultRouting(cfg))!;
+        routing.RuleSet = "[]";
+        await ConfigHandler.SaveRoutingItem(cfg, routing);
+        var st = VelrelorState.I;
+        (st.SmartRouting, st.Routing, st.AutoStart) = (true, "russia", false);
+        try
+        {
+            ((App)Application.Current!).Boot(() => { }).Show();
+            for (var end = DateTime.Now.AddMinutes(1); DateTime.Now < end && !(await ConfigHandler.GetDefaultRouting(cfg))!.RuleSet.Contains("geoip:ru");)
+                await Task.Delay(100);
+            Assert.Contains("velrelor:region-d", (await ConfigHandler.GetDefaultRouting(cfg))!.RuleSet);
+            Assert.Equal(LocalRules.DirectDns("russia"), cfg.SimpleDNSItem.DirectDNS);
+            Assert.False(CoreManager.Instance.CoreRunning);
+        }
+        finally
+        {
+            await Rig.ResetAsync();
+            await LocalRules.ApplyDirectDnsAsync("iran");
+        }
     }
 
     [Fact]

@@ -26,6 +26,32 @@ public class UsagePageTests
     }
 
     [AvaloniaFact]
+    public void DeletingTheLastLimitTakesItsRowOffThePage()
+    {
+        var shell = Shell();
+        var limits = VelrelorState.I.Limits;
+        limits.Clear();
+        limits.Add(new LocalLimit { Name = "lim-last", Type = "domain", Values = ["last.example"], QuotaBytes = 0, Exhausted = true });
+        try
+        {
+            shell.Go("usage");
+            var page = (UsagePage)shell.Page("usage")!;
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains("lim-last", Texts(page.View));
+            page.View.GetLogicalDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == L.S("delete"))
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Assert.DoesNotContain("lim-last", Texts(page.View));
+            Assert.Contains(L.S("no_limits"), Texts(page.View));
+        }
+        finally
+        {
+            limits.Clear();
+            shell.Go("home");
+        }
+    }
+
+    [AvaloniaFact]
     public void ShowsConfigTotalsTopAppsAndSitesTheThirtyDayRangeAndAnAppsDetail()
     {
         var shell = Shell();

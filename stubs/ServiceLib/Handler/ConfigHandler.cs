@@ -66,7 +66,20 @@ public static class ConfigHandler
         if (profile.IndexId.IsNotEmpty() && await AppManager.Instance.GetProfileItem(profile.IndexId) is not null)
             return await Store(profile, null);
         if (profile.IndexId.Length == 0) profile.IndexId = Utils.GetGuid(false);
-        return await Store(profile, await NextSort("ProfileItem"));
+        var ret = await Store(profile, await NextSort("ProfileItem"));
+        await KeepOneActive(config);
+        return ret;
+    }
+
+    /// <summary>One server stays active: when IndexId names no stored server, the first stored one becomes active
+    /// (none when no server is left).</summary>
+    private static async Task KeepOneActive(Config config)
+    {
+        if (config.IndexId.IsNotEmpty() && await AppManager.Instance.GetProfileItem(config.IndexId) is not null) return;
+        var first = (await AppManager.Instance.ProfileItems("")).FirstOrDefault()?.IndexId ?? "";
+        if (first == config.IndexId) return;
+        config.IndexId = first;
+        await SaveConfig(config);
     }
 
     private static Task<int> Store(ProfileItem p, int? sort)
@@ -137,11 +150,7 @@ public static class ConfigHandler
         var ids = profiles.Select(p => p.IndexId).ToList();
         var ret = await Try(c => ids.Sum(id => SQLiteHelper.Exec(c, "DELETE FROM ProfileItem WHERE IndexId = @p0", id)));
         await ProfileExManager.Instance.Remove(ids);
-        if (ids.Contains(config.IndexId))
-        {
-            config.IndexId = "";
-            await SaveConfig(config);
-        }
+        await KeepOneActive(config);
         return ret;
     }
 

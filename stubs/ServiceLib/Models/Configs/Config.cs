@@ -59,7 +59,7 @@ public class GuiItem
     /// <summary>Hours between automatic subscription updates; 0 = off.</summary>
     public int AutoUpdateInterval { get; set; }
     public bool KeepOlderDedupl { get; set; }
-    public bool EnableHWA { get; set; }
+    public bool EnableHWA { get; set; } = true;
     public bool EnableLog { get; set; } = true;
 }
 
