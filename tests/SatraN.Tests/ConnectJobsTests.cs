@@ -162,8 +162,8 @@ public class ConnectJobsTests
                     break;
                 }
                 catch (HttpRequestException) when (i < 50) { await Task.Delay(100); }
-        await Until(() => core.SessionDown >= 190 * 1024);
-        Assert.Contains(core.History, v => v > 0);
+        // Here the feed may arrive off the UI thread: the rate history is waited for as well.
+        await Until(() => core.SessionDown >= 190 * 1024 && core.History.ToArray().Any(v => v > 0));
 
         window.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
         await Until(() => core.Phase == ConnPhase.Off);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Avalonia;
 using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Handler.Fmt;
@@ -9,6 +10,7 @@ using Avalonia.Headless.XUnit;
 using ServiceLib.Enums;
 using ServiceLib.Models.Dto;
 using ServiceLib.ViewModels;
+using v2rayN.Desktop.Velrelor;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
 using static SatraN.Tests.TestApp;
@@ -128,9 +130,11 @@ public class EngineTests : IAsyncLifetime
         (st.AutoStart, st.SmartConnect, st.Mode) = (false, false, "socks");
         AppManager.Instance.Config.Inbound[0].LocalPort = FreePort();
         // Another test's core object may have connected (auto-start) and, made in another headless session, has no
-        // running timers (no watchdog): its engine is stopped and this test makes its own.
+        // running timers (no watchdog): its engine is stopped and this test starts its own core and shell as the app
+        // does, so the pages later tests drive follow the current core.
         await CoreManager.Instance.CoreStop();
-        var core = new SatraCore(new MainWindowViewModel());
+        ((App)Application.Current!).Boot(() => { }).Show();
+        var core = SatraCore.I;
         var tag = Guid.NewGuid().ToString("N");
         await core.Main.AddServerViaClipboardAsync($"socks://127.0.0.1:{_serverPort}#{tag}");
         await core.Profiles.RefreshServers();
