@@ -42,11 +42,12 @@ public partial class MainWindowViewModel : ReactiveObject
     private static void OpenConfigFolder() => ProcUtils.ProcessStart(Utils.GetConfigPath(""), "");
 
     /// <summary>Starts or restarts the main engine for the active server. Calls made while one runs are served by
-    /// one more run after it; nothing happens while CoreManager.StartGate says no.</summary>
+    /// one more run after it; nothing happens while CoreManager.StartGate says no. Awaits here do not come back to the
+    /// caller's context: the lock must not wait on a busy (or gone) UI thread.</summary>
     public async Task Reload()
     {
         var ticket = Interlocked.Increment(ref _reloadAsked);
-        await _reloadLock.WaitAsync();
+        await _reloadLock.WaitAsync().ConfigureAwait(false);
         try
         {
             if (ticket <= _reloadCovered)
@@ -54,7 +55,7 @@ public partial class MainWindowViewModel : ReactiveObject
             _reloadCovered = Volatile.Read(ref _reloadAsked);
             if (CoreManager.StartGate?.Invoke() == false)
                 return;
-            await CoreManager.Instance.LoadCore(await AppManager.Instance.GetProfileItem(Config.IndexId));
+            await CoreManager.Instance.LoadCore(await AppManager.Instance.GetProfileItem(Config.IndexId).ConfigureAwait(false)).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
