@@ -133,8 +133,14 @@ public class UpdatesTests
         Assert.NotEqual(AutoUpdater.St.Ready, AutoUpdater.State);
 
         // No Hub answering: the check fails and says so; a second run meanwhile returns at once (the timer's busy guard).
-        var first = AutoUpdater.RunAsync(false);
-        var second = AutoUpdater.RunAsync(true);
+        // A timer run that a start scheduled may still hold the guard: then the pair is tried again after it.
+        var (first, second) = (AutoUpdater.RunAsync(false), AutoUpdater.RunAsync(true));
+        for (var i = 0; i < 100 && first.IsCompleted; i++)
+        {
+            await second.WaitAsync(TimeSpan.FromSeconds(90));
+            await Task.Delay(200);
+            (first, second) = (AutoUpdater.RunAsync(false), AutoUpdater.RunAsync(true));
+        }
         Assert.True(second.IsCompleted);
         Assert.False(first.IsCompleted);
         await first.WaitAsync(TimeSpan.FromSeconds(90));
