@@ -66,6 +66,7 @@ public class ConnectModeTests
             """);
         var server = Process.Start(new ProcessStartInfo(Utils.GetBinPath("xray", "xray"), ["run", "-c", file]) { RedirectStandardOutput = true })!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+        for (var i = 0; i < 100 && !(await Listens(socks) && await Listens(http)); i++) await Task.Delay(100);
 
         var cfg = AppManager.Instance.Config;
         var local = FreePort();

@@ -251,17 +251,14 @@ public class SettingsTests
             Assert.Equal(0, await ConfigHandler.AddServer(cfg, shared));
             Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(cfg, shared.IndexId));
             await SatraCore.I.Profiles.RefreshServers();
+            // The server engine takes its port in its own time, on a busy machine later than the app's engine.
+            await Until(() => Listens(serverPort));
             if (!ib.AllowLANConn) Flip("sharing", "lan_share", true);
             await Until(() => Task.FromResult(ib.AllowLANConn));
             await SatraCore.I.ConnectAsync(false);
             Assert.Equal(ConnPhase.On, SatraCore.I.Phase);
             var lan = AppManager.Instance.GetLocalPort(ServiceLib.Enums.EInboundProtocol.socks3);
-            await Until(async () =>
-            {
-                using var c = new TcpClient();
-                try { await c.ConnectAsync(IPAddress.Loopback, lan); return true; }
-                catch (SocketException) { return false; }
-            });
+            await Until(() => Listens(lan));
 
             async Task<string?> Get(string? user, string? pass)
             {

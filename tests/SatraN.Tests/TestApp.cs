@@ -32,6 +32,15 @@ public static class TestApp
         return ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
     }
 
+    /// <summary>Whether something accepts on 127.0.0.1:port now (an engine the test started takes its port in its own
+    /// time).</summary>
+    public static async Task<bool> Listens(int port)
+    {
+        using var c = new System.Net.Sockets.TcpClient();
+        try { await c.ConnectAsync(System.Net.IPAddress.Loopback, port); return true; }
+        catch (System.Net.Sockets.SocketException) { return false; }
+    }
+
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
