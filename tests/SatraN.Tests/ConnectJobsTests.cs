@@ -65,16 +65,7 @@ public class ConnectJobsTests
             """);
         var server = Process.Start(new ProcessStartInfo(Utils.GetBinPath("xray", "xray"), ["run", "-c", file]) { RedirectStandardOutput = true })!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
-        for (var i = 0; i < 100; i++)
-        {
-            try
-            {
-                using var tcp = new TcpClient();
-                await tcp.ConnectAsync(IPAddress.Loopback, port);
-                break;
-            }
-            catch (SocketException) { await Task.Delay(100); }
-        }
+        for (var i = 0; i < 100 && !await Listens(port); i++) await Task.Delay(100);
         return (port, $"http://127.0.0.1:{((IPEndPoint)site.LocalEndpoint).Port}/");
     }
 
@@ -125,6 +116,10 @@ public class ConnectJobsTests
         await ConfigHandler.DeleteSubItem(Cfg, sub.Id);
     }
 
+    /// <summary>A click on a tray menu item, as the tray host reports it.</summary>
+    static void Click(NativeMenuItem item) => typeof(NativeMenuItem).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+        .First(m => m.Name.EndsWith("RaiseClicked")).Invoke(item, null);
+
     /// <summary>The main engine's config as written, or null while it is being rewritten.</summary>
     static JsonNode? Conf()
     {
@@ -172,10 +167,9 @@ public class ConnectJobsTests
 
         // The tray's Connect item as App builds it and SatraTray relabels it.
         var toggle = TrayIcon.GetIcons(Application.Current!)![0].Menu!.Items.OfType<NativeMenuItem>().First(i => i.Header == L.S("tray_connect"));
-        var click = typeof(NativeMenuItem).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name.EndsWith("RaiseClicked"));
-        click.Invoke(toggle, null);
+        Click(toggle);
         await Until(() => core.Phase == ConnPhase.On && toggle.Header == L.S("tray_disconnect"));
-        click.Invoke(toggle, null);
+        Click(toggle);
         await Until(() => core.Phase == ConnPhase.Off && toggle.Header == L.S("tray_connect"));
         await EndAsync(core, sub);
     }
@@ -230,7 +224,7 @@ public class ConnectJobsTests
             var servers = TrayIcon.GetIcons(Application.Current!)![0].Menu!.Items.OfType<NativeMenuItem>().First(i => i.Header == L.S("servers"));
             NativeMenuItem? item = null;
             await Until(() => (item = servers.Menu!.Items.OfType<NativeMenuItem>().FirstOrDefault(i => i.Header == dead.Remarks)) != null);
-            typeof(NativeMenuItem).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name.EndsWith("RaiseClicked")).Invoke(item, null);
+            Click(item!);
             await Until(() => core.Phase == ConnPhase.On);
             Assert.Equal(dead.IndexId, Cfg.IndexId);
             Assert.NotEqual(live.IndexId, Cfg.IndexId);

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using ServiceLib.Common;
 using ServiceLib.Handler;
@@ -62,16 +61,7 @@ public class EngineTests : IAsyncLifetime
                 c.Response.Close();
             }
         });
-        for (var i = 0; i < 100; i++)
-        {
-            try
-            {
-                using var tcp = new TcpClient();
-                await tcp.ConnectAsync(IPAddress.Loopback, _serverPort);
-                break;
-            }
-            catch (SocketException) { await Task.Delay(100); }
-        }
+        for (var i = 0; i < 100 && !await Listens(_serverPort); i++) await Task.Delay(100);
         AppManager.Instance.Config.SpeedTestItem.SpeedPingTestUrl = _siteUrl + "ping";
     }
 

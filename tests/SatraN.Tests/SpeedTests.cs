@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -67,11 +66,7 @@ public class SpeedTests : IAsyncLifetime
                 });
             }
         });
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var t = new TcpClient(); await t.ConnectAsync(IPAddress.Loopback, _serverPort); break; }
-            catch (SocketException) { await Task.Delay(100); }
-        }
+        for (var i = 0; i < 100 && !await Listens(_serverPort); i++) await Task.Delay(100);
         _firstUrl = SpeedEngine.Urls[0];
         SpeedEngine.Urls[0] = site + "file";
     }
