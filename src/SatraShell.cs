@@ -98,14 +98,22 @@ public class SatraShell : Grid
         AddNav("settings", "⚙\uFE0E", new Pages.SettingsPage());
         Go("home");
 
-        // Core events may fire off the UI thread; Post moves the work onto it.
-        Services.SatraCore.I.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(OnCoreChanged);
-        Services.SatraCore.I.Toast += m => Avalonia.Threading.Dispatcher.UIThread.Post(() => Toast(m));
+        // Core events may fire off the UI thread; Post moves the work onto it. A later shell (a
+        // language switch builds one) unhooks this one, so only the shown shell refreshes and toasts.
+        Action changed = () => Avalonia.Threading.Dispatcher.UIThread.Post(OnCoreChanged);
+        Action<string> toast = m => Avalonia.Threading.Dispatcher.UIThread.Post(() => Toast(m));
+        var core = Services.SatraCore.I;
+        _unhook?.Invoke();
+        core.Changed += changed;
+        core.Toast += toast;
+        _unhook = () => { core.Changed -= changed; core.Toast -= toast; };
         // Syncs the glow, logos and current page with the core's state at startup.
         OnCoreChanged();
     }
 
     static readonly List<Border> Logos = new();
+    /// <summary>Takes the newest shell's core handlers off again.</summary>
+    static Action? _unhook;
 
     /// <summary>The app mark: a shield with a rocket inset. The shield's gradient is told
     /// to match the connection: orange while idle, green once connected.</summary>
@@ -328,6 +336,8 @@ public class SatraShell : Grid
         var cancel = Ui.Btn(L.S("cancel"), Ui.Kind.Ghost, () => { tcs.TrySetResult(null); close(); });
         close = Sheet(title, Ui.V(14, box, Ui.H(10, save, cancel)), 420);
         box.AttachedToVisualTree += (_, _) => box.Focus();   // attached late, so the caret lands after the slide-in
+        // Closed any other way (✕, the backdrop, another page), the sheet answers null once it leaves the tree.
+        box.DetachedFromVisualTree += (_, _) => tcs.TrySetResult(null);
         return tcs.Task;
     }
 

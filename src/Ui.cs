@@ -162,10 +162,11 @@ public static class Ui
                 { Property = Visual.RenderTransformProperty, Duration = TimeSpan.FromMilliseconds(220), Easing = new BackEaseOut() },
             new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(160) },
         };
-        c.PointerPressed += (_, _) => c.RenderTransform = TransformOperations.Parse("scale(0.95)");
+        // Press and release are heard even when the control handles them itself, as a Button does.
+        c.AddHandler(InputElement.PointerPressedEvent, (_, _) => c.RenderTransform = TransformOperations.Parse("scale(0.95)"), handledEventsToo: true);
         // Both release and exit restore the scale, so dragging off a held control does not leave
         // it squashed.
-        c.PointerReleased += (_, _) => c.RenderTransform = TransformOperations.Parse("scale(1)");
+        c.AddHandler(InputElement.PointerReleasedEvent, (_, _) => c.RenderTransform = TransformOperations.Parse("scale(1)"), handledEventsToo: true);
         c.PointerExited += (_, _) => c.RenderTransform = TransformOperations.Parse("scale(1)");
         return c;
     }
@@ -243,7 +244,7 @@ public static class Ui
         fraction = double.IsNaN(fraction) ? 0 : Math.Clamp(fraction, 0, 1);
         // Star weights give the fill its share of the width, for example 0.3 gives "0.3*,0.7*".
         // The 0.0001 floor keeps both weights positive at 0 and at 1.
-        var g = new Grid { Height = height, ColumnDefinitions = new ColumnDefinitions($"{Math.Max(fraction, 0.0001)}*,{Math.Max(1 - fraction, 0.0001)}*") };
+        var g = new Grid { Height = height, ColumnDefinitions = new ColumnDefinitions(FormattableString.Invariant($"{Math.Max(fraction, 0.0001)}*,{Math.Max(1 - fraction, 0.0001)}*")) };
         var track = new Border { Background = P.B(P.Fill), CornerRadius = RPill };
         Grid.SetColumnSpan(track, 2);
         g.Children.Add(track);

@@ -96,7 +96,7 @@ public class BarChart : Control
                     FlowDirection.LeftToRight, new Typeface(TextElement.GetFontFamily(this)), 11, P.B(P.Text));
                 // The value text is clamped horizontally to the control's width and kept at or
                 // below the top edge.
-                ctx.DrawText(t, new Avalonia.Point(Math.Clamp(x + barW / 2 - t.Width / 2, 0, w - t.Width), Math.Max(0, chartH - h - 16)));
+                ctx.DrawText(t, new Avalonia.Point(Math.Clamp(x + barW / 2 - t.Width / 2, 0, Math.Max(0, w - t.Width)), Math.Max(0, chartH - h - 16)));
             }
         }
     }

@@ -32,14 +32,20 @@ public class ConnectOrb : Control
     {
         Cursor = new Cursor(StandardCursorType.Hand);
         _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, (_, _) => Step());
-        AttachedToVisualTree += (_, _) => Kick();
-        DetachedFromVisualTree += (_, _) => _timer.Stop();
+        AttachedToVisualTree += (_, e) => { Kick(); e.Root.PropertyChanged += OnRootChanged; };
+        DetachedFromVisualTree += (_, e) => { _timer.Stop(); e.Root.PropertyChanged -= OnRootChanged; };
         // Capturing the pointer keeps the release coming here even if it leaves the disc.
         PointerPressed += (_, e) => { Kick(); _pressTarget = 0.93; _pressed = true; e.Pointer.Capture(this); };
-        // Clicked fires only for a release that follows a press on this orb.
-        PointerReleased += (_, e) => { _pressTarget = 1; if (_pressed) Clicked?.Invoke(); _pressed = false; e.Pointer.Capture(null); };
+        // Clicked fires only for a release over the orb that follows a press on it.
+        PointerReleased += (_, e) => { _pressTarget = 1; if (_pressed && new Rect(Bounds.Size).Contains(e.GetPosition(this))) Clicked?.Invoke(); _pressed = false; e.Pointer.Capture(null); };
         PointerEntered += (_, _) => { _hover = true; Kick(); };
         PointerExited += (_, _) => { _hover = false; if (!_pressed) _pressTarget = 1; };
+    }
+
+    // Step stops the timer while the window is hidden; it starts again when the window shows.
+    void OnRootChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == IsVisibleProperty) Kick();
     }
 
     public ConnPhase Phase

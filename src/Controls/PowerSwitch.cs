@@ -50,11 +50,11 @@ public class PowerSwitch : Control
         AttachedToVisualTree += (_, _) => Kick();
         DetachedFromVisualTree += (_, _) => _timer.Stop();
         // Capture makes the release arrive here even after the pointer leaves, so the press state
-        // always resets.
+        // always resets; a release off the switch clicks nothing.
         PointerPressed += (_, e) => { _pressTarget = 0.97; _pressed = true; e.Pointer.Capture(this); Kick(); };
         PointerReleased += (_, e) =>
         {
-            _pressTarget = 1; if (_pressed) Clicked?.Invoke();
+            _pressTarget = 1; if (_pressed && new Rect(Bounds.Size).Contains(e.GetPosition(this))) Clicked?.Invoke();
             _pressed = false; e.Pointer.Capture(null); Kick();
         };
         PointerEntered += (_, _) => { _hover = true; Kick(); };

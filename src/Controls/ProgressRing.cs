@@ -32,9 +32,11 @@ public class ProgressRing : Control
         IsHitTestVisible = false;
         // A 16 ms tick gives about 60 frames per second, at render priority.
         _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, (_, _) => Step());
-        // Ticks only while in the visual tree; detaching always stops the timer.
+        // Ticks only while in the visual tree; detaching always stops the timer. A ring that was
+        // hidden (Step stops it then) starts again with the layout pass that shows it.
         AttachedToVisualTree += (_, _) => _timer.Start();
         DetachedFromVisualTree += (_, _) => _timer.Stop();
+        LayoutUpdated += (_, _) => { if (IsEffectivelyVisible) Kick(); };
     }
 
     /// <summary>0..1, or null for the ambiguous sweep.</summary>

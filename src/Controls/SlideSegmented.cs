@@ -103,10 +103,10 @@ public class SlideSegmented : Border
             // With transitions detached the transform jumps; they are restored for later
             // selections.
             _thumb.Transitions = null;
-            _thumb.RenderTransform = TransformOperations.Parse($"translateX({x:0.##}px)");
+            _thumb.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"translateX({x:0.##}px)"));
             _thumb.Transitions = tr;
             return;
         }
-        _thumb.RenderTransform = TransformOperations.Parse($"translateX({x:0.##}px)");
+        _thumb.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"translateX({x:0.##}px)"));
     }
 }

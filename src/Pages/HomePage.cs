@@ -325,9 +325,10 @@ public class HomePage : IPage
             // it.
             top.AddHandler(InputElement.KeyDownEvent, (_, e) =>
             {
-                // The handler stays on the window after the page is hidden. This visibility check
-                // keeps Ctrl+Enter from toggling from other pages.
-                if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control) && _root.IsEffectivelyVisible)
+                // The handler stays on the window after the page is hidden, and another page (or a
+                // later shell) takes it out of the tree. These checks keep Ctrl+Enter from toggling
+                // from other pages.
+                if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control) && _root.IsEffectivelyVisible && _root.IsAttachedToVisualTree())
                 {
                     e.Handled = true;
                     SatraCore.I.ToggleAsync();
@@ -383,7 +384,11 @@ public class HomePage : IPage
         var parts = new List<string> { L.S(ConnModes.Label(VelrelorState.I.Mode)) };
         if (profile != "normal") parts.Add(ProfileModes.Emoji(profile) + " " + L.S("mode_" + profile));
         if (core.Phase == ConnPhase.On && core.Since is { } since)
-            parts.Add(Ui.Ltr((DateTime.Now - since).ToString("hh\\:mm\\:ss")));
+        {
+            // Hours run past 24 rather than wrapping into days.
+            var up = DateTime.Now - since;
+            parts.Add(Ui.Ltr($"{(int)up.TotalHours:00}:{up:mm\\:ss}"));
+        }
         var text = string.Join("  ·  ", parts);
         // This assignment runs every tick. Writing only on change avoids a text re-layout each
         // second.
@@ -567,7 +572,7 @@ public class HomePage : IPage
         _heroDot.Background = P.B(core.Phase == ConnPhase.Off ? P.Text3 : col);
         _hero.BorderBrush = P.B(core.Phase == ConnPhase.On ? P.Lerp(P.Surface, col, 0.45) : P.Separator);
         PaintHeroSub();
-        _timer.Text = core.Since is { } since ? (DateTime.Now - since).ToString("hh\\:mm\\:ss") : "";
+        _timer.Text = core.Since is { } since && DateTime.Now - since is var up ? $"{(int)up.TotalHours:00}:{up:mm\\:ss}" : "";
         _timer.Opacity = core.Phase == ConnPhase.On ? 1 : 0;
 
         var chip = VelrelorState.I.Mode switch

@@ -188,7 +188,7 @@ public partial class SecurityPage : IPage
             var (score, ctx) = await SecurityCheck.RunAsync(_res,
                 () => Avalonia.Threading.Dispatcher.UIThread.Post(Tick),
                 SatraCore.I.Active, _cts.Token);
-            _unreach = !Passed("sc_ip") && !Passed("");
+            _unreach = !Passed("sc_ip") && !Passed("sc_dns");
             _last = _unreach ? null : score;
         }
         catch (OperationCanceledException) { }

@@ -281,7 +281,7 @@ public class ServersPage : IPage
     await Do(async c =>
     {
       var (_, n) = await ServiceLib.Handler.ConfigHandler
-        .DedupServerList(c, SatraCore.I.Profiles.ProfileItems.FirstOrDefault()?.Subid ?? "");
+        .DedupServerList(c, SatraCore.I.Profiles.SelectedSub?.Id ?? "");
       return n;
     });
     SatraShell.I.Toast(L.F("removed_n", before - SatraCore.I.Profiles.ProfileItems.Count));

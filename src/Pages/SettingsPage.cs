@@ -635,7 +635,7 @@ public class SettingsPage : IPage
                     // Only IPv4 addresses are considered, and the first match in enumeration order
                     // wins.
                     if (u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
-                        && (ip.StartsWith("192.168.") || ip.StartsWith("10.") || ip.StartsWith("172.")))
+                        && (ip.StartsWith("192.168.") || ip.StartsWith("10.") || u.Address.GetAddressBytes()[..2] is [172, >= 16 and <= 31]))
                     {
                         return ip;
                     }

@@ -77,11 +77,11 @@ public partial class SubsPage : IPage
     private bool _built;
     private bool _again;
 
-    private async Task UpdateOneAsync(SubItem s, bool quiet = false)
+    private async Task<bool> UpdateOneAsync(SubItem s, bool quiet = false)
     {
         // A sub already being updated is ignored. This stops a second click or update-all from
-        // running it twice.
-        if (!_updating.Add(s.Id)) return;
+        // running it twice. The result is whether the update went through.
+        if (!_updating.Add(s.Id)) return true;
         // Forgets any old ring so this update starts with a fresh, unfinished one.
         _rings.Remove(s.Id);
         BuildAsync();
@@ -103,10 +103,11 @@ public partial class SubsPage : IPage
         _rings.Remove(s.Id);
         await BuildAsync();
         // Update-all passes quiet so it shows one summary instead of a toast per sub.
-        if (quiet) return;
+        if (quiet) return ok;
 
         var n = SatraCore.I.Profiles.ProfileItems.Count(p => p.Subid == s.Id);
-        SatraShell.I.Toast(!string.IsNullOrEmpty(app?.Error) ? "✕ " + app.Error : "✓ " + L.F("sub_updated_n", n));
+        SatraShell.I.Toast(!ok ? "✕ " + (string.IsNullOrEmpty(app?.Error) ? L.S("sub_fail") : app.Error) : "✓ " + L.F("sub_updated_n", n));
+        return ok;
     }
 
     private async Task UpdateAllAsync()
@@ -129,8 +130,7 @@ public partial class SubsPage : IPage
             _allRing.Value = (double)i / subs.Count;
             Detach(_allRing);
             _allBar.Child = Ui.H(12, _allRing, Ui.V(2, Ui.T(L.F("updating_n", i + 1, subs.Count), 13.5, FontWeight.SemiBold), Ui.Caption(DisplayName(subs[i]), P.Text3)));
-            await UpdateOneAsync(subs[i], true);
-            if (VelrelorState.I.Subs.TryGetValue(subs[i].Id, out var m) && m.Error != null) errors++;
+            if (!await UpdateOneAsync(subs[i], true)) errors++;
         }
 
         _allRing.Value = 1;
@@ -138,8 +138,9 @@ public partial class SubsPage : IPage
         Detach(_allRing);
         _allBar.Child = Ui.H(12, _allRing, Ui.T(errors == 0 ? L.S("all_updated") : L.F("updated_with_errors", subs.Count - errors, errors), 13.5, FontWeight.SemiBold, errors == 0 ? P.Success : P.Warning));
         _allBtn.IsEnabled = true;
-        // The summary stays up for 2.4 s and then the bar hides.
-        DispatcherTimer.RunOnce(() => _allBar.IsVisible = false, TimeSpan.FromSeconds(2.4));
+        // The summary stays up for 2.4 s and then the bar hides, unless another run has begun.
+        var run = _allRing;
+        DispatcherTimer.RunOnce(() => { if (_allRing == run) _allBar.IsVisible = false; }, TimeSpan.FromSeconds(2.4));
     }
 
     private void EditSheet(SubItem s)
@@ -363,7 +364,7 @@ public partial class SubsPage : IPage
         var items = new List<Control> { _clipBar, _allBar };
         if (subs.Count == 0)
         {
-            if (_empty.Content == null) _empty.Content = Ui.Card(Ui.V(10,
+            _empty.Content = Ui.Card(Ui.V(10,
                 Ui.T(_q.Length > 0 ? "—" : L.S("no_server"), 16, FontWeight.SemiBold),
                 Ui.Caption(L.S("add_hint")),
                 Ui.Btn(L.S("add_clip"), Ui.Kind.Primary, () => AddAsync(), null, 14)), new Thickness(20));
@@ -674,9 +675,9 @@ public partial class SubsPage : IPage
     // Mọi lệnh đi qua MỘT đường: hub đòi PIN thì hỏi PIN rồi thử lại.
     private static async Task<T> Try<T>(HubClient c, Func<Task<T>> f, string subId = null)
     {
-        // A PIN error prompts for the PIN and retries, up to 3 attempts in total. An empty PIN
-        // cancels. Every failure path returns default (null or false), which callers treat as "do
-        // nothing".
+        // A PIN error prompts for the PIN and retries, up to 3 attempts in total; a PIN error on the
+        // last one gives up without prompting. An empty PIN cancels. Every failure path returns
+        // default (null or false), which callers treat as "do nothing".
         for (int a = 0; a < 3; a++)                 // thử lại sau khi nhập PIN (tối đa 3 lượt)
         {
             try { return await f(); }
@@ -685,6 +686,7 @@ public partial class SubsPage : IPage
                 // The first PIN error means no PIN or a stale one. Later errors mean the entered
                 // PIN was wrong.
                 if (a > 0) SatraCore.I.Notify(L.S("wrong_pin"));
+                if (a == 2) return default;
                 var pin = await SatraShell.I.Prompt(L.S("pick_pin"), "PIN", secret: true);
                 if (string.IsNullOrEmpty(pin)) return default;
                 c.Pin = pin;
@@ -745,7 +747,7 @@ public partial class SubsPage : IPage
         // The old PIN may be empty, for example when none is set yet. A new PIN shorter than 4
         // characters aborts silently.
         if (string.IsNullOrEmpty(nw) || nw.Length < 4) return;
-        if (await Try(c, async () => { await c.SetPin(old, nw); return true; })) { c.Pin = nw; SatraCore.I.Notify("PIN · OK"); }
+        if (await Try(c, async () => { await c.SetPin(old, nw); return true; })) { c.Pin = Pins[subId] = nw; SatraCore.I.Notify("PIN · OK"); }
     }
 
     // ─── Hạn mức ─────────────────────────────────────────────

@@ -442,7 +442,8 @@ public class UsagePage : IPage
                 if (!accum.TryGetValue(key, out var t)) t = (name, 0, 0, m.host ?? m.sniffHost);
                 accum[key] = (t.Name, t.Up + c.upload, t.Down + c.download, t.Host ?? m.host ?? m.sniffHost);
             }
-            // Rates are the delta since the previous sample; the poll runs every 2 s.
+            // Rates are the delta since the previous sample; the poll runs every 2 s. The first
+            // sample has no previous one, so its rates are 0 rather than whole lifetimes.
             double dt = _prevAt == DateTime.MinValue ? 2 : Math.Max(0.5, (now - _prevAt).TotalSeconds);
             var rows = accum.Select(kv =>
             {
@@ -453,7 +454,7 @@ public class UsagePage : IPage
                 // the delta is clamped to 0 so the unsigned subtraction cannot wrap.
                 long dDown = kv.Value.Down >= prev.Down ? (long)(kv.Value.Down - prev.Down) : 0;
                 ulong dUp = kv.Value.Up >= prev.Up ? (ulong)(kv.Value.Up - prev.Up) : 0;
-                double rate = (double)((ulong)dDown + dUp) / dt;
+                double rate = _prevAt == DateTime.MinValue ? 0 : (double)((ulong)dDown + dUp) / dt;
                 return (kv.Key, kv.Value.Name, kv.Value.Up + kv.Value.Down, rate, kv.Value.Host);
             }).OrderByDescending(r => r.rate).ThenByDescending(r => r.Item3).Take(20).ToList();
             // The snapshot is replaced rather than merged, so keys that disappeared start again

@@ -130,8 +130,10 @@ public static class AppIdentity
     private static List<DesktopEntry> Desktop()
     {
         // Launcher names are read for the current language, so the list is rebuilt whenever L.Lang
-        // changes.
-        if (_desktop is not null && _desktopLang == L.Lang)
+        // changes. The language is read once, and the list is stored before its language, so a
+        // lookup on another thread never pairs a new language with the old list.
+        var lang = L.Lang;
+        if (_desktop is not null && _desktopLang == lang)
         {
             return _desktop;
         }
@@ -151,7 +153,7 @@ public static class AppIdentity
             {
                 try
                 {
-                    if (ParseDesktop(File.ReadAllText(f), f, L.Lang) is { } e)
+                    if (ParseDesktop(File.ReadAllText(f), f, lang) is { } e)
                     {
                         res.Add(e);
                     }
@@ -159,8 +161,9 @@ public static class AppIdentity
                 catch { }
             }
         }
-        _desktopLang = L.Lang;
-        return _desktop = res;
+        _desktop = res;
+        _desktopLang = lang;
+        return res;
     }
 
     private static Bitmap? LinuxIcon(string icon)

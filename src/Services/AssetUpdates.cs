@@ -167,6 +167,7 @@ public static class AssetUpdates
         catch (Exception e) when (!ct.IsCancellationRequested)
         {
             Logging.SaveLog("asset update " + k, e);
+            if (_paused) await ReconnectIfOn();
             return e is InvalidDataException ? L.S("asset_err_invalid") : L.S("asset_err_download") + " (" + e.Message + ")";
         }
         finally { try { Directory.Delete(tmp, true); } catch { } }
@@ -302,7 +303,12 @@ public static class AssetUpdates
                 {
                     if (await RootCopyAsync(src, target) is { } e) return e;
                 }
-                else File.Copy(src, target, true);
+                else
+                {
+                    // Through a .new file, as install does: a running core's file can't be written in place.
+                    File.Copy(src, target + ".new", true);
+                    File.Move(target + ".new", target, true);
+                }
             }
             else
                 foreach (var f in Directory.GetFiles(rb))
@@ -320,7 +326,13 @@ public static class AssetUpdates
             await ReconnectIfOn();
             return null;
         }
-        catch (Exception e) { Logging.SaveLog("asset rollback " + k, e); return e.Message; }
+        catch (Exception e)
+        {
+            Logging.SaveLog("asset rollback " + k, e);
+            // A core paused for the copy is started again, even though the copy failed.
+            if (_paused) await ReconnectIfOn();
+            return e.Message;
+        }
     }
 
     static async Task PauseCore()

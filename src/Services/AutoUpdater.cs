@@ -56,12 +56,14 @@ public static class AutoUpdater
             return;
         try
         {
-            await CheckAppAsync(manual);
+            // Stamped before the app check, and a minute of slack covers the 15 s start delay, so
+            // the timer's tick 12 hours after the previous run still updates the assets.
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            if (VelrelorState.I.AutoAssets && (manual || now - VelrelorState.I.LastAssetCheck > 12 * 3600))
+            await CheckAppAsync(manual);
+            if (VelrelorState.I.AutoAssets && (manual || now - VelrelorState.I.LastAssetCheck > 12 * 3600 - 60))
             {
                 // The time is saved before the update, so a failing asset pass is not retried
-                // until the next 12-hour window (43200 s) or a manual run.
+                // until the next 12-hour window or a manual run.
                 VelrelorState.I.LastAssetCheck = now;
                 VelrelorState.Save();
                 await AssetsAsync();

@@ -39,8 +39,10 @@ public static class DevDriver
             // this point becomes the next batch. Lines run strictly in order, each awaited before
             // the next.
             if (!File.Exists(cmd)) return;
-            var lines = File.ReadAllLines(cmd);
-            File.Delete(cmd);
+            string[] lines;
+            // A file the writer still holds is read on a later tick.
+            try { lines = File.ReadAllLines(cmd); File.Delete(cmd); }
+            catch (IOException) { return; }
             foreach (var l in lines)
             {
                 // Only the first space separates the command from its argument, so arguments may

@@ -126,8 +126,8 @@ public static class Hardening
         if (!cfg.TunModeItem.EnableLegacyProtect)
         {
             cfg.TunModeItem.EnableLegacyProtect = true;
-            ConfigHandler.SaveConfig(cfg);   // direct write: the one hardening field that
-                                             // needs NO core restart.
+            await ConfigHandler.SaveConfig(cfg);   // direct write: the one hardening field that
+                                                   // needs NO core restart.
         }
 
         // Credentials must never be world-readable on a shared machine.

@@ -73,7 +73,7 @@ public class HubClient(string baseUrl, string? token = null)
         // Missing response fields become empty strings, which callers check by length.
         var j = await Call(HttpMethod.Post, "/devices/register",
             new { sub, hwid = VelrelorState.I.Hwid, deviceName = VelrelorState.I.DeviceName,
-                  os = Identity.Os, osVersion = Environment.MachineName, app = Identity.App });
+                  os = Identity.Os, osVersion = Environment.OSVersion.Version.ToString(), app = Identity.App });
         return new HubReg
         {
             HubBase = Base,

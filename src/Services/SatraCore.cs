@@ -642,7 +642,8 @@ public class SatraCore : ReactiveObject
                 VelrelorState.I.Geo[NetBadges.GeoKey(p)] =
                     new() { Cc = g.Value.Item2, Ip = g.Value.Item1, At = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
             VelrelorState.Save();
-            Changed?.Invoke();
+            // This may run on a pool thread; subscribers such as the tray touch UI objects.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => Changed?.Invoke());
         }
         catch
         {

@@ -59,7 +59,7 @@ public static class SecureStore
     }
 
     public static bool IsEncrypted(byte[] data) =>
-        data.Length > Magic.Length + 12 + 16 && data.AsSpan(0, Magic.Length).SequenceEqual(Magic);
+        data.Length >= Magic.Length + 12 + 16 && data.AsSpan(0, Magic.Length).SequenceEqual(Magic);
 
     public static byte[] Encrypt(string text)
     {

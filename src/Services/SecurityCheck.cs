@@ -646,7 +646,7 @@ public static class SecurityCheck
                 using var qcts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 qcts.CancelAfter(6000);
                 var cct = qcts.Token;
-                var tcp = new TcpClient();
+                using var tcp = new TcpClient();
                 Stream st;
                 if (direct)
                 {

@@ -107,7 +107,8 @@ public static class UpdNet
                     // The finally runs when the caller moves to the next route or leaves its await
                     // foreach early, so the temporary proxy stays up only while this route is in
                     // use.
-                    yield return ("proxy-temp", Make(new WebProxy($"socks5://127.0.0.1:{tp.Port}")));
+                    using var viaTemp = Make(new WebProxy($"socks5://127.0.0.1:{tp.Port}"));
+                    yield return ("proxy-temp", viaTemp);
                 }
                 finally
                 {

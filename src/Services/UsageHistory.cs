@@ -76,9 +76,13 @@ public static class UsageHistory
             }
 
             var day = DateTime.Today.ToString("yyyy-MM-dd");
-            if (!VelrelorState.I.Usage.TryGetValue(day, out var b))
+            Dictionary<string, long> b;
+            lock (VelrelorState.I.Usage)
             {
-                VelrelorState.I.Usage[day] = b = new Dictionary<string, long>();
+                if (!VelrelorState.I.Usage.TryGetValue(day, out b))
+                {
+                    VelrelorState.I.Usage[day] = b = new Dictionary<string, long>();
+                }
             }
 
             var seen = new HashSet<string>();
@@ -141,13 +145,13 @@ public static class UsageHistory
         // Ordinal compare works because "yyyy-MM-dd" sorts like the dates. Only days before the
         // cut day are removed; the cut day stays.
         var cut = DateTime.Today.AddDays(-92).ToString("yyyy-MM-dd");
-        foreach (var k in VelrelorState.I.Usage.Keys.Where(k => string.CompareOrdinal(k, cut) < 0).ToList())
-        {
-            VelrelorState.I.Usage.Remove(k);
-        }
-
         lock (VelrelorState.I.Usage)
         {
+            foreach (var k in VelrelorState.I.Usage.Keys.Where(k => string.CompareOrdinal(k, cut) < 0).ToList())
+            {
+                VelrelorState.I.Usage.Remove(k);
+            }
+
             foreach (var b in VelrelorState.I.Usage.Values)
             {
                 UsageModel.Prune(b, 500);

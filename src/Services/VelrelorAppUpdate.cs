@@ -65,7 +65,7 @@ public static class VelrelorAppUpdate
                 JsonDocument.Parse(await UpdNet.GetStringAsync($"https://api.github.com/repos/{GitHubRepo}/releases/latest", ct));
             var root = doc.RootElement;
             var tag = (root.GetProperty("tag_name").GetString() ?? "").TrimStart('v');
-            if (!IsNewer(tag, "1.9.0"))
+            if (!IsNewer(tag, Identity.Version))
             {
                 return new CheckResult(false, tag, tag, null, null);
             }
@@ -107,7 +107,7 @@ public static class VelrelorAppUpdate
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
             var ver = root.GetProperty("version").GetString() ?? "";
-            if (!IsNewer(ver, "1.9.0"))
+            if (!IsNewer(ver, Identity.Version))
             {
                 return new CheckResult(false, ver, ver, null, null);
             }

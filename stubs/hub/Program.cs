@@ -90,6 +90,7 @@ app.MapPost("/devices/register", (HttpRequest r, JsonObject body) =>
         if (d == null) devices.Add(d = new Device { Id = "d" + Guid.NewGuid().ToString("N")[..8], Token = Guid.NewGuid().ToString("N"), Hwid = hwid });
         d.Name = body["deviceName"]?.ToString() is { Length: > 0 } n ? n : d.Id;
         d.Os = body["os"]?.ToString() ?? "";
+        d.OsVersion = body["osVersion"]?.ToString() ?? "";
         d.LastSeen = Now();
         return Results.Json(new { deviceId = d.Id, deviceToken = d.Token, subUrl = Origin(r) + "/sub/" + d.Token });
     }
@@ -100,7 +101,7 @@ app.MapGet("/me", (HttpRequest r) => Auth(r, false, me =>
 
 app.MapGet("/devices", (HttpRequest r) => Auth(r, false, _ => Results.Json(new
 {
-    devices = devices.Select(d => new { id = d.Id, name = d.Name, os = d.Os, online = Now() - d.LastSeen < 600 })
+    devices = devices.Select(d => new { id = d.Id, name = d.Name, os = d.Os, osVersion = d.OsVersion, online = Now() - d.LastSeen < 600 })
 })));
 
 app.MapPatch("/devices/{id}", (HttpRequest r, string id, JsonObject body) => Auth(r, true, _ =>
@@ -191,6 +192,6 @@ app.Run();
 
 class Device
 {
-    public string Id = "", Token = "", Hwid = "", Name = "", Os = "";
+    public string Id = "", Token = "", Hwid = "", Name = "", Os = "", OsVersion = "";
     public long LastSeen;
 }

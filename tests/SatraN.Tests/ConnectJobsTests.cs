@@ -160,6 +160,11 @@ public class ConnectJobsTests
         // Here the feed may arrive off the UI thread: the rate history is waited for as well.
         await Until(() => core.SessionDown >= 190 * 1024 && core.History.ToArray().Any(v => v > 0));
 
+        // Only on Home: on another page Ctrl+Enter leaves the connection as it is.
+        SatraShell.I!.Go("logs");
+        window.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
+        Assert.Equal(ConnPhase.On, core.Phase);
+        SatraShell.I!.Go("home");
         window.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
         await Until(() => core.Phase == ConnPhase.Off);
         Assert.Null(core.Since);

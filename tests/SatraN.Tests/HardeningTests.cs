@@ -83,6 +83,8 @@ public class HardeningTests
             var raw = File.ReadAllBytes(path);
             Assert.True(SecureStore.IsEncrypted(raw));
             Assert.DoesNotContain(mark, Encoding.UTF8.GetString(raw));
+            // Empty text seals to the header alone, and opens to empty text again.
+            Assert.Equal("", SecureStore.Decrypt(SecureStore.Encrypt("")));
 
             VelrelorState.I.DeviceName = "not saved";
             VelrelorState.Load();

@@ -128,6 +128,8 @@ public class HubTests : IAsyncDisposable
         }
         finally { st.Hwid = hwid; }
         Assert.Equal(new[] { self, other.DeviceId }.Order(), (await c.Devices()).Select(d => d?["id"]?.ToString()).Order());
+        // Each registration sends the OS version, not the computer's name.
+        Assert.All(await c.Devices(), d => Assert.Equal(Environment.OSVersion.Version.ToString(), d?["osVersion"]?.ToString()));
 
         await c.PutLimit(new Dictionary<string, object?>
         {

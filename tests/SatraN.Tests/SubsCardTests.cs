@@ -39,6 +39,23 @@ public class SubsCardTests
     }
 
     [AvaloniaFact]
+    public async Task APinPromptClosedByItsCrossOrByLeavingThePageAnswersNothing()
+    {
+        var shell = Shell();
+        shell.Go("subs");
+        var asked = shell.Prompt(L.S("pick_pin"), "PIN", secret: true);
+        var box = Newest<TextBox>(t => t.Watermark == "PIN");
+        Click(box.FindAncestorOfType<DockPanel>()!.Children[0].GetVisualDescendants().OfType<Button>().Single());
+        await Until(() => asked.IsCompleted);
+        Assert.Null(await asked);
+
+        asked = shell.Prompt(L.S("set_pin"), "PIN", secret: true);
+        shell.Go("servers");
+        await Until(() => asked.IsCompleted);
+        Assert.Null(await asked);
+    }
+
+    [AvaloniaFact]
     public async Task CardSwitchEditReorderAndExpand()
     {
         var tag = "card" + Guid.NewGuid().ToString("N")[..6];

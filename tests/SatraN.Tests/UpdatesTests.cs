@@ -308,6 +308,18 @@ public class UpdatesTests
             Assert.Null(await AssetUpdates.RollbackAsync(AssetUpdates.Kind.Xray));
             Assert.Equal("1.8.24", await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.Xray));
             Assert.Equal(saved, await File.ReadAllBytesAsync(live));
+
+            // With the installed engine running, the rollback still takes its place (a running program's file can't
+            // be written over).
+            var copy = Path.Combine(dir, "copy");
+            File.Copy(live, copy);
+            Assert.Null(await Call<string?>("InstallCoreAsync", AssetUpdates.Kind.Xray, copy));
+            var conf = Path.Combine(dir, "run.json");
+            File.WriteAllText(conf, $$$"""{"inbounds":[{"listen":"127.0.0.1","port":{{{TestApp.FreePort()}}},"protocol":"socks","settings":{"auth":"noauth"} }],"outbounds":[{"protocol":"freedom"}]}""");
+            using var running = Process.Start(new ProcessStartInfo(live, ["run", "-c", conf]) { RedirectStandardOutput = true })!;
+            try { Assert.Null(await AssetUpdates.RollbackAsync(AssetUpdates.Kind.Xray)); }
+            finally { running.Kill(); running.WaitForExit(); }
+            Assert.Equal(saved, await File.ReadAllBytesAsync(live));
         }
         finally
         {

@@ -1,11 +1,14 @@
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ServiceLib.Satra;
 using v2rayN.Desktop.Velrelor;
+using v2rayN.Desktop.Velrelor.Controls;
 using v2rayN.Desktop.Velrelor.Pages;
 using v2rayN.Desktop.Velrelor.Services;
 using Xunit;
@@ -23,6 +26,29 @@ public class UsagePageTests
         c.RaiseEvent(new PointerReleasedEventArgs(c, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), c, default, 0,
             new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
         Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void BarsKeepTheirShareWithADecimalCommaAndTheChartDrawsWhenNarrowerThanItsValue()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Assert.Equal([0.25, 0.75], ((Grid)Ui.Bar(0.25)).ColumnDefinitions.Select(c => c.Width.Value));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+
+        // The highlighted bar's value text is wider than the whole chart.
+        var chart = new BarChart { Format = Ui.Bytes };
+        chart.SetData([1, 5 << 20], ["a", "b"]);
+        chart.Measure(new Size(12, 170));
+        chart.Arrange(new Rect(0, 0, 12, 170));
+        using var bitmap = new RenderTargetBitmap(new PixelSize(12, 170));
+        using var ctx = bitmap.CreateDrawingContext();
+        chart.Render(ctx);
     }
 
     [AvaloniaFact]
