@@ -29,7 +29,7 @@ public class UsagePageTests
     }
 
     [AvaloniaFact]
-    public void BarsKeepTheirShareWithADecimalCommaAndTheChartDrawsWhenNarrowerThanItsValue()
+    public void BarsAndSegmentedSwitchesLayOutWithADecimalCommaAndTheChartDrawsWhenNarrowerThanItsValue()
     {
         var culture = CultureInfo.CurrentCulture;
         var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
@@ -38,6 +38,13 @@ public class UsagePageTests
         try
         {
             Assert.Equal([0.25, 0.75], ((Grid)Ui.Bar(0.25)).ColumnDefinitions.Select(c => c.Width.Value));
+            // A third of 301 px puts the thumb at a fractional offset.
+            var seg = new SlideSegmented(["a", "b", "c"], 1, _ => { });
+            var window = new Window { Width = 301, Height = 60, Content = seg };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.NotEqual(0, seg.Bounds.Width);
+            window.Close();
         }
         finally { CultureInfo.CurrentCulture = culture; }
 
