@@ -325,10 +325,10 @@ public class HomePage : IPage
             // it.
             top.AddHandler(InputElement.KeyDownEvent, (_, e) =>
             {
-                // The handler stays on the window after the page is hidden, and another page (or a
-                // later shell) takes it out of the tree. These checks keep Ctrl+Enter from toggling
+                // The handler stays on the window after the page is hidden. Another page (or a later
+                // shell) takes this one out of the tree, so Showing keeps Ctrl+Enter from toggling
                 // from other pages.
-                if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control) && _root.IsEffectivelyVisible && _root.IsAttachedToVisualTree())
+                if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control) && Showing())
                 {
                     e.Handled = true;
                     SatraCore.I.ToggleAsync();
@@ -368,6 +368,13 @@ public class HomePage : IPage
         }
     }
 
+    /// <summary>Time connected as hh:mm:ss; the hours run past 24 rather than wrapping into days.</summary>
+    private static string Uptime(DateTime since)
+    {
+        var up = DateTime.Now - since;
+        return $"{(int)up.TotalHours:00}:{up:mm\\:ss}";
+    }
+
     // Only paint while somebody can see the page.
     private bool Showing()
     {
@@ -384,11 +391,7 @@ public class HomePage : IPage
         var parts = new List<string> { L.S(ConnModes.Label(VelrelorState.I.Mode)) };
         if (profile != "normal") parts.Add(ProfileModes.Emoji(profile) + " " + L.S("mode_" + profile));
         if (core.Phase == ConnPhase.On && core.Since is { } since)
-        {
-            // Hours run past 24 rather than wrapping into days.
-            var up = DateTime.Now - since;
-            parts.Add(Ui.Ltr($"{(int)up.TotalHours:00}:{up:mm\\:ss}"));
-        }
+            parts.Add(Ui.Ltr(Uptime(since)));
         var text = string.Join("  ·  ", parts);
         // This assignment runs every tick. Writing only on change avoids a text re-layout each
         // second.
@@ -572,7 +575,7 @@ public class HomePage : IPage
         _heroDot.Background = P.B(core.Phase == ConnPhase.Off ? P.Text3 : col);
         _hero.BorderBrush = P.B(core.Phase == ConnPhase.On ? P.Lerp(P.Surface, col, 0.45) : P.Separator);
         PaintHeroSub();
-        _timer.Text = core.Since is { } since && DateTime.Now - since is var up ? $"{(int)up.TotalHours:00}:{up:mm\\:ss}" : "";
+        _timer.Text = core.Since is { } since ? Uptime(since) : "";
         _timer.Opacity = core.Phase == ConnPhase.On ? 1 : 0;
 
         var chip = VelrelorState.I.Mode switch
