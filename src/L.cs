@@ -36,35 +36,37 @@ public static class L
 
     /// <summary>
     /// Returns the display text for a key in the current language, trying sources in a fixed order.
-    /// W, Z, Y and X come first; they hold all three languages in one tuple. Then comes the Persian
-    /// or Russian flat table, but only when that language is active. Then the English flat table,
-    /// and last the key itself. The first source that holds the key wins, so a key listed in a
-    /// tuple table is never read from En, Fa or Ru. A missing key never throws: it comes back as
-    /// the key text, so a typo shows up on screen as the raw key. A null key throws
-    /// ArgumentNullException from Dictionary.TryGetValue. Keys use the default ordinal,
-    /// case-sensitive comparer, so "Mode_proxy" does not find "mode_proxy". Nothing is cached: Lang
-    /// re-reads the config each time it is evaluated, so a language switch changes the result of
-    /// the next call. Text already on screen is not refreshed by this class.
+    /// UsageAndAdvancedTexts, SecurityTexts, HomeTexts and ModeTexts come first; they hold all
+    /// three languages in one tuple. Then comes the Persian or Russian flat table, but only when
+    /// that language is active. Then the English flat table, and last the key itself. The first
+    /// source that holds the key wins, so a key listed in a tuple table is never read from En, Fa
+    /// or Ru. A missing key never throws: it comes back as the key text, so a typo shows up on
+    /// screen as the raw key. A null key throws ArgumentNullException from Dictionary.TryGetValue.
+    /// Keys use the default ordinal, case-sensitive comparer, so "Mode_proxy" does not find
+    /// "mode_proxy". Nothing is cached: Lang re-reads the config each time it is evaluated, so a
+    /// language switch changes the result of the next call. Text already on screen is not refreshed
+    /// by this class.
     /// </summary>
     public static string S(string key)
     {
-        // W is checked first, so one of its keys overrides the same key in every later table. The
-        // tuple slots are picked by position (en, fa, ru). Any Lang other than "fa" or "ru" takes
-        // the English slot, so an unknown setting shows English from the tuple tables too. A tuple
-        // has no per-language fallback: whatever string sits in the chosen slot is returned as it
-        // is, so every tuple must carry all three texts.
-        if (W.TryGetValue(key, out var x)) return Lang == "fa" ? x.fa : Lang == "ru" ? x.ru : x.en;
-        // Z is second. Its security-check keys (the "_why", "_fix" and "_d" items) share the "sc_"
-        // prefix with keys in En, Fa and Ru. None of them repeat a flat-table key today; adding
-        // one here would hide the flat-table text for that key.
-        if (Z.TryGetValue(key, out var z)) return Lang == "fa" ? z.fa : Lang == "ru" ? z.ru : z.en;
-        if (Y.TryGetValue(key, out var y)) return Lang == "fa" ? y.fa : Lang == "ru" ? y.ru : y.en;
-        // X is last of the tuple tables. It shares six keys with En, Fa and Ru: "mode_proxy_only",
-        // "mode_proxy", "mode_vpn", "sc_need_vpn", "sc_need_vpn_d" and "sc_connect". The X text
-        // always wins for them. For example, S("mode_proxy_only") gives "Ports only" / "Только
-        // порты", not En's "Proxy only" / Ru's "Только прокси". S("sc_connect") gives "Turn on &
-        // check", not "Connect". Edits to those six keys in the flat tables have no effect on S.
-        if (X.TryGetValue(key, out var e)) return Lang == "fa" ? e.fa : Lang == "ru" ? e.ru : e.en;
+        // UsageAndAdvancedTexts is checked first, so one of its keys overrides the same key in
+        // every later table. The tuple slots are picked by position (en, fa, ru). Any Lang other
+        // than "fa" or "ru" takes the English slot, so an unknown setting shows English from the
+        // tuple tables too. A tuple has no per-language fallback: whatever string sits in the
+        // chosen slot is returned as it is, so every tuple must carry all three texts.
+        if (UsageAndAdvancedTexts.TryGetValue(key, out var usage)) return Lang == "fa" ? usage.fa : Lang == "ru" ? usage.ru : usage.en;
+        // SecurityTexts is second. Its security-check keys (the "_why", "_fix" and "_d" items)
+        // share the "sc_" prefix with keys in En, Fa and Ru. None of them repeat a flat-table key
+        // today; adding one here would hide the flat-table text for that key.
+        if (SecurityTexts.TryGetValue(key, out var security)) return Lang == "fa" ? security.fa : Lang == "ru" ? security.ru : security.en;
+        if (HomeTexts.TryGetValue(key, out var home)) return Lang == "fa" ? home.fa : Lang == "ru" ? home.ru : home.en;
+        // ModeTexts is last of the tuple tables. It shares six keys with En, Fa and Ru:
+        // "mode_proxy_only", "mode_proxy", "mode_vpn", "sc_need_vpn", "sc_need_vpn_d" and
+        // "sc_connect". The ModeTexts text always wins for them. For example, S("mode_proxy_only")
+        // gives "Ports only" / "Только порты", not En's "Proxy only" / Ru's "Только прокси".
+        // S("sc_connect") gives "Turn on & check", not "Connect". Edits to those six keys in the
+        // flat tables have no effect on S.
+        if (ModeTexts.TryGetValue(key, out var mode)) return Lang == "fa" ? mode.fa : Lang == "ru" ? mode.ru : mode.en;
         // Languages without their own value fall back to English.
         if (Lang == "fa" && Fa.TryGetValue(key, out var f)) return f;
         // The Russian table is read only when Lang is exactly "ru". Under "fa", a key missing from
@@ -79,7 +81,7 @@ public static class L
     }
 
     /// <summary>Whether a key has text of its own (otherwise <see cref="S"/> returns the key).</summary>
-    public static bool Has(string key) => W.ContainsKey(key) || Z.ContainsKey(key) || Y.ContainsKey(key) || X.ContainsKey(key) || En.ContainsKey(key);
+    public static bool Has(string key) => UsageAndAdvancedTexts.ContainsKey(key) || SecurityTexts.ContainsKey(key) || HomeTexts.ContainsKey(key) || ModeTexts.ContainsKey(key) || En.ContainsKey(key);
 
     /// <summary>
     /// Formats the text for key with the given arguments using string.Format. That formats with the
@@ -104,7 +106,7 @@ public static class L
     /// across the three slots: "mode_fell_back" has one {0} (the mode name) in each language, and
     /// the word order around it differs.
     /// </summary>
-    static readonly Dictionary<string, (string en, string fa, string ru)> X = new()
+    static readonly Dictionary<string, (string en, string fa, string ru)> ModeTexts = new()
     {
         // ---- Proxy modes (names + lead-ins) ----
         ["mode_proxy_only"] = ("Ports only", "فقط پورت‌ها", "Только порты"),
@@ -160,14 +162,14 @@ public static class L
     /// <summary>
     /// Three-language tuples for the detailed security check: intro lines, category names,
     /// per-check titles ("sc_x"), descriptions ("_d"), pass reasons ("_why"), result lines and fix
-    /// advice ("_fix"). S reads it second, after W. Placeholder counts per key must agree in all
-    /// three slots, because F passes the same arguments whatever the language. For example,
-    /// "sc_tor_list_fmt" takes {0} exit count and {1} age in hours, and "sc_dnsloc_home",
-    /// "sc_geo_same", "sc_api_open", "sc_exit2_diff" and "sc_poison_bad" each take one {0}. Rows
-    /// whose three texts are the same (such as "sc_cat_tor" and "sc_alpn") still need all three
-    /// slots filled.
+    /// advice ("_fix"). S reads it second, after UsageAndAdvancedTexts. Placeholder counts per key
+    /// must agree in all three slots, because F passes the same arguments whatever the language.
+    /// For example, "sc_tor_list_fmt" takes {0} exit count and {1} age in hours, and
+    /// "sc_dnsloc_home", "sc_geo_same", "sc_api_open", "sc_exit2_diff" and "sc_poison_bad" each
+    /// take one {0}. Rows whose three texts are the same (such as "sc_cat_tor" and "sc_alpn") still
+    /// need all three slots filled.
     /// </summary>
-    static readonly Dictionary<string, (string en, string fa, string ru)> Z = new()
+    static readonly Dictionary<string, (string en, string fa, string ru)> SecurityTexts = new()
     {
         // ---- Security check: intro, controls, categories, outcomes, per-check fixes ----
         ["sc_desc2"] = ("Runs only when you ask, on the selected config. Tap any item for what it means and how to fix it.",
@@ -526,7 +528,7 @@ public static class L
     /// table, including the flat English, Persian and Russian ones. "u_n_sites" and "u_hosts" each
     /// expect one {0} argument through F.
     /// </summary>
-    static readonly Dictionary<string, (string en, string fa, string ru)> W = new()
+    static readonly Dictionary<string, (string en, string fa, string ru)> UsageAndAdvancedTexts = new()
     {
         // ---- Usage tab: per-app host detail ----
         ["u_n_sites"] = ("{0} destinations", "{0} مقصد", "{0} адресов"),
@@ -557,12 +559,12 @@ public static class L
     /// Three-language tuples for the home screen's subscription summary, relative times, the mode
     /// picker (names, pros and cons, the settings each mode changes and why), the
     /// ping-while-connected dialog, the power button states and the log viewer. S reads it third,
-    /// after W and Z. "logs" here overrides the flat-table entries of the same name. Argument order
-    /// matters for keys with two placeholders: "sub_used" puts {0} before {1} in English and
-    /// Persian but writes "Использовано {0} из {1}" in Russian. All three slots keep {0} as the
-    /// used amount and {1} as the total.
+    /// after UsageAndAdvancedTexts and SecurityTexts. "logs" here overrides the flat-table entries
+    /// of the same name. Argument order matters for keys with two placeholders: "sub_used" puts {0}
+    /// before {1} in English and Persian but writes "Использовано {0} из {1}" in Russian. All three
+    /// slots keep {0} as the used amount and {1} as the total.
     /// </summary>
-    static readonly Dictionary<string, (string en, string fa, string ru)> Y = new()
+    static readonly Dictionary<string, (string en, string fa, string ru)> HomeTexts = new()
     {
         ["home_change_server"] = ("Change server", "تغییر سرور", "Сменить сервер"),
         ["sub_servers"] = ("{0} servers", "{0} سرور", "Серверов: {0}"),
@@ -774,10 +776,10 @@ public static class L
     /// when Fa or Ru lacks a key. The keys are written with index initializers, which assign
     /// through the indexer, so a repeated key replaces the earlier value instead of throwing.
     /// "backup" appears twice, and the table ends up holding the later "Backup", not "Backup &amp;
-    /// restore". Entries for keys that also exist in X or Y ("mode_proxy_only", "mode_proxy",
-    /// "mode_vpn", "sc_connect", "sc_need_vpn", "sc_need_vpn_d", "logs") are never returned by S,
-    /// because those tables are read first. Has also reads this table, so removing a key here can
-    /// make Has return false even when Fa or Ru still hold it.
+    /// restore". Entries for keys that also exist in ModeTexts or HomeTexts ("mode_proxy_only",
+    /// "mode_proxy", "mode_vpn", "sc_connect", "sc_need_vpn", "sc_need_vpn_d", "logs") are never
+    /// returned by S, because those tables are read first. Has also reads this table, so removing a
+    /// key here can make Has return false even when Fa or Ru still hold it.
     /// </summary>
     static readonly Dictionary<string, string> En = new()
     {
@@ -1240,9 +1242,10 @@ public static class L
     /// <summary>
     /// Persian text used only when Lang is exactly "fa". A key missing here falls back to En, never
     /// to Ru. Repeated keys follow the same last-one-wins rule as En: "backup" is set twice and
-    /// keeps the second value. The keys shared with X and Y are never returned by S. Placeholders
-    /// may move within the sentence but must keep the same indexes as the English text:
-    /// "delete_sub_q" reads "«{0}» و {1} سرورش" with {0} still the name and {1} the server count.
+    /// keeps the second value. The keys shared with ModeTexts and HomeTexts are never returned by
+    /// S. Placeholders may move within the sentence but must keep the same indexes as the English
+    /// text: "delete_sub_q" reads "«{0}» و {1} سرورش" with {0} still the name and {1} the server
+    /// count.
     /// </summary>
     static readonly Dictionary<string, string> Fa = new()
     {
@@ -1707,9 +1710,9 @@ public static class L
     /// <summary>
     /// Russian text used only when Lang is exactly "ru". A key missing here falls back to En.
     /// Repeated keys follow the same last-one-wins rule as En, so the second "backup" value is the
-    /// one kept. The keys shared with X and Y are never returned by S. Placeholders may change
-    /// position but not meaning: "days_left" is "Осталось {0} дн." with {0} still the day count,
-    /// and "quota_left" keeps {0} as the amount left and {1} as the total.
+    /// one kept. The keys shared with ModeTexts and HomeTexts are never returned by S. Placeholders
+    /// may change position but not meaning: "days_left" is "Осталось {0} дн." with {0} still the
+    /// day count, and "quota_left" keeps {0} as the amount left and {1} as the total.
     /// </summary>
     static readonly Dictionary<string, string> Ru = new()
     {
