@@ -35,11 +35,11 @@ public class BarChart : Control
                 else _shown[i] = _target[i];
             }
             InvalidateVisual();
-            if (!moving) _animStop();
+            if (!moving) StopAnim();
         });
     }
 
-    void _animStop() => _anim.Stop();
+    void StopAnim() => _anim.Stop();
 
     public void SetData(double[] values, string[] labels)
     {

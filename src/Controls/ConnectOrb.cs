@@ -150,11 +150,11 @@ public class ConnectOrb : Control
                                  Avalonia.Matrix.CreateTranslation(center.X, center.Y)))
         {
             // Disc fill: dark neutral when off, blending toward the phase colour as it fills.
-            var off = P.Lerp(Avalonia.Media.Color.Parse("#1B1B1F"), P.Lerp(col, Avalonia.Media.Colors.White, 0.12), _fill);
-            var onC = P.Lerp(Avalonia.Media.Color.Parse("#141417"), P.Lerp(col, Avalonia.Media.Colors.Black, 0.25), _fill);
+            var discTop = P.Lerp(Avalonia.Media.Color.Parse("#1B1B1F"), P.Lerp(col, Avalonia.Media.Colors.White, 0.12), _fill);
+            var discBottom = P.Lerp(Avalonia.Media.Color.Parse("#141417"), P.Lerp(col, Avalonia.Media.Colors.Black, 0.25), _fill);
             var fillGrad = new LinearGradientBrush { StartPoint = new RelativePoint(0.5, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0.5, 1, RelativeUnit.Relative) };
-            fillGrad.GradientStops.Add(new GradientStop(off, 0));
-            fillGrad.GradientStops.Add(new GradientStop(onC, 1));
+            fillGrad.GradientStops.Add(new GradientStop(discTop, 0));
+            fillGrad.GradientStops.Add(new GradientStop(discBottom, 1));
             // When off, the outline sits at least 45% toward the accent; in other phases it
             // follows 60% of the fill.
             ctx.DrawEllipse(fillGrad, new Avalonia.Media.Pen(P.B(P.Lerp(Avalonia.Media.Color.Parse("#2A2A30"), col, Math.Max(_phase == ConnPhase.Off ? 0.45 : 0.0, _fill * 0.6))),
@@ -165,21 +165,21 @@ public class ConnectOrb : Control
             {
                 // The arc turns 300°/s (one turn per 1.2 s) and its sweep breathes between 20° and
                 // 120°. The second arc trails opposite it.
-                var phase = (t * 300) % 360;
+                var spinAngle = (t * 300) % 360;
                 var sweep = 70 + 50 * Math.Sin(t * 3);
-                DrawArc(ctx, center, r + 9, phase, sweep, new Avalonia.Media.Pen(P.B(col), 4, lineCap: PenLineCap.Round));
-                DrawArc(ctx, center, r + 9, phase + 180, sweep * 0.4, new Avalonia.Media.Pen(P.B(col, 0.4), 4, lineCap: PenLineCap.Round));
+                DrawArc(ctx, center, r + 9, spinAngle, sweep, new Avalonia.Media.Pen(P.B(col), 4, lineCap: PenLineCap.Round));
+                DrawArc(ctx, center, r + 9, spinAngle + 180, sweep * 0.4, new Avalonia.Media.Pen(P.B(col, 0.4), 4, lineCap: PenLineCap.Round));
             }
 
             // Core glyph: a power symbol (open ring with a vertical stroke through its gap).
             var iconCol = _fill > 0.5 ? Avalonia.Media.Colors.White :
                 P.Lerp(_phase == ConnPhase.Off ? P.Lerp(Avalonia.Media.Color.Parse("#B4B4BD"), P.Accent, 0.7) : Avalonia.Media.Color.Parse("#B4B4BD"), Avalonia.Media.Colors.White, _fill * 2);
-            var m = new Avalonia.Media.Pen(P.B(iconCol), 7, lineCap: PenLineCap.Round);
+            var glyphPen = new Avalonia.Media.Pen(P.B(iconCol), 7, lineCap: PenLineCap.Round);
             var gr = r * 0.34;   // ring radius
             // Starting 32° past top and sweeping 296° leaves a 64° gap centred at the top, where
             // the stroke passes.
-            DrawArc(ctx, center, gr, 32.0, 296.0, m);
-            ctx.DrawLine(m, new Avalonia.Point(center.X, center.Y - gr - 6), new Avalonia.Point(center.X, center.Y - gr * 0.25));
+            DrawArc(ctx, center, gr, 32.0, 296.0, glyphPen);
+            ctx.DrawLine(glyphPen, new Avalonia.Point(center.X, center.Y - gr - 6), new Avalonia.Point(center.X, center.Y - gr * 0.25));
         }
     }
 

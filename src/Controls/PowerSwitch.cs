@@ -103,7 +103,7 @@ public class PowerSwitch : Control
     /// The busy phases park the thumb part-way, leaning toward the state being entered.
     /// </summary>
     double TargetPos => _phase switch { ConnPhase.On => 1, ConnPhase.Connecting => 0.72, ConnPhase.Disconnecting => 0.28, _ => 0 };
-    Color Col => _phase switch { ConnPhase.On => Success, ConnPhase.Failed => Danger, ConnPhase.Disconnecting => Text3, _ => Accent };
+    Color PhaseColor => _phase switch { ConnPhase.On => Success, ConnPhase.Failed => Danger, ConnPhase.Disconnecting => Text3, _ => Accent };
 
     void Apply()
     {
@@ -152,10 +152,10 @@ public class PowerSwitch : Control
         // 0.97 rebounds a little.
         _pressVel += pf * dt; _press += _pressVel * dt;
         // tint glow ease toward active
-        double ct = _phase is not ConnPhase.Off ? 1.0 : 0.0;
+        double targetTint = _phase is not ConnPhase.Off ? 1.0 : 0.0;
         // Each tick closes 10% of the gap, so after n ticks the gap is 0.9^n. Falling from 1.0 to
         // the 0.003 threshold takes about 55 ticks, roughly 0.9 s.
-        _tint += (ct - _tint) * 0.1;
+        _tint += (targetTint - _tint) * 0.1;
         InvalidateVisual();
 
         var secs = (DateTime.Now - _phaseAt).TotalSeconds;
@@ -164,7 +164,7 @@ public class PowerSwitch : Control
         // covers the 0.45 s failure shake.
         if (_phase is ConnPhase.Connecting or ConnPhase.Disconnecting
             || Math.Abs(TargetPos - _pos) > 0.001 || Math.Abs(_posVel) > 0.005
-            || Math.Abs(_pressTarget - _press) > 0.001 || Math.Abs(ct - _tint) > 0.003
+            || Math.Abs(_pressTarget - _press) > 0.001 || Math.Abs(targetTint - _tint) > 0.003
             || secs < (_phase == ConnPhase.On ? 2.4 : 0.7))
         {
             // keep animating unless the host window is hidden
@@ -194,7 +194,7 @@ public class PowerSwitch : Control
         var ph = (DateTime.Now - _phaseAt).TotalSeconds;
         // Decays linearly to zero over 0.45 s. At 38 rad/s that is about 2.7 swings of up to 5 px.
         double shake = _phase == ConnPhase.Failed && ph < 0.45 ? Math.Sin(ph * 38) * 5 * (1 - ph / 0.45) : 0;
-        var col = Col;
+        var col = PhaseColor;
 
         // Translate to the centre, scale, then translate back, so squash and hover grow scale
         // about the centre. The shake shifts only horizontally.
@@ -245,12 +245,12 @@ public class PowerSwitch : Control
         }
 
         // thumb — a physical pill with a soft drop shadow, sliding horizontally
-        double thumbR = h - 12;
+        double thumbSize = h - 12;
         // At 268×68 the thumb is 56 wide and travels 200 px. Its centre runs from x 34 (pos 0) to
         // 234 (pos 1), keeping a 6 px inset at both ends.
-        double thumbX = 6 + thumbR / 2 + _pos * (w - thumbR - 12);
+        double thumbX = 6 + thumbSize / 2 + _pos * (w - thumbSize - 12);
         var c = new Point(thumbX, h / 2);
-        ctx.DrawEllipse(B(Colors.Black, 0.35), null, new Point(c.X, c.Y + 2), thumbR / 2 + 1, thumbR / 2 + 1);
+        ctx.DrawEllipse(B(Colors.Black, 0.35), null, new Point(c.X, c.Y + 2), thumbSize / 2 + 1, thumbSize / 2 + 1);
         var thumbTop = _phase == ConnPhase.Off ? Color.Parse("#2E2E35") : Color.Parse("#FFFFFF");
         var thumbBot = _phase == ConnPhase.Off ? Color.Parse("#232328") : Color.Parse("#E9E9EE");
         var thumbBrush = new LinearGradientBrush
@@ -263,18 +263,18 @@ public class PowerSwitch : Control
                 new GradientStop(Lerp(Color.Parse("#232328"), thumbBot, _tint), 1),
             },
         };
-        ctx.DrawEllipse(thumbBrush, new Pen(B(Colors.White, 0.08), 1), c, thumbR / 2, thumbR / 2);
+        ctx.DrawEllipse(thumbBrush, new Pen(B(Colors.White, 0.08), 1), c, thumbSize / 2, thumbSize / 2);
 
         // connecting/disconnecting spinner around the thumb
         if (_phase is ConnPhase.Connecting or ConnPhase.Disconnecting)
         {
-            double dir2 = (t * 260) % 360;
-            DrawArc(ctx, c, thumbR / 2 + 3.5, dir2, 90, new Pen(B(col, 0.95), 2.5, lineCap: PenLineCap.Round));
+            double spinAngle = (t * 260) % 360;
+            DrawArc(ctx, c, thumbSize / 2 + 3.5, spinAngle, 90, new Pen(B(col, 0.95), 2.5, lineCap: PenLineCap.Round));
         }
 
         // power glyph: ⏻ — arc + line, color depends on active state
-        var g = new Pen(B(_phase == ConnPhase.Off ? Accent : col), Math.Max(2.4, thumbR * 0.075), lineCap: PenLineCap.Round);
-        double gr = thumbR * 0.20;
+        var g = new Pen(B(_phase == ConnPhase.Off ? Accent : col), Math.Max(2.4, thumbSize * 0.075), lineCap: PenLineCap.Round);
+        double gr = thumbSize * 0.20;
         // Leaves a 70° gap centred at the top (325° to 35°) for the vertical stroke.
         DrawArc(ctx, c, gr, 35, 290, g);
         ctx.DrawLine(g, new Point(c.X, c.Y - gr - 3), new Point(c.X, c.Y - gr * 0.2));

@@ -19,7 +19,7 @@ public class ProgressRing : Control
 
     private St _st;
     private double? _target;   // null ⇒ indeterminate
-    private double _shown, _done;
+    private double _shown, _doneProgress;
     private DateTime _t0, _doneAt;
     private readonly DispatcherTimer _timer;
 
@@ -52,7 +52,7 @@ public class ProgressRing : Control
     /// s glyph clock starts now.
     /// </summary>
     public void Done(bool ok) { if (_st != St.Busy) return; _st = ok ? St.Ok : St.Fail; _doneAt = DateTime.Now; _target ??= 1; Kick(); }
-    public void Reset()      { _st = St.Busy; _done = 0; _target = null; _shown = 0; Kick(); }
+    public void Reset()      { _st = St.Busy; _doneProgress = 0; _target = null; _shown = 0; Kick(); }
 
     /// <summary>
     /// Off-tree, the attach handler starts the timer instead.
@@ -65,10 +65,10 @@ public class ProgressRing : Control
         // Closes 14% of the gap each tick: going from 0 to 1, it takes about 42 ticks (0.7 s) to
         // get within 0.002.
         _shown += (goal - _shown) * 0.14;                                      // exponential settle — feels alive
-        if (_st != St.Busy) _done = Math.Min(1, (DateTime.Now - _doneAt).TotalSeconds / 0.42);
+        if (_st != St.Busy) _doneProgress = Math.Min(1, (DateTime.Now - _doneAt).TotalSeconds / 0.42);
         InvalidateVisual();
         // Only a finished ring with a settled arc stops here; a busy ring keeps ticking.
-        if (_st != St.Busy && _done >= 1 && Math.Abs(goal - _shown) < 0.002) _timer.Stop();
+        if (_st != St.Busy && _doneProgress >= 1 && Math.Abs(goal - _shown) < 0.002) _timer.Stop();
         if (!IsEffectivelyVisible) _timer.Stop();
     }
 
@@ -100,7 +100,7 @@ public class ProgressRing : Control
         if (_st == St.Busy) return;
 
         // Done: circle fills in, then the glyph draws
-        double d = Ease(_done);
+        double d = Ease(_doneProgress);
         dc.DrawEllipse(P.B(tint, 0.16 * d), null, c, r * d, r * d);
         var ink = new Pen(P.B(tint), Stroke * 0.95) { LineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
         var g = new StreamGeometry();

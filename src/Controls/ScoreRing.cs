@@ -18,22 +18,22 @@ public class ScoreRing : Control
     private bool _busy;
     private int? _score;
     private Color _col;
-    private readonly DispatcherTimer _t;
+    private readonly DispatcherTimer _timer;
     private double _spin;
 
     public ScoreRing()
     {
         _col = P.FillStrong;
-        _t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
         Width = Height = 132;
-        _t.Tick += (_, _) =>
+        _timer.Tick += (_, _) =>
         {
             var d = _target - _shown;
             _shown += d * 0.09;                                     // exponential ease
             // 2.4 degrees per 16 ms tick makes one orbit in about 2.4 s.
             if (_busy) _spin = (_spin + 2.4) % 360;                 // orbiting dot while scanning
             // Never stops while scanning; otherwise snaps to the target once within 0.001.
-            if (Math.Abs(d) < 0.001 && !_busy) { _shown = _target; _t.Stop(); }
+            if (Math.Abs(d) < 0.001 && !_busy) { _shown = _target; _timer.Stop(); }
             InvalidateVisual();
         };
     }
@@ -42,7 +42,7 @@ public class ScoreRing : Control
     {
         // Clearing the score makes the label show the scan percent.
         _busy = true; _score = null; _progress = progress;
-        _target = progress; _col = P.Accent; _t.Start();
+        _target = progress; _col = P.Accent; _timer.Start();
     }
 
     public void Final(int? score)
@@ -52,7 +52,7 @@ public class ScoreRing : Control
         _target = (score ?? 0) / 100.0;
         // 85 and up is success, 60–84 is warning, below 60 is danger.
         _col = score is not int s ? P.FillStrong : s >= 85 ? P.Success : s >= 60 ? P.Warning : P.Danger;
-        _t.Start();
+        _timer.Start();
     }
 
     public override void Render(DrawingContext ctx)

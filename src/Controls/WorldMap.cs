@@ -131,30 +131,30 @@ namespace v2rayN.Desktop.Velrelor.Controls
             if (Avoid == null || Band == null) return null;
             var rtl = Band.FlowDirection == FlowDirection.RightToLeft;
             var bb = Band.Bounds;
-            Rect? R(Control y)
+            Rect? RectInBand(Control target)
             {
-                if (y == null || !y.IsVisible) return null;
-                double x = 0, t = 0;
-                Visual v = y;
+                if (target == null || !target.IsVisible) return null;
+                double x = 0, top = 0;
+                Visual v = target;
                 // Adds up offsets while climbing to Band, so the rectangle is relative to Band's
                 // parent; if Band is not an ancestor the walk reaches null.
-                for (; v != null && v != Band; v = v.GetVisualParent()) { x += v.Bounds.X; t += v.Bounds.Y; }
+                for (; v != null && v != Band; v = v.GetVisualParent()) { x += v.Bounds.X; top += v.Bounds.Y; }
                 if (v == null) return null;
-                double ww = y.Bounds.Width;
+                double ww = target.Bounds.Width;
                 // In right-to-left layout the x offset is mirrored within the band width.
-                return new Rect(bb.X + (rtl ? bb.Width - x - ww : x), bb.Y + t, ww, y.Bounds.Height);
+                return new Rect(bb.X + (rtl ? bb.Width - x - ww : x), bb.Y + top, ww, target.Bounds.Height);
             }
             var tl = bb.Position;
-            var a = R(Avoid);
-            var c = R(Controls);
+            var a = RectInBand(Avoid);
+            var c = RectInBand(Controls);
             if (a is not { } aa) return null;
-            bool h = true;
+            bool avoidIsLeft = true;
             Rect rt;
             // When Avoid is left of Controls, the strip runs from Avoid's right edge to Controls'
             // left edge, with a 20 margin on each side; otherwise the roles swap and _hugLeft is
             // set.
-            if (c is { } cc) { h = aa.X < cc.X; double l = h ? aa.Right + 20 : cc.Right + 20, rr = h ? cc.X - 20
-                 : aa.X - 20; _hugLeft = !h; rt = new Rect(l, tl.Y, Math.Max(0, rr - l), Band.Bounds.Height); }
+            if (c is { } cc) { avoidIsLeft = aa.X < cc.X; double l = avoidIsLeft ? aa.Right + 20 : cc.Right + 20, rr = avoidIsLeft ? cc.X - 20
+                 : aa.X - 20; _hugLeft = !avoidIsLeft; rt = new Rect(l, tl.Y, Math.Max(0, rr - l), Band.Bounds.Height); }
             else { double l = aa.Right + 20, rr = W - 24; rt = new Rect(l, tl.Y, Math.Max(0, rr - l), Band.Bounds.Height); _hugLeft = false; }
             return rt.Width < 110 || rt.Height < 60 ? null : rt;
         }
