@@ -64,7 +64,7 @@ public class SatraShell : Grid
         // The Auto row keeps the stamp at the bottom of the sidebar beneath the navigation.
         var sideStack = new Grid { RowDefinitions = new("*,Auto") };
         sideStack.Children.Add(sideContent);
-        var stamp = Ui.Caption("v1.9.0 · " + Services.Identity.Os, P.Text3);
+        var stamp = Ui.Caption($"v{Services.Identity.Version} · " + Services.Identity.Os, P.Text3);
         Grid.SetRow(stamp, 1);
         sideStack.Children.Add(stamp);
         side.Child = sideStack;
@@ -231,8 +231,8 @@ public class SatraShell : Grid
         // Declared before the button so its handler can remove the toast, which is only created
         // afterwards.
         Border? t = null;
-        var ab = Ui.Btn(action, Ui.Kind.Tinted, () => { onAction(); if (t != null) _overlay.Children.Remove(t); }, null, 12.5);
-        var toast = new Border
+        var actionButton = Ui.Btn(action, Ui.Kind.Tinted, () => { onAction(); if (t != null) _overlay.Children.Remove(t); }, null, 12.5);
+        t = new Border
         {
             Background = P.B(P.Raised),
             CornerRadius = Ui.RPill,
@@ -241,9 +241,8 @@ public class SatraShell : Grid
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new(0, 0, 0, 28),
             BoxShadow = BoxShadows.Parse("0 10 30 0 #66000000"),
-            Child = Ui.H(14, Ui.T(msg, 13.5, FontWeight.Medium), ab),
+            Child = Ui.H(14, Ui.T(msg, 13.5, FontWeight.Medium), actionButton),
         };
-        t = toast;
         _overlay.Children.Add(Ui.Enter(t));
         // The overlay normally lets clicks pass through to the page. It turns on here so the
         // action button can be clicked.

@@ -29,10 +29,10 @@ public static class SatraUi
             return s;
         }
         TemplateBinding Of(AvaloniaProperty p) => new(p);
-        var bg = (ContentPresenter.BackgroundProperty, (object)Of(TemplatedControl.BackgroundProperty));
         return new Styles
         {
-            Part<Button, ContentPresenter>("PART_ContentPresenter", bg,
+            Part<Button, ContentPresenter>("PART_ContentPresenter",
+                (ContentPresenter.BackgroundProperty, Of(TemplatedControl.BackgroundProperty)),
                 (ContentPresenter.ForegroundProperty, Of(TemplatedControl.ForegroundProperty)),
                 (ContentPresenter.BorderBrushProperty, Of(TemplatedControl.BorderBrushProperty))),
             Part<TextBox, Border>("PART_BorderElement",
