@@ -63,7 +63,7 @@ public class HomePage : IPage
     private string _portsSig = "";
     private readonly TextBlock _hint = Ui.T("", 13.5, FontWeight.Normal, P.Text2);
     private readonly TextBlock _timer = Ui.T("", 13.5, FontWeight.Medium, P.Text2);
-    private readonly Border _updateBtnHost = new() { IsVisible = false };
+    private readonly Border _updateCardHost = new() { IsVisible = false };
     private Avalonia.Controls.Panel? _host;
     private bool _keysHooked;
 
@@ -154,12 +154,12 @@ public class HomePage : IPage
         }
         // When the window can't hold both columns, the server card stays and
         // the live traffic meters go: they mean nothing on a cramped screen.
-        var cramped = Bounds() < 600;
+        var cramped = HostWidth() < 600;
         // Below 600 px the meter column and its gap collapse to zero width. From 600 to 759 the
         // split is 3:2 with a 12 px gap; from 760 up the gap is 16.
         _bottom.ColumnDefinitions = cramped
             ? new ColumnDefinitions("*,0,0")
-            : Bounds() < 760 ? new ColumnDefinitions("3*,12,2*") : new ColumnDefinitions("3*,16,2*");
+            : HostWidth() < 760 ? new ColumnDefinitions("3*,12,2*") : new ColumnDefinitions("3*,16,2*");
         // Child 1 is the stats panel, because the constructor adds the server card first and the
         // stats second.
         if (_bottom.Children.Count > 1) _bottom.Children[1].IsVisible = !cramped;
@@ -168,12 +168,11 @@ public class HomePage : IPage
     // The page sizes itself from the host's real pixels. That is the only
     // number which stays true inside a panel inside a popup inside a window
     // that can be smaller than its own minimum.
-    private double Bounds()
+    private double HostWidth()
     {
-        var h = _host;
         // Before the host exists this answers 1000, so the first pass picks the wide two-column
         // layout.
-        return h is null ? 1000 : h.Bounds.Width;
+        return _host is null ? 1000 : _host.Bounds.Width;
     }
 
     private void Refit()
@@ -206,7 +205,7 @@ public class HomePage : IPage
         // hero, 2 connection selector, 3 mode strip, 4 bottom grid. Only the bottom grid takes the
         // leftover space.
         _root.RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,*");
-        _root.Children.Add(Ui.V(10, head, _updateBtnHost));
+        _root.Children.Add(Ui.V(10, head, _updateCardHost));
         AutoUpdater.Changed += PaintUpdate;
         PaintUpdate();
 
@@ -467,7 +466,7 @@ public class HomePage : IPage
         // nothing has been found.
         if (found is null || state is AutoUpdater.St.Idle or AutoUpdater.St.Checking or AutoUpdater.St.UpToDate)
         {
-            _updateBtnHost.IsVisible = false;
+            _updateCardHost.IsVisible = false;
             return;
         }
         var ver = found.Version ?? "";
@@ -490,9 +489,9 @@ public class HomePage : IPage
                 12),
         };
         if (state == AutoUpdater.St.Downloading) rows.Add(Ui.Bar(AutoUpdater.Progress, P.Accent, 4));
-        _updateBtnHost.Child = Ui.Card(Ui.V(8, [.. rows]), new Thickness(16, 10), P.AccentSoft);
-        _updateBtnHost.MaxWidth = 640;
-        _updateBtnHost.IsVisible = true;
+        _updateCardHost.Child = Ui.Card(Ui.V(8, [.. rows]), new Thickness(16, 10), P.AccentSoft);
+        _updateCardHost.MaxWidth = 640;
+        _updateCardHost.IsVisible = true;
         // The card's height may have changed, so the page density is re-chosen.
         Refit();
     }
@@ -550,8 +549,8 @@ public class HomePage : IPage
 
         var (status, hint, col) = core.Phase switch
         {
-            ConnPhase.On when core.ServerSilent => (L.S("st_on_" + Short(mode)), L.S("srv_no_answer"), P.Warning),
-            ConnPhase.On => (L.S("st_on_" + Short(mode)), L.S("d_on_" + Short(mode)), P.Success),
+            ConnPhase.On when core.ServerSilent => (L.S("st_on_" + ModeKeySuffix(mode)), L.S("srv_no_answer"), P.Warning),
+            ConnPhase.On => (L.S("st_on_" + ModeKeySuffix(mode)), L.S("d_on_" + ModeKeySuffix(mode)), P.Success),
             ConnPhase.Connecting => (L.S("connecting"), L.S("d_connecting"), P.Accent),
             ConnPhase.Disconnecting => (L.S("disconnecting"), "", P.Text2),
             ConnPhase.Failed => (L.S("failed"), core.LastError ?? L.S("retry"), P.Danger),
@@ -647,7 +646,7 @@ public class HomePage : IPage
     /// Maps a mode to a resource-key suffix. Anything other than "tun" or "proxy", including
     /// "socks", uses "ports".
     /// </summary>
-    private static string Short(string mode) => mode switch
+    private static string ModeKeySuffix(string mode) => mode switch
     {
         "tun" => "tun",
         "proxy" => "proxy",
@@ -802,7 +801,7 @@ public class HomePage : IPage
         public readonly ContentControl Ping;
         public ProfileItemModel? Item;
         public string Cc = "";
-        public string Pill = "";
+        public string PillSig = "";
         public Control View;
         public Slot()
         {
@@ -869,10 +868,10 @@ public class HomePage : IPage
         var pending = PingEngine.I.Get(p.IndexId).Status == PingStatus.Pending;
         // The delay and pending state together decide the pill. An identical pair skips the
         // rebuild.
-        var pill = $"{delay}|{pending}";
-        if (pill != s.Pill)
+        var pillSig = $"{delay}|{pending}";
+        if (pillSig != s.PillSig)
         {
-            s.Pill = pill;
+            s.PillSig = pillSig;
             s.Ping.Content = ServersPage.PingPill(delay, pending);
         }
     }
@@ -1044,7 +1043,7 @@ public class HomePage : IPage
             var sel = id == cur;
             var ok = ProfileModes.Available(id, tun);
             var mc = Color.Parse(ProfileModes.Color(id));
-            var deco = new Border
+            var info = new Border
             {
                 Width = 18, Height = 18, CornerRadius = Ui.RPill,
                 Background = P.B(P.Lerp(P.Surface, mc, sel ? 0.30 : 0.14)),
@@ -1055,8 +1054,7 @@ public class HomePage : IPage
                     Foreground = P.B(mc), HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center },
             };
-            deco.Transitions = [new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(150) }];
-            var info = deco;
+            info.Transitions = [new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(150) }];
             ToolTip.SetTip(info, L.F("mode_info", L.S("mode_" + id)));
             AutomationProperties.SetName(info, L.F("mode_info", L.S("mode_" + id)));
             // Marks the release handled so the enclosing tile's handler returns early and does not
@@ -1246,7 +1244,7 @@ public class HomePage : IPage
                 Child = Ui.T(L.S("mode_info_none"), 13, FontWeight.Normal, P.Text2),
             });
 
-        Control PcCard(string kind, Color col, string glyph)
+        Control ProsConsCard(string kind, Color col, string glyph)
         {
             var body = new StackPanel { Spacing = 8 };
             body.Children.Add(Ui.T(L.S("mode_" + kind + "s"), 12, FontWeight.SemiBold, col));
@@ -1272,15 +1270,15 @@ public class HomePage : IPage
             };
         }
 
-        var pc = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*") };
-        var pros = PcCard("pro", P.Success, "+");
-        var cons = PcCard("con", P.Warning, "−");
+        var prosCons = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*") };
+        var pros = ProsConsCard("pro", P.Success, "+");
+        var cons = ProsConsCard("con", P.Warning, "−");
         Grid.SetColumn(cons, 2);
-        pc.Children.Add(pros);
-        pc.Children.Add(cons);
+        prosCons.Children.Add(pros);
+        prosCons.Children.Add(cons);
 
         var sheetBody = new List<Control> { head,
-            pc,
+            prosCons,
             Ui.Section(L.S("mode_settings")),
             new Border { Background = P.B(P.Surface), CornerRadius = Ui.RCard, ClipToBounds = true, Child = list } };
 

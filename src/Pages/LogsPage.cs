@@ -22,14 +22,14 @@ public class LogsPage : IPage
     /// <summary>
     /// 去掉消息行首自带的时间戳，显示时另用 Line.At 的时间。
     /// </summary>
-    static readonly System.Text.RegularExpressions.Regex Ts =
+    static readonly System.Text.RegularExpressions.Regex LeadingTimestamp =
         new(@"^\d{4}[/-]\d{2}[/-]\d{2}[ T]\d{2}:\d{2}:\d{2}(\.\d+)?\s*", System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>
     /// Only a leading timestamp, with an optional fraction and trailing spaces, is removed;
     /// timestamps later in the line stay.
     /// </summary>
-    public static string Strip(string t) => Ts.Replace(t, "");
+    public static string Strip(string t) => LeadingTimestamp.Replace(t, "");
 
     private readonly Grid _root = new() { Margin = new Thickness(36, 28, 36, 24), RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto") };
     private readonly System.Collections.ObjectModel.ObservableCollection<LogBuffer.Line> _rows = new();
@@ -136,13 +136,13 @@ public class LogsPage : IPage
         // Debug works as "show all"; otherwise a line passes only when its level is at least _min.
         // This relies on the enum's numeric order rising with severity.
         if (_min != LogBuffer.Lvl.Debug && l.Level < _min) return false;
-        var k = _search.Text?.Trim();
-        return string.IsNullOrEmpty(k) || l.Text.Contains(k, StringComparison.OrdinalIgnoreCase);
+        var query = _search.Text?.Trim();
+        return string.IsNullOrEmpty(query) || l.Text.Contains(query, StringComparison.OrdinalIgnoreCase);
     }
 
-    public void SetLevel(LogBuffer.Lvl idx)
+    public void SetLevel(LogBuffer.Lvl level)
     {
-        _min = idx;
+        _min = level;
         PaintSeg();
         Rebuild();
     }
@@ -153,8 +153,7 @@ public class LogsPage : IPage
         {
             // Highlighting depends on the same rule: segment i is on when (int)_min equals i.
             bool on = (int)_min == i;
-            IBrush bg = on ? P.B(P.Raised) : Brushes.Transparent;
-            _segs[i].Background = bg;
+            _segs[i].Background = on ? P.B(P.Raised) : Brushes.Transparent;
             ((TextBlock)_segs[i].Child!).Foreground = P.B(on ? P.Text : P.Text2);
         }
     }
@@ -199,13 +198,13 @@ public class LogsPage : IPage
     /// Copy and export use the full date and the raw text, unlike the on-screen rows, which show
     /// only the time and strip the leading timestamp.
     /// </summary>
-    private string Text() => string.Join(Environment.NewLine, _rows.Select(l => $"{l.At:yyyy-MM-dd HH:mm:ss} {l.Text}"));
+    private string ExportText() => string.Join(Environment.NewLine, _rows.Select(l => $"{l.At:yyyy-MM-dd HH:mm:ss} {l.Text}"));
 
     private async Task CopyAsync()
     {
         var clip = TopLevel.GetTopLevel(_root)?.Clipboard;
         // Without a clipboard the copy is skipped silently.
-        if (clip == null) return; await clip.SetTextAsync(Text());
+        if (clip == null) return; await clip.SetTextAsync(ExportText());
         SatraShell.I.Toast(L.S("copied"));
     }
 
@@ -220,7 +219,7 @@ public class LogsPage : IPage
             if (f == null) return;
             // The writer is disposed before the stream, which flushes the text into the file
             // before it closes.
-            using var stream = await f.OpenWriteAsync(); using var w = new StreamWriter(stream); await w.WriteAsync(Text());
+            using var stream = await f.OpenWriteAsync(); using var w = new StreamWriter(stream); await w.WriteAsync(ExportText());
             SatraShell.I.Toast(L.S("log_saved"));
         }
         catch (Exception ex) { ServiceLib.Common.Logging.SaveLog("logs", ex); }

@@ -21,6 +21,7 @@ public partial class SecurityPage : IPage
     public Control View => _root;
     readonly Grid _root;
     readonly StackPanel _body;
+    readonly Button _run;
     readonly List<CheckResult> _res = SecurityCheck.Fresh();
     readonly Dictionary<string, Row> _rows = [];
     readonly Dictionary<string, TextBlock> _catPts = [];
@@ -28,7 +29,7 @@ public partial class SecurityPage : IPage
     readonly TextBlock _verdict = Ui.T(L.S("sc_intro"), 16, FontWeight.SemiBold),
         _ctx = Ui.Caption("", P.Text2), _progress = Ui.Caption("", P.Text3);
     bool _busy;
-    int? _last;
+    int? _lastScore;
     CancellationTokenSource? _cts;
     public static SecurityPage? Last;
     bool _unreach;
@@ -53,7 +54,7 @@ public partial class SecurityPage : IPage
         if (_sv != null) _sv.Offset = new Avalonia.Vector(0, 0);
     }
     /// <summary>Last completed run's score.</summary>
-    public int? LastScore => _last;
+    public int? LastScore => _lastScore;
     public IReadOnlyList<CheckResult> Results => _res;
 
     public SecurityPage()
@@ -180,7 +181,7 @@ public partial class SecurityPage : IPage
         _ctx.Text = SatraCore.I.Phase == ConnPhase.On
             ? L.F("sc_ctx_on", Ui.CleanName(SatraCore.I.Active.Remarks))
             : L.F("sc_ctx_temp", Ui.CleanName(SatraCore.I.Active.Remarks));
-        _last = null;
+        _lastScore = null;
         _unreach = false;
         _ring.Scanning(0);
         try
@@ -189,7 +190,7 @@ public partial class SecurityPage : IPage
                 () => Avalonia.Threading.Dispatcher.UIThread.Post(Tick),
                 SatraCore.I.Active, _cts.Token);
             _unreach = !Passed("sc_ip") && !Passed("sc_dns");
-            _last = _unreach ? null : score;
+            _lastScore = _unreach ? null : score;
         }
         catch (OperationCanceledException) { }
         catch (Exception e) { Logging.SaveLog("security", e); }
@@ -200,13 +201,13 @@ public partial class SecurityPage : IPage
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
                 Tick();
-                _ring.Final(_last);
-                _verdict.Text = _last is not { } s ? (_unreach ? L.S("sc_unreach") : L.S("sc_intro"))
+                _ring.Final(_lastScore);
+                _verdict.Text = _lastScore is not { } s ? (_unreach ? L.S("sc_unreach") : L.S("sc_intro"))
                     : L.S(s >= 85 ? "sc_good" : s >= 60 ? "sc_fair" : "sc_bad");
                 var focus = _res.Where(r => r.Scored && r.State is CheckState.Fail or CheckState.Warn)
                     .OrderByDescending(r => r.Max - r.Points).Take(2)
                     .Select(r => L.S(r.Key)).ToList();
-                _progress.Text = !_last.HasValue ? ""
+                _progress.Text = !_lastScore.HasValue ? ""
                     : focus.Count == 0 ? L.S("sc_all_good")
                     : L.F("sc_focus", string.Join(" · ", focus));
                 PaintHeader();

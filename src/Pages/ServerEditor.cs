@@ -150,7 +150,7 @@ public static class ServerEditor
             Content = Ui.V(10, Specs.Where(s => s.Advanced).Select(s => rows[s.Key]).ToArray()),
         };
         // Address and port share a line.
-        var where = new Grid { ColumnDefinitions = new ColumnDefinitions("*,120"), ColumnSpacing = 10, Children = { rows["address"], rows["port"] } };
+        var addressPortRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,120"), ColumnSpacing = 10, Children = { rows["address"], rows["port"] } };
         Grid.SetColumn(rows["port"], 1);
 
         void Collect()
@@ -242,7 +242,7 @@ public static class ServerEditor
 
         var body = Ui.V(12,
             Ui.V(6, Ui.Caption(L.S("ed_protocol"), P.Text2), proto),
-            rows["name"], where,
+            rows["name"], addressPortRow,
             Ui.V(12, Specs.Where(s => !s.Advanced && s.Key is not ("name" or "address" or "port")).Select(s => rows[s.Key]).ToArray()),
             adv,
             Ui.V(6, Ui.Caption(L.S("ed_raw"), P.Text2), raw, noLink),

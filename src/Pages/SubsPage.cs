@@ -20,6 +20,7 @@ public partial class SubsPage : IPage
 {
     private readonly Grid _root;
     private readonly StackPanel _list;
+    private readonly Button _allBtn;
 
     public Control View => _root;
 
