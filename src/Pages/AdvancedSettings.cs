@@ -22,10 +22,10 @@ public static class AdvancedSettings
     /// The pending reload's token. It is replaced on every change, and only the newest one can lead
     /// to a reload.
     /// </summary>
-    static CancellationTokenSource? _apply;
+    static CancellationTokenSource? _pendingReload;
 
     /// A text in English, Persian and Russian; S picks the current language.
-    private record T3(string En, string Fa, string Ru)
+    private record LocalText(string En, string Fa, string Ru)
     {
         /// <summary>
         /// Any language other than "fa" or "ru" falls back to English.
@@ -34,10 +34,10 @@ public static class AdvancedSettings
     }
 
     /// One labelled setting. [Choices] turns a text value into a combo.
-    private record F(
+    private record SettingField(
         string Path,
-        T3 Label,
-        T3? Help = null,
+        LocalText Label,
+        LocalText? Help = null,
         IReadOnlyList<string>? Choices = null,
         double? Min = null,
         double? Max = null,
@@ -46,22 +46,22 @@ public static class AdvancedSettings
     /// <summary>
     /// One settings group. Id is what DevOpen matches, and Fields are shown in array order.
     /// </summary>
-    private record G(
+    private record SettingGroup(
         string Id,
         string Glyph,
         Color Tint,
-        T3 Title,
-        T3 Sub,
-        F[] Fields);
+        LocalText Title,
+        LocalText Sub,
+        SettingField[] Fields);
 
     /// <summary>
     /// Copied into an array once and used as the Choices list of the fingerprint combo.
     /// </summary>
-    private static readonly string[] Fps = [.. Global.Fingerprints];
+    private static readonly string[] FingerprintChoices = [.. Global.Fingerprints];
 
     // The fields below are ones a non-expert genuinely needs, in the order a
     // visit usually goes: speed/diagnosis first, risky ones later.
-    private static readonly G[] Groups =
+    private static readonly SettingGroup[] Groups =
     [
         new("core", "⚙", P.Accent,
             new("Engine", "موتور", "Ядро"),
@@ -85,7 +85,7 @@ public static class AdvancedSettings
                     new("Makes TLS look like a real browser (chrome is safest)",
                         "TLS را شبیه یک مرورگر واقعی می‌کند (chrome امن‌ترین است)",
                         "Маскирует TLS под браузер (chrome надёжнее)"),
-                    Choices: Fps),
+                    Choices: FingerprintChoices),
                 new("CoreBasicItem.DefUserAgent",
                     new("User-Agent", "User-Agent", "User-Agent"),
                     new("Sent on HTTP-based transports when a server has none",
@@ -463,8 +463,8 @@ public static class AdvancedSettings
         // Debounce: each change cancels the pending reload and starts a new 900 ms wait, so only a
         // change followed by 900 ms of quiet reloads the core. Example: edits at 0, 500 and 1200
         // ms cancel the first two waits, and a single reload comes at 2100 ms.
-        _apply?.Cancel();
-        var cts = _apply = new CancellationTokenSource();
+        _pendingReload?.Cancel();
+        var cts = _pendingReload = new CancellationTokenSource();
         // ContinueWith runs its body even when the delay is cancelled, so the body must check
         // IsCanceled itself. TaskScheduler.Default puts the reload on the thread pool, not the UI
         // thread.
@@ -491,7 +491,7 @@ public static class AdvancedSettings
     /// <summary>
     /// The sheet is rebuilt on each open, so it always shows the current config values.
     /// </summary>
-    private static void OpenGroup(G g)
+    private static void OpenGroup(SettingGroup g)
     {
         var list = new StackPanel();
         bool first = true;
@@ -530,7 +530,7 @@ public static class AdvancedSettings
 
     /// One labelled control. Reads the live value and writes it back through
     /// <see cref="ConfigPath"/>.
-    private static Control FieldRow(F f, ConfigPath.Kind kind)
+    private static Control FieldRow(SettingField f, ConfigPath.Kind kind)
     {
         Control editor;
         bool vertical = false;
@@ -627,11 +627,11 @@ public static class AdvancedSettings
 
         var name = Ui.T(f.Label.S, 14, FontWeight.Medium);
         // The help caption appears under the label only when the field has Help.
-        var right = f.Help is null ? (Control)name : Ui.V(2, name, Ui.Caption(f.Help.S, P.Text3));
+        var label = f.Help is null ? (Control)name : Ui.V(2, name, Ui.Caption(f.Help.S, P.Text3));
 
         // Vertical rows stack label over editor. Otherwise they share one line.
         if (vertical)
-            return new Border { Padding = new Thickness(16, 11), Child = Ui.V(8, right, editor) };
-        return new Border { Padding = new Thickness(16, 11), Child = Ui.Row(right, editor) };
+            return new Border { Padding = new Thickness(16, 11), Child = Ui.V(8, label, editor) };
+        return new Border { Padding = new Thickness(16, 11), Child = Ui.Row(label, editor) };
     }
 }

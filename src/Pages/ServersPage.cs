@@ -153,13 +153,13 @@ public class ServersPage : IPage
     m.Items.Add(Mi(L.S("cm_set_active"), () => _ = SatraCore.I.UseAsync(p)));
     m.Items.Add(new Separator());
     m.Items.Add(Mi(L.S("cm_edit"), () => ServerEditor.Open(p)));
-    m.Items.Add(Mi(L.S("cm_duplicate"), () => _ = Do(async c => await ServiceLib.Handler.ConfigHandler.CopyServer(c, new() { await Prof(p) }))));
+    m.Items.Add(Mi(L.S("cm_duplicate"), () => _ = ApplyAndRefresh(async c => await ServiceLib.Handler.ConfigHandler.CopyServer(c, new() { await LoadProfileItem(p) }))));
     m.Items.Add(Mi(L.S("ping"), () => _ = PingGuard.One(p)));
     var mux = new MenuItem { Header = L.S("mux"), ToggleType = MenuItemToggleType.CheckBox };
     m.Opening += async (_, _) =>
     {
       mux.IsChecked = MuxOn(p);
-      mux.IsEnabled = (await Prof(p)).GetNetwork() != "xhttp";
+      mux.IsEnabled = (await LoadProfileItem(p)).GetNetwork() != "xhttp";
     };
     mux.Click += (_, _) => _ = ToggleMux(p);
     m.Items.Add(mux);
@@ -178,10 +178,10 @@ public class ServersPage : IPage
     return m;
   }
 
-  static async Task<ServiceLib.Models.Entities.ProfileItem> Prof(ProfileItemModel p)
+  static async Task<ServiceLib.Models.Entities.ProfileItem> LoadProfileItem(ProfileItemModel p)
       => await Task.Run(() => ServiceLib.Manager.AppManager.Instance.GetProfileItem(p.IndexId));
 
-  static async Task Do(Func<ServiceLib.Models.Configs.Config, Task<int>> f)
+  static async Task ApplyAndRefresh(Func<ServiceLib.Models.Configs.Config, Task<int>> f)
   {
     await f(ServiceLib.Manager.AppManager.Instance.Config);
     await SatraCore.I.Profiles.RefreshServers();
@@ -190,7 +190,7 @@ public class ServersPage : IPage
 
   static async Task CopyLink(ProfileItemModel p)
   {
-    var u = ServiceLib.Handler.Fmt.FmtHandler.GetShareUri(await Prof(p));
+    var u = ServiceLib.Handler.Fmt.FmtHandler.GetShareUri(await LoadProfileItem(p));
     if (string.IsNullOrEmpty(u)) { SatraShell.I.Toast(L.S("ed_no_link")); return; }
     await SatraShell.I.Copy(u);
   }
@@ -200,15 +200,15 @@ public class ServersPage : IPage
     var ids = SatraCore.I.Profiles.ProfileItems.Select(x => x.IndexId).ToList();
     var i = ids.IndexOf(p.IndexId);
     if (i < 0) return;
-    await Do(c => ServiceLib.Handler.ConfigHandler.MoveServer(c, ids, i, how));
+    await ApplyAndRefresh(c => ServiceLib.Handler.ConfigHandler.MoveServer(c, ids, i, how));
   }
 
   static async Task Delete(ProfileItemModel p)
   {
-    var prof = await Prof(p);
-    await Do(c => ServiceLib.Handler.ConfigHandler.RemoveServers(c, [prof]));
+    var prof = await LoadProfileItem(p);
+    await ApplyAndRefresh(c => ServiceLib.Handler.ConfigHandler.RemoveServers(c, [prof]));
     SatraShell.I.Toast(L.S("cm_deleted"), L.S("undo"), () =>
-        _ = Do(async c => { prof.IndexId = ""; return await ServiceLib.Handler.ConfigHandler.AddServer(c, prof); }));
+        _ = ApplyAndRefresh(async c => { prof.IndexId = ""; return await ServiceLib.Handler.ConfigHandler.AddServer(c, prof); }));
   }
 
   // ---- QR import ------------------------------------------------------------
@@ -246,9 +246,9 @@ public class ServersPage : IPage
     var on = !MuxOn(p);
     VelrelorState.I.Mux[Key(p)] = on;
     VelrelorState.Save();
-    var prof = await Prof(p);
+    var prof = await LoadProfileItem(p);
     prof.MuxEnabled = on;
-    await Do(c => ServiceLib.Handler.ConfigHandler.AddServer(c, prof));
+    await ApplyAndRefresh(c => ServiceLib.Handler.ConfigHandler.AddServer(c, prof));
     SatraShell.I.Toast(L.S(on ? "mux_on" : "mux_off"));
     if (SatraCore.I.Active?.IndexId == p.IndexId && SatraCore.I.Phase == ConnPhase.On)
       SatraCore.I.ReconnectAsync();
@@ -278,7 +278,7 @@ public class ServersPage : IPage
   public static async Task Dedup()
   {
     var before = SatraCore.I.Profiles.ProfileItems.Count;
-    await Do(async c =>
+    await ApplyAndRefresh(async c =>
     {
       var (_, n) = await ServiceLib.Handler.ConfigHandler
         .DedupServerList(c, SatraCore.I.Profiles.SelectedSub?.Id ?? "");
@@ -293,10 +293,10 @@ public class ServersPage : IPage
         .Where(p => PingEngine.I.Get(p.IndexId).Status == PingStatus.Timeout).ToList();
     if (dead.Count == 0) { SatraShell.I.Toast(L.S("remove_dead_none")); return; }
     var profs = new List<ServiceLib.Models.Entities.ProfileItem>();
-    foreach (var p in dead) profs.Add(await Prof(p));
-    await Do(c => ServiceLib.Handler.ConfigHandler.RemoveServers(c, profs));
+    foreach (var p in dead) profs.Add(await LoadProfileItem(p));
+    await ApplyAndRefresh(c => ServiceLib.Handler.ConfigHandler.RemoveServers(c, profs));
     SatraShell.I.Toast(L.F("removed_n", profs.Count), L.S("undo"), () =>
-        _ = Do(async c =>
+        _ = ApplyAndRefresh(async c =>
         {
           foreach (var pr in profs) { pr.IndexId = ""; await ServiceLib.Handler.ConfigHandler.AddServer(c, pr); }
           return 0;
@@ -305,8 +305,7 @@ public class ServersPage : IPage
 
   private async Task AddAsync()
   {
-    var app = SatraCore.I;
-    await app.AddFromClipboardAsync(await SatraShell.I.ClipboardText());
+    await SatraCore.I.AddFromClipboardAsync(await SatraShell.I.ClipboardText());
   }
 
   // ---- Dev/test hooks: drive the UI without touching it ---------------------
@@ -377,9 +376,8 @@ public class ServersPage : IPage
       }
     };
 
-    var stop = (Button)null!; var retry = (Button)null!;
-    stop = Ui.Btn(L.S("stop"), Ui.Kind.Ghost, () => cts.Cancel(), size: 13);
-    retry = Ui.Btn(L.S("try_again"), Ui.Kind.Tinted, () => SpeedInline(host, list, after, compact), "↻", 13);
+    var stop = Ui.Btn(L.S("stop"), Ui.Kind.Ghost, () => cts.Cancel(), size: 13);
+    var retry = Ui.Btn(L.S("try_again"), Ui.Kind.Tinted, () => SpeedInline(host, list, after, compact), "↻", 13);
     var close = Ui.Btn(L.S("close"), Ui.Kind.Ghost, () => { cts.Cancel(); host.Content = null; }, size: 13);
     retry.IsVisible = false;
     var actions = new StackPanel

@@ -157,7 +157,7 @@ public partial class SubsPage : IPage
         // variable, so they close the sheet that was actually opened.
         Action close = () => { };
 
-        static Control A(string label, Control c) => Ui.V(6, Ui.Caption(label, P.Text2), c);
+        static Control Labeled(string label, Control c) => Ui.V(6, Ui.Caption(label, P.Text2), c);
 
         var save = Ui.Btn(L.S("save"), Ui.Kind.Primary, async () =>
         {
@@ -178,10 +178,10 @@ public partial class SubsPage : IPage
         });
 
         close = SatraShell.I.Sheet(L.S("edit_sub"), Ui.V(14,
-            A(L.S("name"), name),
-            A(L.S("sub_url"), url),
-            A(L.S("update_every_h"), hrs),
-            A(L.S("user_agent"), ua),
+            Labeled(L.S("name"), name),
+            Labeled(L.S("sub_url"), url),
+            Labeled(L.S("update_every_h"), hrs),
+            Labeled(L.S("user_agent"), ua),
             Ui.Row(Ui.T(L.S("enabled"), 14, FontWeight.Medium), Ui.Switch(en, v => en = v), 12),
             Ui.H(10, save, Ui.Btn(L.S("cancel"), Ui.Kind.Ghost, () => close()))), 480);
     }
@@ -714,26 +714,25 @@ public partial class SubsPage : IPage
         Action close = () => { };
         var list = new List<Control>();
 
-        if (rows.OfType<JsonObject>() is var items)
-            foreach (var d in items)
-            {
-                var id = d["id"]?.ToString() ?? "";
-                var online = d["online"]?.GetValue<bool>() ?? false;
-                var usage = d["usage"];
-                long Tot(string k) => long.TryParse(usage?[k]?.ToString(), out var v) ? v : 0;
-                var stats = $"{d["os"]} · {Ui.Bytes(Tot("today"))} {L.S("today")} · {Ui.Bytes(Tot("up") + Tot("down"))} {L.S("total")}";
-                var dot = new Border { Width = 9, Height = 9, CornerRadius = Ui.RPill, Background = P.B(online ? P.Success : P.Text3) };
-                var name = (d["name"]?.ToString() ?? id) + (id == self ? "  (" + L.S("this_device") + ")" : "");
-                list.Add(Ui.ListRow(name, stats, Ui.H(4, dot,
-                    Ui.IconBtn("◔", () => { close(); LimitsSheet(subId, id, d["name"]?.ToString()); }, L.S("limits"), P.Text2, 14),
-                    Ui.IconBtn("🗑", async () =>
-                    {
-                        var oc = await Owner(subId);
-                        // After a change the sheet is closed and rebuilt, so the list is fetched
-                        // again from the hub.
-                        if (oc != null && await Try(oc, async () => { await oc.DeleteDevice(id); return true; })) { close(); await DevicesSheet(subId); }
-                    }, L.S("delete"), P.Danger, 14))));
-            }
+        foreach (var d in rows.OfType<JsonObject>())
+        {
+            var id = d["id"]?.ToString() ?? "";
+            var online = d["online"]?.GetValue<bool>() ?? false;
+            var usage = d["usage"];
+            long Tot(string k) => long.TryParse(usage?[k]?.ToString(), out var v) ? v : 0;
+            var stats = $"{d["os"]} · {Ui.Bytes(Tot("today"))} {L.S("today")} · {Ui.Bytes(Tot("up") + Tot("down"))} {L.S("total")}";
+            var dot = new Border { Width = 9, Height = 9, CornerRadius = Ui.RPill, Background = P.B(online ? P.Success : P.Text3) };
+            var name = (d["name"]?.ToString() ?? id) + (id == self ? "  (" + L.S("this_device") + ")" : "");
+            list.Add(Ui.ListRow(name, stats, Ui.H(4, dot,
+                Ui.IconBtn("◔", () => { close(); LimitsSheet(subId, id, d["name"]?.ToString()); }, L.S("limits"), P.Text2, 14),
+                Ui.IconBtn("🗑", async () =>
+                {
+                    var oc = await Owner(subId);
+                    // After a change the sheet is closed and rebuilt, so the list is fetched
+                    // again from the hub.
+                    if (oc != null && await Try(oc, async () => { await oc.DeleteDevice(id); return true; })) { close(); await DevicesSheet(subId); }
+                }, L.S("delete"), P.Danger, 14))));
+        }
 
         close = SatraShell.I.Sheet(L.S("devices"), Ui.V(14, Ui.Group(list.ToArray()),
             Ui.Btn(L.S("owner_pin"), Ui.Kind.Ghost, () => SetPin(subId), "🔒", 13)), 560);
@@ -816,7 +815,7 @@ public partial class SubsPage : IPage
                     var oc = await Owner(subId);
                     if (oc != null && await Try(oc, async () => { await oc.DeleteLimit(id); return true; })) { close(); await LimitsSheet(subId, deviceId, deviceName); }
                 }, L.S("delete"), P.Danger, 14));
-            var who = (string)row["name"]?.ToString();
+            var who = row["name"]?.ToString();
             list.Add(new Border { Padding = new Thickness(14, 12), Child = Ui.V(8,
                 Ui.Row(
                     Ui.V(2,

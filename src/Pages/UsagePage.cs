@@ -156,7 +156,7 @@ public class UsagePage : IPage
         {
             var per = UsageHistory.PerConfig(_topDays);
             var csig = "c" + _topDays + q + SatraCore.I.Active?.IndexId +
-                string.Join(",", per.Select(kv => kv.Key + ((long)(kv.Value.Item1 + kv.Value.Item2) >> 16)));
+                string.Join(",", per.Select(kv => kv.Key + ((kv.Value.Up + kv.Value.Down) >> 16)));
             if (!force && csig == _topSig) return;
             _topSig = csig;
             _top.Children.Clear();
@@ -169,7 +169,7 @@ public class UsagePage : IPage
         // totals do not.
         var sig = $"{_topKind}{_topDays}{q}" +
             string.Join(",", VelrelorState.I.Limits.Where(l => l.Enabled).SelectMany(l => l.Values)) + L.Lang +
-            string.Join(",", rows.Select(r => r.Item1 + (r.Item2 >> 16)));
+            string.Join(",", rows.Select(r => r.Name + (r.Total >> 16)));
         if (!force && sig == _topSig) return;
         _topSig = sig;
         _top.Children.Clear();
@@ -300,10 +300,10 @@ public class UsagePage : IPage
 
     private void AppSheet(string name)
     {
-        Control Tile(string l, string v, Color m) => new Border
+        Control Tile(string label, string value, Color color) => new Border
         {
             Background = P.B(P.Fill), CornerRadius = Ui.RCtl, Padding = new Thickness(14, 10),
-            Child = Ui.V(2, Ui.Caption(l), Ui.Num(Ui.T(v, 17, FontWeight.Bold, m)))
+            Child = Ui.V(2, Ui.Caption(label), Ui.Num(Ui.T(value, 17, FontWeight.Bold, color)))
         };
         var info = AppIdentity.Cached(name);
         var app = UsageHistory.AppTotals(name, _topDays);
@@ -344,11 +344,11 @@ public class UsagePage : IPage
         // before any click can run, so the buttons end up closing the sheet.
         Action close = () => { };
         // When no executable path is known, the process name itself is used as the block key.
-        var path2 = path ?? name;
-        var blocked = IsAppBlocked(path2, name);
+        var blockKey = path ?? name;
+        var blocked = IsAppBlocked(blockKey, name);
         var btn = blocked
-            ? Ui.Btn(L.S("unblock_app"), Ui.Kind.Tinted, () => { UnblockProcess(path2, name); close(); }, null, 14)
-            : Ui.Btn(L.S("block_app"), Ui.Kind.Danger, () => { BlockProcess(path2, name); close(); }, null, 14);
+            ? Ui.Btn(L.S("unblock_app"), Ui.Kind.Tinted, () => { UnblockProcess(blockKey, name); close(); }, null, 14)
+            : Ui.Btn(L.S("block_app"), Ui.Kind.Danger, () => { BlockProcess(blockKey, name); close(); }, null, 14);
 
         var card = Ui.V(14, head, tiles,
             Ui.Row(Ui.Section(string.Format(L.S("u_hosts"), hosts.Count)), btn, 12),
@@ -363,7 +363,7 @@ public class UsagePage : IPage
     private string SpanText() => _topDays switch { 1 => L.S("today"), 7 => L.S("week"), _ => L.S("month") };
 
     /// <summary>Per-config totals, merged by profile and filtered by the search text.</summary>
-    private void BuildConfigs(Dictionary<string, (long, long)> per)
+    private void BuildConfigs(Dictionary<string, (long Up, long Down)> per)
     {
         // Duplicate or null IndexIds would make ToDictionary throw, so the first profile per id is
         // kept and null maps to "".
@@ -384,7 +384,7 @@ public class UsagePage : IPage
                 ?? SatraCore.I.Profiles.ProfileItems.FirstOrDefault(x => x.Remarks == rem);
         }
 
-        var rows = per.Select(kv => (Id: kv.Key, Up: kv.Value.Item1, Down: kv.Value.Item2, Profile: Find(kv.Key)))
+        var rows = per.Select(kv => (Id: kv.Key, Up: kv.Value.Up, Down: kv.Value.Down, Profile: Find(kv.Key)))
             .GroupBy(r => r.Profile?.IndexId ?? r.Id)
             .Select(g => (Id: g.Key, Up: g.Sum(x => x.Up), Down: g.Sum(x => x.Down), Profile: g.First().Profile))
             .Select(r => (r.Id, r.Up, r.Down,
@@ -452,11 +452,11 @@ public class UsagePage : IPage
                 _prevSnap.TryGetValue(kv.Key, out var prev);
                 // If a counter went down, for instance when a connection closed and left the sum,
                 // the delta is clamped to 0 so the unsigned subtraction cannot wrap.
-                long dDown = kv.Value.Down >= prev.Down ? (long)(kv.Value.Down - prev.Down) : 0;
-                ulong dUp = kv.Value.Up >= prev.Up ? (ulong)(kv.Value.Up - prev.Up) : 0;
-                double rate = _prevAt == DateTime.MinValue ? 0 : (double)((ulong)dDown + dUp) / dt;
-                return (kv.Key, kv.Value.Name, kv.Value.Up + kv.Value.Down, rate, kv.Value.Host);
-            }).OrderByDescending(r => r.rate).ThenByDescending(r => r.Item3).Take(20).ToList();
+                ulong dDown = kv.Value.Down >= prev.Down ? kv.Value.Down - prev.Down : 0;
+                ulong dUp = kv.Value.Up >= prev.Up ? kv.Value.Up - prev.Up : 0;
+                double rate = _prevAt == DateTime.MinValue ? 0 : (dDown + dUp) / dt;
+                return (kv.Key, kv.Value.Name, Bytes: kv.Value.Up + kv.Value.Down, rate, kv.Value.Host);
+            }).OrderByDescending(r => r.rate).ThenByDescending(r => r.Bytes).Take(20).ToList();
             // The snapshot is replaced rather than merged, so keys that disappeared start again
             // from zero if they return.
             _prevSnap = accum.ToDictionary(kv => kv.Key, kv => (kv.Value.Up, kv.Value.Down), StringComparer.OrdinalIgnoreCase);
@@ -495,18 +495,18 @@ public class UsagePage : IPage
                 blocked ? Ui.Btn(L.S("unblock_app"), Ui.Kind.Tinted, () => UnblockProcess(key, name), null, 12)
                         : Ui.Btn(L.S("block_app"), Ui.Kind.Danger, () => BlockProcess(key, name), null, 12));
             // Subtitle: the host being talked to, otherwise the executable path.
-            var domain = r.Host.IsNotEmpty() ? r.Host! : r.Key.Contains(Path.DirectorySeparatorChar) || r.Key.Contains('/') ? r.Key : "";
-            var per = !r.Key.StartsWith("host:", StringComparison.OrdinalIgnoreCase) && r.Name != "unknown";
-            if (per) AppIdentity.Remember(r.Name, r.Key.Contains('/') || r.Key.Contains('\\') ? r.Key : null);
-            var label = per ? AppIdentity.Cached(r.Name)?.Name ?? r.Name : r.Name;
+            var subtitle = r.Host.IsNotEmpty() ? r.Host! : r.Key.Contains(Path.DirectorySeparatorChar) || r.Key.Contains('/') ? r.Key : "";
+            var isApp = !r.Key.StartsWith("host:", StringComparison.OrdinalIgnoreCase) && r.Name != "unknown";
+            if (isApp) AppIdentity.Remember(r.Name, r.Key.Contains('/') || r.Key.Contains('\\') ? r.Key : null);
+            var label = isApp ? AppIdentity.Cached(r.Name)?.Name ?? r.Name : r.Name;
             var title = Ui.T(label, 14, FontWeight.SemiBold);
             title.TextTrimming = TextTrimming.CharacterEllipsis;
-            var sub = Ui.Caption(Ui.Ltr(domain));
+            var sub = Ui.Caption(Ui.Ltr(subtitle));
             sub.TextWrapping = TextWrapping.NoWrap;
             sub.TextTrimming = TextTrimming.CharacterEllipsis;
             var mid = Ui.H(12,
-                per ? AppIcon(r.Name, 30) : SiteBadge(r.Name),
-                Ui.V(2, title, string.IsNullOrEmpty(domain) ? new TextBlock() : sub));
+                isApp ? AppIcon(r.Name, 30) : SiteBadge(r.Name),
+                Ui.V(2, title, string.IsNullOrEmpty(subtitle) ? new TextBlock() : sub));
             var row = new Border
             {
                 Padding = new Thickness(14, 10),
@@ -515,7 +515,7 @@ public class UsagePage : IPage
             };
             // Tapping a live row opens that app's totals; placeholders (unnamed processes,
             // per-site entries) have nothing to show and stay inert.
-            if (per)
+            if (isApp)
             {
                 row.Cursor = new Cursor(StandardCursorType.Hand);
                 row.PointerReleased += (_, e) =>
