@@ -16,7 +16,7 @@ public static class AssetUpdates
 
     // -- where things live --------------------------------------------------------------
     static string Bin(string f = "") => Utils.GetBinPath(f);
-    static string Rb(Kind k) => Path.Combine(Utils.StartupPath(), "rollback", k.ToString().ToLowerInvariant());
+    static string RollbackDir(Kind k) => Path.Combine(Utils.StartupPath(), "rollback", k.ToString().ToLowerInvariant());
     static bool Win => OperatingSystem.IsWindows();
     static string Exe(string n) => Win ? n + ".exe" : n;
 
@@ -59,15 +59,15 @@ public static class AssetUpdates
         catch { return "?"; }
     }
 
-    static string Meta(Kind k) => VelrelorState.I.Assets.TryGetValue(k.ToString(), out var v) ? v : "";
+    static string StoredVersion(Kind k) => VelrelorState.I.Assets.TryGetValue(k.ToString(), out var v) ? v : "";
 
     public static async Task<Info> InfoAsync(Kind k, bool online, CancellationToken ct = default)
     {
-        var cur = k is Kind.Xray or Kind.SingBox ? await CoreVersionAsync(k) : Meta(k) is { Length: > 0 } m ? m : L.S("asset_bundled");
+        var cur = k is Kind.Xray or Kind.SingBox ? await CoreVersionAsync(k) : StoredVersion(k) is { Length: > 0 } m ? m : L.S("asset_bundled");
         string? latest = null;
         if (online) try { latest = await LatestAsync(k, ct); } catch (Exception e) { Logging.SaveLog("asset latest " + k, e); }
         DateTime? at = VelrelorState.I.Assets.TryGetValue(k + ".at", out var a) && DateTime.TryParse(a, out var d) ? d : null;
-        return new Info(k, cur, latest, at, Directory.Exists(Rb(k)) && Directory.EnumerateFileSystemEntries(Rb(k)).Any());
+        return new Info(k, cur, latest, at, Directory.Exists(RollbackDir(k)) && Directory.EnumerateFileSystemEntries(RollbackDir(k)).Any());
     }
 
     static async Task<string> GhLatestTag(string repo, CancellationToken ct)
@@ -110,8 +110,8 @@ public static class AssetUpdates
                 case Kind.Geo:
                     foreach (var f in new[] { "geoip.dat", "geosite.dat" })
                     {
-                        var d = (await UpdNet.GetStringAsync($"https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/{f}.sha256sum", ct)).Split(' ')[0].Trim();
-                        await UpdNet.DownloadAsync($"https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/{f}", Path.Combine(tmp, f), d, prog, ct);
+                        var sha256 = (await UpdNet.GetStringAsync($"https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/{f}.sha256sum", ct)).Split(' ')[0].Trim();
+                        await UpdNet.DownloadAsync($"https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/{f}", Path.Combine(tmp, f), sha256, prog, ct);
                     }
                     var err = await ValidateGeoAsync(tmp);
                     if (err != null) return err;
@@ -143,12 +143,12 @@ public static class AssetUpdates
                 case Kind.Xray:
                 case Kind.SingBox:
                     var (url, exe) = CoreAsset(k, ver!);
-                    var dst2 = Path.Combine(tmp, Path.GetFileName(url));
-                    await UpdNet.DownloadAsync(url, dst2, await CoreSha(k, url, ct), prog, ct);
-                    var ext = Path.Combine(tmp, "x");
-                    if (dst2.EndsWith(".zip")) System.IO.Compression.ZipFile.ExtractToDirectory(dst2, ext);
-                    else { Directory.CreateDirectory(ext); using var t = System.Diagnostics.Process.Start("tar", ["-xzf", dst2, "-C", ext])!; await t.WaitForExitAsync(ct); }
-                    var found = Directory.GetFiles(ext, exe, SearchOption.AllDirectories).FirstOrDefault();
+                    var archive = Path.Combine(tmp, Path.GetFileName(url));
+                    await UpdNet.DownloadAsync(url, archive, await CoreSha(k, url, ct), prog, ct);
+                    var unpackDir = Path.Combine(tmp, "x");
+                    if (archive.EndsWith(".zip")) System.IO.Compression.ZipFile.ExtractToDirectory(archive, unpackDir);
+                    else { Directory.CreateDirectory(unpackDir); using var t = System.Diagnostics.Process.Start("tar", ["-xzf", archive, "-C", unpackDir])!; await t.WaitForExitAsync(ct); }
+                    var found = Directory.GetFiles(unpackDir, exe, SearchOption.AllDirectories).FirstOrDefault();
                     if (found == null) return L.S("asset_err_download");
                     if (!Win) File.SetUnixFileMode(found,
                         UnixFileMode.OtherExecute | UnixFileMode.OtherRead | UnixFileMode.GroupExecute |
@@ -232,7 +232,7 @@ public static class AssetUpdates
 
     static void Swap(Kind k, string from, string to, IEnumerable<string> names)
     {
-        var rb = Rb(k);
+        var rb = RollbackDir(k);
         if (Directory.Exists(rb)) Directory.Delete(rb, true);
         Directory.CreateDirectory(rb);
         foreach (var n in names)
@@ -245,20 +245,19 @@ public static class AssetUpdates
         }
         // Where the files came from, so rollback doesn't guess.
         File.WriteAllText(Path.Combine(rb, ".target"), to);
-        File.WriteAllText(Path.Combine(rb, ".version"), Meta(k));
+        File.WriteAllText(Path.Combine(rb, ".version"), StoredVersion(k));
     }
 
     static async Task<string?> InstallCoreAsync(Kind k, string exe)
     {
         // The running core: what bin/<engine>/<core> resolves to right now.
         var live = LiveCore(k);
-        var rb = Rb(k);
+        var rb = RollbackDir(k);
         if (Directory.Exists(rb)) Directory.Delete(rb, true);
         Directory.CreateDirectory(rb);
         if (File.Exists(live)) File.Copy(live, Path.Combine(rb, Path.GetFileName(live)), true);
         File.WriteAllText(Path.Combine(rb, ".target"), live);
-        var vf = Path.Combine(rb, ".version");
-        File.WriteAllText(vf, await CoreVersionAsync(k));
+        File.WriteAllText(Path.Combine(rb, ".version"), await CoreVersionAsync(k));
         await PauseCore();
         if (NeedsRoot(live))
             return await RootCopyAsync(exe, live);
@@ -289,7 +288,7 @@ public static class AssetUpdates
 
     public static async Task<string?> RollbackAsync(Kind k)
     {
-        var rb = Rb(k);
+        var rb = RollbackDir(k);
         if (!Directory.Exists(rb) || !File.Exists(Path.Combine(rb, ".target"))) return L.S("asset_no_rollback");
         try
         {

@@ -73,9 +73,9 @@ public static class DevDriver
     private static ServiceLib.Models.Dto.ProfileItemModel Nth(string n)
         => SatraCore.I.Profiles.ProfileItems[int.Parse(n)];
 
-    private static async Task Run(string dir, string c, string arg)
+    private static async Task Run(string dir, string cmd, string arg)
     {
-        switch (c)
+        switch (cmd)
         {
             case "shot":
             {
@@ -123,9 +123,9 @@ public static class DevDriver
             }
             case "speed":
             {
-                var r0 = await SpeedEngine.RunAsync(null, (_, _) => { }, CancellationToken.None);
+                var r = await SpeedEngine.RunAsync(null, (_, _) => { }, CancellationToken.None);
                 File.AppendAllText(Path.Combine(dir, "speed.txt"),
-                    $"{DateTime.Now:HH:mm:ss} via={r0.Via} mbps={r0.Mbps:0.0} bytes={r0.Bytes} err={r0.Error}\n");
+                    $"{DateTime.Now:HH:mm:ss} via={r.Via} mbps={r.Mbps:0.0} bytes={r.Bytes} err={r.Error}\n");
                 break;
             }
             case "speedsrv":
@@ -347,9 +347,8 @@ public static class DevDriver
             }
             case "scanscreen":
             {
-                var p = Path.Combine(dir, "scan.txt");
                 // A null result is written as "(none)".
-                File.WriteAllText(p, await Parity.ScanScreenAsync() ?? "(none)");
+                File.WriteAllText(Path.Combine(dir, "scan.txt"), await Parity.ScanScreenAsync() ?? "(none)");
                 break;
             }
             case "mux":
@@ -365,10 +364,9 @@ public static class DevDriver
             case "exportall":
             {
                 await ServersPage.ExportAll();
-                var p = Path.Combine(dir, "export.txt");
                 // The export is read back through the clipboard; an empty clipboard gives an empty
                 // file.
-                File.WriteAllText(p, await SatraShell.I.ClipboardText() ?? "");
+                File.WriteAllText(Path.Combine(dir, "export.txt"), await SatraShell.I.ClipboardText() ?? "");
                 break;
             }
             case "dedup":
@@ -423,9 +421,8 @@ public static class DevDriver
             {
                 // Seeds today's per-app usage counters so the usage pages have data to show.
                 var today = DateTime.Today.ToString("yyyy-MM-dd");
-                var u = VelrelorState.I.Usage;
                 // The seed entries are added while holding the lock on the usage map.
-                lock (u)
+                lock (VelrelorState.I.Usage)
                 {
                     if (!VelrelorState.I.Usage.TryGetValue(today, out var d))
                         VelrelorState.I.Usage[today] = d = new Dictionary<string, long>();
@@ -467,7 +464,7 @@ public static class DevDriver
                 SatraTray.Relocalize();
                 // If the shell is not hosted in a ContentControl, the language is saved but the
                 // pages are not rebuilt.
-                if (((StyledElement)SatraShell.I).Parent is ContentControl host)
+                if (SatraShell.I.Parent is ContentControl host)
                 {
                     var win = SatraShell.I.Window;   // the window does not change; the page does
                     host.Content = null;
@@ -482,8 +479,7 @@ public static class DevDriver
             }
             case "upstate":
             {
-                var p = Path.Combine(dir, "up.txt");
-                File.AppendAllText(p, $"{DateTime.Now:HH:mm:ss} {AutoUpdater.State} " +
+                File.AppendAllText(Path.Combine(dir, "up.txt"), $"{DateTime.Now:HH:mm:ss} {AutoUpdater.State} " +
                     $"{AutoUpdater.Found?.Version} {AutoUpdater.Progress:0.00} {AutoUpdater.Error}\n");
                 break;
             }

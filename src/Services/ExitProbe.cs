@@ -10,7 +10,7 @@ using ServiceLib.Services;
 namespace v2rayN.Desktop.Velrelor.Services;
 
 /// <summary>
-/// Per-node exit identity (country + egress IP) for the location-first node list (8.1).
+/// Per-node exit identity (country + egress IP) for the location-first node list.
 ///
 /// Each node's SOCKS inbound is brought up in isolation — the same per-node path as a
 /// TCP ping, via <see cref="CoreManager.LoadCoreConfigSpeedtest"/>, which writes that

@@ -6,7 +6,7 @@ using ServiceLib.Velrelor;
 namespace v2rayN.Desktop.Velrelor.Services;
 
 /// <summary>
-/// Runs TunHelper (Velrelor/VelrelorRoute): Windows-service install/dispatch
+/// Runs TunHelper (ServiceLib.Velrelor): Windows-service install/dispatch
 /// (sc.exe + advapi32) and the TUN route helper.
 /// </summary>
 internal static class HelperHost
@@ -47,7 +47,7 @@ internal static class HelperHost
     [DllImport("advapi32.dll", SetLastError = true)]
     static extern bool SetServiceStatus(nint h, ref Status s);
 
-    static nint _h;
+    static nint _statusHandle;
     static ServiceMainFn? _main;
     static HandlerEx? _handler;
 
@@ -80,7 +80,7 @@ internal static class HelperHost
         // Stop and shutdown are accepted only while RUNNING. Pending and stopped states report no
         // accepted controls.
         var st = new Status { Type = 0x10, State = state, Accepted = state == 4 ? 5 : 0 };
-        SetServiceStatus(_h, ref st);
+        SetServiceStatus(_statusHandle, ref st);
     }
 
     static int RunWindowsService()
@@ -96,9 +96,9 @@ internal static class HelperHost
         };
         _main = (_, _) =>
         {
-            // The handle must exist before the first SetState, which passes _h to
+            // The handle must exist before the first SetState, which passes _statusHandle to
             // SetServiceStatus.
-            _h = RegisterServiceCtrlHandlerExW(WinServiceName, _handler!, 0);
+            _statusHandle = RegisterServiceCtrlHandlerExW(WinServiceName, _handler!, 0);
             SetState(4); // RUNNING
             TunHelper.Log = m =>
             {

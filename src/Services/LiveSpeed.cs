@@ -114,8 +114,7 @@ public static class LiveSpeed
                                 var now = (total - reported) * 8 / 1e6 / (t - lastT);
                                 // New samples weigh 0.4. With ema 50 and now 80, the result is 30
                                 // + 32 = 62. The first sample seeds the value directly.
-                                var cur = ema == 0 ? now : ema * 0.6 + now * 0.4;
-                                ema = cur;
+                                ema = ema == 0 ? now : ema * 0.6 + now * 0.4;
                                 reported = total;
                                 lastT = t;
                                 onSample(ema, Math.Min(1, t / Duration.TotalSeconds));

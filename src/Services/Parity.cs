@@ -157,7 +157,7 @@ public static class Parity
             // The exe path goes in as $0, not spliced into the script, so spaces or quotes need no
             // escaping; the trailing & lets the shell return at once.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh",
-                (IEnumerable<string>)new[] { "-c", "sleep 2; exec \"$0\" >/dev/null 2>&1 &", exe })
+                new[] { "-c", "sleep 2; exec \"$0\" >/dev/null 2>&1 &", exe })
                 { UseShellExecute = false });
         }
 
@@ -256,7 +256,7 @@ public static class Parity
     {
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(exe, (IEnumerable<string>)args)
+            var psi = new System.Diagnostics.ProcessStartInfo(exe, args)
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };

@@ -99,8 +99,7 @@ public sealed class PingEngine // batching: 20 per round,
                 // cancelled.
                 if (Current(p.IndexId, mine))
                 {
-                    var r = Get(p.IndexId);
-                    if (r.Status == PingStatus.Pending)
+                    if (Get(p.IndexId).Status == PingStatus.Pending)
                         _res[p.IndexId] = ct.IsCancellationRequested ? default : new(PingStatus.Timeout, 0);
                 }
             }

@@ -428,10 +428,10 @@ public class SatraCore : ReactiveObject
             }
 
             var engaged = false;
-            var waitMs = VelrelorState.I.Mode == "tun" ? 80 : 25;
+            var maxSteps = VelrelorState.I.Mode == "tun" ? 80 : 25;
             // Each step waits 200 ms, so TUN gets up to 80 × 200 ms = 16 s to engage and the other
             // modes 25 × 200 ms = 5 s. The loop exits early once the mode's engaged test holds.
-            for (var i = 0; i < waitMs; i++)
+            for (var i = 0; i < maxSteps; i++)
             {
                 await Task.Delay(200);
                 if (gen != _connGen)
@@ -526,8 +526,7 @@ public class SatraCore : ReactiveObject
                     await Status.ApplyTunModeAsync(false);
                 _socksOn = false;
                 await CoreManager.Instance.CoreStop();
-                var why = await DiagnoseAsync();
-                LastError = why;
+                LastError = await DiagnoseAsync();
                 // TUN or system-proxy failure retries once in socks mode. The recursion stops
                 // there because the mode is now "socks". TUN is never picked automatically.
                 if (VelrelorState.I.Mode != "socks" && gen == _connGen) // user fallback, never auto-TUN without click

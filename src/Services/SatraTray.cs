@@ -126,12 +126,11 @@ public static class SatraTray
                         IsChecked = m == mode,
                         IsEnabled = ok
                     };
-                    var mid = m;
                     // The handler is async void, so exceptions are logged here rather than left to
                     // escape onto the UI thread.
                     item.Click += async (_, _) =>
                     {
-                        try { await c.SetProfileAsync(mid); }
+                        try { await c.SetProfileAsync(m); }
                         catch (Exception ex) { Logging.SaveLog("tray", ex); }
                     };
                     _modes.Menu.Items.Add(item);
@@ -149,10 +148,9 @@ public static class SatraTray
                         ToggleType = MenuItemToggleType.Radio,
                         IsChecked = m == VelrelorState.I.Mode
                     };
-                    var mid = m;
                     item.Click += async (_, _) =>
                     {
-                        try { await c.SetModeAsync(mid); }
+                        try { await c.SetModeAsync(m); }
                         catch (Exception ex) { Logging.SaveLog("tray", ex); }
                     };
                     _conn.Menu.Items.Add(item);
@@ -184,14 +182,13 @@ public static class SatraTray
                     ToggleType = MenuItemToggleType.Radio,
                     IsChecked = p.IndexId == active?.IndexId
                 };
-                var pp = p;
                 item.Click += async (_, _) =>
                 {
                     try
                     {
                         // Only the Off phase starts a connection. In any other phase, selecting
                         // the server is all the click does.
-                        await c.UseAsync(pp);
+                        await c.UseAsync(p);
                         // Picking a server yourself is the user's consent, so connect now.
                         if (c.Phase == ConnPhase.Off)
                         {

@@ -60,7 +60,7 @@ public static class SecurityCheck
         _ => CheckState.Unknown
     };
 
-    internal static void Bad(CheckResult r, CheckState s, string d)
+    internal static void Mark(CheckResult r, CheckState s, string d)
     {
         r.State = s;
         r.Detail = d;
@@ -174,20 +174,20 @@ public static class SecurityCheck
             await Task.WhenAll(directT, exitT);
             direct = await directT;
             exit = await exitT;
-            if (port is null) { Bad(r, CheckState.Fail, L.S("sc_no_exit")); return; }
-            if (exit is null) { Bad(r, CheckState.Fail, L.S("sc_no_exit")); return; }
+            if (port is null) { Mark(r, CheckState.Fail, L.S("sc_no_exit")); return; }
+            if (exit is null) { Mark(r, CheckState.Fail, L.S("sc_no_exit")); return; }
             var (ip, cc) = exit.Value;
             if (direct is { } d && d.Ip == ip)
             {
-                Bad(r, CheckState.Fail, L.F("sc_ip_same", Ui.Ltr(ip)));
+                Mark(r, CheckState.Fail, L.F("sc_ip_same", Ui.Ltr(ip)));
                 return;
             }
-            Bad(r, CheckState.Pass, NetBadges.Flag(cc) + " " + Ui.Ltr(Mask(ip)));
+            Mark(r, CheckState.Pass, NetBadges.Flag(cc) + " " + Ui.Ltr(Mask(ip)));
         });
 
         await Step("sc_dns", async r =>
         {
-            if (port is null) { Bad(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
+            if (port is null) { Mark(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
             using var c = Client(port);
             var id = await c.GetStringAsync("https://bash.ws/id", ct);
             id = id.Trim();
@@ -215,23 +215,23 @@ public static class SecurityCheck
             var all = doc.Where(x => x?["type"]?.ToString() == "dns").ToList();
             _dnsCountries = all.Select(x => x?["country"]?.ToString() ?? "").Where(x => x.Length > 0).Distinct().ToList();
             var home = direct?.CC;
-            var others = all.Where(x => !string.IsNullOrEmpty(home) &&
+            var homeResolvers = all.Where(x => !string.IsNullOrEmpty(home) &&
                 string.Equals(x?["country"]?.ToString(), home, StringComparison.OrdinalIgnoreCase) &&
                 home != exit?.CC).ToList();
-            if (all.Count == 0) { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
-            if (others.Count > 0) { Bad(r, CheckState.Fail, L.F("sc_dns_leak", others.Count)); return; }
-            Bad(r, CheckState.Pass, L.F("sc_dns_ok", all.Count,
+            if (all.Count == 0) { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return; }
+            if (homeResolvers.Count > 0) { Mark(r, CheckState.Fail, L.F("sc_dns_leak", homeResolvers.Count)); return; }
+            Mark(r, CheckState.Pass, L.F("sc_dns_ok", all.Count,
                 string.Join(" ", _dnsCountries.Take(4).Select(NetBadges.Flag))));
         });
 
         await Step("sc_webrtc", async r =>
         {
             var stun = await StunAsync();
-            if (stun is null) { Bad(r, tun ? CheckState.Pass : CheckState.Unknown, L.S(tun ? "sc_rtc_blocked" : "sc_unknown")); return; }
+            if (stun is null) { Mark(r, tun ? CheckState.Pass : CheckState.Unknown, L.S(tun ? "sc_rtc_blocked" : "sc_unknown")); return; }
             var leak = direct is { } d && stun == d.Ip;
-            var pro = exit is null || exit.Value.Ip != stun;
-            Bad(r, leak && pro ? (tun ? CheckState.Fail : CheckState.Warn) : CheckState.Pass,
-                L.S(leak && pro ? (tun ? "sc_rtc_leak" : "sc_rtc_ports") : "sc_rtc_ok"));
+            var bypassesExit = exit is null || exit.Value.Ip != stun;
+            Mark(r, leak && bypassesExit ? (tun ? CheckState.Fail : CheckState.Warn) : CheckState.Pass,
+                L.S(leak && bypassesExit ? (tun ? "sc_rtc_leak" : "sc_rtc_ports") : "sc_rtc_ok"));
         });
 
         await Step("sc_ipv6", async r =>
@@ -245,32 +245,32 @@ public static class SecurityCheck
             catch { }
             if (v6 is { Length: > 0 } && v6.Contains(':') && (exit is null || exit.Value.Ip != v6))
             {
-                Bad(r, tun ? CheckState.Fail : CheckState.Warn, L.S("sc_v6_leak")); return;
+                Mark(r, tun ? CheckState.Fail : CheckState.Warn, L.S("sc_v6_leak")); return;
             }
-            Bad(r, CheckState.Pass, L.S("sc_v6_ok"));
+            Mark(r, CheckState.Pass, L.S("sc_v6_ok"));
         });
 
         await Step("sc_exit2", async r =>
         {
-            if (port is null || exit is null) { Bad(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
+            if (port is null || exit is null) { Mark(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
             var again = await LookupAsync(port, "https://ipwho.is/", "https://api.country.is/");
-            if (again is null) { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
+            if (again is null) { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return; }
             if (again.Value.Ip == exit.Value.Ip)
             {
-                Bad(r, CheckState.Pass, L.S("sc_exit2_ok"));
+                Mark(r, CheckState.Pass, L.S("sc_exit2_ok"));
             }
             else
             {
-                Bad(r, CheckState.Warn, L.F("sc_exit2_diff", Ui.Ltr(Mask(again.Value.Ip))));
+                Mark(r, CheckState.Warn, L.F("sc_exit2_diff", Ui.Ltr(Mask(again.Value.Ip))));
             }
         });
 
-        await Step("sc_dnsloc", _ =>
+        await Step("sc_dnsloc", r =>
         {
-            if (_dnsCountries.Count == 0 || exit is null) { Bad(_, CheckState.Unknown, L.S("sc_unknown")); return Task.CompletedTask; }
+            if (_dnsCountries.Count == 0 || exit is null) { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return Task.CompletedTask; }
             var home = direct?.CC;
             var hit = home is { Length: > 0 } && _dnsCountries.Contains(home, StringComparer.OrdinalIgnoreCase) && home != exit.Value.CC;
-            Bad(_, hit ? CheckState.Fail : CheckState.Pass, hit
+            Mark(r, hit ? CheckState.Fail : CheckState.Pass, hit
                 ? L.F("sc_dnsloc_home", NetBadges.Flag(home!))
                 : string.Join(" ", _dnsCountries.Take(4).Select(NetBadges.Flag)));
             return Task.CompletedTask;
@@ -278,14 +278,14 @@ public static class SecurityCheck
 
         await Step("sc_headers", async r =>
         {
-            if (port is null) { Bad(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
+            if (port is null) { Mark(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
             using var c = Client(port, 10);
             var h = System.Text.Json.Nodes.JsonNode.Parse(await c.GetStringAsync("https://httpbin.org/headers", ct))!["headers"]!.AsObject();
             var fwd = h.Where(kv => kv.Key is "X-Forwarded-For" or "Via" or "X-Real-Ip" or "Forwarded" or "X-Client-Ip").ToList();
             if (fwd.Any(kv => (kv.Value?.ToString() ?? "").Contains(direct?.Ip ?? "\0")))
-            { Bad(r, CheckState.Fail, L.S("sc_headers_leak")); return; }
-            if (fwd.Count > 0) { Bad(r, CheckState.Warn, string.Join(", ", fwd.Select(kv => kv.Key))); return; }
-            Bad(r, CheckState.Pass, L.S("sc_headers_ok"));
+            { Mark(r, CheckState.Fail, L.S("sc_headers_leak")); return; }
+            if (fwd.Count > 0) { Mark(r, CheckState.Warn, string.Join(", ", fwd.Select(kv => kv.Key))); return; }
+            Mark(r, CheckState.Pass, L.S("sc_headers_ok"));
         });
 
         await Step("sc_poison", async r =>
@@ -305,27 +305,27 @@ public static class SecurityCheck
                 }
                 catch { }
             }
-            if (ok == 0) { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
-            if (bad.Count > 0) { Bad(r, tun ? CheckState.Fail : CheckState.Warn, L.F("sc_poison_bad", bad.Count)); return; }
-            Bad(r, CheckState.Pass, L.S("sc_poison_ok"));
+            if (ok == 0) { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return; }
+            if (bad.Count > 0) { Mark(r, tun ? CheckState.Fail : CheckState.Warn, L.F("sc_poison_bad", bad.Count)); return; }
+            Mark(r, CheckState.Pass, L.S("sc_poison_ok"));
         });
 
         await Step("sc_lan", r =>
         {
             var ib = AppManager.Instance.Config.Inbound.FirstOrDefault();
-            if (ib is null) { Bad(r, CheckState.Unknown, ""); return Task.CompletedTask; }
-            if (!ib.AllowLANConn) { Bad(r, CheckState.Pass, L.S("sc_lan_local")); return Task.CompletedTask; }
-            Bad(r, !string.IsNullOrEmpty(ib.User) && !string.IsNullOrEmpty(ib.Pass)
+            if (ib is null) { Mark(r, CheckState.Unknown, ""); return Task.CompletedTask; }
+            if (!ib.AllowLANConn) { Mark(r, CheckState.Pass, L.S("sc_lan_local")); return Task.CompletedTask; }
+            Mark(r, !string.IsNullOrEmpty(ib.User) && !string.IsNullOrEmpty(ib.Pass)
                 ? CheckState.Pass
                 : CheckState.Warn, L.S(!string.IsNullOrEmpty(ib.User) && !string.IsNullOrEmpty(ib.Pass) ? "sc_lan_auth" : "sc_lan_open"));
             return Task.CompletedTask;
         });
 
-        await Step("sc_geo", _ =>
+        await Step("sc_geo", r =>
         {
-            if (exit is null || direct is null) { Bad(_, CheckState.Unknown, L.S("sc_unknown")); return Task.CompletedTask; }
-            if (exit.Value.CC == direct.Value.CC) { Bad(_, CheckState.Warn, L.F("sc_geo_same", NetBadges.Flag(exit.Value.CC))); return Task.CompletedTask; }
-            Bad(_, CheckState.Pass, $"{NetBadges.Flag(direct.Value.CC)} → {NetBadges.Flag(exit.Value.CC)}");
+            if (exit is null || direct is null) { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return Task.CompletedTask; }
+            if (exit.Value.CC == direct.Value.CC) { Mark(r, CheckState.Warn, L.F("sc_geo_same", NetBadges.Flag(exit.Value.CC))); return Task.CompletedTask; }
+            Mark(r, CheckState.Pass, $"{NetBadges.Flag(direct.Value.CC)} → {NetBadges.Flag(exit.Value.CC)}");
             return Task.CompletedTask;
         });
 
@@ -335,27 +335,27 @@ public static class SecurityCheck
 
         await Step("sc_tls", r =>
         {
-            if (prof is null) { Bad(r, CheckState.Unknown, L.S("no_server")); return Task.CompletedTask; }
+            if (prof is null) { Mark(r, CheckState.Unknown, L.S("no_server")); return Task.CompletedTask; }
             var sec = prof.StreamSecurity ?? "";
             if (sec == "reality")
             {
-                Bad(r, CheckState.Pass, "REALITY · " + (string.IsNullOrEmpty(prof.Fingerprint) ? "chrome" : prof.Fingerprint));
+                Mark(r, CheckState.Pass, "REALITY · " + (string.IsNullOrEmpty(prof.Fingerprint) ? "chrome" : prof.Fingerprint));
             }
             else if (sec == "tls" && !prof.GetAllowInsecure())
             {
-                Bad(r, CheckState.Pass, "TLS · " + L.S("sc_cert_ok"));
+                Mark(r, CheckState.Pass, "TLS · " + L.S("sc_cert_ok"));
             }
             else if (sec == "tls")
             {
-                Bad(r, CheckState.Warn, "TLS · " + L.S("sc_insecure"));
+                Mark(r, CheckState.Warn, "TLS · " + L.S("sc_insecure"));
             }
             else if (prof.ConfigType is EConfigType.Shadowsocks or EConfigType.Hysteria2 or EConfigType.TUIC or EConfigType.WireGuard)
             {
-                Bad(r, CheckState.Pass, L.S("sc_proto_enc"));
+                Mark(r, CheckState.Pass, L.S("sc_proto_enc"));
             }
             else
             {
-                Bad(r, CheckState.Warn, L.S("sc_no_tls"));
+                Mark(r, CheckState.Warn, L.S("sc_no_tls"));
             }
             return Task.CompletedTask;
         });
@@ -366,11 +366,11 @@ public static class SecurityCheck
                 var item = audit.FirstOrDefault(a => a.Key == k);
                 if (item is not null)
                 {
-                    Bad(r, FromAudit(item.State), item.Detail);
+                    Mark(r, FromAudit(item.State), item.Detail);
                 }
                 else
                 {
-                    Bad(r, CheckState.Unknown, L.S("no_server"));
+                    Mark(r, CheckState.Unknown, L.S("no_server"));
                 }
                 return Task.CompletedTask;
             });
@@ -378,9 +378,9 @@ public static class SecurityCheck
 
         await Step("sc_handshake", async r =>
         {
-            if (prof is null || !ConfigAudit.IsTls(prof)) { Bad(r, CheckState.Pass, "n/a"); return; }
+            if (prof is null || !ConfigAudit.IsTls(prof)) { Mark(r, CheckState.Pass, "n/a"); return; }
             var (st, det) = await HandshakeAsync(prof, port, ct);
-            Bad(r, st, det);
+            Mark(r, st, det);
         });
         foreach (var k in new[] { "sc_port", "sc_alpn", "sc_transport" })
         {
@@ -389,11 +389,11 @@ public static class SecurityCheck
                 var item = audit.FirstOrDefault(a => a.Key == k);
                 if (item is not null)
                 {
-                    Bad(r, FromAudit(item.State), item.Detail);
+                    Mark(r, FromAudit(item.State), item.Detail);
                 }
                 else
                 {
-                    Bad(r, CheckState.Unknown, L.S("no_server"));
+                    Mark(r, CheckState.Unknown, L.S("no_server"));
                 }
                 return Task.CompletedTask;
             });
@@ -404,18 +404,18 @@ public static class SecurityCheck
             // Compared against the upstream's latest release, not a pinned number.
             var cur = await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.Xray);
             var lat = await LatestTag("XTLS/Xray-core", port, anyKind: true);
-            if (cur == "?") { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
-            if (lat is null || !VelrelorAppUpdate.IsNewer(lat, cur)) { Bad(r, CheckState.Pass, "Xray " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
-            Bad(r, CheckState.Warn, L.F("sc_core_old", cur, lat));
+            if (cur == "?") { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return; }
+            if (lat is null || !VelrelorAppUpdate.IsNewer(lat, cur)) { Mark(r, CheckState.Pass, "Xray " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
+            Mark(r, CheckState.Warn, L.F("sc_core_old", cur, lat));
         });
 
         await Step("sc_singbox", async r =>
         {
             var cur = await AssetUpdates.CoreVersionAsync(AssetUpdates.Kind.SingBox);
             var lat = await LatestTag("SagerNet/sing-box", port, false);
-            if (cur == "?") { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
-            if (lat is null || !VelrelorAppUpdate.IsNewer(lat, cur)) { Bad(r, CheckState.Pass, "sing-box " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
-            Bad(r, CheckState.Warn, L.F("sc_core_old", cur, lat));
+            if (cur == "?") { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return; }
+            if (lat is null || !VelrelorAppUpdate.IsNewer(lat, cur)) { Mark(r, CheckState.Pass, "sing-box " + cur + (lat is null ? "" : " · " + L.S("sc_latest"))); return; }
+            Mark(r, CheckState.Warn, L.F("sc_core_old", cur, lat));
         });
 
         await Step("sc_app", async r =>
@@ -423,24 +423,24 @@ public static class SecurityCheck
             var upd = await VelrelorAppUpdate.CheckAsync(ct);
             if (upd.LatestTag is null)
             {
-                Bad(r, CheckState.Unknown, "SatraN 1.9.0");
+                Mark(r, CheckState.Unknown, "SatraN " + Identity.Version);
             }
             else if (upd.HasUpdate)
             {
-                Bad(r, CheckState.Warn, L.F("sc_core_old", "1.9.0", upd.Version ?? upd.LatestTag));
+                Mark(r, CheckState.Warn, L.F("sc_core_old", Identity.Version, upd.Version ?? upd.LatestTag));
             }
             else
             {
-                Bad(r, CheckState.Pass, "SatraN 1.9.0 · " + L.S("sc_latest"));
+                Mark(r, CheckState.Pass, "SatraN " + Identity.Version + " · " + L.S("sc_latest"));
             }
         });
 
         await Step("sc_geodata", r =>
         {
             var p = Utils.GetBinPath("geosite.dat");
-            if (!File.Exists(p)) { Bad(r, CheckState.Warn, L.S("sc_geodata_missing")); return Task.CompletedTask; }
+            if (!File.Exists(p)) { Mark(r, CheckState.Warn, L.S("sc_geodata_missing")); return Task.CompletedTask; }
             var days = (DateTime.Now - File.GetLastWriteTime(p)).TotalDays;
-            Bad(r, days <= 30 ? CheckState.Pass : days <= 90 ? CheckState.Warn : CheckState.Fail, L.F("sc_days", (int)days));
+            Mark(r, days <= 30 ? CheckState.Pass : days <= 90 ? CheckState.Warn : CheckState.Fail, L.F("sc_days", (int)days));
             return Task.CompletedTask;
         });
 
@@ -465,20 +465,20 @@ public static class SecurityCheck
                     catch { }
                 }
             }
-            Bad(r, open.Count == 0 ? CheckState.Pass : CheckState.Fail,
+            Mark(r, open.Count == 0 ? CheckState.Pass : CheckState.Fail,
                 open.Count == 0 ? L.S("sc_api_ok")
                     : L.F("sc_api_open", string.Join(",", open.Distinct())));
         });
 
         await Step("sc_perm", r =>
         {
-            if (OperatingSystem.IsWindows()) { Bad(r, CheckState.Pass, L.S("sc_perm_ok")); return Task.CompletedTask; }
+            if (OperatingSystem.IsWindows()) { Mark(r, CheckState.Pass, L.S("sc_perm_ok")); return Task.CompletedTask; }
             var p = Utils.GetConfigPath("guiNDB.db");
             if (!File.Exists(p)) p = Utils.GetConfigPath("guiNConfig.json");
-            if (!File.Exists(p)) { Bad(r, CheckState.Unknown, ""); return Task.CompletedTask; }
+            if (!File.Exists(p)) { Mark(r, CheckState.Unknown, ""); return Task.CompletedTask; }
             var mode = File.GetUnixFileMode(p);
             var leaky = (mode & (UnixFileMode.OtherWrite | UnixFileMode.OtherRead)) != 0;
-            Bad(r, leaky ? CheckState.Warn : CheckState.Pass, L.S(leaky ? "sc_perm_world" : "sc_perm_ok"));
+            Mark(r, leaky ? CheckState.Warn : CheckState.Pass, L.S(leaky ? "sc_perm_world" : "sc_perm_ok"));
             return Task.CompletedTask;
         });
 
@@ -486,27 +486,27 @@ public static class SecurityCheck
         {
             bool root = OperatingSystem.IsWindows() ? Utils.IsAdministrator()
                                                     : Environment.UserName == "root";
-            Bad(r, root ? CheckState.Warn : CheckState.Pass, L.S(root ? "sc_root_yes" : "sc_root_no"));
+            Mark(r, root ? CheckState.Warn : CheckState.Pass, L.S(root ? "sc_root_yes" : "sc_root_no"));
             return Task.CompletedTask;
         });
 
         await Step("sc_autoupd", r =>
         {
             var on = VelrelorState.I.AutoUpdate && VelrelorState.I.AppUpdateMode > 0;
-            Bad(r, on ? CheckState.Pass : CheckState.Warn, L.S(on ? "sc_autoupd_on" : "sc_autoupd_off"));
+            Mark(r, on ? CheckState.Pass : CheckState.Warn, L.S(on ? "sc_autoupd_on" : "sc_autoupd_off"));
             return Task.CompletedTask;
         });
 
         await Step("sc_kill", r =>
         {
             var on = VelrelorState.I.KillSwitch;
-            Bad(r, on ? CheckState.Pass : CheckState.Unknown, L.S(on ? "sc_kill_on" : "sc_kill_off"));
+            Mark(r, on ? CheckState.Pass : CheckState.Unknown, L.S(on ? "sc_kill_on" : "sc_kill_off"));
             return Task.CompletedTask;
         });
 
-        await Step("sc_cover", _ =>
+        await Step("sc_cover", r =>
         {
-            Bad(_, tun ? CheckState.Pass : CheckState.Unknown, L.S(tun
+            Mark(r, tun ? CheckState.Pass : CheckState.Unknown, L.S(tun
                 ? "sc_cover_tun" : ctx.Temporary ? "sc_cover_temp" : "sc_cover_ports"));
             return Task.CompletedTask;
         });
@@ -515,41 +515,41 @@ public static class SecurityCheck
         var tor = await TorExits.GetAsync(port, ct);
         var isExit = exit is { } me && tor.Set.Contains(me.Ip);
 
-        await Step("sc_tor_exit", _ =>
+        await Step("sc_tor_exit", r =>
         {
-            if (exit is null || tor.Set.Count == 0) { Bad(_, CheckState.Unknown, L.S("sc_unknown")); return Task.CompletedTask; }
-            Bad(_, isExit ? CheckState.Warn : CheckState.Pass, L.S(isExit ? "sc_tor_exit_yes" : "sc_tor_exit_no"));
+            if (exit is null || tor.Set.Count == 0) { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return Task.CompletedTask; }
+            Mark(r, isExit ? CheckState.Warn : CheckState.Pass, L.S(isExit ? "sc_tor_exit_yes" : "sc_tor_exit_no"));
             return Task.CompletedTask;
         });
 
         await Step("sc_tor_relay", async r =>
         {
-            if (exit is null) { Bad(r, CheckState.Unknown, L.S("sc_unknown")); return; }
+            if (exit is null) { Mark(r, CheckState.Unknown, L.S("sc_unknown")); return; }
             using var c = Client(port, 12);
             var j = System.Text.Json.Nodes.JsonNode.Parse(await c.GetStringAsync(
                 $"https://onionoo.torproject.org/details?search={exit.Value.Ip}&fields=nickname,flags,running", ct))!;
             var relays = j["relays"]?.AsArray() ?? new System.Text.Json.Nodes.JsonArray();
-            if (relays.Count == 0) { Bad(r, CheckState.Pass, L.S("sc_tor_relay_no")); return; }
+            if (relays.Count == 0) { Mark(r, CheckState.Pass, L.S("sc_tor_relay_no")); return; }
             var one = relays[0];
             var flags = string.Join(" ", (one!["flags"]?.AsArray() ?? new System.Text.Json.Nodes.JsonArray()).Select(f => f?.ToString()).Take(5));
-            Bad(r, CheckState.Warn, $"{one["nickname"]} · {flags}");
+            Mark(r, CheckState.Warn, $"{one["nickname"]} · {flags}");
         });
 
         await Step("sc_tor_api", async r =>
         {
-            if (port is null) { Bad(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
+            if (port is null) { Mark(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
             using var c = Client(port, 12);
             var j = System.Text.Json.Nodes.JsonNode.Parse(await c.GetStringAsync("https://check.torproject.org/api/ip", ct))!;
             var isTor = j["IsTor"]?.GetValue<bool>() ?? false;
-            Bad(r, isTor ? CheckState.Warn : CheckState.Pass, L.S(isTor ? "sc_tor_api_yes" : "sc_tor_api_no"));
+            Mark(r, isTor ? CheckState.Warn : CheckState.Pass, L.S(isTor ? "sc_tor_api_yes" : "sc_tor_api_no"));
         });
 
         await Step("sc_tor_reach", async r =>
         {
-            if (port is null) { Bad(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
+            if (port is null) { Mark(r, CheckState.Unknown, L.S("sc_no_exit")); return; }
             using var c = Client(port, 10);
             using var rsp = await c.GetAsync("https://www.torproject.org/", HttpCompletionOption.ResponseHeadersRead, ct);
-            Bad(r, rsp.IsSuccessStatusCode ? CheckState.Pass : CheckState.Unknown,
+            Mark(r, rsp.IsSuccessStatusCode ? CheckState.Pass : CheckState.Unknown,
                 rsp.IsSuccessStatusCode ? L.S("sc_tor_reach_ok") : ((int)rsp.StatusCode).ToString());
         });
 
@@ -568,13 +568,13 @@ public static class SecurityCheck
                 }
                 catch { }
             }
-            Bad(r, found.Count > 0 ? CheckState.Pass : CheckState.Unknown,
+            Mark(r, found.Count > 0 ? CheckState.Pass : CheckState.Unknown,
                 found.Count > 0 ? L.F("sc_tor_local_yes", string.Join(",", found)) : L.S("sc_tor_local_no"));
         });
 
-        await Step("sc_tor_list", _ =>
+        await Step("sc_tor_list", r =>
         {
-            Bad(_, tor.Set.Count > 0 ? CheckState.Pass : CheckState.Unknown,
+            Mark(r, tor.Set.Count > 0 ? CheckState.Pass : CheckState.Unknown,
                 tor.Set.Count > 0 ? L.F("sc_tor_list_fmt", tor.Set.Count,
                     Math.Max(0, (int)(DateTime.UtcNow - tor.At).TotalHours))
                     : L.S("sc_unknown"));

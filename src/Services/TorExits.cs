@@ -18,7 +18,7 @@ public static class TorExits
     /// download has been read.
     /// </summary>
     private static List? _mem;
-    private static string File_ => Utils.GetConfigPath("tor-exits.txt");
+    private static string CachePath => Utils.GetConfigPath("tor-exits.txt");
 
     // Synchronous and cheap — called per row while sorting and painting. Reads only the cached
     // file, never the network, so "no data" reads as "no tor finding".
@@ -33,9 +33,9 @@ public static class TorExits
             // The file is read once and its age is not checked here; refreshing is left to
             // GetAsync, which replaces _mem. Any read or parse error leaves _mem null and the
             // answer false.
-            if (_mem is null && File.Exists(File_))
+            if (_mem is null && File.Exists(CachePath))
             {
-                _mem = new List(ConfigAudit.ParseTorList(File.ReadAllText(File_)), File.GetLastWriteTimeUtc(File_));
+                _mem = new List(ConfigAudit.ParseTorList(File.ReadAllText(CachePath)), File.GetLastWriteTimeUtc(CachePath));
             }
         }
         catch
@@ -52,14 +52,14 @@ public static class TorExits
         {
             return _mem;
         }
-        if (File.Exists(File_) && DateTime.UtcNow - File.GetLastWriteTimeUtc(File_) < TimeSpan.FromHours(6))
+        if (File.Exists(CachePath) && DateTime.UtcNow - File.GetLastWriteTimeUtc(CachePath) < TimeSpan.FromHours(6))
         {
-            return _mem = new List(ConfigAudit.ParseTorList(await File.ReadAllTextAsync(File_, ct)), File.GetLastWriteTimeUtc(File_));
+            return _mem = new List(ConfigAudit.ParseTorList(await File.ReadAllTextAsync(CachePath, ct)), File.GetLastWriteTimeUtc(CachePath));
         }
 
         // Fetch through our own tunnel when there is one — if the user's network blocks this
         // domain, the direct route is exactly the route that cannot reach it.
-        foreach (int? via in port is { } d ? new[] { port, null } : new int?[] { null })
+        foreach (int? via in port is not null ? new[] { port, null } : new int?[] { null })
         {
             try
             {
@@ -78,7 +78,7 @@ public static class TorExits
                 {
                     continue;
                 }
-                await File.WriteAllTextAsync(File_, list, ct);
+                await File.WriteAllTextAsync(CachePath, list, ct);
                 return _mem = new List(set, DateTime.UtcNow);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -90,9 +90,9 @@ public static class TorExits
             }
         }
         // Every route failed, and a file of any age is better than nothing.
-        if (File.Exists(File_))
+        if (File.Exists(CachePath))
         {
-            return _mem = new List(ConfigAudit.ParseTorList(await File.ReadAllTextAsync(File_, ct)), File.GetLastWriteTimeUtc(File_));
+            return _mem = new List(ConfigAudit.ParseTorList(await File.ReadAllTextAsync(CachePath, ct)), File.GetLastWriteTimeUtc(CachePath));
         }
         // This is not stored in _mem, and At = DateTime.MinValue fails every age check, so the
         // next call tries again.
@@ -146,11 +146,11 @@ public static class SubFallback
     internal static IEnumerable<ProfileItemModel> Candidates()
     {
         // Custom configs are left out.
-        var subs = SatraCore.I.Profiles.ProfileItems.Where(p => p.ConfigType != ServiceLib.Enums.EConfigType.Custom).ToList();
+        var profiles = SatraCore.I.Profiles.ProfileItems.Where(p => p.ConfigType != ServiceLib.Enums.EConfigType.Custom).ToList();
         ProfileItemModel? act = SatraCore.I.Active;
 
         // An Ms of 0 or less counts as not measured.
-        var measured = subs.Where(p => PingEngine.I.Ms(p.IndexId) > 0).OrderBy(p => PingEngine.I.Ms(p.IndexId)).ToList();
+        var measured = profiles.Where(p => PingEngine.I.Ms(p.IndexId) > 0).OrderBy(p => PingEngine.I.Ms(p.IndexId)).ToList();
         var order = new List<ProfileItemModel>();
         if (act is not null)
         {
@@ -162,7 +162,7 @@ public static class SubFallback
         if (order.Count < 3)
         {
             // Too few measured — the only way to learn whether a server lives is to use it.
-            order.AddRange(subs.Where(p => !order.Contains(p)).Take(3 - order.Count));
+            order.AddRange(profiles.Where(p => !order.Contains(p)).Take(3 - order.Count));
         }
         return order.Take(3);
     }
@@ -263,7 +263,7 @@ public static class SubInfo
             return req;
         });
         // HttpClient keeps content headers in a separate collection, so both are searched.
-        string? H(string k)
+        string? Header(string k)
         {
             if (res.Headers.TryGetValues(k, out var v))
             {
@@ -288,7 +288,7 @@ public static class SubInfo
         }
         m.Error = null;
         var meta = st.Subs.TryGetValue(sub.Id, out var mx) ? mx : st.Subs[sub.Id] = new SubMeta { FirstSeen = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
-        if (H("Subscription-Userinfo") is { Length: > 0 } ui)
+        if (Header("Subscription-Userinfo") is { Length: > 0 } ui)
         {
             // Example: "upload=1; download=2; total=10; expire=1700000000". Keys match in any
             // case. A key that is unknown or has no whole-number value is skipped, and the old
@@ -310,13 +310,13 @@ public static class SubInfo
         }
         // An empty or missing title keeps the previous one. The fields below are overwritten, with
         // null or "" when the header is absent.
-        meta.Title = Decode(H("Profile-Title")) is { Length: > 0 } t ? t : meta.Title;
-        meta.Announce = Decode(H("Announce"));
-        meta.SupportUrl = H("Support-Url");
-        meta.WebPage = H("Profile-Web-Page-Url");
+        meta.Title = Decode(Header("Profile-Title")) is { Length: > 0 } t ? t : meta.Title;
+        meta.Announce = Decode(Header("Announce"));
+        meta.SupportUrl = Header("Support-Url");
+        meta.WebPage = Header("Profile-Web-Page-Url");
         // Several spellings exist; the panel uses the X-Velrelor* family.
-        meta.RenewUrl = H("X-Velrelor-Renew-Url") ?? H("Sub-Expire-Button-Link");
-        meta.HubBase = H("X-Velrelor-Hub");
+        meta.RenewUrl = Header("X-Velrelor-Renew-Url") ?? Header("Sub-Expire-Button-Link");
+        meta.HubBase = Header("X-Velrelor-Hub");
         meta.Fetched = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         VelrelorState.Save();
         return meta;
@@ -366,8 +366,8 @@ public static class SubInfo
     {
         // Negative counters are clamped so they cannot lower the fill.
         long used = Math.Max(0, m.Up + m.Down);
-        double q = m.Total > 0 ? Math.Clamp(used / (double)m.Total, 0, 1) : 0;
-        double t = 0;
+        double quotaFill = m.Total > 0 ? Math.Clamp(used / (double)m.Total, 0, 1) : 0;
+        double timeFill = 0;
         string timeText;
         if (m.Expire > 0)
         {
@@ -380,7 +380,7 @@ public static class SubInfo
             long start = m.FirstSeen > 0 ? Math.Min(m.FirstSeen, now) : now - 30 * 86400;
             // At least 1, so an expiry at or before the start cannot divide by zero.
             long window = Math.Max(1, exp - start);
-            t = Math.Clamp(1 - Math.Max(0, left) / (double)window, 0, 1);
+            timeFill = Math.Clamp(1 - Math.Max(0, left) / (double)window, 0, 1);
             // "0 days left" for both "expires tonight" and "expired weeks ago" is exactly the
             // lie this card exists to end.
             timeText = left <= 0 ? L.S("expired") : L.F("days_left", Math.Ceiling(left / 86400d));
@@ -400,6 +400,6 @@ public static class SubInfo
         {
             quotaText = used > 0 ? $"{Ui.Bytes(used)} {L.S("used")} · {L.S("unlimited")}" : L.S("unlimited");
         }
-        return (Math.Max(q, t), quotaText, timeText);
+        return (Math.Max(quotaFill, timeFill), quotaText, timeText);
     }
 }

@@ -241,7 +241,7 @@ public static class UpdNet
                 {
                     await using FileStream hs = File.OpenRead(part);
                     byte[] h = await System.Security.Cryptography.SHA256.HashDataAsync(hs, ct);
-                    if (Convert.ToHexString(h).ToLowerInvariant() is string hexle && !hexle.Equals(sha256, StringComparison.OrdinalIgnoreCase))
+                    if (!Convert.ToHexString(h).ToLowerInvariant().Equals(sha256, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new InvalidDataException("checksum mismatch");
                     }

@@ -22,7 +22,7 @@ public static class UsageHistory
     /// never diff against the same baselines.
     /// </summary>
     private static bool _busy;
-    private static int _n;
+    private static int _pollCount;
 
     /// <summary>core display name: mihomo's "process", falling back to the full path's file name</summary>
     public static string AppName(Dto.MetadataItem m) =>
@@ -124,7 +124,7 @@ public static class UsageHistory
             }
 
             // Runs on every 12th poll that got a connection list, not on every call.
-            if (++_n % 12 == 0)
+            if (++_pollCount % 12 == 0)
             {
                 Prune();
             }
