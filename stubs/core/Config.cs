@@ -36,8 +36,8 @@ sealed class Config
         var ins = root["inbounds"]?.AsArray() ?? [];
         var outs = root["outbounds"]?.AsArray() ?? [];
         var c = new Config();
-        var sb = root["route"] != null || ins.Concat(outs).Any(n => n?["type"] != null);
-        return sb ? c.SingBox(root, ins, outs) : c.Xray(root, ins, outs);
+        var singBoxShape = root["route"] != null || ins.Concat(outs).Any(n => n?["type"] != null);
+        return singBoxShape ? c.SingBox(root, ins, outs) : c.Xray(root, ins, outs);
     }
 
     static IPEndPoint Ep(JsonNode? listen, int port) =>
@@ -199,8 +199,8 @@ sealed class Config
     /// <summary>Domain and IP patterns in xray's spelling; sing-box fields are rewritten to it.</summary>
     Func<Conn, string?> Addr(List<string> pats, string geoExt = ".dat")
     {
-        var tests = pats.Select(p => (p, Match(p, geoExt))).ToList();
-        return c => tests.FirstOrDefault(t => t.Item2(c)).p;
+        var tests = pats.Select(p => (p, Test: Match(p, geoExt))).ToList();
+        return c => tests.FirstOrDefault(t => t.Test(c)).p;
     }
 
     Func<Conn, bool> Match(string p, string geoExt)

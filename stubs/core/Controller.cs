@@ -76,7 +76,7 @@ static class Owners
             var inode = new[] { "/proc/net/tcp", "/proc/net/tcp6" }.Where(File.Exists)
                 .SelectMany(f => File.ReadLines(f).Skip(1))
                 .Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
-                .FirstOrDefault(p => p.Length > 9 && p[9] != "0" && Local(p[1]) is var (a, port) && port == c.Src.Port && a.Equals(c.Src.Address))?[9];
+                .FirstOrDefault(p => p.Length > 9 && p[9] != "0" && ParseProcNetAddress(p[1]) is var (a, port) && port == c.Src.Port && a.Equals(c.Src.Address))?[9];
             if (inode == null) return;
             var tag = $"socket:[{inode}]";
             foreach (var d in Directory.EnumerateDirectories("/proc"))
@@ -96,7 +96,7 @@ static class Owners
     }
 
     /// <summary>"0100007F:1F90" (address words in host byte order) -> 127.0.0.1, 8080.</summary>
-    static (IPAddress, int) Local(string s)
+    static (IPAddress, int) ParseProcNetAddress(string s)
     {
         var i = s.IndexOf(':');
         var b = Convert.FromHexString(s[..i]);

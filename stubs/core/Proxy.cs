@@ -182,9 +182,9 @@ static class Proxy
         if (ib.Users.Count > 0)
         {
             var auth = lines.FirstOrDefault(l => l.StartsWith("Proxy-Authorization: Basic ", StringComparison.OrdinalIgnoreCase));
-            var up = auth == null ? "" : Encoding.UTF8.GetString(Convert.FromBase64String(auth[27..].Trim()));
-            var k = up.IndexOf(':');
-            if (k < 0 || !ib.Users.TryGetValue(up[..k], out var p) || p != up[(k + 1)..])
+            var userPass = auth == null ? "" : Encoding.UTF8.GetString(Convert.FromBase64String(auth[27..].Trim()));
+            var k = userPass.IndexOf(':');
+            if (k < 0 || !ib.Users.TryGetValue(userPass[..k], out var p) || p != userPass[(k + 1)..])
             {
                 await cs.WriteAsync("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
                 return null;
@@ -212,21 +212,21 @@ static class Proxy
                 && !l.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase) && !l.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase))
                 .Select(l => l + "\r\n")) + "Connection: close\r\n\r\n";
         }
-        var (upS, early) = await Dial(c);
-        if (upS == null)
+        var (up, early) = await Dial(c);
+        if (up == null)
         {
             await cs.WriteAsync("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
             return null;
         }
         var sent = Encoding.UTF8.GetBytes(send);
         if (send == "") await cs.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
-        else await upS.WriteAsync(sent);
-        if (rest.Length > 0) await upS.WriteAsync(rest);
+        else await up.WriteAsync(sent);
+        if (rest.Length > 0) await up.WriteAsync(rest);
         // What is sent on here is upload, as the bytes pumped after it are.
         Interlocked.Add(ref c.Up, sent.Length + rest.Length);
         Interlocked.Add(ref UpTotal, sent.Length + rest.Length);
         if (early.Length > 0) await cs.WriteAsync(early);
-        return upS;
+        return up;
     }
 
     // -- outbounds -----------------------------------------------------------------------------------------
@@ -348,7 +348,7 @@ static class Proxy
         var chunk = new byte[4096];
         while (true)
         {
-            var end = buf.Count < 4 ? -1 : Find(buf);
+            var end = buf.Count < 4 ? -1 : IndexOfHeadEnd(buf);
             if (end >= 0) return (Encoding.UTF8.GetString(buf.GetRange(0, end).ToArray()), buf.GetRange(end + 4, buf.Count - end - 4).ToArray());
             if (buf.Count > 65536) throw new FormatException("HTTP head too long");
             var n = await s.ReadAsync(chunk);
@@ -357,7 +357,7 @@ static class Proxy
         }
     }
 
-    static int Find(List<byte> b)
+    static int IndexOfHeadEnd(List<byte> b)
     {
         for (var i = 0; i + 3 < b.Count; i++)
             if (b[i] == '\r' && b[i + 1] == '\n' && b[i + 2] == '\r' && b[i + 3] == '\n') return i;

@@ -123,7 +123,7 @@ app.MapDelete("/devices/{id}", (HttpRequest r, string id) => Auth(r, true, _ =>
 
 app.MapGet("/limits", (HttpRequest r) => Auth(r, false, _ => Results.Json(new JsonObject
 {
-    ["limits"] = new JsonArray(limits.Select(l => (JsonNode)l.DeepClone()).ToArray())
+    ["limits"] = new JsonArray(limits.Select(l => l.DeepClone()).ToArray())
 })));
 
 // Adds a limit or replaces the one with the same id; nothing here measures traffic, so usage stays as it was.
@@ -159,11 +159,11 @@ app.MapPost("/limits/{id}/topup", (HttpRequest r, string id, JsonObject body) =>
 // Setting the owner PIN needs the current one (in the body's "old" or the PIN header) once one is set.
 app.MapPost("/pin", (HttpRequest r, JsonObject body) => Auth(r, false, _ =>
 {
-    var nw = body["new"]?.ToString() ?? "";
+    var newPin = body["new"]?.ToString() ?? "";
     if (pin != null && body["old"]?.ToString() != pin && r.Headers["X-Velrelor-Pin"].ToString() != pin)
         return Err(403, "wrong_pin", "Wrong owner PIN");
-    if (nw.Length < 4) return Err(400, "bad_request", "The PIN needs at least 4 characters");
-    pin = nw;
+    if (newPin.Length < 4) return Err(400, "bad_request", "The PIN needs at least 4 characters");
+    pin = newPin;
     return Results.Json(new { ok = true });
 }));
 

@@ -16,13 +16,13 @@ public static class JsonUtils
         NumberHandling = JsonNumberHandling.AllowReadingFromString,
     };
 
-    private static readonly JsonSerializerOptions Read = Opts(false, false);
+    private static readonly JsonSerializerOptions ReadOptions = Opts(false, false);
 
     /// <summary>Null on empty or malformed input.</summary>
     public static T? Deserialize<T>(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return default;
-        try { return JsonSerializer.Deserialize<T>(json, Read); }
+        try { return JsonSerializer.Deserialize<T>(json, ReadOptions); }
         catch { return default; }
     }
 

@@ -163,11 +163,11 @@ public static class ConfigHandler
         var seen = new HashSet<string>();
         var dups = all.Where(p =>
         {
-            var key = Plain(p);
-            var k = JsonUtils.Serialize(new { key.ConfigType, key.Address, key.Port, key.Id, key.Password, key.Username, key.Security,
-                key.Flow, Network = key.GetNetwork(), key.HeaderType, key.RequestHost, key.Path, key.StreamSecurity, key.Sni,
-                key.PublicKey, key.ShortId, key.PrivateKey }, false, true);
-            return !seen.Add(k);
+            var plain = Plain(p);
+            var key = JsonUtils.Serialize(new { plain.ConfigType, plain.Address, plain.Port, plain.Id, plain.Password, plain.Username, plain.Security,
+                plain.Flow, Network = plain.GetNetwork(), plain.HeaderType, plain.RequestHost, plain.Path, plain.StreamSecurity, plain.Sni,
+                plain.PublicKey, plain.ShortId, plain.PrivateKey }, false, true);
+            return !seen.Add(key);
         }).ToList();
         if (dups.Count > 0) await RemoveServers(config, dups);
         return (all.Count, dups.Count);
