@@ -101,7 +101,7 @@ public class BackupTests
     {
         var asked = new TaskCompletionSource();
         using var sub = AppEvents.ShutdownRequested.AsObservable().Subscribe(_ => asked.TrySetResult());
-        var exit = SettingsTests.Cat("about").GetLogicalDescendants().OfType<Button>()
+        var exit = SettingsTests.OpenCategory("about").GetLogicalDescendants().OfType<Button>()
             .Single(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Exit"));
         exit.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await asked.Task.WaitAsync(TimeSpan.FromSeconds(20));

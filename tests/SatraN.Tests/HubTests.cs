@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SatraN.Tests;
 
-// The subscription headers and the Hub jobs, through SubInfo, HubSync and HubClient against the Hub stand-in
+// The subscription headers and the Hub calls, through SubInfo, HubSync and HubClient against the Hub stand-in
 // (stubs/hub) started here as a process on a free loopback port; each test has its own instance.
 public class HubTests : IAsyncDisposable
 {

@@ -166,11 +166,11 @@ public class ImportTests
         var core = Core();
         var tag = Guid.NewGuid().ToString("N")[..8];
         // the saved server: a second engine with a SOCKS inbound and a direct outbound
-        var sp = FreePort();
-        var cfg = Path.Combine(Path.GetTempPath(), $"srv-{tag}.json");
-        await File.WriteAllTextAsync(cfg, $$$"""{"inbounds":[{"tag":"in","listen":"127.0.0.1","port":{{{sp}}},"protocol":"socks","settings":{"auth":"noauth"}}],"outbounds":[{"tag":"direct","protocol":"freedom"}]}""");
+        var serverPort = FreePort();
+        var serverConfig = Path.Combine(Path.GetTempPath(), $"srv-{tag}.json");
+        await File.WriteAllTextAsync(serverConfig, $$$"""{"inbounds":[{"tag":"in","listen":"127.0.0.1","port":{{{serverPort}}},"protocol":"socks","settings":{"auth":"noauth"}}],"outbounds":[{"tag":"direct","protocol":"freedom"}]}""");
         using var srv = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-            Path.Combine(AppContext.BaseDirectory, "bin", "xray", "xray"), ["run", "-c", cfg]) { RedirectStandardOutput = true })!;
+            Path.Combine(AppContext.BaseDirectory, "bin", "xray", "xray"), ["run", "-c", serverConfig]) { RedirectStandardOutput = true })!;
         using var http = new HttpListener();
         var port = FreePort();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -193,7 +193,7 @@ public class ImportTests
         var sub = new SubItem { Remarks = tag, Url = $"http://127.0.0.1:{port}/sub" };
         try
         {
-            Assert.True(await core.AddFromClipboardAsync($"socks://127.0.0.1:{sp}#fb%20{tag}"));
+            Assert.True(await core.AddFromClipboardAsync($"socks://127.0.0.1:{serverPort}#fb%20{tag}"));
             await core.UseAsync(core.Profiles.ProfileItems.Single(p => p.Remarks == "fb " + tag));
             await ServiceLib.Handler.ConfigHandler.AddSubItem(AppManager.Instance.Config, sub);
             await core.UpdateSubsAsync(sub.Id);

@@ -100,7 +100,7 @@ public class ServersPageTests
     }
 
     /// <summary>Back to all servers and no search; the test's subscription and its servers are removed.</summary>
-    static async Task Done(ServersPage page, SubItem sub)
+    static async Task CleanUpAsync(ServersPage page, SubItem sub)
     {
         Tap(Chip(page, L.S("all")));
         await Until(() => SatraCore.I.Profiles.SelectedSub?.Id == "");
@@ -168,7 +168,7 @@ public class ServersPageTests
             for (var end = DateTime.Now.AddMinutes(1); SatraCore.I.Phase == ConnPhase.Connecting && DateTime.Now < end;) await Task.Delay(100);
             await SatraCore.I.DisconnectAsync();
         }
-        await Done(page, sub);
+        await CleanUpAsync(page, sub);
     }
 
     [AvaloniaFact]
@@ -200,7 +200,7 @@ public class ServersPageTests
 
         Click(Item(Row(page, $"{tag}-1"), L.S("ed_copy_link")));
         await Until(async () => await Shell().ClipboardText() == $"socks://127.0.0.1:2#{tag}-1");
-        await Done(page, sub);
+        await CleanUpAsync(page, sub);
     }
 
     [AvaloniaFact]
@@ -238,6 +238,6 @@ public class ServersPageTests
         await Until(() => Rows(page).SequenceEqual([$"{tag}-2"]));
         Click(Newest<Button>(b => Says(b, L.S("undo"))));
         await Until(() => Rows(page).Count == 2);
-        await Done(page, sub);
+        await CleanUpAsync(page, sub);
     }
 }

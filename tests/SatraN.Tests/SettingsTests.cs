@@ -38,7 +38,7 @@ public class SettingsTests
     }
 
     /// Opens a settings category as the nav does and returns the page's view.
-    internal static Control Cat(string cat)
+    internal static Control OpenCategory(string cat)
     {
         SettingsPage.DevCat = cat;
         Shell().Go("settings");
@@ -60,7 +60,7 @@ public class SettingsTests
 
     static void Flip(string cat, string key, bool on)
     {
-        var s = SwitchOf(Cat(cat), L.S(key));
+        var s = SwitchOf(OpenCategory(cat), L.S(key));
         Assert.NotEqual(on, s.IsChecked);
         s.IsChecked = on;
         Dispatcher.UIThread.RunJobs();
@@ -90,12 +90,12 @@ public class SettingsTests
         var (name, autoUpdate, autoStart) = (st.DeviceName, st.AutoUpdate, st.AutoStart);
         try
         {
-            var box = Cat("general").GetLogicalDescendants().OfType<TextBox>().Single();
+            var box = OpenCategory("general").GetLogicalDescendants().OfType<TextBox>().Single();
             void Type(string text)
             {
                 box.Focus();
                 box.Text = text;
-                SwitchOf(Cat("general"), L.S("auto_update")).Focus();
+                SwitchOf(OpenCategory("general"), L.S("auto_update")).Focus();
                 Dispatcher.UIThread.RunJobs();
             }
             Type("  Lab box ");
@@ -140,7 +140,7 @@ public class SettingsTests
         {
             st.SmartRouting = true;
             st.Routing = "iran";
-            Tap(Cat("connection"), L.S("routing_russia"));
+            Tap(OpenCategory("connection"), L.S("routing_russia"));
             Assert.Equal("russia", st.Routing);
             Assert.Equal(LocalRules.DirectDns("russia"), cfg.SimpleDNSItem!.DirectDNS);
             // With smart routing on, the region's sites and addresses go direct and the rest through the proxy.
@@ -151,7 +151,7 @@ public class SettingsTests
             Assert.DoesNotContain(await Rules(), r => r.Remarks?.StartsWith("velrelor:region") == true);
 
             // Off, a new region only changes the direct resolvers: no preset for it is applied.
-            Tap(Cat("connection"), L.S("routing_china"));
+            Tap(OpenCategory("connection"), L.S("routing_china"));
             Assert.Equal(LocalRules.DirectDns("china"), cfg.SimpleDNSItem.DirectDNS);
             await Task.Delay(300);
             Assert.DoesNotContain(await Rules(), r => r.Remarks == "preset:china");
@@ -198,7 +198,7 @@ public class SettingsTests
             ((Bitmap)qr!.Source!).Save(png);
             var port = AppManager.Instance.GetLocalPort(ServiceLib.Enums.EInboundProtocol.socks3);
             Assert.Equal($"socks5://satra:{ib.Pass}@{SettingsPage.LanIp()}:{port}", QRCodeUtils.ParseBarcode(png));
-            Assert.Contains(Cat("sharing").GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.EndsWith($":{port}") == true);
+            Assert.Contains(OpenCategory("sharing").GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.EndsWith($":{port}") == true);
 
             // Turning sharing off and on again keeps the stored credentials.
             var pass = ib.Pass;
@@ -210,7 +210,7 @@ public class SettingsTests
         }
         finally
         {
-            Cat("sharing");
+            OpenCategory("sharing");
             if (ib.AllowLANConn) Flip("sharing", "lan_share", false);
             await Until(() => Task.FromResult(!ib.AllowLANConn));
         }
@@ -275,7 +275,7 @@ public class SettingsTests
         finally
         {
             await SatraCore.I.DisconnectAsync();
-            Cat("sharing");
+            OpenCategory("sharing");
             if (ib.AllowLANConn) Flip("sharing", "lan_share", false);
             await Until(() => Task.FromResult(!ib.AllowLANConn));
             (ib.LocalPort, cfg.IndexId, VelrelorState.I.AutoStart, VelrelorState.I.SmartConnect) = (port, index, autoStart, smart);

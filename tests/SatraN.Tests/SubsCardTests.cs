@@ -24,7 +24,7 @@ public class SubsCardTests
         return Find<TextBlock>(page.View, t => t.Text == name).FindAncestorOfType<ContentControl>()!;
     }
 
-    static Button Tip(Control card, string tip) => Find<Button>(card, b => ToolTip.GetTip(b) as string == tip);
+    static Button ButtonWithTip(Control card, string tip) => Find<Button>(card, b => ToolTip.GetTip(b) as string == tip);
 
     static async Task<SubItem?> Stored(string id) => (await AppManager.Instance.SubItems()).FirstOrDefault(s => s.Id == id);
 
@@ -67,7 +67,7 @@ public class SubsCardTests
         Find<ToggleSwitch>(Card(tag + "a"), _ => true).IsChecked = false;
         await Until(async () => (await Stored(a.Id))?.Enabled == false);
 
-        Click(Tip(Card(tag + "a"), L.S("edit")));
+        Click(ButtonWithTip(Card(tag + "a"), L.S("edit")));
         Layout();
         Newest<TextBox>(t => t.Watermark == L.S("name")).Text = tag + "c";
         Newest<TextBox>(t => t.Watermark == "0").Text = "1.5";
@@ -79,7 +79,7 @@ public class SubsCardTests
 
         var before = await Order();
         Assert.Equal(before.IndexOf(a.Id) + 1, before.IndexOf(b.Id));
-        Click(Tip(Card(tag + "b"), L.S("move_up")));
+        Click(ButtonWithTip(Card(tag + "b"), L.S("move_up")));
         await Until(async () => (await Order()) is var o && o.IndexOf(b.Id) + 1 == o.IndexOf(a.Id));
 
         // The servers button lists the subscription's servers inside the card.
@@ -100,7 +100,7 @@ public class SubsCardTests
 
         void Delete()
         {
-            Click(Tip(Card(tag), L.S("delete")));
+            Click(ButtonWithTip(Card(tag), L.S("delete")));
             Layout();
             Click(Newest<Button>(x => Says(x, L.S("delete"))));
         }

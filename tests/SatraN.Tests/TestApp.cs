@@ -23,7 +23,6 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("satra-xdg").FullName);
     }
 
-    /// <summary>Skia drawing: bitmaps hold real pixels (the LAN share test reads back its QR code).</summary>
     /// <summary>A port that was free on 127.0.0.1 a moment ago.</summary>
     public static int FreePort()
     {
@@ -41,6 +40,7 @@ public static class TestApp
         catch (System.Net.Sockets.SocketException) { return false; }
     }
 
+    /// <summary>Skia drawing: bitmaps hold real pixels (the LAN share test reads back its QR code).</summary>
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }

@@ -11,14 +11,14 @@ using Xunit;
 
 namespace SatraN.Tests;
 
-// The update jobs. The app's update feed and files come from the Hub stand-in (stubs/hub) serving
+// The app, geo, rules and engine updates. The app's update feed and files come from the Hub stand-in (stubs/hub) serving
 // https://hub.example:2097 on 127.0.0.1: UpdNet's last route dials the Hub at SATRA_HUB_ORIGIN, the direct route is off
 // (both set in TestApp), and this process trusts a test CA that signs the stand-in's hub.example certificate. Geo, rule
 // and engine updates first ask api.github.com (no setting, never dialled here), so their validation with the stand-in
 // engine and their rollback are driven below that lookup.
 public class UpdatesTests
 {
-    static readonly string Tls = Path.Combine(Path.GetTempPath(), "satran-updtls-" + Environment.ProcessId);
+    static readonly string TlsDir = Path.Combine(Path.GetTempPath(), "satran-updtls-" + Environment.ProcessId);
     static readonly string Asset = "MelnoVex-1.9.5-linux-x64.tar.gz"; // the Linux (non-deb) release file
 
     [DllImport("libc", EntryPoint = "setenv")]
@@ -29,7 +29,7 @@ public class UpdatesTests
     internal static void TrustTestHub()
     {
         if (!OperatingSystem.IsLinux()) return;
-        Directory.CreateDirectory(Tls);
+        Directory.CreateDirectory(TlsDir);
         using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var caReq = new CertificateRequest("CN=SatraN test CA", caKey, HashAlgorithmName.SHA256);
         caReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
@@ -41,11 +41,11 @@ public class UpdatesTests
         san.AddDnsName("hub.example");
         req.CertificateExtensions.Add(san.Build());
         using var leaf = req.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1), RandomNumberGenerator.GetBytes(8));
-        File.WriteAllText(Path.Combine(Tls, "ca.pem"), ca.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(Tls, "hub.pem"), leaf.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(Tls, "hub.key"), key.ExportPkcs8PrivateKeyPem());
-        SetEnv("SSL_CERT_FILE", Path.Combine(Tls, "ca.pem"), 1);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Tls, true); } catch { } };
+        File.WriteAllText(Path.Combine(TlsDir, "ca.pem"), ca.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(TlsDir, "hub.pem"), leaf.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(TlsDir, "hub.key"), key.ExportPkcs8PrivateKeyPem());
+        SetEnv("SSL_CERT_FILE", Path.Combine(TlsDir, "ca.pem"), 1);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(TlsDir, true); } catch { } };
     }
 
     /// The Hub stand-in on 127.0.0.1:2097 (the port the code names) serving releases from its own temp folder.
@@ -67,7 +67,7 @@ public class UpdatesTests
         public async Task StartAsync(string version)
         {
             var dll = typeof(UpdatesTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HubDll").Value!;
-            var leaf = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(Tls, "hub.pem"))).Thumbprint;
+            var leaf = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(TlsDir, "hub.pem"))).Thumbprint;
             using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c?.Thumbprint == leaf })
                 { Timeout = TimeSpan.FromSeconds(5) };
             for (var sw = Stopwatch.StartNew(); sw.Elapsed < TimeSpan.FromSeconds(90);)
@@ -78,8 +78,8 @@ public class UpdatesTests
                     var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
                         { RedirectStandardOutput = true, RedirectStandardError = true };
                     foreach (var a in new[] { dll, "--urls", "https://127.0.0.1:2097", "--dl-dir", Dir,
-                                 "--Kestrel:Certificates:Default:Path=" + Path.Combine(Tls, "hub.pem"),
-                                 "--Kestrel:Certificates:Default:KeyPath=" + Path.Combine(Tls, "hub.key") })
+                                 "--Kestrel:Certificates:Default:Path=" + Path.Combine(TlsDir, "hub.pem"),
+                                 "--Kestrel:Certificates:Default:KeyPath=" + Path.Combine(TlsDir, "hub.key") })
                         psi.ArgumentList.Add(a);
                     _p = Process.Start(psi)!;
                     _p.OutputDataReceived += (_, _) => { };
@@ -217,17 +217,17 @@ public class UpdatesTests
         Assert.False(VelrelorAppUpdate.IsNewer("1.9", "1.9.0"));
         Assert.False(VelrelorAppUpdate.IsNewer("1.8.24", "1.9.0"));
 
-        AssetUpdates.Info I(AssetUpdates.Kind k, string cur, string? latest, DateTime? at = null) => new(k, cur, latest, at, false);
+        AssetUpdates.Info InfoOf(AssetUpdates.Kind k, string cur, string? latest, DateTime? at = null) => new(k, cur, latest, at, false);
         // Engines update only to a higher version; geo data to any other release; nothing without a known latest.
-        Assert.True(AssetUpdates.IsNewer(I(AssetUpdates.Kind.Xray, "1.8.24", "1.8.25")));
-        Assert.False(AssetUpdates.IsNewer(I(AssetUpdates.Kind.SingBox, "1.10.0", "1.9.9")));
-        Assert.True(AssetUpdates.IsNewer(I(AssetUpdates.Kind.Geo, "202612140000", "202612010000")));
-        Assert.False(AssetUpdates.IsNewer(I(AssetUpdates.Kind.Geo, "202612140000", "202612140000")));
-        Assert.False(AssetUpdates.IsNewer(I(AssetUpdates.Kind.Xray, "1.8.24", null)));
+        Assert.True(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.Xray, "1.8.24", "1.8.25")));
+        Assert.False(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.SingBox, "1.10.0", "1.9.9")));
+        Assert.True(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.Geo, "202612140000", "202612010000")));
+        Assert.False(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.Geo, "202612140000", "202612140000")));
+        Assert.False(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.Xray, "1.8.24", null)));
         // Rule sets carry a date: due when never updated or last updated more than 3 days ago.
-        Assert.True(AssetUpdates.IsNewer(I(AssetUpdates.Kind.Rules, "", "2026-12-14")));
-        Assert.True(AssetUpdates.IsNewer(I(AssetUpdates.Kind.Rules, "", "2026-12-14", DateTime.Now.AddDays(-4))));
-        Assert.False(AssetUpdates.IsNewer(I(AssetUpdates.Kind.Rules, "", "2026-12-14", DateTime.Now.AddDays(-1))));
+        Assert.True(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.Rules, "", "2026-12-14")));
+        Assert.True(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.Rules, "", "2026-12-14", DateTime.Now.AddDays(-4))));
+        Assert.False(AssetUpdates.IsNewer(InfoOf(AssetUpdates.Kind.Rules, "", "2026-12-14", DateTime.Now.AddDays(-1))));
     }
 
     [AvaloniaFact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SatraN.Tests;
 
-public class PTests
+public class PaletteTests
 {
     [Fact]
     public void LerpClampsToTheEndColours()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SatraN.Tests;
 
-public class SecurityAuditTests
+public class SecurityCheckTests
 {
     [Fact]
     public void ACheckThatComesBackUnknownStillCompletesTheProgress()

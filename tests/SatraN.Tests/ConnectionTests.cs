@@ -28,12 +28,12 @@ namespace SatraN.Tests;
 /// the app's start (App.Boot). A second stand-in engine plays the server (it reaches only 127.0.0.0/8) and a loopback
 /// listener answers the ping and serves a download.</summary>
 [Collection(nameof(EngineTests))]
-public class ConnectJobsTests
+public class ConnectionTests
 {
-    static readonly Lazy<Task<(int Server, string Site)>> Loop = new(StartAsync);
+    static readonly Lazy<Task<(int Server, string Site)>> ServerAndSite = new(StartServerAndSiteAsync);
     static Config Cfg => AppManager.Instance.Config;
 
-    static async Task<(int, string)> StartAsync()
+    static async Task<(int, string)> StartServerAndSiteAsync()
     {
         var site = new TcpListener(IPAddress.Loopback, 0);
         site.Start();
@@ -57,7 +57,7 @@ public class ConnectJobsTests
             }
         });
         var port = FreePort();
-        var file = Path.Combine(Path.GetTempPath(), $"satra-jobs-server-{Environment.ProcessId}.json");
+        var file = Path.Combine(Path.GetTempPath(), $"satra-connection-server-{Environment.ProcessId}.json");
         await File.WriteAllTextAsync(file, $$$"""
             {"inbounds":[{"tag":"in","listen":"127.0.0.1","port":{{{port}}},"protocol":"socks","settings":{"auth":"noauth"}}],
              "outbounds":[{"tag":"block","protocol":"blackhole"},{"tag":"direct","protocol":"freedom"}],
@@ -73,20 +73,20 @@ public class ConnectJobsTests
     /// subscription, so smart connect pings only the servers the test made) active.</summary>
     static async Task<(Window Window, SatraCore Core, ProfileItem Live, SubItem Sub)> BootAsync(bool autoStart = false, int deadPort = 0)
     {
-        var (port, site) = await Loop.Value;
+        var (port, site) = await ServerAndSite.Value;
         Cfg.SpeedTestItem.SpeedPingTestUrl = Cfg.SpeedTestItem.IPAPIUrl = site + "ping";
         Cfg.TunModeItem.EnableTun = false;
         Cfg.Inbound[0].LocalPort = FreePort();
         if (SatraCore.I is { Phase: not ConnPhase.Off } old) await old.DisconnectAsync();
         VelrelorState.I.Profile = "normal";
-        var sub = new SubItem { Id = Utils.GetGuid(false), Remarks = "jobs", Url = "" };
+        var sub = new SubItem { Id = Utils.GetGuid(false), Remarks = "connection", Url = "" };
         Assert.Equal(0, await ConfigHandler.AddSubItem(Cfg, sub));
-        var live = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "jobs-live", Address = "127.0.0.1", Port = port, Subid = sub.Id };
+        var live = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "connection-live", Address = "127.0.0.1", Port = port, Subid = sub.Id };
         Assert.Equal(0, await ConfigHandler.AddServer(Cfg, live));
         var active = live;
         if (deadPort > 0)
         {
-            active = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "jobs-dead", Address = "127.0.0.1", Port = deadPort, Subid = sub.Id };
+            active = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "connection-dead", Address = "127.0.0.1", Port = deadPort, Subid = sub.Id };
             Assert.Equal(0, await ConfigHandler.AddServer(Cfg, active));
         }
         Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(Cfg, active.IndexId));
@@ -153,7 +153,7 @@ public class ConnectJobsTests
             for (var i = 0; ; i++)
                 try
                 {
-                    Assert.Equal(200_000, (await http.GetByteArrayAsync((await Loop.Value).Site + "big")).Length);
+                    Assert.Equal(200_000, (await http.GetByteArrayAsync((await ServerAndSite.Value).Site + "big")).Length);
                     break;
                 }
                 catch (HttpRequestException) when (i < 50) { await Task.Delay(100); }
@@ -225,7 +225,7 @@ public class ConnectJobsTests
         var (_, core, live, sub) = await BootAsync(deadPort: FreePort());
         try
         {
-            var dead = core.Profiles.ProfileItems.Single(p => p.Remarks == "jobs-dead");
+            var dead = core.Profiles.ProfileItems.Single(p => p.Remarks == "connection-dead");
             var servers = TrayIcon.GetIcons(Application.Current!)![0].Menu!.Items.OfType<NativeMenuItem>().First(i => i.Header == L.S("servers"));
             NativeMenuItem? item = null;
             await Until(() => (item = servers.Menu!.Items.OfType<NativeMenuItem>().FirstOrDefault(i => i.Header == dead.Remarks)) != null);
