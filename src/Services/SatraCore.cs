@@ -382,6 +382,8 @@ public class SatraCore : ReactiveObject
                 {
                     if (System.OperatingSystem.IsLinux() && !await TunPrivilege.EnsureAsync())
                     {
+                        // The smart pick may have started the engine already.
+                        await CoreManager.Instance.CoreStop();
                         Toast?.Invoke(L.S("vpn_denied"));
                         Set(ConnPhase.Failed);
                         return;

@@ -120,6 +120,7 @@ public class ConnectModeTests
     {
         var (socks, _) = await Servers.Value;
         var core = await ReadyAsync("tun", socks);
+        var dead = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "mode-dead", Address = "127.0.0.1", Port = FreePort() };
         var toasts = new List<string>();
         core.Toast += toasts.Add;
         try
@@ -129,11 +130,24 @@ public class ConnectModeTests
             Assert.Equal(ConnPhase.Failed, core.Phase);
             Assert.Contains(toasts, t => t == L.S("vpn_denied") || t == L.S("tun_failed"));
             Assert.False(AppManager.Instance.Config.TunModeItem.EnableTun);
+
+            // With smart connect the pick moves off a dead active server and starts the engine; the failed
+            // connect leaves none running.
+            Assert.Equal(0, await ConfigHandler.AddServer(AppManager.Instance.Config, dead));
+            Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(AppManager.Instance.Config, dead.IndexId));
+            await core.Profiles.RefreshServers();
+            VelrelorState.I.SmartConnect = true;
+            await core.ConnectAsync();
+            Assert.Equal(ConnPhase.Failed, core.Phase);
+            Assert.NotEqual(dead.IndexId, AppManager.Instance.Config.IndexId);
+            Assert.False(CoreManager.Instance.CoreRunning);
         }
         finally
         {
             core.Toast -= toasts.Add;
+            VelrelorState.I.SmartConnect = false;
             await core.DisconnectAsync();
+            await ConfigHandler.RemoveServers(AppManager.Instance.Config, [dead]);
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -5,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using ServiceLib.Common;
 using ServiceLib.Enums;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
@@ -118,6 +120,17 @@ public class ServersPageTests
 
     static MenuItem Item(Control row, string header) => row.ContextMenu!.Items.OfType<MenuItem>()
         .SelectMany(m => m.Items.OfType<MenuItem>().Prepend(m)).First(m => (string?)m.Header == header);
+
+    /// <summary>The main engine's proxy outbound as written, or "" while the config is being rewritten.</summary>
+    static string Proxy()
+    {
+        try
+        {
+            return JsonNode.Parse(File.ReadAllText(Utils.GetBinConfigPath("config.json")))!["outbounds"]!.AsArray()
+                .First(o => (string?)o!["tag"] == "proxy")!.ToJsonString();
+        }
+        catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { return ""; }
+    }
 
     static Control Chip(ServersPage page, string text) => Find<TextBlock>(page.View, t => t.Text == text);
 
@@ -238,6 +251,23 @@ public class ServersPageTests
         await Until(() => Rows(page).SequenceEqual([$"{tag}-2"]));
         Click(Newest<Button>(b => Says(b, L.S("undo"))));
         await Until(() => Rows(page).Count == 2);
+
+        // While connected, the engine moves to the server that the removal leaves active.
+        await SatraCore.I.UseAsync(SatraCore.I.Profiles.ProfileItems.Single(p => p.Remarks == $"{tag}-3"));
+        try
+        {
+            await SatraCore.I.SetModeAsync("socks");
+            await SatraCore.I.ConnectAsync(pick: false);
+            Assert.Equal(ConnPhase.On, SatraCore.I.Phase);
+            Click(Item(Row(page, $"{tag}-3"), L.S("cm_delete")));
+            await Until(() => !Rows(page).Contains($"{tag}-3"));
+            var now = (await AppManager.Instance.GetProfileItem(AppManager.Instance.Config.IndexId))!;
+            await Until(() => Proxy().Contains($"\"address\":\"{now.Address}\",\"port\":{now.Port}") && CoreManager.Instance.CoreRunning);
+        }
+        finally
+        {
+            await SatraCore.I.DisconnectAsync();
+        }
         await CleanUpAsync(page, sub);
     }
 }
