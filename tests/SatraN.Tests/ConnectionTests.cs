@@ -121,7 +121,7 @@ public class ConnectionTests
         .First(m => m.Name.EndsWith("RaiseClicked")).Invoke(item, null);
 
     /// <summary>The main engine's config as written, or null while it is being rewritten.</summary>
-    static JsonNode? Conf()
+    internal static JsonNode? Conf()
     {
         try { return JsonNode.Parse(File.ReadAllText(Utils.GetBinConfigPath("config.json"))); }
         catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { return null; }

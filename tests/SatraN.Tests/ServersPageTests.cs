@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -6,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ServiceLib.Common;
 using ServiceLib.Enums;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
@@ -120,17 +118,6 @@ public class ServersPageTests
 
     static MenuItem Item(Control row, string header) => row.ContextMenu!.Items.OfType<MenuItem>()
         .SelectMany(m => m.Items.OfType<MenuItem>().Prepend(m)).First(m => (string?)m.Header == header);
-
-    /// <summary>The main engine's proxy outbound as written, or "" while the config is being rewritten.</summary>
-    static string Proxy()
-    {
-        try
-        {
-            return JsonNode.Parse(File.ReadAllText(Utils.GetBinConfigPath("config.json")))!["outbounds"]!.AsArray()
-                .First(o => (string?)o!["tag"] == "proxy")!.ToJsonString();
-        }
-        catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { return ""; }
-    }
 
     static Control Chip(ServersPage page, string text) => Find<TextBlock>(page.View, t => t.Text == text);
 
@@ -262,7 +249,8 @@ public class ServersPageTests
             Click(Item(Row(page, $"{tag}-3"), L.S("cm_delete")));
             await Until(() => !Rows(page).Contains($"{tag}-3"));
             var now = (await AppManager.Instance.GetProfileItem(AppManager.Instance.Config.IndexId))!;
-            await Until(() => Proxy().Contains($"\"address\":\"{now.Address}\",\"port\":{now.Port}") && CoreManager.Instance.CoreRunning);
+            await Until(() => ConnectionTests.Conf()?["outbounds"]![0]!.ToJsonString().Contains($"\"address\":\"{now.Address}\",\"port\":{now.Port}") == true
+                && CoreManager.Instance.CoreRunning);
         }
         finally
         {
