@@ -209,6 +209,7 @@ public partial class SubsPage : IPage
         DispatcherTimer.RunOnce(async () =>
         {
             if (undone) return;
+            var active = AppManager.Instance.Config.IndexId;
             await ConfigHandler.DeleteSubItem(AppManager.Instance.Config, s.Id);
             VelrelorState.I.Subs.Remove(s.Id);
             VelrelorState.Save();
@@ -216,6 +217,9 @@ public partial class SubsPage : IPage
             // The config entry, the metadata and the hidden mark are all removed before the
             // refresh is published, so server lists and this page see the sub fully gone.
             SatraCore.I.Profiles.RefreshServersRequested.Publish();
+            // A delete that took the active server moves a live connection to the new active one.
+            if (AppManager.Instance.Config.IndexId != active && SatraCore.I.Phase == ConnPhase.On)
+                await SatraCore.I.Profiles.SetDefaultServer(AppManager.Instance.Config.IndexId);
             await BuildAsync();
         }, TimeSpan.FromSeconds(6.3));
     }

@@ -805,7 +805,11 @@ public class SatraCore : ReactiveObject
     {
         SubFallback.Install(); // idempotent
         SubFallback.LastVia = null;
+        var active = Cfg.IndexId;
         await Main.UpdateSubscriptionProcess(subId ?? "", false);
+        // An update that dropped the active server moves a live connection to the new active one.
+        if (Cfg.IndexId != active && Phase == ConnPhase.On)
+            await Profiles.SetDefaultServer(Cfg.IndexId);
         // LastVia is cleared just before the update, so a non-null value means this round was
         // served by a fallback.
         var rescued = SubFallback.LastVia != null; // a fallback door served the list

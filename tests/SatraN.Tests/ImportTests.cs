@@ -155,9 +155,28 @@ public class ImportTests
         Assert.Equal(["three " + tag, "two " + tag], second.Select(p => p.Remarks).Order());
         Assert.Equal(first.Single(p => p.Remarks.StartsWith("two")).IndexId, second.Single(p => p.Remarks.StartsWith("two")).IndexId);
         lock (seen) Assert.Contains(seen, s => s.Ua == "ua-" + tag);
-        await ServiceLib.Handler.ConfigHandler.DeleteSubItem(AppManager.Instance.Config, sub.Id);
-        http.Stop();
-        await serving;
+
+        // While connected, an update that drops the active server moves the engine to the new active one.
+        await core.UseAsync(core.Profiles.ProfileItems.Single(p => p.Remarks == "three " + tag));
+        try
+        {
+            await core.SetModeAsync("socks");
+            await core.ConnectAsync(pick: false);
+            Assert.Equal(ConnPhase.On, core.Phase);
+            Volatile.Write(ref body, $"socks://127.0.0.1:1092#two%20{tag}");
+            await core.UpdateSubsAsync(sub.Id);
+            var now = (await AppManager.Instance.GetProfileItem(AppManager.Instance.Config.IndexId))!;
+            Assert.NotEqual("three " + tag, now.Remarks);
+            Assert.Contains($"\"address\":\"{now.Address}\",\"port\":{now.Port}", ConnectionTests.Conf()!["outbounds"]![0]!.ToJsonString());
+            Assert.True(CoreManager.Instance.CoreRunning);
+        }
+        finally
+        {
+            await core.DisconnectAsync();
+            await ServiceLib.Handler.ConfigHandler.DeleteSubItem(AppManager.Instance.Config, sub.Id);
+            http.Stop();
+            await serving;
+        }
     }
 
     [AvaloniaFact]

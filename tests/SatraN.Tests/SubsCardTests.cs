@@ -113,11 +113,28 @@ public class SubsCardTests
         Assert.NotNull(await Stored(sub.Id));
         Assert.Equal(2, (await AppManager.Instance.ProfileItems(sub.Id)).Count);
 
-        Delete();
-        await Until(() => !Says(Shell(), tag));
-        await Task.Delay(7000);
-        Assert.Null(await Stored(sub.Id));
-        Assert.Empty(await AppManager.Instance.ProfileItems(sub.Id));
-        Assert.False(Says(Shell(), tag));
+        // Deleted while connected on one of its servers, the engine moves to the server left active.
+        var kept = await SubWithServers("kept" + Guid.NewGuid().ToString("N")[..6], 3);
+        await SatraCore.I.UseAsync(SatraCore.I.Profiles.ProfileItems.Single(p => p.Remarks == $"{tag}-0"));
+        try
+        {
+            await SatraCore.I.SetModeAsync("socks");
+            await SatraCore.I.ConnectAsync(pick: false);
+            Assert.Equal(ConnPhase.On, SatraCore.I.Phase);
+            Delete();
+            await Until(() => !Says(Shell(), tag));
+            await Task.Delay(7000);
+            Assert.Null(await Stored(sub.Id));
+            Assert.Empty(await AppManager.Instance.ProfileItems(sub.Id));
+            Assert.False(Says(Shell(), tag));
+            var now = (await AppManager.Instance.GetProfileItem(AppManager.Instance.Config.IndexId))!;
+            await Until(() => ConnectionTests.Conf()?["outbounds"]![0]!.ToJsonString().Contains($"\"address\":\"{now.Address}\",\"port\":{now.Port}") == true
+                && CoreManager.Instance.CoreRunning);
+        }
+        finally
+        {
+            await SatraCore.I.DisconnectAsync();
+            await ConfigHandler.DeleteSubItem(AppManager.Instance.Config, kept.Id);
+        }
     }
 }
