@@ -69,9 +69,7 @@ public class ConnectModeTests
         for (var i = 0; i < 100 && !(await Listens(socks) && await Listens(http)); i++) await Task.Delay(100);
 
         var cfg = AppManager.Instance.Config;
-        var local = FreePort();
-        while (local > 65000) local = FreePort();
-        cfg.Inbound[0].LocalPort = local;
+        cfg.Inbound[0].LocalPort = LocalPort();
         _pingUrl = $"http://127.0.0.1:{((IPEndPoint)ping.LocalEndpoint).Port}/";
         cfg.TunModeItem.EnableTun = false;
         VelrelorState.I.AutoStart = VelrelorState.I.SmartConnect = false;

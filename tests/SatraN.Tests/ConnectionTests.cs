@@ -76,7 +76,7 @@ public class ConnectionTests
         var (port, site) = await ServerAndSite.Value;
         Cfg.SpeedTestItem.SpeedPingTestUrl = Cfg.SpeedTestItem.IPAPIUrl = site + "ping";
         Cfg.TunModeItem.EnableTun = false;
-        Cfg.Inbound[0].LocalPort = FreePort();
+        Cfg.Inbound[0].LocalPort = LocalPort();
         if (SatraCore.I is { Phase: not ConnPhase.Off } old) await old.DisconnectAsync();
         VelrelorState.I.Profile = "normal";
         var sub = new SubItem { Id = Utils.GetGuid(false), Remarks = "connection", Url = "" };

@@ -118,7 +118,7 @@ public class EngineTests : IAsyncLifetime
     {
         var st = VelrelorState.I;
         (st.AutoStart, st.SmartConnect, st.Mode) = (false, false, "socks");
-        AppManager.Instance.Config.Inbound[0].LocalPort = FreePort();
+        AppManager.Instance.Config.Inbound[0].LocalPort = LocalPort();
         // Another test's core object may have connected (auto-start) and, made in another headless session, has no
         // running timers (no watchdog): its engine is stopped and this test starts its own core and shell as the app
         // does, so the pages later tests drive follow the current core.

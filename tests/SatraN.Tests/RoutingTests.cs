@@ -95,11 +95,7 @@ internal static class Rig
         File.WriteAllLines(Utils.GetConfigPath("tor-exits.txt"),
             ["# exits", ExitIp, .. Enumerable.Range(1, 120).Select(i => $"198.51.100.{i}")]);
         var cfg = AppManager.Instance.Config;
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var local = Port(free);
-        free.Stop();
-        cfg.Inbound[0].LocalPort = local < 65000 ? local : 30871;
+        cfg.Inbound[0].LocalPort = TestApp.LocalPort();
         cfg.TunModeItem.EnableTun = false;
         VelrelorState.I.AutoStart = VelrelorState.I.SmartConnect = false;
         if (SatraShell.I == null)

@@ -245,8 +245,7 @@ public class SettingsTests
         try
         {
             Shell();
-            ib.LocalPort = FreePort();
-            while (ib.LocalPort > 65000) ib.LocalPort = FreePort();
+            ib.LocalPort = LocalPort();
             VelrelorState.I.AutoStart = VelrelorState.I.SmartConnect = false;
             Assert.Equal(0, await ConfigHandler.AddServer(cfg, shared));
             Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(cfg, shared.IndexId));

@@ -31,6 +31,23 @@ public static class TestApp
         return ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
     }
 
+    /// <summary>A port for the app's first inbound, below the system's ephemeral range, so no outgoing connection or
+    /// FreePort() listener of the run can hold it or the ports the engine derives from it (up to +3, the controller);
+    /// all four were free a moment ago.</summary>
+    public static int LocalPort()
+    {
+        while (true)
+        {
+            var port = Random.Shared.Next(20000, 32000);
+            if (Enumerable.Range(port, 4).All(p =>
+                {
+                    try { using var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, p); l.Start(); return true; }
+                    catch (System.Net.Sockets.SocketException) { return false; }
+                }))
+                return port;
+        }
+    }
+
     /// <summary>Whether something accepts on 127.0.0.1:port now (an engine the test started takes its port in its own
     /// time).</summary>
     public static async Task<bool> Listens(int port)
