@@ -78,7 +78,7 @@ public class ConnectionTests
         Cfg.TunModeItem.EnableTun = false;
         Cfg.Inbound[0].LocalPort = LocalPort();
         if (SatraCore.I is { Phase: not ConnPhase.Off } old) await old.DisconnectAsync();
-        VelrelorState.I.Profile = "normal";
+        (VelrelorState.I.Profile, VelrelorState.I.Mode) = ("normal", "socks");
         var sub = new SubItem { Id = Utils.GetGuid(false), Remarks = "connection", Url = "" };
         Assert.Equal(0, await ConfigHandler.AddSubItem(Cfg, sub));
         var live = new ProfileItem { ConfigType = EConfigType.SOCKS, Remarks = "connection-live", Address = "127.0.0.1", Port = port, Subid = sub.Id };

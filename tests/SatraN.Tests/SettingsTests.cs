@@ -247,6 +247,7 @@ public class SettingsTests
             Shell();
             ib.LocalPort = LocalPort();
             VelrelorState.I.AutoStart = VelrelorState.I.SmartConnect = false;
+            await SatraCore.I.SetModeAsync("socks");
             Assert.Equal(0, await ConfigHandler.AddServer(cfg, shared));
             Assert.Equal(0, await ConfigHandler.SetDefaultServerIndex(cfg, shared.IndexId));
             await SatraCore.I.Profiles.RefreshServers();
