@@ -186,9 +186,7 @@ public class ServersPage : IPage
     var config = ServiceLib.Manager.AppManager.Instance.Config;
     var active = config.IndexId;
     await f(config);
-    // A removal that took the active server moves a live connection to the new active one.
-    if (config.IndexId != active && SatraCore.I.Phase == ConnPhase.On)
-      await SatraCore.I.Profiles.SetDefaultServer(config.IndexId);
+    await SatraCore.I.FollowActiveAsync(active);
     await SatraCore.I.Profiles.RefreshServers();
     SatraCore.I.RaiseChanged();
   }

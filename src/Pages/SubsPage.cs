@@ -217,9 +217,7 @@ public partial class SubsPage : IPage
             // The config entry, the metadata and the hidden mark are all removed before the
             // refresh is published, so server lists and this page see the sub fully gone.
             SatraCore.I.Profiles.RefreshServersRequested.Publish();
-            // A delete that took the active server moves a live connection to the new active one.
-            if (AppManager.Instance.Config.IndexId != active && SatraCore.I.Phase == ConnPhase.On)
-                await SatraCore.I.Profiles.SetDefaultServer(AppManager.Instance.Config.IndexId);
+            await SatraCore.I.FollowActiveAsync(active);
             await BuildAsync();
         }, TimeSpan.FromSeconds(6.3));
     }

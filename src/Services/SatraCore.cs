@@ -656,6 +656,14 @@ public class SatraCore : ReactiveObject
         Changed?.Invoke();
     }
 
+    /// <summary>A removal that took the active server (before it ran, <paramref name="before"/>) moves a live
+    /// connection to the new active one; while off nothing starts.</summary>
+    public async Task FollowActiveAsync(string before)
+    {
+        if (Cfg.IndexId != before && Phase == ConnPhase.On)
+            await Profiles.SetDefaultServer(Cfg.IndexId);
+    }
+
     /// <summary>Soft profile switch: Reload is live (~1s dip) and unusable while the system
     /// proxy sits on a stopped core — silent failure. Full disconnect+reconnect instead.</summary>
     public async Task ReconnectAsync()
@@ -807,9 +815,7 @@ public class SatraCore : ReactiveObject
         SubFallback.LastVia = null;
         var active = Cfg.IndexId;
         await Main.UpdateSubscriptionProcess(subId ?? "", false);
-        // An update that dropped the active server moves a live connection to the new active one.
-        if (Cfg.IndexId != active && Phase == ConnPhase.On)
-            await Profiles.SetDefaultServer(Cfg.IndexId);
+        await FollowActiveAsync(active);
         // LastVia is cleared just before the update, so a non-null value means this round was
         // served by a fallback.
         var rescued = SubFallback.LastVia != null; // a fallback door served the list
